@@ -1,6 +1,5 @@
 using System.Runtime.Serialization;
 using PrisaDex.MLInfrastructure;
-using PrisaDex.MLInfrastructure.MeasurementTypes;
 using PrisaDex.MLInfrastructure.Types;
 
 namespace PrisaDex

@@ -13,12 +13,11 @@ namespace PrisaDex;
 public sealed class DcHallExcitation
 {
     /// <summary>
-    /// The constructor parameter is named voltageXInVolts, but it fills VoltageInVolts. The JSON
-    /// constructor matches parameters to properties by name, so a change to either name can leave
-    /// this value unset when deserializing.
+    /// The JSON constructor matches parameters to properties by name, so a change to either name
+    /// can leave this value unset when deserializing.
     /// </summary>
     [JsonConstructor]
-    public DcHallExcitation(double voltageXInVolts,
+    public DcHallExcitation(double voltageInVolts,
                             double? voltageYInVolts,
                             double currentInAmps,
                             double excitationSetpoint,
@@ -26,7 +25,7 @@ public sealed class DcHallExcitation
                             bool voltageOverload,
                             bool currentOverload)
     {
-        VoltageInVolts = voltageXInVolts;
+        VoltageInVolts = voltageInVolts;
         VoltageYInVolts = voltageYInVolts;
         CurrentInAmps = currentInAmps;
         ExcitationSetpoint = excitationSetpoint;

@@ -1,6 +1,5 @@
 using PrisaDex.MLInfrastructure;
 using MathNet.Numerics.Statistics;
-using PhysicalMeasurementUnits;
 using System.Runtime.Serialization;
 
 namespace PrisaDex;

@@ -1,5 +1,6 @@
 using System.Runtime.Serialization;
 using PrisaDex.MLInfrastructure;
+using Newtonsoft.Json;
 
 namespace PrisaDex
 {
@@ -22,6 +23,7 @@ namespace PrisaDex
             ContactConfiguration = contactConfiguration;
         }
 
+        [JsonConstructor]
         public DcHallRawData( DcHallExcitation positiveExcitation, DcHallExcitation negativeExcitation, string contactConfiguration)
         {
             PositiveExcitation = positiveExcitation;

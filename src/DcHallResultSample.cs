@@ -57,77 +57,77 @@ namespace PrisaDex
         /// </summary>
         [DataMember]
         [Scriptable]
-        public double HallVoltageInVolts { get; }
+        public double HallVoltageInVolts { get; private set; }
 
         /// <summary>
         ///     Gets the sample Hall voltage in geometry C, in Volts. Only for Hall bar.
         /// </summary>
         [DataMember]
         [Scriptable]
-        public double GeometryCHallVoltageInVolts { get; }
+        public double GeometryCHallVoltageInVolts { get; private set; }
 
         /// <summary>
         ///     Gets the sample Hall voltage in geometry D, in Volts. Only for Hall bar.
         /// </summary>
         [DataMember]
         [Scriptable]
-        public double GeometryDHallVoltageInVolts { get; }
+        public double GeometryDHallVoltageInVolts { get; private set; }
         
         /// <summary>
         /// Gets the Current Average measured in Amps.
         /// </summary>
         [DataMember]
         [Scriptable]
-        public double CurrentAverageInAmps { get; }
+        public double CurrentAverageInAmps { get; private set; }
 
         /// <summary>
         /// Gets the Average Current Measured in Geometry C, in Amps. Only for Hall bar.
         /// </summary>
         [DataMember]
         [Scriptable]
-        public double GeometryCCurrentAverageInAmps { get; }
+        public double GeometryCCurrentAverageInAmps { get; private set; }
 
         /// <summary>
         /// Gets the Average Current Measured in Geometry D, in Amps. Only for Hall bar.
         /// </summary>
         [DataMember]
         [Scriptable]
-        public double GeometryDCurrentAverageInAmps { get; }
+        public double GeometryDCurrentAverageInAmps { get; private set; }
 
         /// <summary>
         ///     Gets the carrier type, e.g. if the sample is N-type or P-type.
         /// </summary>
         [DataMember]
         [Scriptable]
-        public CarrierType CarrierType { get; }
+        public CarrierType CarrierType { get; private set; }
 
         /// <summary>
         ///     Gets the raw data used  in geometry C with positive B field in order to obtain the Hall Voltage measured in Volts.
         /// </summary>
         [DataMember]
         [Scriptable]
-        public DcHallRawData PositiveFieldGeometryCData { get; }
+        public DcHallRawData PositiveFieldGeometryCData { get; private set; }
 
         /// <summary>
         ///     Gets the raw data used  in geometry D with positive B field in order to obtain the Hall Voltage measured in Volts.
         /// </summary>
         [DataMember]
         [Scriptable]
-        public DcHallRawData PositiveFieldGeometryDData { get; }
+        public DcHallRawData PositiveFieldGeometryDData { get; private set; }
 
         /// <summary>
         ///     Gets the raw data used  in geometry C with negative B field in order to obtain the Hall Voltage measured in Volts.
         /// </summary>
         [DataMember]
         [Scriptable]
-        public DcHallRawData NegativeFieldGeometryCData { get; }
+        public DcHallRawData NegativeFieldGeometryCData { get; private set; }
 
         /// <summary>
         ///     Gets the raw data used  in geometry D with negative B field in order to obtain the Hall Voltage measured in Volts.
         /// </summary>
         [DataMember]
         [Scriptable]
-        public DcHallRawData NegativeFieldGeometryDData { get; }
+        public DcHallRawData NegativeFieldGeometryDData { get; private set; }
 
         /// <summary>
         ///     Gets a value indicating whether the sample is in compliance. If true for the AC voltage measurement,
@@ -135,20 +135,20 @@ namespace PrisaDex
         /// </summary>
         [DataMember]
         [Scriptable]
-        public bool InCompliance { get; }
+        public bool InCompliance { get; private set; }
 
         /// <summary>
         ///     Gets a value indicating whether the input voltage was not measured properly due to an overload.
         /// </summary>
         [DataMember]
         [Scriptable]
-        public bool VoltageOverload { get; }
+        public bool VoltageOverload { get; private set; }
 
         /// <summary>
         ///     Gets a value indicating whether the excitation current was not properly measured due to an overload.
         /// </summary>
         [DataMember]
         [Scriptable]
-        public bool CurrentOverload { get; }   
+        public bool CurrentOverload { get; private set; }   
     }
 }

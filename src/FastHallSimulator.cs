@@ -608,7 +608,7 @@ namespace PrisaDex
                 }
                 // Unlike MeasurementRange below, ExcitationRange is not null-checked here, so this
                 // setup must carry a non-null ExcitationRange.
-                if (!resultSetup.ExcitationRange.HasValue)
+                if (resultSetup.ExcitationRange == null || !resultSetup.ExcitationRange.HasValue)
                 {
                     resultSetup.ExcitationRange = SpecialDouble.Create(0.1);
                 }
@@ -776,9 +776,9 @@ namespace PrisaDex
                     if (!MathHelper.AreEqual(0.0, sampleThickness))
                     {
                         hallCoefficient = sampleThickness * sheetHallCoefficient;
-                        // The carrier concentration is the fixed sheet value, copied unchanged and
-                        // not divided by thickness; it stays 0 when there is no thickness.
-                        carrierConcentration = SheetCarrierConcentration;
+                        // The sheet value divided by the thickness; it stays 0 when there is no
+                        // thickness.
+                        carrierConcentration = SheetCarrierConcentration / sampleThickness;
                     }
                     var mobilityInMetersSquaredPerVoltSecond = 0.0;
                     if (!MathHelper.AreEqual(0.0, resistivity))
@@ -883,8 +883,8 @@ namespace PrisaDex
                     hallCoefficientStdDev,
                     sheetHallCoefficientStdDev,
                     CarrierType.N,
-                    maxSamples,
                     0,
+                    maxSamples,
                     carrierConcentrationAvg,
                     sheetCarrierConcentrationAvg,
                     carrierConcentrationStdDev,

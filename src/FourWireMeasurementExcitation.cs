@@ -1,5 +1,4 @@
 using PrisaDex.MLInfrastructure;
-using MCSPlatform.Sequence.UI.Topology;
 using Newtonsoft.Json;
 using System.Runtime.Serialization;
 using MathNet.Numerics.Statistics;

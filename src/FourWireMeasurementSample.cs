@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using PrisaDex.MLInfrastructure;
-using MCSPlatform.Sequence.UI.Topology;
 using Newtonsoft.Json;
 using System.Runtime.Serialization;
 

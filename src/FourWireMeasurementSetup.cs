@@ -2,7 +2,6 @@ using System.Linq;
 using System.Runtime.Serialization;
 using PrisaDex.MLInfrastructure;
 using PrisaDex.MLInfrastructure.Types;
-using MCSPlatform.Sequence.UI.Topology;
 using MCSPlatformCommon.Drivers;
 using Newtonsoft.Json;
 

@@ -10,7 +10,6 @@ using PrisaDex.MLInfrastructure;
 using PrisaDex.MLInfrastructure.Enums;
 using PrisaDex.MLInfrastructure.Interfaces;
 using PrisaDex.MLInfrastructure.Types;
-using PrisaDex.MLInfrastructure.Views;
 using MCSPlatformCommon.Communicators;
 using MCSPlatformCommon.Drivers;
 using static MCSPlatformCommon.Drivers.ScpiUtilities;

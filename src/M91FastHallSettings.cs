@@ -11,7 +11,6 @@ using MCSPlatformCommon.Settings;
 using PrisaDex.MLInfrastructure;
 using PrisaDex.MLInfrastructure.Enums;
 using PrisaDex.MLInfrastructure.Interfaces;
-using PrisaDex.MLInfrastructure.PrismExtensions;
 
 namespace PrisaDex
 {

@@ -1,7 +1,6 @@
 using PrisaDex.MLInfrastructure;
 using PrisaDex.MLInfrastructure.Enums;
 using PrisaDex.MLInfrastructure.Exceptions;
-using PrisaDex.MLInfrastructure.Services;
 using MCSPlatformCommon.Drivers;
 using MCSPlatformCommon.Interfaces;
 using Prism.Ioc;

@@ -6,7 +6,6 @@ using System.Runtime.Serialization;
 using PrisaDex.MCSPlatform.Sequence.Interfaces;
 using PrisaDex.MCSPlatform.Sequence.ScriptGenerator;
 using PrisaDex.MLInfrastructure;
-using PrisaDex.MLInfrastructure.Data;
 using PrisaDex.MLInfrastructure.Types;
 using PrisaDex.MeasurementNodes;
 using MathNet.Numerics;
@@ -277,7 +276,7 @@ public class ResistivityMeasurementResult : MeasurementResultBase
             throw new ArgumentException("The resistivityMeasurementResults must have two MeasurementResults for" +
                                         "geometry A and geometry B");
         // Used only as a capacity hint for the row lists.
-        int addresses = sampleType == SampleType.Square ? 5 : 3;
+        int addresses = sampleType == SampleType.VanDerPauw ? 5 : 3;
         List<object> loopParameters = new List<object>(loopValues.Length + addresses);
         List<object> loopParametersB = new List<object>(loopValues.Length + addresses);
         List<object> loopParametersAverage = new List<object>(loopValues.Length + addresses);

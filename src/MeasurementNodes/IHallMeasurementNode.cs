@@ -4,7 +4,6 @@ using System.Text;
 using PrisaDex.MCSPlatform.Sequence.Interfaces;
 using PrisaDex.MCSPlatform.Sequence.ScriptGenerator;
 using PrisaDex.MLInfrastructure;
-using PrisaDex.MLInfrastructure.Models.Pnv;
 
 using MCSPlatformCommon.Drivers;
 using MCSPlatformCommon.Interfaces;
