@@ -608,7 +608,7 @@ namespace PrisaDex
                 }
                 // Unlike MeasurementRange below, ExcitationRange is not null-checked here, so this
                 // setup must carry a non-null ExcitationRange.
-                if (resultSetup.ExcitationRange == null || !resultSetup.ExcitationRange.HasValue)
+                if (!resultSetup.ExcitationRange.HasValue)
                 {
                     resultSetup.ExcitationRange = SpecialDouble.Create(0.1);
                 }
@@ -855,7 +855,7 @@ namespace PrisaDex
                 // The reported duration is always this fixed offset of 2.345 s, not the real
                 // elapsed time.
                 var nowUtc = nowInternal.AddMilliseconds(2345);
-                if (!resultSetup.ExcitationRange.HasValue)
+                if (resultSetup.ExcitationRange == null || !resultSetup.ExcitationRange.HasValue)
                 {
                     resultSetup.ExcitationRange = SpecialDouble.Create(0.1);
                 }

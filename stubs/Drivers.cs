@@ -219,6 +219,9 @@ namespace MCSPlatformCommon.Drivers
     public static class ScpiUtilities
     {
         public static string ToScpi(this bool value) => value ? "1" : "0";
+
+        /// <summary>The flag as a Visual Basic literal.</summary>
+        public static string ToVb(this bool value) => value ? "True" : "False";
     }
 
     public static class CsvParser

@@ -2,7 +2,12 @@
 // types with their JSON converters, the [Scriptable] marker, the JSON helper, the logger and the
 // small extensions that the module calls. Only the members the module uses.
 using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Collections.Specialized;
 using System.ComponentModel;
+using System.IO;
+using System.Runtime.CompilerServices;
 using System.Globalization;
 using System.Linq;
 using System.Reflection;
@@ -41,6 +46,69 @@ namespace PrisaDex.MLInfrastructure
             if (a.Equals(b)) return true;
             return Math.Abs(a - b) <= relativeTolerance * Math.Max(Math.Abs(a), Math.Abs(b));
         }
+
+        public static bool AreEqual(this double? a, double? b, double relativeTolerance = 1e-12)
+        {
+            return a.HasValue && b.HasValue ? a.Value.AreEqual(b.Value, relativeTolerance) : a.HasValue == b.HasValue;
+        }
+    }
+
+    /// <summary>Event subscriptions that do not keep the subscriber alive (plain subscriptions here).</summary>
+    public static class Utilities
+    {
+        public static void AddWeakPropertyChangedHandler(this INotifyPropertyChanged source, PropertyChangedEventHandler handler)
+        {
+            if (source != null) source.PropertyChanged += handler;
+        }
+
+        public static void RemoveWeakPropertyChangedHandler(this INotifyPropertyChanged source, PropertyChangedEventHandler handler)
+        {
+            if (source != null) source.PropertyChanged -= handler;
+        }
+
+        public static void AddWeakCollectionChangedHandler(this INotifyCollectionChanged source, NotifyCollectionChangedEventHandler handler)
+        {
+            if (source != null) source.CollectionChanged += handler;
+        }
+
+        public static void AddRange<T>(this ObservableCollection<T> collection, IEnumerable<T> items)
+        {
+            foreach (T item in items.ToList()) collection.Add(item);
+        }
+    }
+
+    /// <summary>Images embedded in an assembly, found by file name.</summary>
+    public static class ImageResourceLoader
+    {
+        /// <summary>The calling assembly's embedded image as its bytes (plain data, usable without WPF).</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public static byte[] LoadCallingAssemblyBitmap(string fileName) => Read(Assembly.GetCallingAssembly(), fileName);
+
+        /// <summary>The calling assembly's embedded image as a WPF image.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public static System.Windows.Controls.Image LoadCallingAssemblyImage(string fileName) => ToImage(Read(Assembly.GetCallingAssembly(), fileName));
+
+        /// <summary>An image embedded in a loaded assembly of that name, or null where the assembly is not loaded.</summary>
+        public static System.Windows.Controls.Image LoadImageFromAssembly(string assemblyName, string fileName)
+        {
+            Assembly assembly = AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(a => a.GetName().Name == assemblyName);
+            return assembly == null ? null : ToImage(Read(assembly, fileName));
+        }
+
+        private static byte[] Read(Assembly assembly, string fileName)
+        {
+            string name = assembly.GetManifestResourceNames().FirstOrDefault(n => n == fileName || n.EndsWith("." + fileName, StringComparison.Ordinal))
+                ?? throw new ArgumentException($"{assembly.GetName().Name} has no image {fileName}");
+            using Stream stream = assembly.GetManifestResourceStream(name);
+            using var copy = new MemoryStream();
+            stream.CopyTo(copy);
+            return copy.ToArray();
+        }
+
+        private static System.Windows.Controls.Image ToImage(byte[] bytes)
+        {
+            return new System.Windows.Controls.Image { Source = System.Windows.Media.Imaging.BitmapFrame.Create(new MemoryStream(bytes)) };
+        }
     }
 
     public static class InfrastructureExtensions
@@ -74,6 +142,13 @@ namespace PrisaDex.MLInfrastructure.Enums
         Exception,
         Info,
         Warn
+    }
+
+    /// <summary>How the points of a sweep lie between its start and end.</summary>
+    public enum LoopSpacing
+    {
+        Linear,
+        Logarithmic
     }
 }
 

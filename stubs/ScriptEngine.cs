@@ -436,6 +436,9 @@ namespace PrisaDex.MCSPlatform.Sequence.ScriptGenerator
                 module.GetField(device.Key).SetValue(null, device.Value);
             }
 
+            // What the script writes to the console is what the script step shows.
+            TextWriter console = Console.Out;
+            Console.SetOut(output);
             try
             {
                 module.GetMethod("Main").Invoke(null, null);
@@ -447,6 +450,7 @@ namespace PrisaDex.MCSPlatform.Sequence.ScriptGenerator
             }
             finally
             {
+                Console.SetOut(console);
                 script.WriteShown();
             }
 
