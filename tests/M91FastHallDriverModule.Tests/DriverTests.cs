@@ -55,6 +55,22 @@ namespace PrisaDex.Tests
         }
 
         [Fact]
+        public void StartedMeasurementBlocksAnotherUntilItEndsThenGivesItsResult()
+        {
+            using ExampleHost host = Start();
+            IMonitorPaneTemplate pane = host.MonitorPane.Templates.Single();
+            host.M91.StartMeasureFourWire(FourWireMeasurementSetup.Create());
+            Assert.Equal("Connected, measuring four-wire", pane.Status);
+            Assert.True(host.M91.MeasurementRunning);
+            Assert.Throws<InvalidOperationException>(() => host.M91.StartMeasureFastHall(FastHallMeasurementSetup.Create()));
+
+            while (host.M91.MeasurementRunning) System.Threading.Thread.Sleep(20);
+            Assert.Equal("Connected, idle", pane.Status);
+            host.M91.ResetRunningMeasurement();
+            Assert.Equal(150, host.M91.GetFourWireMeasurementResults().ResistanceAverageInOhms, 1);
+        }
+
+        [Fact]
         public void ErrorQueueIsReadInPairsAndFailsTheCommandThatQueuedIt()
         {
             using ExampleHost host = Start();
