@@ -97,7 +97,7 @@ namespace PrisaDex.Example
 
         public NodeWithResults CreateStep(string typeName, IReadOnlyList<string> assignments)
         {
-            Type type = typeof(M91FastHallDriver).Assembly.GetTypes().SingleOrDefault(t => t.Name == typeName && typeof(NodeWithResults).IsAssignableFrom(t))
+            Type type = LoadableTypes(typeof(M91FastHallDriver).Assembly).SingleOrDefault(t => t.Name == typeName && typeof(NodeWithResults).IsAssignableFrom(t))
                 ?? throw new ArgumentException($"There is no step {typeName}");
             var node = (NodeWithResults)Activator.CreateInstance(type);
             node.UserPreferences = Container.Resolve<IUserPreferences>();
@@ -114,6 +114,19 @@ namespace PrisaDex.Example
             return node;
         }
 
+        /// <summary>The assembly's types that load here (a WPF view's type does not).</summary>
+        private static IEnumerable<Type> LoadableTypes(Assembly assembly)
+        {
+            try
+            {
+                return assembly.GetTypes();
+            }
+            catch (ReflectionTypeLoadException e)
+            {
+                return e.Types.Where(t => t != null);
+            }
+        }
+
         /// <summary>Text to a setting's type: a number, a flag, a choice by name, or a comma-separated list of those.</summary>
         private static object ConvertText(string text, Type type)
         {
@@ -126,6 +139,14 @@ namespace PrisaDex.Example
             }
 
             if (text.Length == 0 && Nullable.GetUnderlyingType(type) != null) return null;
+            // A list item that holds its number in a Value property, as a step's editor fills it.
+            if (!TypeDescriptor.GetConverter(type).CanConvertFrom(typeof(string)) && type.GetProperty("Value") is PropertyInfo valueProperty)
+            {
+                object item = Activator.CreateInstance(type);
+                valueProperty.SetValue(item, ConvertText(text, valueProperty.PropertyType));
+                return item;
+            }
+
             return TypeDescriptor.GetConverter(type).ConvertFromString(null, CultureInfo.InvariantCulture, text);
         }
 

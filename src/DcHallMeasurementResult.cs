@@ -358,6 +358,12 @@ namespace PrisaDex
         public static void BuildMeasurementResultsMetadata(IMeasurementResultsMetadataBuilder metadataBuilder,
             IHallMeasurementNode hallNode)
         {
+            // MetadataOffsets marks where each of the step's table groups starts and ends in the builder.
+            if (hallNode.MetadataOffsets.Count == 0)
+            {
+                hallNode.MetadataOffsets.Add(metadataBuilder.MeasurementResultsMetadata.Count);
+            }
+
             {
                 // Measurement Results Metadata with loops
                 var outputId = $"hall_{hallNode.ScriptFriendlyAddress}_DcHallSamples";
@@ -491,6 +497,8 @@ namespace PrisaDex
                 hallResultMetadata.Id += "_DCHall";
                 metadataBuilder.AddMetadata(hallResultMetadata);
             }
+
+            hallNode.MetadataOffsets.Add(metadataBuilder.MeasurementResultsMetadata.Count);
         }
 
         /// <summary>

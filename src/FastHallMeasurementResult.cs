@@ -243,6 +243,12 @@ namespace PrisaDex
         public static void BuildMeasurementResultsMetadata(IMeasurementResultsMetadataBuilder metadataBuilder,
             IHallMeasurementNode hallNode)
         {
+            // MetadataOffsets marks where each of the step's table groups starts and ends in the builder.
+            if (hallNode.MetadataOffsets.Count == 0)
+            {
+                hallNode.MetadataOffsets.Add(metadataBuilder.MeasurementResultsMetadata.Count);
+            }
+
             #region Samples
 
             // The samples table is described first and the summary second. Both tables start from
@@ -334,6 +340,8 @@ namespace PrisaDex
             //modify ID to reflect the summary vs samples measurement results
             metadata.Id = metadata.Id + "_FastHall";
             metadataBuilder.AddMetadata(metadata);
+
+            hallNode.MetadataOffsets.Add(metadataBuilder.MeasurementResultsMetadata.Count);
 
             #endregion Summary
         }

@@ -3,6 +3,7 @@ using PrisaDex.MCSPlatform.Sequence.Enums;
 using PrisaDex.MCSPlatform.Sequence.Interfaces;
 using PrisaDex.MCSPlatform.Sequence.Models;
 using PrisaDex.MeasurementNodes;
+using PrisaDex.MeasurementNodes.Views;
 using PrisaDex.MLInfrastructure;
 using MCSPlatformCommon.Drivers;
 using MCSPlatformCommon.Settings;
@@ -23,6 +24,20 @@ namespace PrisaDex
     {
         private IContainerProvider container;
 
+        public void RegisterTypes(IContainerRegistry containerRegistry)
+        {
+            // M91FastHallSettings.ShowProperties navigates the device settings tab to this name.
+            containerRegistry.RegisterForNavigation<M91FastHallSettingsView>("M91FastHallSettingsView");
+
+            // Each step's screen, under its type name, for the sequence editor to open.
+            containerRegistry.RegisterForNavigation<M91FourWireMeasurementNodeView>();
+            containerRegistry.RegisterForNavigation<M91FourWireIvCurveNodeView>();
+            containerRegistry.RegisterForNavigation<M91VoltageVsSettleTimeNodeView>();
+            containerRegistry.RegisterForNavigation<M91VoltageVsSettleNodeView>();
+            containerRegistry.RegisterForNavigation<M91FastHallMeasurementNodeView>();
+            containerRegistry.RegisterForNavigation<M91VariableFieldFastHallMeasurementNodeView>();
+        }
+
         public void OnInitialized(IContainerProvider containerProvider)
         {
             container = containerProvider;
@@ -42,10 +57,12 @@ namespace PrisaDex
             SerializerKnownTypes.RegisterType(typeof(NodeList), typeof(M91FourWireMeasurementNode));
             SerializerKnownTypes.RegisterType(typeof(ProfileSequence), typeof(M91VoltageVsSettleTimeNode));
             SerializerKnownTypes.RegisterType(typeof(NodeList), typeof(M91VoltageVsSettleTimeNode));
+            SerializerKnownTypes.RegisterType(typeof(ProfileSequence), typeof(M91VoltageVsSettleNode));
+            SerializerKnownTypes.RegisterType(typeof(NodeList), typeof(M91VoltageVsSettleNode));
             SerializerKnownTypes.RegisterType(typeof(ProfileSequence), typeof(M91FastHallMeasurementNode));
             SerializerKnownTypes.RegisterType(typeof(NodeList), typeof(M91FastHallMeasurementNode));
-            // M91FourWireIvCurveNode is not registered here, so it appears in the step list like
-            // the others but is absent from these known-type lists.
+            SerializerKnownTypes.RegisterType(typeof(ProfileSequence), typeof(M91FourWireIvCurveNode));
+            SerializerKnownTypes.RegisterType(typeof(NodeList), typeof(M91FourWireIvCurveNode));
             SerializerKnownTypes.RegisterType(typeof(ProfileSequence), typeof(M91VariableFieldFastHallMeasurementNode));
             SerializerKnownTypes.RegisterType(typeof(NodeList), typeof(M91VariableFieldFastHallMeasurementNode));
         }
@@ -76,6 +93,12 @@ namespace PrisaDex
             nodeIcon = ImageResourceLoader.LoadImageFromAssembly("MCSPlatform.Sequence", "MeasurementNode.png");
             description = "Perform an M91 FastHall Voltage vs. Settle Time measurement";
             nodeInfo = new StepNodeInfo(typeof(M91VoltageVsSettleTimeNode), NodeCategory.Measurement, "Voltage vs. Settle Time Measurement", description, "M91 FastHall", null, nodeIcon);
+            nodeRegistry.Register(nodeInfo);
+
+            // Register the M91 FastHall voltage vs. settle node
+            nodeIcon = ImageResourceLoader.LoadCallingAssemblyImage("HallMeasurement.png");
+            description = "Perform M91 FastHall measurements at each of a list of settle times";
+            nodeInfo = new StepNodeInfo(typeof(M91VoltageVsSettleNode), NodeCategory.Measurement, M91VoltageVsSettleNode.TitleText, description, "M91 FastHall", null, nodeIcon);
             nodeRegistry.Register(nodeInfo);
 
             // Register the M91 hall measurement node

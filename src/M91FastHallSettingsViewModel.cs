@@ -1,10 +1,7 @@
 using System.Collections.Generic;
 using PrisaDex.MCSPlatform.Utilities.ViewModels;
 using PrisaDex.MLInfrastructure;
-using PrisaDex.MLInfrastructure.PrismExtensions;
 using MCSPlatformCommon.Interfaces;
-using MCSPlatformCommon.Settings;
-using Prism.Commands;
 using Prism.Events;
 using Prism.Regions;
 

@@ -206,6 +206,9 @@ namespace Prism.Regions
 
     public interface IRegionManager
     {
+        /// <summary>The regions by name, each as the navigation requests it was given.</summary>
+        Dictionary<string, List<NavigationContext>> Regions { get; }
+
         void RequestNavigate(string regionName, string target, Action<NavigationResult> navigationCallback, NavigationParameters navigationParameters);
     }
 
@@ -220,6 +223,30 @@ namespace Prism.Regions
             if (!Regions.TryGetValue(regionName, out List<NavigationContext> region)) Regions[regionName] = region = new List<NavigationContext>();
             region.Add(context);
             navigationCallback?.Invoke(new NavigationResult(context, true));
+        }
+    }
+}
+
+namespace Prism.Mvvm
+{
+    using System.ComponentModel;
+    using System.Runtime.CompilerServices;
+
+    public abstract class BindableBase : INotifyPropertyChanged
+    {
+        public event PropertyChangedEventHandler PropertyChanged;
+
+        protected virtual bool SetProperty<T>(ref T storage, T value, [CallerMemberName] string propertyName = null)
+        {
+            if (EqualityComparer<T>.Default.Equals(storage, value)) return false;
+            storage = value;
+            RaisePropertyChanged(propertyName);
+            return true;
+        }
+
+        protected void RaisePropertyChanged([CallerMemberName] string propertyName = null)
+        {
+            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
         }
     }
 }

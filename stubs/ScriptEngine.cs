@@ -331,9 +331,10 @@ namespace PrisaDex.MCSPlatform.Sequence.ScriptGenerator
         public string ToText()
         {
             string text = Content;
-            text = Regex.Replace(text, @"<br\s*/?>|</br/?>|</(p|tr|h\d|pre|div)>|<(pre|h\d)[^>]*>", "\n", RegexOptions.IgnoreCase);
-            text = Regex.Replace(text, @"</td>", "\t", RegexOptions.IgnoreCase);
-            text = Regex.Replace(text, "<[^>]+>", string.Empty);
+            // As a browser reads it, a new row or cell closes an open one, and a "<" before a space is text.
+            text = Regex.Replace(text, @"<br\s*/?>|</br/?>|</(p|tr|h\d|pre|div)>|<(pre|h\d)[^>]*>|(?<!</tr>\s*)(?<!<table[^>]*>\s*)<tr\b[^>]*>", "\n", RegexOptions.IgnoreCase);
+            text = Regex.Replace(text, @"</td>|(?<=</span>)(?=<td\b)", "\t", RegexOptions.IgnoreCase);
+            text = Regex.Replace(text, "<[^>\\s][^>]*>", string.Empty);
             text = WebUtility.HtmlDecode(text).Replace('\u00a0', ' ');
             var lines = text.Split('\n').Select(l => l.TrimEnd()).ToList();
             return string.Join(Environment.NewLine, lines.Where((l, i) => l.Length > 0 || (i > 0 && lines[i - 1].Length > 0))).Trim('\r', '\n');

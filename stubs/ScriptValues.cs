@@ -22,6 +22,7 @@ namespace PrisaDex.MLInfrastructure
 
     /// <summary>A magnetic field; its value is null when it is not known.</summary>
     [DataContract(Namespace = "")]
+    [System.ComponentModel.TypeConverter(typeof(FieldConverter))]
     public class Field : IEquatable<Field>
     {
         public Field(double? value, FieldUnits units)
@@ -73,6 +74,20 @@ namespace PrisaDex.MLInfrastructure
         }
 
         private static double PerTesla(FieldUnits units) => units == FieldUnits.Tesla ? 1 : 10000;
+    }
+
+    /// <summary>A field from the text a field entry takes: a number and its unit (T, G or Oe), tesla when none is given.</summary>
+    public class FieldConverter : System.ComponentModel.TypeConverter
+    {
+        public override bool CanConvertFrom(System.ComponentModel.ITypeDescriptorContext context, Type sourceType) => sourceType == typeof(string);
+
+        public override object ConvertFrom(System.ComponentModel.ITypeDescriptorContext context, CultureInfo culture, object value)
+        {
+            string[] parts = ((string)value).Trim().Split(' ', StringSplitOptions.RemoveEmptyEntries);
+            double number = double.Parse(parts[0], CultureInfo.InvariantCulture);
+            string unit = parts.Length > 1 ? parts[1] : "T";
+            return new Field(number, unit == "G" ? FieldUnits.Gauss : unit == "Oe" ? FieldUnits.Oersted : FieldUnits.Tesla);
+        }
     }
 
     /// <summary>

@@ -94,6 +94,9 @@ namespace PrisaDex.MCSPlatform.Sequence.Interfaces
         /// <summary>The enclosing loops, innermost first.</summary>
         IReadOnlyCollection<LoopInfo> Loops { get; }
 
+        /// <summary>The tables added so far, in the order added.</summary>
+        IReadOnlyList<MeasurementResultsMetadata> MeasurementResultsMetadata { get; }
+
         void AddMetadata(MeasurementResultsMetadata metadata);
     }
 
@@ -109,8 +112,6 @@ namespace PrisaDex.MCSPlatform.Sequence.Interfaces
         StringBuilder Subroutines { get; }
 
         int CurrentIndent { get; }
-
-        IReadOnlyList<MeasurementResultsMetadata> MeasurementResultsMetadata { get; }
 
         void Indent();
 
@@ -150,10 +151,6 @@ namespace PrisaDex.MCSPlatform.Sequence.Interfaces
         void AddGroup(string name, System.Windows.Controls.Image icon);
 
         void Register(StepNodeInfo nodeInfo);
-    }
-
-    public interface IGlobalExecutionService
-    {
     }
 }
 
@@ -293,7 +290,7 @@ namespace PrisaDex.MCSPlatform.Resources
     }
 }
 
-namespace PrisaDex.MCSPlatform.Models
+namespace MCSPlatformCommon.Drivers
 {
     /// <summary>A device that sets the magnetic field.</summary>
     public interface IFieldController
@@ -302,6 +299,36 @@ namespace PrisaDex.MCSPlatform.Models
 
         void GoToField(Field field);
     }
+}
+
+namespace PrisaDex.MCSPlatform.FieldSteps.Validators
+{
+    using FluentValidation;
+
+    /// <summary>
+    /// The host's rules for a step that drives the field: a field setting must lie within the
+    /// maximum of the step's field controller (any field passes while no controller is selected).
+    /// </summary>
+    public class FieldControlNodeValidator<T> : FluentValidation.AbstractValidator<T> where T : Node
+    {
+        public void BuildRuleForPropertyWithinMaxField(System.Linq.Expressions.Expression<Func<T, Field>> property, string label)
+        {
+            RuleFor(property)
+                .Must((node, field) => MaximumField(node) is not { } maximum || field?.Value == null ||
+                                       Math.Abs(field.ConvertTo(FieldUnits.Tesla).Value.Value) <= maximum.ConvertTo(FieldUnits.Tesla).Value)
+                .WithMessage((node, field) => $"{label} must be within the field controller's maximum of ±{MaximumField(node)}.");
+        }
+
+        private static Field MaximumField(T node)
+        {
+            return node.DeviceMetadata.Select(d => d.Device).OfType<MCSPlatformCommon.Drivers.IFieldController>().FirstOrDefault()?.MaximumFieldSetpoint;
+        }
+    }
+}
+
+namespace PrisaDex.MCSPlatform.Models
+{
+    using MCSPlatformCommon.Drivers;
 
     /// <summary>
     /// The stand-in field controller: it holds the last field it was sent (in tesla) and its
@@ -365,7 +392,7 @@ namespace PrisaDex.MCSPlatform.Models
     /// load, so the base sets up its own collections before the members are read.
     /// </summary>
     [DataContract(Namespace = "")]
-    public abstract class Node : INotifyPropertyChanged
+    public abstract class Node : INotifyPropertyChanged, INotifyDataErrorInfo
     {
         private string name;
         private bool isEnabled = true;
@@ -376,6 +403,9 @@ namespace PrisaDex.MCSPlatform.Models
         }
 
         public event PropertyChangedEventHandler PropertyChanged;
+
+        /// <summary>Raised by <see cref="ValidateModel"/> for each property whose errors it may have changed.</summary>
+        public event EventHandler<DataErrorsChangedEventArgs> ErrorsChanged;
 
         /// <summary>The step's title.</summary>
         [DataMember]
@@ -431,8 +461,19 @@ namespace PrisaDex.MCSPlatform.Models
         /// <summary>Runs the step's validator and keeps the result.</summary>
         public void ValidateModel()
         {
+            var before = ValidationResult.Errors.Select(e => e.PropertyName);
             ValidationResult = Validate() ?? new ValidationResult();
             RaisePropertyChanged(nameof(HasErrors));
+            foreach (string propertyName in before.Concat(ValidationResult.Errors.Select(e => e.PropertyName)).Distinct().ToList())
+            {
+                ErrorsChanged?.Invoke(this, new DataErrorsChangedEventArgs(propertyName));
+            }
+        }
+
+        /// <summary>The validator's messages for the property, or for the whole step when the name is empty.</summary>
+        public System.Collections.IEnumerable GetErrors(string propertyName)
+        {
+            return ValidationResult.Errors.Where(e => string.IsNullOrEmpty(propertyName) || e.PropertyName == propertyName).Select(e => e.ErrorMessage).ToList();
         }
 
         public abstract void BuildScript(IScriptBuilder scriptBuilder);
@@ -510,6 +551,11 @@ namespace PrisaDex.MCSPlatform.Models
         public int ResultsTabIndex { get; set; }
 
         public List<MeasurementResults> MeasurementResultsCollection { get; } = new List<MeasurementResults>();
+
+        private ResultsTabManager resultsTabManager;
+
+        /// <summary>Shows the step's results tabs in its screen (made on first use, so also after loading).</summary>
+        public ResultsTabManager ResultsTabManager => resultsTabManager ??= new ResultsTabManager();
 
         public abstract void BuildMeasurementResultsMetadata(IMeasurementResultsMetadataBuilder metadataBuilder);
 

@@ -9,8 +9,6 @@ using PrisaDex.MCSPlatform.Sequence.ScriptGenerator;
 using MCSPlatformCommon.Drivers;
 using MCSPlatformCommon.Models;
 using PrisaDex.MLInfrastructure;
-using PrisaDex.MLInfrastructure.Models;
-using PrisaDex.ResultsDisplay.Of_Script.Events;
 using PrisaDex.ResultsDisplay.Tabs;
 
 // ReSharper disable CheckNamespace
@@ -342,6 +340,7 @@ namespace PrisaDex.MeasurementNodes
             }
         }
         /// <summary>Should the entire optimization procedure be completed?</summary>
+        [DataMember]
         public bool FullOptimization
         {
             get => fullOptimization;
@@ -796,6 +795,7 @@ namespace PrisaDex.MeasurementNodes
         /// <summary>Is the current range set to NaN indicating Autorange?</summary>
         public bool HallCurrentAutoRange => double.IsNaN(HallCurrentRange);
         /// <summary>Should the field be scanned up and down during measurement?</summary>
+        [DataMember]
         public bool UseFieldReversal
         {
             get => useFieldReversal;
@@ -972,13 +972,13 @@ namespace PrisaDex.MeasurementNodes
         /// Group boundaries into the builder's results metadata, as consumed by
         /// BuildInitSubroutine. It must hold at least two entries to produce any result.
         /// </summary>
-        public List<int> MetadataOffsets { get; }
+        public List<int> MetadataOffsets { get; private set; }
 
         /// <summary>
         /// Collects data-save lines to be emitted after the measurement code, separately from the
         /// subroutines.
         /// </summary>
-        public StringBuilder DataSaveScript { get; }
+        public StringBuilder DataSaveScript { get; private set; }
 
         /// <summary>The name of a function that will run one optimization out of many.</summary>
         public string OptimizationFunctionName => "RunOptimization_" + ScriptFriendlyAddress;
@@ -1625,6 +1625,10 @@ namespace PrisaDex.MeasurementNodes
             {
                 ResistivityNplc = 1;
             }
+            // The constructor does not run on load, so the script-building state is made here.
+            MetadataOffsets = new List<int>();
+            DataSaveScript = new StringBuilder();
+
             // Older saves may lack the results tab collection. Code that reads results tabs would
             // otherwise meet null.
             if (ResultsTabCollection == null)

@@ -1,11 +1,9 @@
 using System;
-using PrisaDex.MCSPlatform.Sequence.Hardware;
+using System.Collections.Generic;
 using PrisaDex.MCSPlatform.Sequence.Interfaces;
 using PrisaDex.MCSPlatform.Sequence.ScriptGenerator;
 using MCSPlatformCommon.Drivers;
-using MCSPlatformCommon.Sequence.Extensions;
-using MCSPlatformCommon.Sequence.Extensions.TestAssetExtensions;
-using M91FastHallDriverModule;
+using PrisaDex.MLInfrastructure.Types;
 
 namespace PrisaDex.MeasurementNodes
 {
@@ -20,7 +18,7 @@ namespace PrisaDex.MeasurementNodes
         /// scriptBuilder.Subroutines, so the Indent and UnIndent calls must stay paired or later
         /// generated code is misaligned.
         /// </summary>
-        private static void GenerateBuildContactCheckSummaryReportSubroutine(IHallMeasurementNode hallNode, IScriptBuilder scriptBuilder, VariableInfo contactCheckResult)
+        public static void GenerateBuildContactCheckSummaryReportSubroutine(this IHallMeasurementNode hallNode, IScriptBuilder scriptBuilder, VariableInfo contactCheckResult)
         {
             // The generated script reads every value through contactCheckResult.Name, so a missing
             // variable fails here at generation time rather than producing a script that cannot
@@ -62,79 +60,72 @@ namespace PrisaDex.MeasurementNodes
             // FormatHighLowChoice gets the full-optimization flag and the measurement mode so the
             // script picks the first or second label and unit at run time, for example "Start
             // source current" in amp versus "Start source voltage" in volt.
-            scriptBuilder.Subroutines.Append(
-                $"{reportText.Name} &= $\"     {{{Enums.StaticClassNameReportHelper}.{nameof(Enums.ReportHelper.FormatHighLowChoice)}"
-                + $"({contactCheckResult.Name}, {hallNode.FullOptimization.ToVb()}, {nameof(Enums.HallMeasurementMode)}.{hallNode.MeasurementMode},"
-                + $" {outVarNameStart}, {{\"Start source current\",\"Start source voltage\"}}, {{\"amp\", \"volt\"}})}}\"")
-                .Indent(scriptBuilder.CurrentIndent);
+            scriptBuilder.Subroutines.Append((
+                $"{reportText.Name} &= $\"     {{{nameof(ReportHelper)}.{nameof(ReportHelper.FormatHighLowChoice)}"
+                + $"({contactCheckResult.Name}, {hallNode.FullOptimization.ToVb()}, {nameof(HallMeasurementMode)}.{hallNode.MeasurementMode},"
+                + $" {outVarNameStart}, {{\"Start source current\",\"Start source voltage\"}}, {{\"amp\", \"volt\"}})}}\"").Indent(scriptBuilder.CurrentIndent));
 
             // Excitation value end
             // Prefix
             const string PrefixEnd = "ExcitationValueEnd";
             string outVarNameEnd = $"{contactCheckResult.Name}.{PrefixSetup}.{PrefixEnd}";
 
-            scriptBuilder.Subroutines.Append(
-                $"{reportText.Name} &= $\"     {{{Enums.StaticClassNameReportHelper}.{nameof(Enums.ReportHelper.FormatHighLowChoice)}"
-                + $"({contactCheckResult.Name}, {hallNode.FullOptimization.ToVb()}, {nameof(Enums.HallMeasurementMode)}.{hallNode.MeasurementMode},"
-                + $" {outVarNameEnd}, {{\"End source current\",\"End source voltage\"}}, {{\"amp\", \"volt\"}})}}\"")
-                .Indent(scriptBuilder.CurrentIndent);
+            scriptBuilder.Subroutines.Append((
+                $"{reportText.Name} &= $\"     {{{nameof(ReportHelper)}.{nameof(ReportHelper.FormatHighLowChoice)}"
+                + $"({contactCheckResult.Name}, {hallNode.FullOptimization.ToVb()}, {nameof(HallMeasurementMode)}.{hallNode.MeasurementMode},"
+                + $" {outVarNameEnd}, {{\"End source current\",\"End source voltage\"}}, {{\"amp\", \"volt\"}})}}\"").Indent(scriptBuilder.CurrentIndent));
 
             // Blanking time
             // Prefix
             const string PrefixBlankingTimeInSeconds = "BlankingTimeInSeconds";
-            string outVarNameBlankingTimeInSeconds = $"{contactCheckResult.Name}.{PrefixSetup}.{PrefixBlankingTimeInSeconds}.{nameof(Enums.VariableInfoProperties.Value)}";
+            string outVarNameBlankingTimeInSeconds = $"{contactCheckResult.Name}.{PrefixSetup}.{PrefixBlankingTimeInSeconds}.{nameof(SpecialDouble.Value)}";
 
-            scriptBuilder.Subroutines.Append(
-                $"{reportText.Name} &= $\"     {{{Enums.StaticClassNameReportHelper}.{nameof(Enums.ReportHelper.FormatSimpleWithUnits)}"
-                + $"({outVarNameBlankingTimeInSeconds}, 0.0, \"sec\", \"Blanking time\")}}\"")
-                .Indent(scriptBuilder.CurrentIndent);
+            scriptBuilder.Subroutines.Append((
+                $"{reportText.Name} &= $\"     {{{nameof(ReportHelper)}.{nameof(ReportHelper.FormatSimpleWithUnits)}"
+                + $"({outVarNameBlankingTimeInSeconds}, 0.0, \"sec\", \"Blanking time\")}}\"").Indent(scriptBuilder.CurrentIndent));
 
             // Measurement range
             // Prefix
             const string PrefixMeasurementRange = "MeasurementRange";
-            string outVarNameMeasurementRange = $"{contactCheckResult.Name}.{PrefixSetup}.{PrefixMeasurementRange}.{nameof(Enums.VariableInfoProperties.Value)}";
+            string outVarNameMeasurementRange = $"{contactCheckResult.Name}.{PrefixSetup}.{PrefixMeasurementRange}.{nameof(SpecialDouble.Value)}";
 
             // The label and unit pairs here are in the opposite order from the excitation lines
             // (voltage first, then current), matching the measured quantity rather than the
             // sourced one.
-            scriptBuilder.Subroutines.Append(
-                $"{reportText.Name} &= $\"     {{{Enums.StaticClassNameReportHelper}.{nameof(Enums.ReportHelper.FormatHighLowChoice)}"
-                + $"({contactCheckResult.Name}, {hallNode.FullOptimization.ToVb()}, {nameof(Enums.HallMeasurementMode)}.{hallNode.MeasurementMode}, "
-                + $"{outVarNameMeasurementRange}, {{\"Voltage measurement range\",\"Current measurement range\"}}, {{\"volt\", \"amp\"}})}}\"")
-                .Indent(scriptBuilder.CurrentIndent);
+            scriptBuilder.Subroutines.Append((
+                $"{reportText.Name} &= $\"     {{{nameof(ReportHelper)}.{nameof(ReportHelper.FormatHighLowChoice)}"
+                + $"({contactCheckResult.Name}, {hallNode.FullOptimization.ToVb()}, {nameof(HallMeasurementMode)}.{hallNode.MeasurementMode}, "
+                + $"{outVarNameMeasurementRange}, {{\"Voltage measurement range\",\"Current measurement range\"}}, {{\"volt\", \"amp\"}})}}\"").Indent(scriptBuilder.CurrentIndent));
 
             // Number of points
             // Prefix
             const string PrefixNumberOfPoints = "NumberOfPoints";
-            string outVarNameNumberOfPoints = $"{contactCheckResult.Name}.{PrefixSetup}.{PrefixNumberOfPoints}.{nameof(Enums.VariableInfoProperties.Value)}";
+            string outVarNameNumberOfPoints = $"{contactCheckResult.Name}.{PrefixSetup}.{PrefixNumberOfPoints}.{nameof(SpecialDouble.Value)}";
 
-            scriptBuilder.Subroutines.Append(
-                $"{reportText.Name} &= $\"     {{{Enums.StaticClassNameReportHelper}.{nameof(Enums.ReportHelper.FormatSimple)}"
-                + $"({outVarNameNumberOfPoints}, 0.0, \"Number of points\")}}\"")
-                .Indent(scriptBuilder.CurrentIndent);
+            scriptBuilder.Subroutines.Append((
+                $"{reportText.Name} &= $\"     {{{nameof(ReportHelper)}.{nameof(ReportHelper.FormatSimple)}"
+                + $"({outVarNameNumberOfPoints}, 0.0, \"Number of points\")}}\"").Indent(scriptBuilder.CurrentIndent));
 
             scriptBuilder.Subroutines.AppendLine();
 
             // Drop Out Criterion R-Squared
             // Prefix
             const string PrefixMinimumRSquared = "MinimumRSquared";
-            string outVarNameMinimumRSquared = $"{contactCheckResult.Name}.{PrefixSetup}.{PrefixMinimumRSquared}.{nameof(Enums.VariableInfoProperties.Value)}";
+            string outVarNameMinimumRSquared = $"{contactCheckResult.Name}.{PrefixSetup}.{PrefixMinimumRSquared}.{nameof(SpecialDouble.Value)}";
 
-            scriptBuilder.Subroutines.Append(
-                $"{reportText.Name} &= $\"     {{{Enums.StaticClassNameReportHelper}.{nameof(Enums.ReportHelper.FormatSimple)}"
-                + $"({outVarNameMinimumRSquared}, 0.0, \"Minimum {Constants.RSquared}\")}}\"")
-                .Indent(scriptBuilder.CurrentIndent);
+            scriptBuilder.Subroutines.Append((
+                $"{reportText.Name} &= $\"     {{{nameof(ReportHelper)}.{nameof(ReportHelper.FormatSimple)}"
+                + $"({outVarNameMinimumRSquared}, 0.0, \"Minimum {HallMeasurementBase.RSquared}\")}}\"").Indent(scriptBuilder.CurrentIndent));
 
             // Compliance
             // Prefix
             const string PrefixComplianceLimit = "ComplianceLimit";
             string outVarNameComplianceLimit = $"{contactCheckResult.Name}.{PrefixSetup}.{PrefixComplianceLimit}";
 
-            scriptBuilder.Subroutines.Append(
-                $"{reportText.Name} &= $\"     {{{Enums.StaticClassNameReportHelper}.{nameof(Enums.ReportHelper.FormatHighLowChoice)}"
-                + $"({contactCheckResult.Name}, {hallNode.FullOptimization.ToVb()}, {nameof(Enums.HallMeasurementMode)}.{hallNode.MeasurementMode},"
-                + $" {outVarNameComplianceLimit}, {{\"Compliance voltage\",\"Compliance current\"}}, {{\"volt\", \"amp\"}})}}\"")
-                .Indent(scriptBuilder.CurrentIndent);
+            scriptBuilder.Subroutines.Append((
+                $"{reportText.Name} &= $\"     {{{nameof(ReportHelper)}.{nameof(ReportHelper.FormatHighLowChoice)}"
+                + $"({contactCheckResult.Name}, {hallNode.FullOptimization.ToVb()}, {nameof(HallMeasurementMode)}.{hallNode.MeasurementMode},"
+                + $" {outVarNameComplianceLimit}, {{\"Compliance voltage\",\"Compliance current\"}}, {{\"volt\", \"amp\"}})}}\"").Indent(scriptBuilder.CurrentIndent));
 
             scriptBuilder.Subroutines.AppendLine();
 
@@ -164,7 +155,7 @@ namespace PrisaDex.MeasurementNodes
             scriptBuilder.Subroutines.AppendLine();
 
             VariableInfo index = new VariableInfo("i", "Integer", null, null, true);
-            string outVarNameContactPairResultsCount = $"{contactCheckResult.Name}.{"ContactPairIvResults"}.{nameof(Enums.VariableInfoProperties.Count)}";
+            string outVarNameContactPairResultsCount = $"{contactCheckResult.Name}.{"ContactPairIvResults"}.{nameof(List<ContactPairData>.Count)}";
             // Zero-based loop up to Count - 1 over ContactPairIvResults; with an empty collection
             // the loop body never runs and the table has only its header row.
             scriptBuilder.Subroutines.Append($"For {index.Name} As {index.Type} = 0 To {outVarNameContactPairResultsCount} - 1".Indent(scriptBuilder.CurrentIndent));
@@ -178,9 +169,9 @@ namespace PrisaDex.MeasurementNodes
             // A pair is drawn in red when its R-squared check failed, it hit compliance, or it had
             // a voltage overload. CurrentOverload is shown in its own column but does not turn the
             // row red.
-            scriptBuilder.Subroutines.Append(($"If (Not {pairResults.Name}.{nameof(Enums.ContactPairIvResultsProperties.RSquaredPass)})" +
-                $" Or {pairResults.Name}.{nameof(Enums.ContactPairIvResultsProperties.InCompliance)}" +
-                $" Or {pairResults.Name}.{nameof(Enums.ContactPairIvResultsProperties.VoltageOverload)} Then").Indent(scriptBuilder.CurrentIndent));
+            scriptBuilder.Subroutines.Append(($"If (Not {pairResults.Name}.{nameof(ContactPairData.RSquaredPass)})" +
+                $" Or {pairResults.Name}.{nameof(ContactPairData.InCompliance)}" +
+                $" Or {pairResults.Name}.{nameof(ContactPairData.VoltageOverload)} Then").Indent(scriptBuilder.CurrentIndent));
             scriptBuilder.Indent();
             scriptBuilder.Subroutines.Append((colorString.Name + " = \"color:red;\"").Indent(scriptBuilder.CurrentIndent));
             scriptBuilder.UnIndent();
@@ -205,17 +196,17 @@ namespace PrisaDex.MeasurementNodes
             // shown is its reciprocal and the offset is a current. Otherwise the slope is shown as
             // the resistance directly and the offset is a voltage. For example, a slope of 0.002
             // gives 1 / 0.002 = 500 ohm in high resistance mode.
-            scriptBuilder.Subroutines.Append(($"If {Enums.StaticClassNameReportHelper}.{nameof(Enums.ReportHelper.IsHighResistanceMode)}"
-                + $"({contactCheckResult.Name}, {hallNode.FullOptimization.ToVb()}, {nameof(Enums.HallMeasurementMode)}.{hallNode.MeasurementMode}) Then").Indent(scriptBuilder.CurrentIndent));
+            scriptBuilder.Subroutines.Append(($"If {nameof(ReportHelper)}.{nameof(ReportHelper.IsHighResistanceMode)}"
+                + $"({contactCheckResult.Name}, {hallNode.FullOptimization.ToVb()}, {nameof(HallMeasurementMode)}.{hallNode.MeasurementMode}) Then").Indent(scriptBuilder.CurrentIndent));
             scriptBuilder.Indent();
             // A slope of zero makes 1 / Slope divide by zero in the generated script.
-            scriptBuilder.Subroutines.Append((slopeString.Name + $" = Script.{nameof(Enums.ScriptFunctionHelpers.FormatEngineeringWithFullUnits)}(1 / {pairResults.Name}.{nameof(Enums.ContactPairIvResultsProperties.Slope)}, 0.0001, \"ohm\")").Indent(scriptBuilder.CurrentIndent));
-            scriptBuilder.Subroutines.Append((offsetString.Name + $" = Script.{nameof(Enums.ScriptFunctionHelpers.FormatEngineeringWithFullUnits)}({pairResults.Name}.{nameof(Enums.ContactPairIvResultsProperties.Offset)}, 0.001, \"amp\")").Indent(scriptBuilder.CurrentIndent));
+            scriptBuilder.Subroutines.Append((slopeString.Name + $" = Script.{nameof(Script.FormatEngineeringWithFullUnits)}(1 / {pairResults.Name}.{nameof(ContactPairData.Slope)}, 0.0001, \"ohm\")").Indent(scriptBuilder.CurrentIndent));
+            scriptBuilder.Subroutines.Append((offsetString.Name + $" = Script.{nameof(Script.FormatEngineeringWithFullUnits)}({pairResults.Name}.{nameof(ContactPairData.Offset)}, 0.001, \"amp\")").Indent(scriptBuilder.CurrentIndent));
             scriptBuilder.UnIndent();
             scriptBuilder.Subroutines.Append("Else".Indent(scriptBuilder.CurrentIndent));
             scriptBuilder.Indent();
-            scriptBuilder.Subroutines.Append((slopeString.Name + $" = Script.{nameof(Enums.ScriptFunctionHelpers.FormatEngineeringWithFullUnits)}({pairResults.Name}.{nameof(Enums.ContactPairIvResultsProperties.Slope)}, 0.0001, \"ohm\")").Indent(scriptBuilder.CurrentIndent));
-            scriptBuilder.Subroutines.Append((offsetString.Name + $" = Script.{nameof(Enums.ScriptFunctionHelpers.FormatEngineeringWithFullUnits)}({pairResults.Name}.{nameof(Enums.ContactPairIvResultsProperties.Offset)}, 0.001, \"volt\")").Indent(scriptBuilder.CurrentIndent));
+            scriptBuilder.Subroutines.Append((slopeString.Name + $" = Script.{nameof(Script.FormatEngineeringWithFullUnits)}({pairResults.Name}.{nameof(ContactPairData.Slope)}, 0.0001, \"ohm\")").Indent(scriptBuilder.CurrentIndent));
+            scriptBuilder.Subroutines.Append((offsetString.Name + $" = Script.{nameof(Script.FormatEngineeringWithFullUnits)}({pairResults.Name}.{nameof(ContactPairData.Offset)}, 0.001, \"volt\")").Indent(scriptBuilder.CurrentIndent));
             scriptBuilder.UnIndent();
             scriptBuilder.Subroutines.Append("End If".Indent(scriptBuilder.CurrentIndent));
 
@@ -245,18 +236,18 @@ namespace PrisaDex.MeasurementNodes
             scriptBuilder.Subroutines.Append((reportText.Name + " &= $\"</br>\"").Indent(scriptBuilder.CurrentIndent));
             scriptBuilder.Subroutines.AppendLine();
 
-            string outVarNameStartTime = contactCheckResult.Name + "." + nameof(Enums.VariableInfoProperties.StartTime);
+            string outVarNameStartTime = contactCheckResult.Name + "." + nameof(ContactCheckMeasurementResult.StartTime);
             // The label is padded to 30 characters so the start, end and duration values begin in
             // the same column in the report.
             scriptBuilder.Subroutines.Append((reportText.Name + " &= $\"     {\"Start\".PadRight(30)} {" + outVarNameStartTime + "}<br/>\"").Indent(scriptBuilder.CurrentIndent));
-            string outVarNameEndTime = contactCheckResult.Name + "." + nameof(Enums.VariableInfoProperties.EndTime);
+            string outVarNameEndTime = contactCheckResult.Name + "." + nameof(ContactCheckMeasurementResult.EndTime);
             scriptBuilder.Subroutines.Append((reportText.Name + " &= $\"     {\"End\".PadRight(30)} {" + outVarNameEndTime + "}<br/>\"").Indent(scriptBuilder.CurrentIndent));
             scriptBuilder.Subroutines.AppendLine();
 
-            string outVarNameDurationInSeconds = contactCheckResult.Name + "." + nameof(Enums.VariableInfoProperties.DurationInSeconds);
+            string outVarNameDurationInSeconds = contactCheckResult.Name + "." + nameof(ContactCheckMeasurementResult.DurationInSeconds);
             // Runs longer than 3600 seconds include hours in the duration; shorter runs show only
             // minutes, seconds and milliseconds. For example, 125.5 s is shown as 02:05.500.
-            scriptBuilder.Subroutines.Append($"If {contactCheckResult.Name}.{nameof(Enums.VariableInfoProperties.DurationInSeconds)} > 3600 Then".Indent(scriptBuilder.CurrentIndent));
+            scriptBuilder.Subroutines.Append($"If {contactCheckResult.Name}.{nameof(ContactCheckMeasurementResult.DurationInSeconds)} > 3600 Then".Indent(scriptBuilder.CurrentIndent));
             scriptBuilder.Indent();
             // The hh custom specifier shows only the hours part of the TimeSpan, so days are not
             // shown for runs of 24 hours or more.

@@ -3,7 +3,7 @@ using System.Linq;
 using PrisaDex.MCSPlatform.Sequence.ScriptGenerator;
 using PrisaDex.MCSPlatform.Sequence.Interfaces;
 using PrisaDex.MCSPlatform.Sequence.Extensions;
-using PrisaDex.MCSPlatform.Common.Sequence.Interfaces.Nodes;
+using PrisaDex.MLInfrastructure.Types;
 using MCSPlatformCommon.Drivers;
 
 namespace PrisaDex.MeasurementNodes
@@ -16,7 +16,7 @@ namespace PrisaDex.MeasurementNodes
         /// at the same indent depth it entered with. Any branch added here has to keep that
         /// balance.
         /// </summary>
-        private static void GenerateBuildResistivitySummaryReportSubroutine(IHallMeasurementNode hallNode,
+        public static void GenerateBuildResistivitySummaryReportSubroutine(this IHallMeasurementNode hallNode,
             IScriptBuilder scriptBuilder)
         {
             scriptBuilder.Subroutines.AppendLine();
@@ -98,7 +98,7 @@ namespace PrisaDex.MeasurementNodes
 
             scriptBuilder.Subroutines.Append(cmd.Indent(scriptBuilder.CurrentIndent));
 
-            string blankingTime = $"{resistivityResults.Name}.{nameof(ResistivityMeasurementResult.Setup)}.{nameof(ResistivityMeasurementSetup.BlankingTimeInSeconds)}.{nameof(Measurement<double>.Value)}";
+            string blankingTime = $"{resistivityResults.Name}.{nameof(ResistivityMeasurementResult.Setup)}.{nameof(ResistivityMeasurementSetup.BlankingTimeInSeconds)}.{nameof(SpecialDouble.Value)}";
             cmd = $"{reportTextVar.Name} &= $\"     {{{nameof(ReportHelper)}.{nameof(ReportHelper.FormatSimpleWithUnits)}({blankingTime}, 0.0, \"sec\", \"Blanking time\")}}\"";
             scriptBuilder.Subroutines.Append(cmd.Indent(scriptBuilder.CurrentIndent));
 
@@ -123,7 +123,7 @@ namespace PrisaDex.MeasurementNodes
                 scriptBuilder.Subroutines.Append(cmd.Indent(scriptBuilder.CurrentIndent));
             }
 
-            string maxSamples = $"{resistivityResults.Name}.{nameof(ResistivityMeasurementResult.Setup)}.{nameof(ResistivityMeasurementSetup.MaxNumberOfSamples)}.{nameof(Measurement<int>.Value)}";
+            string maxSamples = $"{resistivityResults.Name}.{nameof(ResistivityMeasurementResult.Setup)}.{nameof(ResistivityMeasurementSetup.MaxNumberOfSamples)}.{nameof(SpecialInteger.Value)}";
             scriptBuilder.Subroutines.Append(
                 $"{reportTextVar.Name} &= {nameof(ReportHelper)}.{nameof(ReportHelper.FormatSimpleInt)}({maxSamples}, \"Maximum number of samples\")".Indent(scriptBuilder.CurrentIndent));
 
@@ -137,7 +137,7 @@ namespace PrisaDex.MeasurementNodes
             // 30, "Infinity" prints nothing because its Case body is empty, and any other text
             // prints the numeric Value.
             scriptBuilder.Subroutines.Append(
-                $"Select Case {resistivityResults.Name}.{nameof(ResistivityMeasurementResult.Setup)}.{nameof(ResistivityMeasurementSetup.MinimumSnr)}.{nameof(Measurement<double>.ToString)}".Indent(scriptBuilder.CurrentIndent));
+                $"Select Case {resistivityResults.Name}.{nameof(ResistivityMeasurementResult.Setup)}.{nameof(ResistivityMeasurementSetup.MinimumSnr)}.{nameof(SpecialDouble.ToString)}".Indent(scriptBuilder.CurrentIndent));
             scriptBuilder.Indent();
             // The UnIndent after each Case body brings the next Case back to Case level. The two
             // UnIndents after Case Else undo both the body level and the Select level.
@@ -150,7 +150,7 @@ namespace PrisaDex.MeasurementNodes
             scriptBuilder.Subroutines.Append("Case Is = \"Infinity\"".Indent(scriptBuilder.CurrentIndent));
             scriptBuilder.Subroutines.Append("Case Else".Indent(scriptBuilder.CurrentIndent));
             scriptBuilder.Indent();
-            string minSnr = $"{resistivityResults.Name}.{nameof(ResistivityMeasurementResult.Setup)}.{nameof(ResistivityMeasurementSetup.MinimumSnr)}.{nameof(Measurement<double>.Value)}";
+            string minSnr = $"{resistivityResults.Name}.{nameof(ResistivityMeasurementResult.Setup)}.{nameof(ResistivityMeasurementSetup.MinimumSnr)}.{nameof(SpecialDouble.Value)}";
             scriptBuilder.Subroutines.Append(
                  $"{reportTextVar.Name} &= $\"     {{{nameof(ReportHelper)}.{nameof(ReportHelper.FormatSimple)}({minSnr}, 0, \"Minimum SNR\")}}\"".Indent(
                     scriptBuilder.CurrentIndent));
@@ -160,14 +160,14 @@ namespace PrisaDex.MeasurementNodes
 
 
             scriptBuilder.Subroutines.AppendLine();
-            string excitationMeasurementRange = $"{resistivityResults.Name}.{nameof(ResistivityMeasurementResult.Setup)}.{nameof(ResistivityMeasurementSetup.ExcitationMeasurementRange)}.{nameof(Measurement<double>.Value)}";
+            string excitationMeasurementRange = $"{resistivityResults.Name}.{nameof(ResistivityMeasurementResult.Setup)}.{nameof(ResistivityMeasurementSetup.ExcitationMeasurementRange)}.{nameof(SpecialDouble.Value)}";
             scriptBuilder.Subroutines.Append(
                 $"{reportTextVar.Name} &= $\"     {{{nameof(ReportHelper)}.{nameof(ReportHelper.FormatHighLowChoice)}({contactCheckResultsVarName}, {hallNode.FullOptimization.ToVb()}, {nameof(HallMeasurementMode)}.{hallNode.MeasurementMode}, {excitationMeasurementRange}, {{\"Excitation current range\",\"Excitation voltage range\"}}, {{\"amp\", \"volt\"}})}}\"".Indent(
                     scriptBuilder.CurrentIndent));
             
             // The label pair here is in the opposite order from the excitation range (voltage
             // first), so the measured quantity is the complement of the excitation.
-            string measurementRange = $"{resistivityResults.Name}.{nameof(ResistivityMeasurementResult.Setup)}.{nameof(ResistivityMeasurementSetup.MeasurementRange)}.{nameof(Measurement<double>.Value)}";
+            string measurementRange = $"{resistivityResults.Name}.{nameof(ResistivityMeasurementResult.Setup)}.{nameof(ResistivityMeasurementSetup.MeasurementRange)}.{nameof(SpecialDouble.Value)}";
             scriptBuilder.Subroutines.Append(
                 $"{reportTextVar.Name} &= $\"     {{{nameof(ReportHelper)}.{nameof(ReportHelper.FormatHighLowChoice)}({contactCheckResultsVarName}, {hallNode.FullOptimization.ToVb()}, {nameof(HallMeasurementMode)}.{hallNode.MeasurementMode}, {measurementRange}, {{\"Voltage measurement range\",\"Current measurement range\"}}, {{\"volt\", \"amp\"}})}}\"".Indent(
                     scriptBuilder.CurrentIndent));
@@ -217,9 +217,7 @@ namespace PrisaDex.MeasurementNodes
                 $"{reportTextVar.Name} &= $\"     {{{nameof(ReportHelper)}.{nameof(ReportHelper.FormatUnits)}({resistivityResults.Name}.{Rho2}{bulkUnitsFactor}, {resistivityResults.Name}.{Rho2Std}{bulkUnitsFactor}, {resistivityResults.Name}.{resistivityUnits}, \"Resistivity\")}}\"";
             scriptBuilder.Subroutines.Append(cmd.Indent(scriptBuilder.CurrentIndent));
             scriptBuilder.Subroutines.AppendLine();
-            // F values are reported only for geometries that are not Hall bars. Both geometry
-            // blocks read GeometryAFValueAverage, so the "Geometry B F value" line shows the
-            // geometry A property.
+            // F values are reported only for geometries that are not Hall bars.
             if (hallNode.IsHallBar == false)
             {
                 string GeometryAFValueAverage = resistivityResults.Name + ".GeometryAFValueAverage";
@@ -236,9 +234,9 @@ namespace PrisaDex.MeasurementNodes
             scriptBuilder.Subroutines.AppendLine();
             if (hallNode.IsHallBar == false)
             {
-                string GeometryAFValueAverage = resistivityResults.Name + ".GeometryAFValueAverage";
+                string GeometryBFValueAverage = resistivityResults.Name + ".GeometryBFValueAverage";
                 scriptBuilder.Subroutines.Append(
-                    $"{reportTextVar.Name} &= $\"     {{{nameof(ReportHelper)}.{nameof(ReportHelper.FormatSimple)}({GeometryAFValueAverage}, 0, \"Geometry B F value\")}}</br/>\""
+                    $"{reportTextVar.Name} &= $\"     {{{nameof(ReportHelper)}.{nameof(ReportHelper.FormatSimple)}({GeometryBFValueAverage}, 0, \"Geometry B F value\")}}</br/>\""
                         .Indent(scriptBuilder.CurrentIndent));
             }
             else

@@ -145,7 +145,7 @@ namespace PrisaDex.MeasurementNodes
 
         bool ResistivityCurrentAutoRange { get; }
 
-        int ResistivityNumberOfSamples { get; }
+        int ResistivityMaxNumberOfSamples { get; }
 
         /// <summary>
         /// Only applies when UseCustomResistivitySnrValue is true.
@@ -163,7 +163,7 @@ namespace PrisaDex.MeasurementNodes
 
         double? AdditionalHallFieldWaitTime { get; }
 
-        int HallNumberOfSamples { get; }
+        int HallMaxNumberOfSamples { get; }
 
         bool UseCustomHallSnrValue { get; }
 

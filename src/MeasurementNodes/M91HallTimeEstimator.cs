@@ -1,5 +1,4 @@
 using System;
-using PrisaDex.MCSPlatformCommon.Extensions;
 
 namespace PrisaDex.MeasurementNodes;
 
@@ -17,7 +16,7 @@ public static class M91HallTimeEstimator
 
 		if (node.EnableHall)
 		{
-			var hallSampleCount = node.HallNumberOfSamples;
+			var hallSampleCount = node.HallMaxNumberOfSamples;
 			if (node.HallVoltageAutoRange)
 			{
 				// Auto-ranging adds one extra sample per enabled measurement.
@@ -45,7 +44,7 @@ public static class M91HallTimeEstimator
 
 		if (node.EnableResistivity)
 		{
-			var resistivitySampleCount = node.ResistivityNumberOfSamples;
+			var resistivitySampleCount = node.ResistivityMaxNumberOfSamples;
 			if (node.ResistivityVoltageAutoRange)
 			{
 				resistivitySampleCount++;

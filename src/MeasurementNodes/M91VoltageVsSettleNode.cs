@@ -14,19 +14,18 @@ using FluentValidation.Results;
 using PrisaDex.MeasurementNodes.Validators;
 using PrisaDex.MLInfrastructure.Types;
 using PrisaDex.MCSPlatform.Models;
-using PrisaDex.MCSPlatform.Sequence.Extensions;
 using PrisaDex.MCSPlatform.Sequence.Interfaces;
 
 #endregion
 
 namespace PrisaDex.MeasurementNodes
 {
-    [DataContract(Namespace = " ")]
+    [DataContract(Namespace = "")]
     public class M91VoltageVsSettleNode : NodeWithResults
     {
         #region Instance Variables
 
-        private const string TitleText = "M91 FastHall Voltage Vs. Settle Time";
+        internal const string TitleText = "M91 FastHall Voltage Vs. Settle Time";
         private const double DefaultVoltageRange = 1;
         private const double DefaultCurrentRange = 0.1;
         private const double DefaultSnrValue = 30;
@@ -171,7 +170,6 @@ namespace PrisaDex.MeasurementNodes
             }
         }
 
-        [DataMember]
         public double UserDefinedFieldRangeInTesla => 0;
 
         [DataMember]
@@ -370,9 +368,8 @@ namespace PrisaDex.MeasurementNodes
                 return false;
             }
 
-            // This cast throws InvalidCastException if base equality passes for another node type.
-            // The null check below does not cover that case.
-            var other = (M91VoltageVsSettleNode)model;
+            // Another node type that passes base equality gives null here.
+            var other = model as M91VoltageVsSettleNode;
             if (other == null)
             {
                 return false;
@@ -381,7 +378,7 @@ namespace PrisaDex.MeasurementNodes
             var result = DeviceMetadata.Equals(other.DeviceMetadata);
             result = result && ExcitationType == other.ExcitationType;
             result = result && MaxNumberOfSamples == other.MaxNumberOfSamples;
-            result = result && UserDefinedFieldRangeInTesla.Equals(UserDefinedFieldRangeInTesla);
+            result = result && UserDefinedFieldRangeInTesla.Equals(other.UserDefinedFieldRangeInTesla);
             result = result && MathHelper.AreEqual(VoltageInVolts, other.VoltageInVolts);
             result = result && MathHelper.AreEqual(CurrentInMilliamps, other.CurrentInMilliamps);
             result = result && MathHelper.AreEqual(ComplianceVoltage, other.ComplianceVoltage);
@@ -516,7 +513,7 @@ namespace PrisaDex.MeasurementNodes
             return new List<ColumnInfo>()
             {
                 new ColumnInfo(Id, "SettleTime", DataType.Double, "Settle time [s]"),
-                new ColumnInfo(Id, "Voltage", DataType.Temperature, "Voltage [V]"),
+                new ColumnInfo(Id, "Voltage", DataType.Double, "Voltage [V]"),
                 new ColumnInfo(Id, "VoltageOverload", DataType.Int, null),
                 new ColumnInfo(Id, "CurrentOverload", DataType.Int, null),
                 new ColumnInfo(Id, "Compliance", DataType.Int, null),
@@ -670,7 +667,7 @@ namespace PrisaDex.MeasurementNodes
             scriptBuilder.UnIndent();
             scriptBuilder.Subroutines.Append(ScriptHelpers.Indent("End With", scriptBuilder.CurrentIndent));
             scriptBuilder.Subroutines.Append(ScriptHelpers.Indent(result.BuildCode(), scriptBuilder.CurrentIndent));
-            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{result.Name} = {InstrumentName}.{nameof(ITesla001.MeasureFastHall)}({setup.Name})", scriptBuilder.CurrentIndent));
+            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{result.Name} = {InstrumentName}.{nameof(M91FastHallDriver.MeasureFastHall)}({setup.Name})", scriptBuilder.CurrentIndent));
             scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"Return {result.Name}", scriptBuilder.CurrentIndent));
             scriptBuilder.UnIndent();
             scriptBuilder.Subroutines.AppendLine($"End Function");
@@ -904,10 +901,9 @@ namespace PrisaDex.MeasurementNodes
         private void OnDeserializing(StreamingContext c)
         {
             // Runs before members are read, so the saved list replaces the list built at
-            // construction instead of being appended to the three default entries. This relies on
-            // the constructor having run and set SettleTimes; if the serializer skips the
-            // constructor, the collection is null here.
-            SettleTimes.Clear();
+            // construction instead of being appended to the three default entries. The serializer
+            // skips the constructor, so the collection is usually null here.
+            SettleTimes?.Clear();
         }
 
         #endregion Internal Interface

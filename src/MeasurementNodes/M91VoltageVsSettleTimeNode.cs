@@ -2,20 +2,13 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Globalization;
-using System.Runtime.CompilerServices;
 using System.Runtime.Serialization;
-using System.Windows.Media;
 using PrisaDex.ResultsDisplay.Charts;
 using FluentValidation.Results;
 using PrisaDex;
 using PrisaDex.MeasurementNodes.Validators;
-using PrisaDex.Models;
 using PrisaDex.MLInfrastructure;
-using PrisaDex.MLInfrastructure.Types;
-using PrisaDex.MCSPlatform;
-using PrisaDex.MCSPlatform.Drivers;
 using PrisaDex.MCSPlatform.Models;
-using PrisaDex.MCSPlatform.Sequence.Extensions;
 using PrisaDex.MCSPlatform.Sequence.Interfaces;
 using PrisaDex.MCSPlatform.Sequence.ScriptGenerator;
 using MCSPlatformCommon.Drivers;
@@ -40,9 +33,10 @@ namespace PrisaDex.MeasurementNodes
         private const string ResetCommand = "*RST";
         
         /// <summary>
-        /// Created in the constructor. Validate returns null until this field is assigned.
+        /// Created in the constructor, and in OnDeserialized since the constructor does not run on
+        /// load. Validate returns null until this field is assigned.
         /// </summary>
-        private readonly M91VoltageVsSettleTimeNodeValidator validator;
+        private M91VoltageVsSettleTimeNodeValidator validator;
 
         private int excitationContactOne;
 
@@ -406,7 +400,7 @@ namespace PrisaDex.MeasurementNodes
 
         public bool Equals(M91VoltageVsSettleTimeNode other)
         {
-            return base.Equals(other);
+            return this.Equals((Node)other);
         }
 
         /// <summary>
@@ -772,9 +766,9 @@ namespace PrisaDex.MeasurementNodes
             scriptBuilder.Subroutines.Append(vbCommand.Indent(scriptBuilder.CurrentIndent));
 
             scriptBuilder.Subroutines.AppendLine();
-            // The VB For bound is inclusive, so this runs NumberOfSamples + 1 times, from i = 0
-            // through NumberOfSamples. The first row is at time 0.
-            scriptBuilder.Subroutines.Append($"For {iter.Name} = 0 To {this.NumberOfSamples}".Indent(scriptBuilder.CurrentIndent));
+            // The VB For bound is inclusive, so this runs NumberOfSamples times, from i = 0
+            // through NumberOfSamples - 1. The first row is at time 0.
+            scriptBuilder.Subroutines.Append($"For {iter.Name} = 0 To {this.NumberOfSamples - 1}".Indent(scriptBuilder.CurrentIndent));
             scriptBuilder.Indent();
 
             // The reading returns the current at index 0 and the voltage at index 1.
@@ -839,15 +833,17 @@ namespace PrisaDex.MeasurementNodes
         [OnDeserialized]
         private void OnDeserialized(StreamingContext context)
         {
+            this.validator ??= new M91VoltageVsSettleTimeNodeValidator();
+
             if (this.VoltageRange != null)
             {
-                this.SetVoltageMeasureRange();
+                SetVoltageMeasureRange();
                 this.VoltageRange = null;
             }
 
             if (this.CurrentRange != null)
             {
-                this.SetCurrentMeasureRange();
+                SetCurrentMeasureRange();
                 this.CurrentRange = null;
             }
 

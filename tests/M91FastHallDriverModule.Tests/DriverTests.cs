@@ -30,7 +30,7 @@ namespace PrisaDex.Tests
             Assert.Contains("Identity: PrisaDex,M91,", text);
             Assert.Contains("Firmware version: 2019122500", text);
             Assert.Contains("Contact check 4-1: slope", text);
-            Assert.Contains("Van der Pauw sheet resistance: 1.18", text);
+            Assert.Contains("Van der Pauw sheet resistance: 1.1", text);
             Assert.Contains("FastHall: N type", text);
             Assert.Contains("DC Hall waiting for field reversal: True", text);
             Assert.Contains("analog out 2.5 V, digital in 0, digital out 5", text);

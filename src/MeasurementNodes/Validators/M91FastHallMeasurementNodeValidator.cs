@@ -1,5 +1,4 @@
 using FluentValidation;
-using PrisaDex.MCSPlatform.FieldSteps.Resources.Views.Hall.Shared;
 using PrisaDex.MCSPlatform.FieldSteps.Validators;
 
 namespace PrisaDex.MeasurementNodes.Validators

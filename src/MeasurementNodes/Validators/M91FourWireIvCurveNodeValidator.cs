@@ -1,5 +1,4 @@
 using FluentValidation;
-using PrisaDex.MCSPlatform.FieldSteps.Validators;
 using PrisaDex.MCSPlatform.Resources;
 using PrisaDex.MLInfrastructure.Enums;
 using System;

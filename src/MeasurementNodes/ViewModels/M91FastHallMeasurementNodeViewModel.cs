@@ -3,11 +3,7 @@ using PrisaDex.MCSPlatform.Models;
 using PrisaDex.MCSPlatform.Sequence.ViewModels;
 using PrisaDex.MLInfrastructure;
 using PrisaDex.MLInfrastructure.Enums;
-using PrisaDex.MLInfrastructure.Models;
 using PrisaDex.MLInfrastructure.PrismExtensions;
-using PrisaDex.M91FastHallDriverModule.Domain;
-using PrisaDex.M91FastHallDriverModule.NodeModels;
-using PrisaDex.M91FastHallDriverModule.Views.Controls;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -50,7 +46,7 @@ namespace PrisaDex.MeasurementNodes.ViewModels
 
         public Type M91InstrumentFilterType => typeof(M91FastHallDriver);
 
-        public Type FieldControllerFilterType => typeof(MCSPlatformCommon.Drivers.IFieldController);
+        public Type FieldControllerFilterType => typeof(global::MCSPlatformCommon.Drivers.IFieldController);
 
         public Dictionary<string, SampleType> SampleGeometryChoices { get; private set; }
 

@@ -1,17 +1,13 @@
-using PrisaDex.M91FastHallDriverModule.Domain;
-using PrisaDex.M91FastHallDriverModule.NodeModels;
 using PrisaDex.MCSPlatform.Interfaces;
 using PrisaDex.MCSPlatform.Models;
 using PrisaDex.MCSPlatform.Sequence.ViewModels;
 using PrisaDex.MLInfrastructure;
 using PrisaDex.MLInfrastructure.Enums;
-using PrisaDex.MLInfrastructure.Models;
 using PrisaDex.MLInfrastructure.PrismExtensions;
 using MCSPlatformCommon.Interfaces;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
-using System.Windows;
 
 namespace PrisaDex.MeasurementNodes.ViewModels
 {
@@ -97,10 +93,9 @@ namespace PrisaDex.MeasurementNodes.ViewModels
             this.Node = (M91FourWireIvCurveNode)node;
             this.Node.ResultsTabManager.ResultRegion = this.RegionManager.Regions["NodeWorkspaceRegion"];
             this.Node.ResultsTabManager.RegionManager = this.RegionManager;
-            // Weak subscriptions here must be mirrored by the removals in UnMapNodeEvents, using
-            // the same event names.
-            WeakEventManager<INotifyDataErrorInfo, DataErrorsChangedEventArgs>.AddHandler(this.Model, "ErrorsChanged", Node_ErrorsChanged);
-            WeakEventManager<INotifyPropertyChanged, PropertyChangedEventArgs>.AddHandler(this.Model, "PropertyChanged", Node_PropertyChanged);
+            // Subscriptions here must be mirrored by the removals in UnMapNodeEvents.
+            this.Model.ErrorsChanged += Node_ErrorsChanged;
+            this.Model.AddWeakPropertyChangedHandler(Node_PropertyChanged);
             
             this.Node.ValidateModel();
             this.LoadResultsTabs();
@@ -109,8 +104,8 @@ namespace PrisaDex.MeasurementNodes.ViewModels
         protected override void UnMapNodeEvents()
         {
             base.UnMapNodeEvents();
-            WeakEventManager<INotifyDataErrorInfo, DataErrorsChangedEventArgs>.RemoveHandler(this.Model, "ErrorsChanged", Node_ErrorsChanged);
-            WeakEventManager<INotifyPropertyChanged, PropertyChangedEventArgs>.RemoveHandler(this.Model, "PropertyChanged", Node_PropertyChanged);
+            this.Model.ErrorsChanged -= Node_ErrorsChanged;
+            this.Model.RemoveWeakPropertyChangedHandler(Node_PropertyChanged);
         }
 
         protected override void SetNavigationReturnValue(NavigationReturnParameter navigationReturn)

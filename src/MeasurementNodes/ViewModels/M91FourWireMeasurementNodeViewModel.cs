@@ -1,16 +1,11 @@
-using PrisaDex.M91FastHallDriverModule.Domain;
-using PrisaDex.M91FastHallDriverModule.NodeModels;
 using PrisaDex.MCSPlatform.Interfaces;
 using PrisaDex.MCSPlatform.Models;
 using PrisaDex.MCSPlatform.Sequence.ViewModels;
 using PrisaDex.MLInfrastructure;
-using PrisaDex.MLInfrastructure.Enums;
-using PrisaDex.MLInfrastructure.Models;
 using PrisaDex.MLInfrastructure.PrismExtensions;
 using MCSPlatformCommon.Interfaces;
 using System;
 using System.ComponentModel;
-using System.Windows;
 
 namespace PrisaDex.MeasurementNodes.ViewModels
 {
@@ -89,10 +84,9 @@ namespace PrisaDex.MeasurementNodes.ViewModels
             this.Node = (M91FourWireMeasurementNode)node;
             this.Node.ResultsTabManager.ResultRegion = this.RegionManager.Regions["NodeWorkspaceRegion"];
             this.Node.ResultsTabManager.RegionManager = this.RegionManager;
-            // These subscriptions must stay paired with the RemoveHandler calls in
-            // UnMapNodeEvents, which use the same event names.
-            WeakEventManager<INotifyDataErrorInfo, DataErrorsChangedEventArgs>.AddHandler(this.Model, "ErrorsChanged", Node_ErrorsChanged);
-            WeakEventManager<INotifyPropertyChanged, PropertyChangedEventArgs>.AddHandler(this.Model, "PropertyChanged", Node_PropertyChanged);
+            // These subscriptions must stay paired with the removals in UnMapNodeEvents.
+            this.Model.ErrorsChanged += Node_ErrorsChanged;
+            this.Model.AddWeakPropertyChangedHandler(Node_PropertyChanged);
 
             this.Node.ValidateModel();
             this.LoadResultsTabs();
@@ -101,8 +95,8 @@ namespace PrisaDex.MeasurementNodes.ViewModels
         protected override void UnMapNodeEvents()
         {
             base.UnMapNodeEvents();
-            WeakEventManager<INotifyDataErrorInfo, DataErrorsChangedEventArgs>.RemoveHandler(this.Model, "ErrorsChanged", Node_ErrorsChanged);
-            WeakEventManager<INotifyPropertyChanged, PropertyChangedEventArgs>.RemoveHandler(this.Model, "PropertyChanged", Node_PropertyChanged);
+            this.Model.ErrorsChanged -= Node_ErrorsChanged;
+            this.Model.RemoveWeakPropertyChangedHandler(Node_PropertyChanged);
         }
 
         protected override void SetNavigationReturnValue(NavigationReturnParameter navigationReturn)

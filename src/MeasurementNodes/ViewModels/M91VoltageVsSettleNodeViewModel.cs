@@ -1,15 +1,11 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
-using System.Linq;
-using PrisaDex.MeasurementNodes.Models;
-using PrisaDex.MCSPlatform;
 using PrisaDex.MCSPlatform.Interfaces;
 using PrisaDex.MCSPlatform.Models;
 using PrisaDex.MCSPlatform.Sequence.ViewModels;
 using PrisaDex.MLInfrastructure;
 using PrisaDex.MLInfrastructure.PrismExtensions;
-using PrisaDex.ResultsDisplay.Tabs;
 using Prism.Commands;
 
 namespace PrisaDex.MeasurementNodes.ViewModels

@@ -3,13 +3,11 @@ using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.ComponentModel;
 using System.Linq;
-using PrisaDex.MeasurementNodes.Models;
 using PrisaDex.MCSPlatform.Interfaces;
 using PrisaDex.MCSPlatform.Models;
 using PrisaDex.MCSPlatform.Sequence.ViewModels;
 using PrisaDex.MLInfrastructure;
 using PrisaDex.MLInfrastructure.PrismExtensions;
-using PrisaDex.ResultsDisplay.Tabs;
 
 namespace PrisaDex.MeasurementNodes.ViewModels
 {

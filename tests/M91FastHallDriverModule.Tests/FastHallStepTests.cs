@@ -1,0 +1,102 @@
+using System;
+using System.IO;
+using System.Linq;
+using PrisaDex.Example;
+using PrisaDex.MCSPlatform.Models;
+using PrisaDex.MCSPlatform.Sequence.Models;
+using PrisaDex.MCSPlatform.Sequence.ScriptGenerator;
+using PrisaDex.MeasurementNodes;
+using PrisaDex.MLInfrastructure;
+using Xunit;
+
+namespace PrisaDex.Tests
+{
+    /// <summary>The "FastHall Measurement" step on the simulator, its rules, time estimate, save and load.</summary>
+    public class FastHallStepTests
+    {
+        static FastHallStepTests()
+        {
+            // As the module's OnInitialized registers it.
+            SerializerKnownTypes.RegisterType(typeof(ProfileSequence), typeof(M91FastHallMeasurementNode));
+            SerializerKnownTypes.RegisterType(typeof(NodeList), typeof(M91FastHallMeasurementNode));
+        }
+
+        private static M91FastHallMeasurementNode Create(ExampleHost host, string settings)
+        {
+            var node = (M91FastHallMeasurementNode)host.CreateStep(nameof(M91FastHallMeasurementNode), settings.Split(';', StringSplitOptions.RemoveEmptyEntries));
+            node.ValidateModel();
+            return node;
+        }
+
+        [Theory]
+        [InlineData("", "Fast Hall 1", "FastHall Results (Optimized) [Field = 1 T]", "Geometry B F value")]
+        [InlineData("SampleGeometry=HallBar;FullOptimization=false;SelectedHallSampleMode=DcHall", "DC Hall 1", "DC Hall Results", "Hall bar width")]
+        public void StepShowsTheSimulatorsContactResistivityAndHallResults(string settings, string hallTable, string hallHeading, string resistivityLine)
+        {
+            var output = new StringWriter();
+            using ExampleHost host = ExampleHost.Start(output);
+            M91FastHallMeasurementNode node = Create(host, settings);
+            Assert.False(node.HasErrors, string.Join("; ", node.ValidationErrors));
+            var builder = new ScriptBuilder();
+            node.BuildMeasurementResultsMetadata(builder);
+            node.BuildScript(builder);
+            Script script = ScriptRunner.Run(builder, host.Devices, output, 0);
+
+            int pairs = node.IsHallBar ? 6 : 4;
+            Assert.Equal(pairs + 4, script.MeasurementResults.Count);
+            Assert.All(script.MeasurementResults.Take(pairs), t => Assert.Equal(11, t.RowCount));
+            object[] hall = (object[])script.MeasurementResults.Single(t => t.Name == hallTable).GetRow(0);
+            Assert.Equal(30, hall[3]);
+            Assert.Contains("N", hall);
+            string report = script.Reports.Single(r => r.Title == "Hall Measurement 1 Summary").ToText();
+            Assert.Contains(node.FullOptimization ? "Contact Check Results (Optimized)" : "Contact Check Results", report);
+            Assert.Contains(resistivityLine, report);
+            Assert.Contains(hallHeading, report);
+            Assert.Contains("n-type count                   30", report);
+            Assert.Equal(node.UseFieldReversal, output.ToString().Contains("Ramping field to -1 T"));
+            Assert.Equal(0, host.FieldController.Field.Value);
+        }
+
+        [Theory]
+        [InlineData("SpecifySampleThickness=true;SampleThickness=-1", "The sample thickness must be greater than 0.")]
+        [InlineData("EnableFieldControl=false;SelectedHallSampleMode=DcHall", "Field control must be enabled to use DC Hall sample mode.")]
+        [InlineData("SampleGeometry=HallBar", "Optimization requires a Van der Pauw sample.")]
+        [InlineData("SampleGeometry=HallBar;FullOptimization=false", "The FastHall sample mode requires a Van der Pauw sample.")]
+        [InlineData("HallField=10", "Hall field must be within the field controller's maximum of ±9 T.")]
+        public void ValidatorRefusesTheSetting(string settings, string message)
+        {
+            using ExampleHost host = ExampleHost.Start(new StringWriter());
+            M91FastHallMeasurementNode node = Create(host, settings);
+            Assert.Contains(message, node.ValidationErrors);
+        }
+
+        [Theory]
+        [InlineData(HallSampleMode.FastHall, 8)]
+        [InlineData(HallSampleMode.DcHall, 11)]
+        public void TimeEstimateAddsTheStagesBlankings(HallSampleMode mode, int seconds)
+        {
+            var node = new M91FastHallMeasurementNode { SelectedHallSampleMode = mode };
+            Assert.Equal(TimeSpan.FromSeconds(seconds), M91HallTimeEstimator.Calculate(node));
+        }
+
+        [Fact]
+        public void SavedStepLoadsWithItsSettingsAndRunsItsRules()
+        {
+            using ExampleHost host = ExampleHost.Start(new StringWriter());
+            M91FastHallMeasurementNode node = Create(host, "FullOptimization=false;SelectedHallSampleMode=DcHall;UseFieldReversal=false;HallField=5000 G;SampleGeometry=HallBar");
+            var sequence = new ProfileSequence();
+            sequence.Nodes.Add(node);
+
+            var loaded = (M91FastHallMeasurementNode)ProfileSequence.Load(sequence.Save()).Nodes.Single();
+
+            Assert.True(loaded.Equals(node));
+            Assert.False(loaded.FullOptimization);
+            Assert.False(loaded.UseFieldReversal);
+            loaded.BuildMeasurementResultsMetadata(new ScriptBuilder());
+            Assert.Equal(new[] { 0, 6, 8, 10 }, loaded.MetadataOffsets);
+            loaded.SampleThickness = -1;
+            loaded.SpecifySampleThickness = true;
+            Assert.Contains("The sample thickness must be greater than 0.", loaded.ValidationErrors);
+        }
+    }
+}

@@ -1,0 +1,177 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.IO;
+using System.Linq;
+using PrisaDex.Example;
+using PrisaDex.MCSPlatform.Models;
+using PrisaDex.MCSPlatform.Sequence.ViewModels;
+using PrisaDex.MeasurementNodes;
+using PrisaDex.MeasurementNodes.ViewModels;
+using PrisaDex.MLInfrastructure;
+using PrisaDex.MLInfrastructure.Enums;
+using PrisaDex.MLInfrastructure.PrismExtensions;
+using Prism.Events;
+using Prism.Regions;
+using Xunit;
+
+namespace PrisaDex.Tests
+{
+    /// <summary>Each step's screen through its view model on its node, and the device settings tab.</summary>
+    public class ScreenTests
+    {
+        /// <summary>Opens the screen on a new step as the host does: its own region manager with the view's region, then the node.</summary>
+        private static TNode Open<TNode>(ExampleHost host, ProfileNodeViewModelBase<TNode> viewModel) where TNode : Node
+        {
+            var node = (TNode)(Node)host.CreateStep(typeof(TNode).Name, Array.Empty<string>());
+            viewModel.RegionManager = new RegionManager { Regions = { [RegionNames.NodeWorkspaceRegion] = new List<NavigationContext>() } };
+            viewModel.SetModel(node);
+            return node;
+        }
+
+        private static string[] Errors(Node node, string property) => ((INotifyDataErrorInfo)node).GetErrors(property).Cast<string>().ToArray();
+
+        [Fact]
+        public void SettingsTabEditsTheDevicesOperationFrequency()
+        {
+            using ExampleHost host = ExampleHost.Start(new StringWriter());
+            var settings = (M91FastHallSettings)host.M91.Settings;
+            var regions = new RegionManager();
+            settings.ShowProperties(regions, settings);
+
+            var viewModel = new M91FastHallSettingsViewModel(new EventAggregator(), null);
+            viewModel.OnNavigatedTo(regions.Regions["DeviceSettingsTabRegion"].Single());
+            Assert.Equal(new[] { "50 Hz", "60 Hz" }, viewModel.AvailableOperationFrequencies.Select(p => p.Key));
+
+            OperationFrequency other = settings.OperationFrequency == OperationFrequency.Hz50 ? OperationFrequency.Hz60 : OperationFrequency.Hz50;
+            viewModel.SelectedOperationFrequency = other;
+            Assert.Equal(other, settings.OperationFrequency);
+        }
+
+        [Fact]
+        public void FourWireScreenShowsSecondsAndAmpsAndTheValidatorsMessage()
+        {
+            using ExampleHost host = ExampleHost.Start(new StringWriter());
+            var viewModel = new M91FourWireMeasurementNodeViewModel(null, null);
+            M91FourWireMeasurementNode node = Open(host, viewModel);
+            var changed = new List<string>();
+            node.ErrorsChanged += (s, e) => changed.Add(e.PropertyName);
+
+            viewModel.BlankingTimeInSeconds = 0;
+            Assert.Equal(new[] { "Blanking time must be in the range of 0.5 ms to 300 s" }, Errors(node, nameof(node.BlankingTimeInMilliseconds)));
+            Assert.Contains(nameof(node.BlankingTimeInMilliseconds), changed);
+
+            viewModel.BlankingTimeInSeconds = 0.25;
+            viewModel.SourceCurrentInAmps = 0.005;
+            Assert.Equal(250, node.BlankingTimeInMilliseconds);
+            Assert.Equal(5, node.CurrentInMilliamps, 9);
+            Assert.Empty(Errors(node, nameof(node.BlankingTimeInMilliseconds)));
+        }
+
+        [Fact]
+        public void IvCurveScreenOffersBothSpacingsAndShowsTheSourcedStepSizeOnlyForLinear()
+        {
+            using ExampleHost host = ExampleHost.Start(new StringWriter());
+            var viewModel = new M91FourWireIvCurveNodeViewModel(null, null);
+            M91FourWireIvCurveNode node = Open(host, viewModel);
+            Assert.Equal(new Enum[] { LoopSpacing.Linear, LoopSpacing.Logarithmic }, viewModel.AvailableLoopSpacings.Select(p => p.Value));
+
+            node.ExcitationType = ExcitationType.Current;
+            viewModel.SelectedLoopSpacing = LoopSpacing.Linear;
+            Assert.True(viewModel.ShowCurrentStepSize);
+            Assert.False(viewModel.ShowVoltageStepSize);
+
+            node.ExcitationType = ExcitationType.Voltage;
+            Assert.True(viewModel.ShowVoltageStepSize);
+            Assert.False(viewModel.ShowCurrentStepSize);
+
+            viewModel.SelectedLoopSpacing = LoopSpacing.Logarithmic;
+            Assert.Equal(LoopSpacing.Logarithmic, node.Spacing);
+            Assert.False(viewModel.ShowVoltageStepSize || viewModel.ShowCurrentStepSize);
+        }
+
+        [Fact]
+        public void SettleScreenAddsMovesAndRemovesSettleTimes()
+        {
+            using ExampleHost host = ExampleHost.Start(new StringWriter());
+            var viewModel = new M91VoltageVsSettleNodeViewModel(null);
+            M91VoltageVsSettleNode node = Open(host, viewModel);
+            node.SettleTimes.Clear();
+            Assert.False(viewModel.RemoveSettleTimeCommand.CanExecute());
+
+            viewModel.AddSettleTimeCommand.Execute();
+            viewModel.AddSettleTimeCommand.Execute();
+            node.SettleTimes[1].Value = 2;
+            Assert.Equal(1, viewModel.SelectedSettleTimeIndex);
+            Assert.False(viewModel.MoveSettleTimeDownCommand.CanExecute());
+
+            viewModel.MoveSettleTimeUpCommand.Execute();
+            Assert.Equal(new double[] { 2, 0 }, node.SettleTimes.Select(t => t.Value));
+
+            viewModel.RemoveSettleTimeCommand.Execute();
+            Assert.Equal(new double[] { 2 }, node.SettleTimes.Select(t => t.Value));
+            viewModel.SelectedSettleTimeIndex = 0;
+            viewModel.RemoveSettleTimeCommand.Execute();
+            Assert.Empty(node.SettleTimes);
+            Assert.Equal(-1, viewModel.SelectedSettleTimeIndex);
+            Assert.False(viewModel.RemoveSettleTimeCommand.CanExecute());
+            Assert.Contains("At least one Settle Time must be defined.", Errors(node, nameof(node.SettleTimes)));
+        }
+
+        [Theory]
+        [InlineData(ExcitationType.Current, true)]
+        [InlineData(ExcitationType.Voltage, false)]
+        public void SettleScreenSwitchesTheSourcedQuantityWithTheExcitationType(ExcitationType excitation, bool sourcesCurrent)
+        {
+            using ExampleHost host = ExampleHost.Start(new StringWriter());
+            var viewModel = new M91VoltageVsSettleNodeViewModel(null);
+            M91VoltageVsSettleNode node = Open(host, viewModel);
+            node.ExcitationType = excitation == ExcitationType.Current ? ExcitationType.Voltage : ExcitationType.Current;
+            var raised = new List<string>();
+            viewModel.PropertyChanged += (s, e) => raised.Add(e.PropertyName);
+
+            viewModel.ExcitationType = excitation;
+            Assert.Equal(excitation, node.ExcitationType);
+            Assert.Equal(sourcesCurrent, viewModel.UseSourceCurrent);
+            Assert.Equal(!sourcesCurrent, viewModel.UseSourceVoltage);
+            Assert.Equal(new[] { nameof(viewModel.UseSourceCurrent), nameof(viewModel.UseSourceVoltage) }, raised);
+            Assert.Equal(new[] { "Current", "Voltage" }, viewModel.AvailableExcitationTypes.Keys);
+        }
+
+        [Fact]
+        public void SettleTimeScreenOffersEveryRangeAndShowsTheValidatorsMessage()
+        {
+            using ExampleHost host = ExampleHost.Start(new StringWriter());
+            var viewModel = new M91VoltageVsSettleTimeNodeViewModel(null);
+            M91VoltageVsSettleTimeNode node = Open(host, viewModel);
+            Assert.Equal(Enum.GetValues<M91CurrentMeasureRange>(), viewModel.CurrentRangeChoices.Values);
+            Assert.Equal(Enum.GetValues<M91VoltageMeasureRange>(), viewModel.VoltageRangeChoices.Values);
+            Assert.Equal(new[] { ExcitationType.Current, ExcitationType.Voltage }, viewModel.ExcitationTypeChoices.Values);
+
+            viewModel.Node.SampleTime = 0.1;
+            Assert.Equal(new[] { "Sample Time must be greater than 0.275 seconds." }, Errors(node, nameof(node.SampleTime)));
+        }
+
+        [Fact]
+        public void FastHallScreenTakesItsEstimateFromTheEstimatorAndFlagsAFieldAboveTheMagnetsMaximum()
+        {
+            using ExampleHost host = ExampleHost.Start(new StringWriter());
+            var viewModel = new M91FastHallMeasurementNodeViewModel(null);
+            M91FastHallMeasurementNode node = Open(host, viewModel);
+
+            node.HallMaxNumberOfSamples = 200;
+            Assert.Equal(M91HallTimeEstimator.Calculate(node), viewModel.EstimatedTime);
+            Assert.True(viewModel.EstimatedTime.TotalSeconds > 10 && node.IncludeProgressDialog);
+
+            node.HallField = Field.Tesla(12);
+            Assert.True(viewModel.HallFieldOutOfRange);
+            Assert.Contains("maximum field", viewModel.HallFieldOutOfRangeTooltip);
+            node.HallField = Field.Tesla(1);
+            Assert.False(viewModel.HallFieldOutOfRange);
+
+            node.BlankingTime = null;
+            Assert.Equal(TimeSpan.Zero, viewModel.EstimatedTime);
+            Assert.NotEmpty(Errors(node, nameof(node.BlankingTime)));
+        }
+    }
+}
