@@ -186,6 +186,14 @@ namespace PrisaDex.MCSPlatform.Sequence.ScriptGenerator
             {
                 Write(item, Output);
             }
+
+            // The host's data view shows every results table that got rows; those not shown above
+            // are printed after what was shown.
+            var printed = shown.SelectMany(i => i is ResultsTab tab ? tab.Items : new List<object> { i }).OfType<Table>().Select(t => t.Results);
+            foreach (MeasurementResults results in MeasurementResults.Where(r => r.RowCount > 0).Except(printed.ToList()))
+            {
+                Write(new Table(results), Output);
+            }
         }
 
         internal T Show<T>(T item)
