@@ -155,8 +155,9 @@ namespace PrisaDex
             }
 
             FileContents.AppendLine($"Field profile: {this.FieldLoopSpacing}");
-            FileContents.AppendLine($"Maximum Field: {this.FieldLoopStartFieldInGauss} [G]");
-            FileContents.AppendLine($"Minimum Field: {this.FieldLoopEndFieldInGauss} [G]");
+            // A sweep may run up or down, so the larger of its two ends is the maximum.
+            FileContents.AppendLine($"Maximum Field: {Math.Max(this.FieldLoopStartFieldInGauss, this.FieldLoopEndFieldInGauss)} [G]");
+            FileContents.AppendLine($"Minimum Field: {Math.Min(this.FieldLoopStartFieldInGauss, this.FieldLoopEndFieldInGauss)} [G]");
             FileContents.AppendLine($"Field Step: {fieldLoopStepParameter} [G]");
 
             // current reversal

@@ -41,15 +41,16 @@ namespace PrisaDex.MLInfrastructure
     /// <summary>Floating point comparison within a relative tolerance.</summary>
     public static class MathHelper
     {
-        public static bool AreEqual(this double a, double b, double relativeTolerance = 1e-12)
+        /// <summary>Equal to the given number of significant digits.</summary>
+        public static bool AreEqual(this double a, double b, int significantDigits = 12)
         {
             if (a.Equals(b)) return true;
-            return Math.Abs(a - b) <= relativeTolerance * Math.Max(Math.Abs(a), Math.Abs(b));
+            return Math.Abs(a - b) <= Math.Pow(10, -significantDigits) * Math.Max(Math.Abs(a), Math.Abs(b));
         }
 
-        public static bool AreEqual(this double? a, double? b, double relativeTolerance = 1e-12)
+        public static bool AreEqual(this double? a, double? b, int significantDigits = 12)
         {
-            return a.HasValue && b.HasValue ? a.Value.AreEqual(b.Value, relativeTolerance) : a.HasValue == b.HasValue;
+            return a.HasValue && b.HasValue ? a.Value.AreEqual(b.Value, significantDigits) : a.HasValue == b.HasValue;
         }
     }
 

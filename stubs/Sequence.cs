@@ -264,22 +264,6 @@ namespace PrisaDex.MCSPlatform.Sequence.Extensions
     }
 }
 
-namespace PrisaDex.MCSPlatform.Common.Sequence.Interfaces.Nodes
-{
-    /// <summary>A measured value as the script sees it.</summary>
-    public class Measurement<T>
-    {
-        public Measurement(T value)
-        {
-            Value = value;
-        }
-
-        public T Value { get; }
-
-        public override string ToString() => Convert.ToString(Value, System.Globalization.CultureInfo.InvariantCulture);
-    }
-}
-
 namespace PrisaDex.MCSPlatform.Resources
 {
     /// <summary>The host's shared message texts.</summary>

@@ -321,12 +321,13 @@ namespace PrisaDex.MeasurementNodes
 
         }
         /// <summary>
-        /// Builds a text fragment listing each scan loop that has result columns, as its
-        /// description followed by an interpolation placeholder for that loop's first column
-        /// variable. For example, with two loops it produces " Temp {temp}, Field {field}". The
-        /// fragment begins with a space, and later entries are joined with ", ".
+        /// Builds the script's interpolated string for the heading of one measurement's raw data:
+        /// the measurement name, each scan loop that has result columns, as its description
+        /// followed by an interpolation placeholder for that loop's first column variable (for
+        /// example " Temp {temp}, Field {field}", joined with ", "), and the loop field
+        /// description variable.
         /// </summary>
-        private static string BuildLoopScriptVariableString(IScriptBuilder scriptBuilder, bool buildShortString)
+        public static string BuildRawDataLoopHeaderString(this IHallMeasurementNode hallNode, IScriptBuilder scriptBuilder, string measurementName, VariableInfo loopFieldDescription, bool buildShortString = false)
         {
             //columns are added with all loops, add them with reverse order
             var scanLoopList = scriptBuilder.Loops.Reverse().ToList();
@@ -349,7 +350,7 @@ namespace PrisaDex.MeasurementNodes
                 separator= ", ";
             }
 
-            return loopVariableString;
+            return $"$\"<h3>Raw {measurementName} data{loopVariableString} [Field = {{{loopFieldDescription.Name}}}]</h3>\"";
         }
     }
 }

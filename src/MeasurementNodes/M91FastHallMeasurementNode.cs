@@ -284,19 +284,6 @@ namespace PrisaDex.MeasurementNodes
             scriptBuilder.Subroutines.Append(ScriptHelpers.Indent("End Function", scriptBuilder.CurrentIndent));
         }
 
-        /// <summary>Emits the summary report Function of the selected Hall sample mode.</summary>
-        public void GenerateBuildHallSummaryReportSubroutine(IScriptBuilder scriptBuilder)
-        {
-            if (SelectedHallSampleMode == HallSampleMode.FastHall)
-            {
-                GenerateBuildFastHallSummaryReportSubroutine(scriptBuilder);
-            }
-            else
-            {
-                this.GenerateBuildDcHallSummaryReportSubroutine(scriptBuilder);
-            }
-        }
-
         public override Node CopyNode()
         {
             var copy = new M91FastHallMeasurementNode();

@@ -614,6 +614,20 @@ namespace PrisaDex.MeasurementNodes
 					.Indent((int)scriptBuilder.CurrentIndent));
 		}
 
+		/// <summary>Emits the summary report Function of the selected Hall sample mode.</summary>
+		public void GenerateBuildHallSummaryReportSubroutine(IScriptBuilder scriptBuilder)
+		{
+			if (SelectedHallSampleMode == HallSampleMode.FastHall)
+			{
+				GenerateBuildFastHallSummaryReportSubroutine(scriptBuilder);
+			}
+			else
+			{
+				// Each M91 Hall step is an IHallMeasurementNode, which the DC Hall report extends.
+				((IHallMeasurementNode)this).GenerateBuildDcHallSummaryReportSubroutine(scriptBuilder);
+			}
+		}
+
 		/// <summary>The M91 averages over power line cycles (NPLC), never over fixed cycles.</summary>
 		public bool UseNplc => true;
 

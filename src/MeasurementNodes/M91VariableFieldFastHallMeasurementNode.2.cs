@@ -1,7 +1,7 @@
 using System;
-using PrisaDex.MCSPlatform.Sequence.Interfaces;
 using PrisaDex.MCSPlatform.Sequence.ScriptGenerator;
 using MCSPlatformCommon.Drivers;
+using PrisaDex.MLInfrastructure.Types;
 
 namespace PrisaDex.MeasurementNodes;
 
@@ -42,35 +42,35 @@ public partial class M91VariableFieldFastHallMeasurementNode : M91HallMeasuremen
         scriptBuilder.Subroutines.AppendLine();
 
         // setup settings parameters
-        string startItem = $"{contactCheckResult.Name}.{nameof(ContactCheckMeasurementResult.Setup)}.{nameof(ContactCheckSetup.ExcitationValueStart)}";
+        string startItem = $"{contactCheckResult.Name}.{nameof(ContactCheckMeasurementResult.Setup)}.{nameof(ContactCheckMeasurementSetup.ExcitationValueStart)}";
         // FormatHighLowChoice gets the mode and the optimisation flag, and both labels and both
         // units, so it can choose the wording at runtime.
         scriptBuilder.Subroutines.Append(
             $"{reportText.Name} &= $\"     {{{nameof(ReportHelper)}.{nameof(ReportHelper.FormatHighLowChoice)}({contactCheckResult.Name}, {FullOptimization.ToVb()}, {nameof(HallMeasurementMode)}.{MeasurementMode}, {startItem}, {{\"Start source current\",\"Start source voltage\"}}, {{\"amp\", \"volt\"}})}}\"".Indent(
                 scriptBuilder.CurrentIndent));
-        string endItem = $"{contactCheckResult.Name}.{nameof(ContactCheckMeasurementResult.Setup)}.{nameof(ContactCheckSetup.ExcitationValueEnd)}";
+        string endItem = $"{contactCheckResult.Name}.{nameof(ContactCheckMeasurementResult.Setup)}.{nameof(ContactCheckMeasurementSetup.ExcitationValueEnd)}";
         scriptBuilder.Subroutines.Append(
             $"{reportText.Name} &= $\"     {{{nameof(ReportHelper)}.{nameof(ReportHelper.FormatHighLowChoice)}({contactCheckResult.Name}, {FullOptimization.ToVb()}, {nameof(HallMeasurementMode)}.{MeasurementMode}, {endItem}, {{\"End source current\",\"End source voltage\"}}, {{\"amp\", \"volt\"}})}}\"".Indent(
                 scriptBuilder.CurrentIndent));
         // The setup values are read through .Value. Only the excitation start, end and compliance
         // entries are used directly.
-        string bt = $"{contactCheckResult.Name}.{nameof(ContactCheckMeasurementResult.Setup)}.{nameof(ContactCheckSetup.BlankingTimeInSeconds)}.{nameof(NumberType.Value)}";
+        string bt = $"{contactCheckResult.Name}.{nameof(ContactCheckMeasurementResult.Setup)}.{nameof(ContactCheckMeasurementSetup.BlankingTimeInSeconds)}.{nameof(SpecialDouble.Value)}";
         scriptBuilder.Subroutines.Append(
             $"{reportText.Name} &= $\"     {{{nameof(ReportHelper)}.{nameof(ReportHelper.FormatSimpleWithUnits)}({bt}, 0.0, \"sec\", \"Blanking time\")}}\"".Indent(
                 scriptBuilder.CurrentIndent));
-        string detRange = $"{contactCheckResult.Name}.{nameof(ContactCheckMeasurementResult.Setup)}.{nameof(ContactCheckSetup.MeasurementRange)}.{nameof(NumberType.Value)}";
+        string detRange = $"{contactCheckResult.Name}.{nameof(ContactCheckMeasurementResult.Setup)}.{nameof(ContactCheckMeasurementSetup.MeasurementRange)}.{nameof(SpecialDouble.Value)}";
         scriptBuilder.Subroutines.Append(
             $"{reportText.Name} &= $\"     {{{nameof(ReportHelper)}.{nameof(ReportHelper.FormatHighLowChoice)}({contactCheckResult.Name}, {FullOptimization.ToVb()}, {nameof(HallMeasurementMode)}.{MeasurementMode}, {detRange}, {{\"Voltage measurement range\",\"Current measurement range\"}}, {{\"volt\", \"amp\"}})}}\"".Indent(
                 scriptBuilder.CurrentIndent));
-        string points = $"{contactCheckResult.Name}.{nameof(ContactCheckMeasurementResult.Setup)}.{nameof(ContactCheckSetup.NumberOfPoints)}.{nameof(NumberType.Value)}";
+        string points = $"{contactCheckResult.Name}.{nameof(ContactCheckMeasurementResult.Setup)}.{nameof(ContactCheckMeasurementSetup.NumberOfPoints)}.{nameof(SpecialInteger.Value)}";
         scriptBuilder.Subroutines.Append(
             $"{reportText.Name} &= $\"     {{{nameof(ReportHelper)}.{nameof(ReportHelper.FormatSimple)}({points}, 0.0, \"Number of points\")}}\"".Indent(
                 scriptBuilder.CurrentIndent));
-        string rsq = $"{contactCheckResult.Name}.{nameof(ContactCheckMeasurementResult.Setup)}.{nameof(ContactCheckSetup.MinimumRSquared)}.{nameof(NumberType.Value)}";
+        string rsq = $"{contactCheckResult.Name}.{nameof(ContactCheckMeasurementResult.Setup)}.{nameof(ContactCheckMeasurementSetup.MinimumRSquared)}.{nameof(SpecialDouble.Value)}";
         scriptBuilder.Subroutines.Append(
             $"{reportText.Name} &= $\"     {{{nameof(ReportHelper)}.{nameof(ReportHelper.FormatSimple)}({rsq}, 0.0, \"Minimum {RSquared}\")}}\"".Indent(
                 scriptBuilder.CurrentIndent));
-        string compliance = $"{contactCheckResult.Name}.{nameof(ContactCheckMeasurementResult.Setup)}.{nameof(ContactCheckSetup.ComplianceLimit)}";
+        string compliance = $"{contactCheckResult.Name}.{nameof(ContactCheckMeasurementResult.Setup)}.{nameof(ContactCheckMeasurementSetup.ComplianceLimit)}";
         scriptBuilder.Subroutines.Append(
             $"{reportText.Name} &= $\"     {{{nameof(ReportHelper)}.{nameof(ReportHelper.FormatHighLowChoice)}({contactCheckResult.Name}, {FullOptimization.ToVb()}, {nameof(HallMeasurementMode)}.{MeasurementMode}, {compliance}, {{\"Compliance voltage\",\"Compliance current\"}}, {{\"volt\", \"amp\"}})}}\"".Indent(
                 scriptBuilder.CurrentIndent));
@@ -112,7 +112,7 @@ public partial class M91VariableFieldFastHallMeasurementNode : M91HallMeasuremen
         scriptBuilder.Subroutines.AppendLine();
 
         // set the color string
-        scriptBuilder.Subroutines.Append($"If (Not ({pairResults.Name}.{nameof(ContactPairData.RSquaredPass)} Or {pairResults.Name}.{nameof(ContactPairData.InCompliance)} Or {pairResults.Name}.{nameof(ContactPairData.VoltageOverload)})) Then".Indent(scriptBuilder.CurrentIndent));
+        scriptBuilder.Subroutines.Append($"If (Not {pairResults.Name}.{nameof(ContactPairData.RSquaredPass)}) Or {pairResults.Name}.{nameof(ContactPairData.InCompliance)} Or {pairResults.Name}.{nameof(ContactPairData.VoltageOverload)} Then".Indent(scriptBuilder.CurrentIndent));
         scriptBuilder.Indent();
         scriptBuilder.Subroutines.Append($"{colorString.Name} = \"color:red;\"".Indent(scriptBuilder.CurrentIndent));
         scriptBuilder.UnIndent();

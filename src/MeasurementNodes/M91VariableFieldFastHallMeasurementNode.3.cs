@@ -1,22 +1,10 @@
 using System;
 using System.Linq;
-using System.Diagnostics.CodeAnalysis;
-using MCSPlatform.CustomTypeConverters;
 using PrisaDex.MCSPlatform.Sequence.Interfaces;
-using M91FastHallDriverModule.Drivers;
-using Newtonsoft.Json;
 
-using PrisaDex.Common;
-using PrisaDex.Common.Serialization;
 using PrisaDex.MCSPlatform.Sequence.ScriptGenerator;
 
-using MCSPlatform;
-using MCSPlatform.FieldSteps;
-using MCSPlatform.Sequence.Attributes;
-using MCSPlatformCommon;
 using MCSPlatformCommon.Drivers;
-using MCSPlatformCommon.MeasurementNodeCommon;
-using MCSPlatformCommon.TypeConverters;
 
 namespace PrisaDex.MeasurementNodes
 {
@@ -64,10 +52,10 @@ namespace PrisaDex.MeasurementNodes
             var geometryARhoStdError = IsBulk ? "GeometryAResistivityStandardErrorInOhmMeters" : "GeometryASheetResistivityStandardErrorInOhmsPerSquare";
             var geometryBRhoAverage = IsBulk ? "GeometryBResistivityAverageInOhmMeters" : "GeometryBSheetResistivityAverageInOhmsPerSquare";
             var geometryBRhoStdError = IsBulk ? "GeometryBResistivityStandardErrorInOhmMeters" : "GeometryBSheetResistivityStandardErrorInOhmsPerSquare";
-            // The bulk-sample expressions multiply both the average and the standard error by 100,
-            // so the two stay on the same scale. For example, 0.015 becomes 1.5. Sheet values are
-            // printed unscaled.
-            var rhoMultiplier = IsBulk ? " * 100.0" : string.Empty;
+            // Bulk samples in CGS units multiply both the average and the standard error by 100
+            // (ohm-m to ohm-cm), so the two stay on the same scale. For example, 0.015 becomes 1.5.
+            // SI and sheet values are printed unscaled.
+            var rhoMultiplier = IsBulk && !UseSiUnits ? " * 100.0" : string.Empty;
             // Only bulk samples switch units between SI and CGS. Sheet samples always use the
             // sheet units.
             var rhoUnits = IsBulk ? (UseSiUnits ? "ResistivityUnitsSi" : "ResistivityUnitsCgs") : "ResistivitySheetUnits";
@@ -194,7 +182,7 @@ namespace PrisaDex.MeasurementNodes
 
             if (!IsHallBar)
             {
-                var fValueAverageB = resultVar.Name + ".GeometryAFValueAverage";
+                var fValueAverageB = resultVar.Name + ".GeometryBFValueAverage";
                 scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{reportTextVar.Name} &= $\"     {{{"ReportHelper"}.{"FormatSimple"}({fValueAverageB}, 0, \"Geometry B F value\")}}</br/>\"", (int)scriptBuilder.CurrentIndent));
             }
             else

@@ -1,17 +1,15 @@
-using FluentValidation;
-using PrisaDex.MCSPlatform.Common.Execution;
-using PrisaDex.MCSPlatform.Sequence.Enums;
-using PrisaDex.MCSPlatform.Sequence.FieldSteps;
 using PrisaDex.MCSPlatform.Sequence.Interfaces;
-using PrisaDex.MCSPlatform.Sequence.MeasurementNodes.Enums;
-using PrisaDex.MCSPlatform.Sequence.MeasurementNodes.RequestResponses;
 using PrisaDex.MCSPlatform.Sequence.ScriptGenerator;
-using MCSPlatformCommon.Drivers;
-using Newtonsoft.Json;
 using System;
-using System.Globalization;
+using System.Collections.Generic;
 using System.Linq;
 using System.Text;
+using System.Runtime.Serialization;
+using FluentValidation.Results;
+using PrisaDex.MCSPlatform.Models;
+using PrisaDex.MeasurementNodes.Validators;
+using PrisaDex.MLInfrastructure;
+using PrisaDex.ResultsDisplay.Charts;
 
 namespace PrisaDex.MeasurementNodes
 {
@@ -21,8 +19,513 @@ namespace PrisaDex.MeasurementNodes
     /// IVariableFieldResistivityMeasurementNode.  Get the status and output of this measurement node from the FieldSweepCompleteResponse in the IRequestResponseHandler.
     /// </summary>
     /// <threadsafety static="true" instance="false"/>
+    [DataContract(Namespace = "")]
     public partial class M91VariableFieldFastHallMeasurementNode : M91HallMeasurementBase, IVariableFieldHallMeasurementNode
     {
+        public const string TitleText = "Variable Field FastHall Measurement";
+        public const double DefaultFieldLoopStartFieldInTesla = 0;
+        public const double DefaultFieldLoopEndFieldInTesla = 1;
+        public const int DefaultFieldLoopNumberOfPoints = 5;
+        public const int DefaultFieldLoopPointsPerDecade = 5;
+        public const double DefaultRampRateInTeslaPerMinute = 0.1;
+        public const double DefaultFieldLoopAdditionalWaitTimeInSeconds = 0;
+        public const double DefaultFieldLoopTimeInterval = 1;
+        public const double DefaultFieldLoopFieldIntervalInTesla = 0.01;
+        public const int DefaultFieldLoopDataCollectionNumberOfPoints = 10;
+
+        private M91VariableFieldFastHallMeasurementNodeValidator validator;
+
+        public M91VariableFieldFastHallMeasurementNode()
+        {
+            validator = new M91VariableFieldFastHallMeasurementNodeValidator();
+            Name = TitleText;
+            Icon = ImageResourceLoader.LoadCallingAssemblyBitmap("HallMeasurement.png");
+            FieldLoopStartField = Field.Tesla(DefaultFieldLoopStartFieldInTesla);
+            FieldLoopEndField = Field.Tesla(DefaultFieldLoopEndFieldInTesla);
+            FieldLoopNumberOfPoints = DefaultFieldLoopNumberOfPoints;
+            FieldLoopPointsPerDecade = DefaultFieldLoopPointsPerDecade;
+            FieldLoopAdditionalWaitTimeInSeconds = DefaultFieldLoopAdditionalWaitTimeInSeconds;
+            RestoreRampDefaults();
+            ShowTables = true;
+            ShowSummaryReports = true;
+        }
+
+        protected override HallSampleMode DefaultSelectedHallSampleMode => HallSampleMode.FastHall;
+
+        [DataMember] public Field FieldLoopStartField { get; set; }
+
+        [DataMember] public Field FieldLoopEndField { get; set; }
+
+        [DataMember] public FieldLoopType FieldLoopType { get; set; }
+
+        [DataMember] public FieldLoopSpacing FieldLoopSpacing { get; set; }
+
+        [DataMember] public int FieldLoopNumberOfPoints { get; set; }
+
+        [DataMember] public int FieldLoopPointsPerDecade { get; set; }
+
+        [DataMember] public Field RampRateInFieldPerMinute { get; set; }
+
+        [DataMember] public double? FieldLoopAdditionalWaitTimeInSeconds { get; set; }
+
+        [DataMember] public FieldLoopRampBehavior FieldLoopRampBehavior { get; set; }
+
+        [DataMember] public FieldLoopIntervalType FieldLoopIntervalType { get; set; }
+
+        [DataMember] public double? FieldLoopTimeInterval { get; set; }
+
+        [DataMember] public Field FieldLoopFieldInterval { get; set; }
+
+        [DataMember] public bool FieldLoopRoundTrip { get; set; }
+
+        [DataMember] public FieldLoopDataCollectionBehavior FieldLoopDataCollectionBehavior { get; set; }
+
+        [DataMember] public int FieldLoopDataCollectionNumberOfPoints { get; set; }
+
+        [DataMember] public FieldLoopMeasurementBehavior FieldLoopResistivityMeasurementBehavior { get; set; }
+
+        [DataMember] public FieldLoopMeasurementBehavior FieldLoopContactCheckMeasurementBehavior { get; set; }
+
+        [DataMember] public bool PlotFieldVsMobility { get; set; }
+
+        [DataMember] public bool SaveQmsaInputData { get; set; }
+
+        /// <summary>Show the results tables (each once, filled as the sweep goes on).</summary>
+        [DataMember] public bool ShowTables { get; set; }
+
+        /// <summary>Show the raw data of each measurement in reports of their own.</summary>
+        [DataMember] public bool ShowRawData { get; set; }
+
+        [DataMember] public bool ShowSummaryReports { get; set; }
+
+        /// <summary>Raw data is saved with the step's data unless its save option is "Only tables".</summary>
+        public bool SaveRawData => DataWriter.SaveExternalData && DataWriter.SelectedSaveOption != 1;
+
+        public bool SaveSummaryReports => DataWriter.SaveExternalData;
+
+        public string ZeroFieldOptimizationFunctionName => "RunZeroFieldOptimization_" + ScriptFriendlyAddress;
+
+        /// <summary>The name of the subroutine that runs the whole step.</summary>
+        public string VariableFieldHallMeasurementSubroutineName => "RunVariableFieldHallMeasurement_" + ScriptFriendlyAddress;
+
+        /// <summary>The name of the subroutine that measures at one field of the sweep.</summary>
+        public string LoopFieldMeasurementSubroutineName => "MeasureAtLoopField_" + ScriptFriendlyAddress;
+
+        private string ContactCheckCommand => FullOptimization ? HallInstrumentName + ".MeasureContactCheckOptimization" : HallInstrumentContactCheckCommand;
+
+        private string FieldUnitsSymbol => new Field(0, UserPreferences.PreferredFieldUnits).ToString().Split(' ')[1];
+
+        /// <summary>The column the sweep's field (in the preferred units) puts before the step's own in every table.</summary>
+        private string FieldColumnName => $"Field [{FieldUnitsSymbol}]";
+
+        private bool MeasuresAtZeroField(FieldLoopMeasurementBehavior behavior) => behavior != FieldLoopMeasurementBehavior.MeasureAtLoopValues;
+
+        private bool MeasuresInLoop(FieldLoopMeasurementBehavior behavior) => behavior != FieldLoopMeasurementBehavior.MeasureAtZeroField;
+
+        private bool WritesQmsaFile => SaveQmsaInputData && EnableHall && EnableResistivity && DataWriter.SaveExternalData;
+
+        /// <summary>Restores the continuous sweep's ramp settings to their defaults.</summary>
+        public void RestoreRampDefaults()
+        {
+            RampRateInFieldPerMinute = Field.Tesla(DefaultRampRateInTeslaPerMinute);
+            FieldLoopRampBehavior = FieldLoopRampBehavior.RampFromStartField;
+            FieldLoopIntervalType = FieldLoopIntervalType.Time;
+            FieldLoopTimeInterval = DefaultFieldLoopTimeInterval;
+            FieldLoopFieldInterval = Field.Tesla(DefaultFieldLoopFieldIntervalInTesla);
+            FieldLoopDataCollectionBehavior = FieldLoopDataCollectionBehavior.CollectDataUntilRampEnds;
+            FieldLoopDataCollectionNumberOfPoints = DefaultFieldLoopDataCollectionNumberOfPoints;
+        }
+
+        /// <summary>
+        /// The fields of the sweep in the preferred units, in the order measured: discrete fields
+        /// spaced linearly by number of points or logarithmically by points per decade (10^(1/(n-1))
+        /// apart, as the QMSA file states the step), or the fields a continuous ramp passes at each
+        /// time or field interval; a round trip adds the way back.
+        /// </summary>
+        public double[] GetLoopFields()
+        {
+            var units = UserPreferences.PreferredFieldUnits;
+            double start = FieldLoopStartField.ConvertTo(units).Value.Value;
+            double end = FieldLoopEndField.ConvertTo(units).Value.Value;
+            var fields = new List<double> { start };
+            if (FieldLoopType == FieldLoopType.Continuous)
+            {
+                double step = FieldLoopIntervalType == FieldLoopIntervalType.Field
+                    ? Math.Abs(FieldLoopFieldInterval.ConvertTo(units).Value.Value)
+                    : Math.Abs(RampRateInFieldPerMinute.ConvertTo(units).Value.Value) * FieldLoopTimeInterval.Value / 60;
+                int maximumPoints = FieldLoopDataCollectionBehavior == FieldLoopDataCollectionBehavior.CollectDataForNumberOfPoints ? FieldLoopDataCollectionNumberOfPoints : int.MaxValue;
+                while (fields.Count < maximumPoints && Math.Abs(fields[^1] - end) > 1e-9 * Math.Max(1, Math.Abs(end)))
+                {
+                    fields.Add(Math.Abs(end - fields[^1]) <= step ? end : fields[^1] + Math.Sign(end - start) * step);
+                }
+            }
+            else if (start != end && FieldLoopSpacing == FieldLoopSpacing.Linear)
+            {
+                fields = Enumerable.Range(0, FieldLoopNumberOfPoints).Select(i => start + (end - start) * i / (FieldLoopNumberOfPoints - 1)).ToList();
+            }
+            else if (start != end)
+            {
+                double decades = Math.Log10(end / start);
+                int steps = (int)Math.Ceiling(Math.Abs(decades) * (FieldLoopPointsPerDecade - 1) - 1e-9);
+                fields = Enumerable.Range(0, steps).Select(i => start * Math.Pow(10, Math.Sign(decades) * i / (double)(FieldLoopPointsPerDecade - 1))).Append(end).ToList();
+            }
+
+            return FieldLoopRoundTrip ? fields.Concat(Enumerable.Reverse(fields).Skip(1)).ToArray() : fields.ToArray();
+        }
+
+        /// <summary>
+        /// Declares the step's tables in the order BuildInitSubroutine groups them: the contact
+        /// pairs, the two resistivity geometries, the Hall samples and summary, then the QMSA
+        /// table. Each of the first four puts the sweep's field before the step's own columns.
+        /// </summary>
+        public override void BuildMeasurementResultsMetadata(IMeasurementResultsMetadataBuilder metadataBuilder)
+        {
+            MetadataOffsets.Clear();
+            var fieldLoop = new LoopInfo(new VariableInfo("loopField", nameof(Double)), null, "Field", "Field", new ColumnInfo(Id, FieldColumnName, DataType.Double));
+            var loopBuilder = new FieldLoopMetadataBuilder(metadataBuilder, fieldLoop);
+            if (EnableContactCheck)
+            {
+                ContactCheckMeasurementResult.BuildMeasurementResultsMetadata(loopBuilder, SampleGeometry, MeasurementMode == HallMeasurementMode.HighResistance, this);
+            }
+
+            if (EnableResistivity)
+            {
+                ResistivityMeasurementResult.BuildMeasurementResultsMetadata(loopBuilder, this);
+            }
+
+            if (EnableHall)
+            {
+                if (SelectedHallSampleMode == HallSampleMode.FastHall)
+                {
+                    FastHallMeasurementResult.BuildMeasurementResultsMetadata(loopBuilder, this);
+                }
+                else
+                {
+                    DcHallMeasurementResult.BuildMeasurementResultsMetadata(loopBuilder, this);
+                }
+            }
+
+            if (WritesQmsaFile)
+            {
+                // The columns QmsaDataWriter reads, in SI units.
+                metadataBuilder.AddMetadata(GetMeasurementResultsMetadata(ScriptFriendlyAddress, "QMSA " + CurrentAddress, "qmsa_" + ScriptFriendlyAddress, metadataBuilder.Loops,
+                    new ColumnInfo(Id, FieldColumnName, DataType.Double),
+                    new ColumnInfo(Id, "Sheet Resistivity [ohm/sqr]", DataType.Double),
+                    new ColumnInfo(Id, "Sheet Hall Coefficient [m²/C]", DataType.Double),
+                    new ColumnInfo(Id, "Type", DataType.String),
+                    new ColumnInfo(Id, "Sheet Carrier Density [1/m²]", DataType.Double),
+                    new ColumnInfo(Id, "Hall Mobility [m²/(V·s)]", DataType.Double),
+                    new ColumnInfo(Id, "Temperature [K]", DataType.Double)));
+                MetadataOffsets.Add(metadataBuilder.MeasurementResultsMetadata.Count);
+            }
+        }
+
+        public override void BuildScript(IScriptBuilder scriptBuilder)
+        {
+            DataSaveScript.Clear();
+            var address = ScriptFriendlyAddress;
+            var isFastHall = SelectedHallSampleMode == HallSampleMode.FastHall;
+            var dataWriter = new VariableInfo("dataWriter_" + address, nameof(DataWriter));
+            var contactCheckCollection = new VariableInfo("contactCheckMeasurementResults_" + address, $"List(Of {nameof(MeasurementResults)})");
+            var resistivityCollection = new VariableInfo("resistivityMeasurementResults_" + address, $"List(Of {nameof(MeasurementResults)})");
+            var contactCheckResults = new VariableInfo("contactCheckResults_" + address, nameof(ContactCheckMeasurementResult));
+            var zeroFieldResistivity = new VariableInfo("resistivityResults_" + address, nameof(ResistivityMeasurementResult));
+            var loopResistivity = new VariableInfo("loopResistivityResults_" + address, nameof(ResistivityMeasurementResult));
+            var summaryReport = new VariableInfo("summaryReport_" + address, nameof(Report));
+            var rawContactCheckReport = new VariableInfo("rawContactCheckReport_" + address, nameof(Report));
+            var rawZeroFieldContactCheckReport = new VariableInfo("rawZeroFieldContactCheckReport_" + address, nameof(Report));
+            var rawResistivityReport = new VariableInfo("rawResistivityReport_" + address, nameof(Report));
+            var rawHallReport = new VariableInfo("rawHallReport_" + address, nameof(Report));
+            var contactCheckTablesShown = new VariableInfo("contactCheckTablesShown_" + address, "Boolean");
+            var fieldVsMobilityChart = new VariableInfo("fieldVsMobilityChart_" + address, nameof(Chart));
+            var qmsaWriter = new VariableInfo("qmsaWriter_" + address, nameof(QmsaDataWriter));
+            var hallSamples = new VariableInfo($"hall_{address}_{(isFastHall ? "FastHallSamples" : "DcHallSamples")}", nameof(MeasurementResults));
+            var hallSummary = new VariableInfo($"hall_{address}_{(isFastHall ? "FastHall" : "DcHall")}", nameof(MeasurementResults));
+            var qmsaResults = new VariableInfo("qmsa_" + address, nameof(MeasurementResults));
+            // The report generators look the contact check results up among the globals, so they
+            // are added before any report is generated.
+            scriptBuilder.GlobalVariables.AddRange(new[] { dataWriter, contactCheckCollection, resistivityCollection, contactCheckResults, zeroFieldResistivity, loopResistivity, summaryReport, rawContactCheckReport, rawZeroFieldContactCheckReport, rawResistivityReport, rawHallReport, contactCheckTablesShown, fieldVsMobilityChart, qmsaWriter });
+
+            var contactCheckAtZeroField = EnableContactCheck && MeasuresAtZeroField(FieldLoopContactCheckMeasurementBehavior);
+            var contactCheckInLoop = EnableContactCheck && MeasuresInLoop(FieldLoopContactCheckMeasurementBehavior);
+            var resistivityAtZeroField = EnableResistivity && MeasuresAtZeroField(FieldLoopResistivityMeasurementBehavior);
+            var resistivityInLoop = EnableResistivity && MeasuresInLoop(FieldLoopResistivityMeasurementBehavior);
+            var showOrSaveSummary = ShowSummaryReports || SaveSummaryReports;
+            var units = UserPreferences.PreferredFieldUnits;
+            var zeroField = new Field(0.0, units);
+            var zeroFieldArguments = $"0, \"{zeroField}\"";
+
+            var initCall = BuildInitSubroutine(scriptBuilder, dataWriter, contactCheckCollection, resistivityCollection);
+            // VB names are not case-sensitive, so a variable named "field" would hide the Field type.
+            const string loopSignature = "loopField As Double";
+            const string loopParams = "loopField";
+            if (contactCheckAtZeroField)
+            {
+                GenerateZeroFieldOptimizationSubroutine(scriptBuilder, loopSignature, loopParams, rawZeroFieldContactCheckReport, contactCheckCollection);
+            }
+
+            if (contactCheckInLoop)
+            {
+                GenerateOptimizationSubroutine(scriptBuilder, loopSignature, loopParams, rawContactCheckReport, contactCheckCollection);
+            }
+
+            if (EnableContactCheck)
+            {
+                GenerateBuildContactCheckSummaryReportSubroutine(scriptBuilder);
+            }
+
+            if (EnableResistivity)
+            {
+                GenerateResistivitySubroutine(scriptBuilder, loopSignature, loopParams, rawResistivityReport, resistivityCollection);
+                GenerateBuildResistivitySummaryReportSubroutine(scriptBuilder);
+            }
+
+            if (EnableHall)
+            {
+                GenerateHallSubroutine(scriptBuilder, loopSignature, loopParams, contactCheckResults, resistivityAtZeroField ? zeroFieldResistivity : loopResistivity, rawHallReport, hallSamples, hallSummary);
+                if (showOrSaveSummary)
+                {
+                    GenerateBuildHallSummaryReportSubroutine(scriptBuilder);
+                }
+            }
+
+            // The measurements at one field of the sweep.
+            scriptBuilder.Subroutines.AppendLine();
+            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"Sub {LoopFieldMeasurementSubroutineName}({loopSignature}, loopFieldDescription As String)", scriptBuilder.CurrentIndent));
+            scriptBuilder.Indent();
+            if (contactCheckInLoop)
+            {
+                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{contactCheckResults.Name} = {OptimizationFunctionName}(loopField, loopFieldDescription)", scriptBuilder.CurrentIndent));
+                AppendSummary(scriptBuilder, summaryReport, $"{ContactCheckSummaryReportName}({contactCheckResults.Name}, \"{(FullOptimization ? "Contact Check Results (Optimized)" : "Contact Check Results")}\", loopFieldDescription)");
+            }
+
+            if (resistivityInLoop)
+            {
+                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{loopResistivity.Name} = {ResistivityFunctionName}(loopField, loopFieldDescription)", scriptBuilder.CurrentIndent));
+                AppendSummary(scriptBuilder, summaryReport, $"{ResistivitySummaryReportName}({loopResistivity.Name}, \"Resistivity Results\", loopFieldDescription)");
+            }
+
+            if (EnableHall)
+            {
+                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"Dim hallResult As {(isFastHall ? nameof(FastHallMeasurementResult) : nameof(DcHallMeasurementResult))} = {(isFastHall ? FastHallFunctionName : DcHallFunctionName)}(loopField, loopFieldDescription)", scriptBuilder.CurrentIndent));
+                AppendSummary(scriptBuilder, summaryReport, isFastHall ? $"{FastHallSummaryReportName}(hallResult, loopFieldDescription)" : $"{DcHallSummaryReportName}(hallResult)");
+                if (PlotFieldVsMobility)
+                {
+                    scriptBuilder.BuildIncrementSeries(fieldVsMobilityChart);
+                }
+
+                if (WritesQmsaFile)
+                {
+                    scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{qmsaResults.Name}.{nameof(MeasurementResults.AddRow)}(loopField, {loopResistivity.Name}.SheetResistivityAverageInOhmsPerSquare, hallResult.SheetHallCoefficientAverageInMetersSquaredPerCoulomb, hallResult.CarrierType.ToString(), hallResult.SheetCarrierConcentrationAveragePerMetersSquared, hallResult.MobilityAverageInMetersSquaredPerVoltSecond, Double.NaN)", scriptBuilder.CurrentIndent));
+                }
+            }
+
+            scriptBuilder.UnIndent();
+            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent("End Sub", scriptBuilder.CurrentIndent));
+
+            // The step's own subroutine: measure at zero field, sweep the field measuring at each
+            // loop field, then write the QMSA file and save the reports.
+            scriptBuilder.Subroutines.AppendLine();
+            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"Sub {VariableFieldHallMeasurementSubroutineName}()", scriptBuilder.CurrentIndent));
+            scriptBuilder.Indent();
+            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent(initCall, scriptBuilder.CurrentIndent));
+            ShowProgress(scriptBuilder.Subroutines, scriptBuilder.CurrentIndent);
+            if (showOrSaveSummary)
+            {
+                var create = ShowSummaryReports ? $"{nameof(Script.ShowReport)}(\"Hall Measurement {CurrentAddress} Summary\")" : $"{nameof(Script.CreateReport)}()";
+                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{summaryReport.Name} = Script.{create}", scriptBuilder.CurrentIndent));
+            }
+
+            if (EnableHall && (ShowRawData || SaveRawData))
+            {
+                var create = ShowRawData ? $"{nameof(Script.ShowReport)}(\"Hall Raw Data\")" : $"{nameof(Script.CreateReport)}()";
+                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{rawHallReport.Name} = Script.{create}", scriptBuilder.CurrentIndent));
+            }
+
+            if (EnableHall && ShowTables)
+            {
+                var caption = isFastHall ? "FastHall" : "DC Hall";
+                AddTable(scriptBuilder.Subroutines, scriptBuilder.CurrentIndent, hallSamples, "samplesTable", "samplesTab", $"{caption} Samples");
+                AddTable(scriptBuilder.Subroutines, scriptBuilder.CurrentIndent, hallSummary, "summaryTable", "summaryTab", $"{caption} Results");
+            }
+
+            if (EnableHall && PlotFieldVsMobility)
+            {
+                var mobilityColumn = $"Mobility [{(UseSiUnits ? HallMeasurementResources.MobilityUnitsSi : HallMeasurementResources.MobilityUnitsCgs)}]";
+                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{fieldVsMobilityChart.Name} = Script.{nameof(IScript.ShowChart)}(\"Field vs. Mobility {CurrentAddress}\")", scriptBuilder.CurrentIndent));
+                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{fieldVsMobilityChart.Name}.{nameof(IChart.AddSeries)}({hallSummary.Name}, \"{FieldColumnName}\", \"{mobilityColumn}\")", scriptBuilder.CurrentIndent));
+            }
+
+            if (WritesQmsaFile)
+            {
+                // Created here, so the file's start time is the step's.
+                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{qmsaWriter.Name} = {nameof(QmsaDataWriter)}.{nameof(QmsaDataWriter.Create)}()", scriptBuilder.CurrentIndent));
+            }
+
+            if (contactCheckAtZeroField)
+            {
+                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{contactCheckResults.Name} = {ZeroFieldOptimizationFunctionName}({zeroFieldArguments})", scriptBuilder.CurrentIndent));
+                AppendSummary(scriptBuilder, summaryReport, $"{ContactCheckSummaryReportName}({contactCheckResults.Name}, \"{(FullOptimization ? "Zero-Field Contact Check Results (Optimized)" : "Zero-Field Contact Check Results")}\", \"{zeroField}\")");
+            }
+
+            if (resistivityAtZeroField)
+            {
+                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{zeroFieldResistivity.Name} = {ResistivityFunctionName}({zeroFieldArguments})", scriptBuilder.CurrentIndent));
+                AppendSummary(scriptBuilder, summaryReport, $"{ResistivitySummaryReportName}({zeroFieldResistivity.Name}, \"Zero-Field Resistivity Results\", \"{zeroField}\")");
+            }
+
+            // The sweep: a discrete loop ramps to each field and waits the additional time; a
+            // continuous one ramps on at the ramp rate, the time from one field to the next.
+            var fields = GetLoopFields();
+            var rampRate = Math.Abs(RampRateInFieldPerMinute.ConvertTo(units).Value.Value);
+            for (var i = 0; i < fields.Length; i++)
+            {
+                var loopField = new Field(fields[i], units);
+                var wait = FieldLoopType == FieldLoopType.Discrete
+                    ? FieldLoopAdditionalWaitTimeInSeconds ?? double.NaN
+                    : i > 0 ? Math.Abs(fields[i] - fields[i - 1]) / rampRate * 60 : FieldLoopRampBehavior == FieldLoopRampBehavior.RampFromStartField ? FieldLoopAdditionalWaitTimeInSeconds ?? double.NaN : double.NaN;
+                if (EnableFieldControl)
+                {
+                    GoToField(scriptBuilder, loopField, string.Empty, wait);
+                }
+
+                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent(FormattableString.Invariant($"{LoopFieldMeasurementSubroutineName}({fields[i]}, \"{loopField}\")"), scriptBuilder.CurrentIndent));
+            }
+
+            if (EnableFieldControl)
+            {
+                GoToField(scriptBuilder, zeroField, "Ramp to 0 field complete");
+            }
+
+            if (WritesQmsaFile)
+            {
+                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"With {qmsaWriter.Name}", scriptBuilder.CurrentIndent));
+                scriptBuilder.Indent();
+                foreach (var line in new[]
+                {
+                    $".{nameof(QmsaDataWriter.DataWriter)} = {dataWriter.Name}",
+                    $".{nameof(QmsaDataWriter.QmsaLoopResults)} = {qmsaResults.Name}",
+                    $".{nameof(QmsaDataWriter.UseSiUnits)} = True",
+                    FormattableString.Invariant($".{nameof(QmsaDataWriter.FieldLoopStartFieldInGauss)} = {FieldLoopStartField.ConvertTo(FieldUnits.Gauss).Value}"),
+                    FormattableString.Invariant($".{nameof(QmsaDataWriter.FieldLoopEndFieldInGauss)} = {FieldLoopEndField.ConvertTo(FieldUnits.Gauss).Value}"),
+                    $".{nameof(QmsaDataWriter.FieldLoopSpacing)} = {nameof(FieldLoopSpacing)}.{FieldLoopSpacing}",
+                    $".{nameof(QmsaDataWriter.FieldLoopNumberOfPoints)} = {FieldLoopNumberOfPoints}",
+                    $".{nameof(QmsaDataWriter.FieldLoopPointsPerDecade)} = {FieldLoopPointsPerDecade}",
+                    $".{nameof(QmsaDataWriter.MeasurementMode)} = {nameof(HallMeasurementMode)}.{MeasurementMode}",
+                    $".{nameof(QmsaDataWriter.SampleType)} = {nameof(SampleType)}.{SampleGeometry}",
+                    $".{nameof(QmsaDataWriter.ResistivityExcitationValue)} = {zeroFieldResistivity.Name}.Setup.ExcitationValue",
+                    $".{nameof(QmsaDataWriter.ResistivityBlankingTimeInSeconds)} = {zeroFieldResistivity.Name}.Setup.BlankingTimeInSeconds.Value",
+                    $".{nameof(QmsaDataWriter.SheetZeroFieldResistivity)} = {zeroFieldResistivity.Name}.SheetResistivityAverageInOhmsPerSquare",
+                    $".{nameof(QmsaDataWriter.WriteQmsaInputFile)}(\"QMSA input data\", 0)",
+                })
+                {
+                    scriptBuilder.Subroutines.Append(ScriptHelpers.Indent(line, scriptBuilder.CurrentIndent));
+                }
+
+                scriptBuilder.UnIndent();
+                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent("End With", scriptBuilder.CurrentIndent));
+            }
+
+            if (showOrSaveSummary)
+            {
+                BuildSummaryReportDataSave(scriptBuilder, dataWriter, summaryReport);
+            }
+
+            if (SaveRawData)
+            {
+                foreach (var (report, measured, name) in new[]
+                {
+                    (rawZeroFieldContactCheckReport, contactCheckAtZeroField, "Zero-field contact check raw data"),
+                    (rawContactCheckReport, contactCheckInLoop, "Contact check raw data"),
+                    (rawResistivityReport, EnableResistivity, "Resistivity raw data"),
+                    (rawHallReport, EnableHall, "Hall raw data"),
+                })
+                {
+                    if (measured)
+                    {
+                        DataSaveScript.Append(ScriptHelpers.Indent($"{dataWriter.Name}.{nameof(DataWriter.Save)}(\"{name}\", {report.Name}.Content, \".html\")", scriptBuilder.CurrentIndent));
+                    }
+                }
+            }
+
+            scriptBuilder.Subroutines.Append(DataSaveScript);
+            AddPostMeasurementScript(scriptBuilder);
+            scriptBuilder.UnIndent();
+            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent("End Sub", scriptBuilder.CurrentIndent));
+
+            scriptBuilder.NodeCode.Append(ScriptHelpers.Indent($"{VariableFieldHallMeasurementSubroutineName}()", scriptBuilder.CurrentIndent));
+        }
+
+        public override Node CopyNode()
+        {
+            var copy = new M91VariableFieldFastHallMeasurementNode();
+            CopyHelper(copy);
+            copy.FieldLoopStartField = FieldLoopStartField;
+            copy.FieldLoopEndField = FieldLoopEndField;
+            copy.FieldLoopType = FieldLoopType;
+            copy.FieldLoopSpacing = FieldLoopSpacing;
+            copy.FieldLoopNumberOfPoints = FieldLoopNumberOfPoints;
+            copy.FieldLoopPointsPerDecade = FieldLoopPointsPerDecade;
+            copy.RampRateInFieldPerMinute = RampRateInFieldPerMinute;
+            copy.FieldLoopAdditionalWaitTimeInSeconds = FieldLoopAdditionalWaitTimeInSeconds;
+            copy.FieldLoopRampBehavior = FieldLoopRampBehavior;
+            copy.FieldLoopIntervalType = FieldLoopIntervalType;
+            copy.FieldLoopTimeInterval = FieldLoopTimeInterval;
+            copy.FieldLoopFieldInterval = FieldLoopFieldInterval;
+            copy.FieldLoopRoundTrip = FieldLoopRoundTrip;
+            copy.FieldLoopDataCollectionBehavior = FieldLoopDataCollectionBehavior;
+            copy.FieldLoopDataCollectionNumberOfPoints = FieldLoopDataCollectionNumberOfPoints;
+            copy.FieldLoopResistivityMeasurementBehavior = FieldLoopResistivityMeasurementBehavior;
+            copy.FieldLoopContactCheckMeasurementBehavior = FieldLoopContactCheckMeasurementBehavior;
+            copy.PlotFieldVsMobility = PlotFieldVsMobility;
+            copy.SaveQmsaInputData = SaveQmsaInputData;
+            copy.ShowTables = ShowTables;
+            copy.ShowRawData = ShowRawData;
+            copy.ShowSummaryReports = ShowSummaryReports;
+            return copy;
+        }
+
+        /// <summary>If the validator is null, an empty ValidationResult is returned, which counts as valid.</summary>
+        protected override ValidationResult Validate() => validator?.Validate(this) ?? new ValidationResult();
+
+        /// <summary>
+        /// The constructor does not run on load, so the validator (not a data member) is restored
+        /// here.
+        /// </summary>
+        [OnDeserialized]
+        private void OnDeserialized(StreamingContext c)
+        {
+            validator ??= new M91VariableFieldFastHallMeasurementNodeValidator();
+            Icon = ImageResourceLoader.LoadCallingAssemblyBitmap("HallMeasurement.png");
+        }
+
+        /// <summary>Appends a summary report Function's text to the summary report, when there is one.</summary>
+        private void AppendSummary(IScriptBuilder scriptBuilder, VariableInfo summaryReport, string reportCall)
+        {
+            if (ShowSummaryReports || SaveSummaryReports)
+            {
+                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{summaryReport.Name}.{nameof(Report.AppendHtml)}({reportCall})", scriptBuilder.CurrentIndent));
+            }
+        }
+
+        /// <summary>The metadata builder as the step's tables see it: the sweep's field is the innermost loop.</summary>
+        private sealed class FieldLoopMetadataBuilder : IMeasurementResultsMetadataBuilder
+        {
+            private readonly IMeasurementResultsMetadataBuilder builder;
+
+            public FieldLoopMetadataBuilder(IMeasurementResultsMetadataBuilder builder, LoopInfo fieldLoop)
+            {
+                this.builder = builder;
+                Loops = new[] { fieldLoop }.Concat(builder.Loops).ToList();
+            }
+
+            public IReadOnlyCollection<LoopInfo> Loops { get; }
+
+            public IReadOnlyList<MeasurementResultsMetadata> MeasurementResultsMetadata => builder.MeasurementResultsMetadata;
+
+            public void AddMetadata(MeasurementResultsMetadata metadata) => builder.AddMetadata(metadata);
+        }
+
         /// <summary>
         /// Generates the subroutine used by the measurement to perform a resistivity measurement, replacing the fast resistivity
         /// measurement built into the driver.
@@ -85,15 +588,16 @@ namespace PrisaDex.MeasurementNodes
             var tablesDisplayedVar = new VariableInfo("tablesDisplayed", "Boolean", initialValue: "False", returnDeclaration: true);
 
             // The flag declarations are emitted only when their matching option is on, so the If
-            // blocks below that read them must use the same conditions.
+            // blocks below that read them must use the same conditions. They are Static, so they
+            // keep their value from one call (one field) to the next.
             if (ShowRawData || SaveRawData)
             {
-                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent(rawDataDisplayedVar.BuildCode(0, true), scriptBuilder.CurrentIndent));
+                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent("Static" + rawDataDisplayedVar.BuildCode(0, true).Substring(3), scriptBuilder.CurrentIndent));
             }
 
             if (ShowTables)
             {
-                scriptBuilder.Subroutines.AppendLine(ScriptHelpers.Indent(tablesDisplayedVar.BuildCode(0, true), scriptBuilder.CurrentIndent));
+                scriptBuilder.Subroutines.AppendLine(ScriptHelpers.Indent("Static" + tablesDisplayedVar.BuildCode(0, true).Substring(3), scriptBuilder.CurrentIndent));
             }
 
             string rawDataReportFunc = null;
@@ -111,7 +615,7 @@ namespace PrisaDex.MeasurementNodes
             if (ShowRawData || SaveRawData)
             {
                 // The report is created only while the flag is still False, and the flag is set
-                // right after, so the create call runs at most once per flag lifetime.
+                // right after, so the create call runs once in the run.
                 scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"If Not {rawDataDisplayedVar.Name} Then", scriptBuilder.CurrentIndent));
                 scriptBuilder.Indent();
                 scriptBuilder.Subroutines.Append(ScriptHelpers.Indent(rawDataReportFunc, scriptBuilder.CurrentIndent));
@@ -158,7 +662,7 @@ namespace PrisaDex.MeasurementNodes
                 scriptBuilder.Subroutines.Append(ScriptHelpers.Indent("Dim rawHeader As String = ", scriptBuilder.CurrentIndent));
                 scriptBuilder.Indent();
 
-                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent(BuildRawDataLoopHeaderString(scriptBuilder, "resistivity", loopVarFieldDescriptionVar), scriptBuilder.CurrentIndent));
+                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent(this.BuildRawDataLoopHeaderString(scriptBuilder, "resistivity", loopVarFieldDescriptionVar), scriptBuilder.CurrentIndent));
 
                 scriptBuilder.UnIndent();
                 scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{rawResistivityReport.Name}.AppendHtml(rawHeader)", scriptBuilder.CurrentIndent));
@@ -212,15 +716,16 @@ namespace PrisaDex.MeasurementNodes
 
             UpdateProgress(scriptBuilder.Subroutines, scriptBuilder.CurrentIndent, $"Performing optimization");
 
-            // Field and zero-field optimization share this setup generator, so a change to
-            // GenerateOptimizationSetup affects both subroutines.
-            var optimizationSetupVar = this.GenerateOptimizationSetup(scriptBuilder);
+            // Field and zero-field optimization share this setup generator (the optimization
+            // setup with full optimization, else the contact check setup), so a change to it
+            // affects both subroutines.
+            AddContactCheckDeviceSetupScript(scriptBuilder);
 
             scriptBuilder.Subroutines.AppendLine();
 
             var optimizationResultVar = new VariableInfo("contactCheckMeasurementResult", nameof(ContactCheckMeasurementResult), returnDeclaration: true);
             scriptBuilder.Subroutines.Append(ScriptHelpers.Indent(optimizationResultVar.BuildCode(), scriptBuilder.CurrentIndent));
-            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{optimizationResultVar.Name} = {HallInstrumentName}.MeasureContactCheckOptimization({optimizationSetupVar.Name})", scriptBuilder.CurrentIndent));
+            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{optimizationResultVar.Name} = {ContactCheckCommand}(setup)", scriptBuilder.CurrentIndent));
 
             scriptBuilder.Subroutines.AppendLine();
 
@@ -242,7 +747,7 @@ namespace PrisaDex.MeasurementNodes
                 scriptBuilder.Indent();
                 // The section label passed here appears in the raw-data header, which is how the
                 // field optimization data is told apart from the resistivity and zero-field data.
-                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent(BuildRawDataLoopHeaderString(scriptBuilder, "optimized contact check", loopVarFieldDescriptionVar), scriptBuilder.CurrentIndent));
+                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent(this.BuildRawDataLoopHeaderString(scriptBuilder, "optimized contact check", loopVarFieldDescriptionVar), scriptBuilder.CurrentIndent));
 
                 scriptBuilder.UnIndent();
                 // The header and JSON are appended to the object returned by
@@ -296,13 +801,13 @@ namespace PrisaDex.MeasurementNodes
 
             UpdateProgress(scriptBuilder.Subroutines, scriptBuilder.CurrentIndent, $"Performing zero-field optimization");
 
-            var optimizationSetupVar = this.GenerateOptimizationSetup(scriptBuilder);
+            AddContactCheckDeviceSetupScript(scriptBuilder);
 
             scriptBuilder.Subroutines.AppendLine();
 
             var optimizationResultVar = new VariableInfo("contactCheckMeasurementResult", nameof(ContactCheckMeasurementResult), returnDeclaration: true);
             scriptBuilder.Subroutines.Append(ScriptHelpers.Indent(optimizationResultVar.BuildCode(), scriptBuilder.CurrentIndent));
-            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{optimizationResultVar.Name} = {HallInstrumentName}.MeasureContactCheckOptimization({optimizationSetupVar.Name})", scriptBuilder.CurrentIndent));
+            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{optimizationResultVar.Name} = {ContactCheckCommand}(setup)", scriptBuilder.CurrentIndent));
 
             scriptBuilder.Subroutines.AppendLine();
 

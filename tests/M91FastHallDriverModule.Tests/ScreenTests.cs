@@ -152,6 +152,72 @@ namespace PrisaDex.Tests
             Assert.Equal(new[] { "Sample Time must be greater than 0.275 seconds." }, Errors(node, nameof(node.SampleTime)));
         }
 
+        [Theory]
+        [InlineData(HallMeasurementMode.StandardResistance, false, false, true, ":")]
+        [InlineData(HallMeasurementMode.HighResistance, false, true, false, ":")]
+        [InlineData(HallMeasurementMode.LowResistance, false, false, true, " (RMS):")]
+        [InlineData(HallMeasurementMode.HighResistance, true, false, false, ":")]
+        public void HallScreenOffersTheExcitationOfTheMeasurementMode(HallMeasurementMode mode, bool fullOptimization, bool voltage, bool current, string rmsLabel)
+        {
+            using ExampleHost host = ExampleHost.Start(new StringWriter());
+            var viewModel = new M91FastHallMeasurementNodeViewModel(null);
+            M91FastHallMeasurementNode node = Open(host, viewModel);
+            var raised = new List<string>();
+            viewModel.PropertyChanged += (s, e) => raised.Add(e.PropertyName);
+
+            node.FullOptimization = fullOptimization;
+            viewModel.MeasurementMode = mode;
+            Assert.Equal(mode, node.MeasurementMode);
+            Assert.Equal((voltage, current, rmsLabel), (viewModel.IsVoltageExcitation, viewModel.IsCurrentExcitation, viewModel.RmsLabel));
+            Assert.Contains(nameof(viewModel.IsVoltageExcitation), raised);
+        }
+
+        [Theory]
+        [InlineData(true, true, true, true)]
+        [InlineData(true, true, false, false)]
+        [InlineData(true, false, true, false)]
+        [InlineData(false, true, true, false)]
+        public void HallScreenEnablesFieldControlOnlyForAnEnabledHallMeasurement(bool stepEnabled, bool enableHall, bool enableFieldControl, bool expected)
+        {
+            using ExampleHost host = ExampleHost.Start(new StringWriter());
+            var viewModel = new M91FastHallMeasurementNodeViewModel(null);
+            M91FastHallMeasurementNode node = Open(host, viewModel);
+            node.EnableHall = !enableHall;
+            node.EnableFieldControl = !enableFieldControl;
+            var raised = new List<string>();
+            viewModel.PropertyChanged += (s, e) => raised.Add(e.PropertyName);
+
+            node.IsEnabled = stepEnabled;
+            node.EnableHall = enableHall;
+            node.EnableFieldControl = enableFieldControl;
+            Assert.Equal(expected, viewModel.EnableFieldControl);
+            Assert.Equal(stepEnabled && enableHall, viewModel.EnableHall);
+            Assert.Equal(2, raised.Count(n => n == nameof(viewModel.EnableFieldControl)));
+        }
+
+        [Fact]
+        public void FourWireScreensDisableTheFixedRangesWhileAutoRanging()
+        {
+            using ExampleHost host = ExampleHost.Start(new StringWriter());
+            var fourWire = new M91FourWireMeasurementNodeViewModel(null, null);
+            M91FourWireMeasurementNode fourWireNode = Open(host, fourWire);
+            var ivCurve = new M91FourWireIvCurveNodeViewModel(null, null);
+            M91FourWireIvCurveNode ivCurveNode = Open(host, ivCurve);
+            fourWireNode.ApplyAutoRange = false;
+            ivCurveNode.ExcitationAutoRange = false;
+            var raised = new List<string>();
+            fourWire.PropertyChanged += (s, e) => raised.Add(e.PropertyName);
+            ivCurve.PropertyChanged += (s, e) => raised.Add(e.PropertyName);
+
+            fourWireNode.ApplyAutoRange = true;
+            ivCurveNode.ExcitationAutoRange = true;
+            Assert.False(fourWire.RangeChoicesEnabled || ivCurve.RangeChoicesEnabled);
+            fourWireNode.ApplyAutoRange = false;
+            ivCurveNode.ExcitationAutoRange = false;
+            Assert.True(fourWire.RangeChoicesEnabled && ivCurve.RangeChoicesEnabled);
+            Assert.Equal(4, raised.Count(n => n == nameof(fourWire.RangeChoicesEnabled)));
+        }
+
         [Fact]
         public void FastHallScreenTakesItsEstimateFromTheEstimatorAndFlagsAFieldAboveTheMagnetsMaximum()
         {

@@ -37,11 +37,11 @@ namespace PrisaDex.MeasurementNodes.Validators
         private void BuildQmsaRules()
         {
             // Validates the whole node because the rule links SaveQmsaInputData with the sample
-            // mode: saving QMSA input is allowed only for Undefined, DcHall or DcHallOptimized
+            // mode: saving QMSA input is allowed only for FastHall, DcHall or DcHallOptimized
             // modes.
             RuleFor(n => n)
                 .Must(node
-                    => node.SelectedHallSampleMode == HallSampleMode.Undefined
+                    => node.SelectedHallSampleMode == HallSampleMode.FastHall
                         || node.SelectedHallSampleMode == HallSampleMode.DcHall
                         || node.SelectedHallSampleMode == HallSampleMode.DcHallOptimized)
                 .When(selected => selected.SaveQmsaInputData)

@@ -1,8 +1,6 @@
 using PrisaDex.MCSPlatform.Interfaces;
-using PrisaDex.MCSPlatform.Models;
 using PrisaDex.MCSPlatform.Sequence.ViewModels;
 using PrisaDex.MLInfrastructure;
-using PrisaDex.MLInfrastructure.Enums;
 using PrisaDex.MLInfrastructure.PrismExtensions;
 using System;
 using System.Collections.Generic;

@@ -312,13 +312,13 @@ namespace PrisaDex.MeasurementNodes.ViewModels
                     { "Auto", double.NaN }
                 };
 
-                // Values are in amperes, for example "10 µA" is 1e-6 A. "Auto" is again NaN.
+                // Values are in amperes, for example "10 µA" is 1e-5 A. "Auto" is again NaN.
                 ContactCheckCurrentRangeChoices = new Dictionary<string, double>()
                 {
                     { "100 mA", 0.1 },
                     { "10 mA", 0.01 },
-                    { "10 µA", 0.000001 },
-                    { "10 nA", 0.000000001 },
+                    { "10 µA", 0.00001 },
+                    { "10 nA", 0.00000001 },
                     { "Auto", double.NaN }
                 };
             }
@@ -340,8 +340,8 @@ namespace PrisaDex.MeasurementNodes.ViewModels
                 {
                     { "100 mA", 0.1 },
                     { "10 mA", 0.01 },
-                    { "10 µA", 0.000001 },
-                    { "10 nA", 0.000000001 },
+                    { "10 µA", 0.00001 },
+                    { "10 nA", 0.00000001 },
                     { "Auto", double.NaN }
                 };
             }
@@ -363,8 +363,8 @@ namespace PrisaDex.MeasurementNodes.ViewModels
                 {
                     { "100 mA", 0.1 },
                     { "10 mA", 0.01 },
-                    { "10 µA", 0.000001 },
-                    { "10 nA", 0.000000001 },
+                    { "10 µA", 0.00001 },
+                    { "10 nA", 0.00000001 },
                     { "Auto", double.NaN }
                 };
             }
