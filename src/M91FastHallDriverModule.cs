@@ -3,7 +3,6 @@ using PrisaDex.MCSPlatform.Sequence.Enums;
 using PrisaDex.MCSPlatform.Sequence.Interfaces;
 using PrisaDex.MCSPlatform.Sequence.Models;
 using PrisaDex.MeasurementNodes;
-using PrisaDex.MeasurementNodes.Views;
 using PrisaDex.MLInfrastructure;
 using MCSPlatformCommon.Drivers;
 using MCSPlatformCommon.Settings;
@@ -28,14 +27,6 @@ namespace PrisaDex
         {
             // M91FastHallSettings.ShowProperties navigates the device settings tab to this name.
             containerRegistry.RegisterForNavigation<M91FastHallSettingsView>("M91FastHallSettingsView");
-
-            // Each step's screen, under its type name, for the sequence editor to open.
-            containerRegistry.RegisterForNavigation<M91FourWireMeasurementNodeView>();
-            containerRegistry.RegisterForNavigation<M91FourWireIvCurveNodeView>();
-            containerRegistry.RegisterForNavigation<M91VoltageVsSettleTimeNodeView>();
-            containerRegistry.RegisterForNavigation<M91VoltageVsSettleNodeView>();
-            containerRegistry.RegisterForNavigation<M91FastHallMeasurementNodeView>();
-            containerRegistry.RegisterForNavigation<M91VariableFieldFastHallMeasurementNodeView>();
         }
 
         public void OnInitialized(IContainerProvider containerProvider)

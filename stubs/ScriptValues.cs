@@ -153,8 +153,10 @@ namespace PrisaDex.MLInfrastructure
     /// <see cref="BaseFileName"/> and the name given to <see cref="Save(string,string,string,string)"/>.
     /// </summary>
     [DataContract(Namespace = "")]
-    public class DataWriter
+    public class DataWriter : System.ComponentModel.INotifyPropertyChanged
     {
+        private bool saveExternalData;
+
         /// <summary>The stand-in's default data folder, under the temporary folder.</summary>
         public static readonly string DefaultDataFolderRoot = Path.Combine(Path.GetTempPath(), "PrisaDex", "Data");
 
@@ -169,8 +171,18 @@ namespace PrisaDex.MLInfrastructure
             Init();
         }
 
+        public event System.ComponentModel.PropertyChangedEventHandler PropertyChanged;
+
         [DataMember]
-        public bool SaveExternalData { get; set; }
+        public bool SaveExternalData
+        {
+            get => saveExternalData;
+            set
+            {
+                saveExternalData = value;
+                PropertyChanged?.Invoke(this, new System.ComponentModel.PropertyChangedEventArgs(nameof(SaveExternalData)));
+            }
+        }
 
         [DataMember]
         public string BaseFileName { get; set; }

@@ -1,4 +1,3 @@
-using PrisaDex.MCSPlatform.Sequence.Interfaces;
 using PrisaDex.MLInfrastructure;
 
 

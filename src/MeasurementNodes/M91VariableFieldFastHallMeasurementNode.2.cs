@@ -1,4 +1,5 @@
 using System;
+using PrisaDex.MCSPlatform.Sequence.Interfaces;
 using PrisaDex.MCSPlatform.Sequence.ScriptGenerator;
 using MCSPlatformCommon.Drivers;
 using PrisaDex.MLInfrastructure.Types;

@@ -1,5 +1,4 @@
 using System;
-using System.Linq;
 using PrisaDex.MCSPlatform.Sequence.Interfaces;
 using PrisaDex.MCSPlatform.Sequence.ScriptGenerator;
 using PrisaDex.MLInfrastructure;
