@@ -11,7 +11,6 @@ using PrisaDex.MCSPlatform.Models;
 using PrisaDex.MCSPlatform.Sequence.Interfaces;
 using PrisaDex.MCSPlatform.Sequence.ScriptGenerator;
 using PrisaDex.ResultsDisplay.Charts;
-using MCSPlatformCommon.Models;
 
 namespace PrisaDex.MeasurementNodes
 {
@@ -20,7 +19,7 @@ namespace PrisaDex.MeasurementNodes
     /// driver's MeasureFourWire; a row per point and a chart of voltage against current.
     /// </summary>
     [DataContract(Namespace = "")]
-    public class M91FourWireIvCurveNode : NodeWithResults
+    public class M91FourWireIvCurveNode : M91FourWireNodeBase
     {
         #region Private Fields
 
@@ -32,17 +31,11 @@ namespace PrisaDex.MeasurementNodes
         private const int DefaultNumberOfPoints = 11;
         private const double DefaultComplianceVoltageInVolts = 10;
         private const double DefaultCurrentLimitInAmps = 0.1;
-        private const double DefaultBlankingTimeInMilliseconds = 2.0;
         private const int DefaultMaximumNumberOfSamples = 30;
         private const double DefaultMinimumSnr = 30;
 
         private M91FourWireIvCurveNodeValidator validator;
 
-        private int excitationContactOne;
-        private int excitationContactTwo;
-        private int senseContactOne;
-        private int senseContactTwo;
-        private ExcitationType excitationType;
         private double currentExcitationStartInAmps;
         private double currentExcitationEndInAmps;
         private double voltageExcitationStartInVolts;
@@ -51,10 +44,7 @@ namespace PrisaDex.MeasurementNodes
         private LoopSpacing spacing;
         private double complianceVoltageInVolts;
         private double currentLimitInAmps;
-        private double blankingTimeInMilliseconds;
         private int maximumNumberOfSamples;
-        private bool turnOffSnr;
-        private bool useCustomMinimumSnrValue;
         private double minimumSnr;
         private bool excitationAutoRange;
 
@@ -63,18 +53,9 @@ namespace PrisaDex.MeasurementNodes
         #region Constructors
 
         public M91FourWireIvCurveNode()
+            : base(TitleText)
         {
             validator = new M91FourWireIvCurveNodeValidator();
-            Name = TitleText;
-            IsBranchNode = false;
-            Icon = ImageResourceLoader.LoadCallingAssemblyBitmap("4-wireMeasurement.png");
-
-            // Current goes through the outer contacts and the voltage is sensed on the inner ones.
-            ExcitationContactOne = 1;
-            ExcitationContactTwo = 4;
-            SenseContactOne = 2;
-            SenseContactTwo = 3;
-            ExcitationType = ExcitationType.Current;
             CurrentExcitationStartInAmps = DefaultCurrentExcitationStartInAmps;
             CurrentExcitationEndInAmps = DefaultCurrentExcitationEndInAmps;
             VoltageExcitationStartInVolts = DefaultVoltageExcitationStartInVolts;
@@ -83,9 +64,7 @@ namespace PrisaDex.MeasurementNodes
             Spacing = LoopSpacing.Linear;
             ComplianceVoltageInVolts = DefaultComplianceVoltageInVolts;
             CurrentLimitInAmps = DefaultCurrentLimitInAmps;
-            BlankingTimeInMilliseconds = DefaultBlankingTimeInMilliseconds;
             MaximumNumberOfSamples = DefaultMaximumNumberOfSamples;
-            UseCustomMinimumSnrValue = true;
             MinimumSnr = DefaultMinimumSnr;
             ExcitationAutoRange = true;
         }
@@ -95,39 +74,6 @@ namespace PrisaDex.MeasurementNodes
         #region Public Properties
 
         public override bool IsSingleRowMeasurement => false;
-
-        /// <summary>
-        /// The selected instrument is the first DeviceMetadata entry. Setting it replaces every
-        /// entry, and null leaves the list empty.
-        /// </summary>
-        public DeviceInfo SelectedInstrument
-        {
-            get => DeviceMetadata.FirstOrDefault();
-            set
-            {
-                DeviceMetadata.Clear();
-                if (value != null)
-                {
-                    DeviceMetadata.Add(value);
-                }
-                ValidateModel();
-            }
-        }
-
-        /// <summary>
-        /// The two source choices are views of ExcitationType, so exactly one is true.
-        /// </summary>
-        public bool UseSourceCurrent
-        {
-            get => ExcitationType == ExcitationType.Current;
-            set => ExcitationType = value ? ExcitationType.Current : ExcitationType.Voltage;
-        }
-
-        public bool UseSourceVoltage
-        {
-            get => ExcitationType == ExcitationType.Voltage;
-            set => ExcitationType = value ? ExcitationType.Voltage : ExcitationType.Current;
-        }
 
         /// <summary>
         /// The excitations of the curve, in amps or volts as sourced, from start to end. Linear
@@ -150,73 +96,6 @@ namespace PrisaDex.MeasurementNodes
         #endregion
 
         #region Public Data Members
-
-        [DataMember]
-        public int ExcitationContactOne
-        {
-            get => excitationContactOne;
-            set
-            {
-                if (SetProperty(ref excitationContactOne, value))
-                {
-                    ValidateModel();
-                }
-            }
-        }
-
-        [DataMember]
-        public int ExcitationContactTwo
-        {
-            get => excitationContactTwo;
-            set
-            {
-                if (SetProperty(ref excitationContactTwo, value))
-                {
-                    ValidateModel();
-                }
-            }
-        }
-
-        [DataMember]
-        public int SenseContactOne
-        {
-            get => senseContactOne;
-            set
-            {
-                if (SetProperty(ref senseContactOne, value))
-                {
-                    ValidateModel();
-                }
-            }
-        }
-
-        [DataMember]
-        public int SenseContactTwo
-        {
-            get => senseContactTwo;
-            set
-            {
-                if (SetProperty(ref senseContactTwo, value))
-                {
-                    ValidateModel();
-                }
-            }
-        }
-
-        [DataMember]
-        public ExcitationType ExcitationType
-        {
-            get => excitationType;
-            set
-            {
-                if (SetProperty(ref excitationType, value))
-                {
-                    RaisePropertyChanged(nameof(UseSourceCurrent));
-                    RaisePropertyChanged(nameof(UseSourceVoltage));
-                    ValidateModel();
-                }
-            }
-        }
 
         [DataMember]
         public double CurrentExcitationStartInAmps
@@ -329,55 +208,12 @@ namespace PrisaDex.MeasurementNodes
         }
 
         [DataMember]
-        public double BlankingTimeInMilliseconds
-        {
-            get => blankingTimeInMilliseconds;
-            set
-            {
-                if (SetProperty(ref blankingTimeInMilliseconds, value))
-                {
-                    ValidateModel();
-                }
-            }
-        }
-
-        [DataMember]
         public int MaximumNumberOfSamples
         {
             get => maximumNumberOfSamples;
             set
             {
                 if (SetProperty(ref maximumNumberOfSamples, value))
-                {
-                    ValidateModel();
-                }
-            }
-        }
-
-        /// <summary>
-        /// No minimum SNR: each point takes all MaximumNumberOfSamples samples. It wins over
-        /// UseCustomMinimumSnrValue; with neither set, the instrument's default SNR is used.
-        /// </summary>
-        [DataMember]
-        public bool TurnOffSnr
-        {
-            get => turnOffSnr;
-            set
-            {
-                if (SetProperty(ref turnOffSnr, value))
-                {
-                    ValidateModel();
-                }
-            }
-        }
-
-        [DataMember]
-        public bool UseCustomMinimumSnrValue
-        {
-            get => useCustomMinimumSnrValue;
-            set
-            {
-                if (SetProperty(ref useCustomMinimumSnrValue, value))
                 {
                     ValidateModel();
                 }
@@ -416,30 +252,7 @@ namespace PrisaDex.MeasurementNodes
 
         #endregion
 
-        #region Private Properties
-
-        /// <summary>
-        /// The script falls back to the fixed instrument variable name when no device is selected.
-        /// </summary>
-        private string InstrumentName => SelectedInstrument?.Name ?? "M91FastHall";
-
-        #endregion
-
         #region Public Methods
-
-        /// <summary>
-        /// The results table is a script global, made with its chart once at the start of Main; the
-        /// node code runs the points where the node stands, so enclosing loop variables are in scope.
-        /// </summary>
-        public override void BuildScript(IScriptBuilder scriptBuilder)
-        {
-            var measurementResults = new VariableInfo(GetMeasurementResultsVariableName(), nameof(MeasurementResults));
-            scriptBuilder.GlobalVariables.Add(measurementResults);
-
-            var initSubroutine = BuildInitSubroutine(scriptBuilder, measurementResults);
-            scriptBuilder.StartOfMain.AppendLine($"Call {initSubroutine}");
-            AssembleNodeCode(scriptBuilder, measurementResults);
-        }
 
         public override void BuildMeasurementResultsMetadata(IMeasurementResultsMetadataBuilder metadataBuilder)
         {
@@ -460,13 +273,7 @@ namespace PrisaDex.MeasurementNodes
                 return false;
             }
 
-            return DeviceMetadata.Equals(other.DeviceMetadata) &&
-                   ExcitationContactOne == other.ExcitationContactOne &&
-                   ExcitationContactTwo == other.ExcitationContactTwo &&
-                   SenseContactOne == other.SenseContactOne &&
-                   SenseContactTwo == other.SenseContactTwo &&
-                   ExcitationType == other.ExcitationType &&
-                   MathHelper.AreEqual(CurrentExcitationStartInAmps, other.CurrentExcitationStartInAmps) &&
+            return MathHelper.AreEqual(CurrentExcitationStartInAmps, other.CurrentExcitationStartInAmps) &&
                    MathHelper.AreEqual(CurrentExcitationEndInAmps, other.CurrentExcitationEndInAmps) &&
                    MathHelper.AreEqual(VoltageExcitationStartInVolts, other.VoltageExcitationStartInVolts) &&
                    MathHelper.AreEqual(VoltageExcitationEndInVolts, other.VoltageExcitationEndInVolts) &&
@@ -474,10 +281,7 @@ namespace PrisaDex.MeasurementNodes
                    Spacing == other.Spacing &&
                    MathHelper.AreEqual(ComplianceVoltageInVolts, other.ComplianceVoltageInVolts) &&
                    MathHelper.AreEqual(CurrentLimitInAmps, other.CurrentLimitInAmps) &&
-                   MathHelper.AreEqual(BlankingTimeInMilliseconds, other.BlankingTimeInMilliseconds) &&
                    MaximumNumberOfSamples == other.MaximumNumberOfSamples &&
-                   TurnOffSnr == other.TurnOffSnr &&
-                   UseCustomMinimumSnrValue == other.UseCustomMinimumSnrValue &&
                    MathHelper.AreEqual(MinimumSnr, other.MinimumSnr) &&
                    ExcitationAutoRange == other.ExcitationAutoRange;
         }
@@ -488,11 +292,6 @@ namespace PrisaDex.MeasurementNodes
         {
             var copy = new M91FourWireIvCurveNode
             {
-                ExcitationContactOne = ExcitationContactOne,
-                ExcitationContactTwo = ExcitationContactTwo,
-                SenseContactOne = SenseContactOne,
-                SenseContactTwo = SenseContactTwo,
-                ExcitationType = ExcitationType,
                 CurrentExcitationStartInAmps = CurrentExcitationStartInAmps,
                 CurrentExcitationEndInAmps = CurrentExcitationEndInAmps,
                 VoltageExcitationStartInVolts = VoltageExcitationStartInVolts,
@@ -501,16 +300,11 @@ namespace PrisaDex.MeasurementNodes
                 Spacing = Spacing,
                 ComplianceVoltageInVolts = ComplianceVoltageInVolts,
                 CurrentLimitInAmps = CurrentLimitInAmps,
-                BlankingTimeInMilliseconds = BlankingTimeInMilliseconds,
                 MaximumNumberOfSamples = MaximumNumberOfSamples,
-                TurnOffSnr = TurnOffSnr,
-                UseCustomMinimumSnrValue = UseCustomMinimumSnrValue,
                 MinimumSnr = MinimumSnr,
                 ExcitationAutoRange = ExcitationAutoRange,
             };
 
-            // Every device entry is copied, not only the selected instrument.
-            copy.DeviceMetadata.AddRange(DeviceMetadata);
             CopyHelper(copy);
             copy.ValidateModel();
             return copy;
@@ -524,7 +318,7 @@ namespace PrisaDex.MeasurementNodes
 
         protected override ValidationResult Validate() => validator?.Validate(this) ?? new ValidationResult();
 
-        private string GetMeasurementResultsVariableName()
+        protected override string GetMeasurementResultsVariableName()
         {
             return $"fourWireIvCurveResults_{ScriptFriendlyAddress}";
         }
@@ -547,19 +341,11 @@ namespace PrisaDex.MeasurementNodes
             };
         }
 
-        private string BuildInitSubroutine(IScriptBuilder scriptBuilder, VariableInfo measurementResults)
+        /// <summary>
+        /// The results table is made with its chart of voltage against current.
+        /// </summary>
+        protected override string BuildInitSubroutine(IScriptBuilder scriptBuilder, VariableInfo measurementResults)
         {
-            var initSubroutineName = $"InitFourWireIvCurve_{ScriptFriendlyAddress}";
-            scriptBuilder.Subroutines.AppendLine();
-            scriptBuilder.Subroutines.AppendLine($"Sub {initSubroutineName}");
-            scriptBuilder.Indent();
-
-            // This appends this node's metadata to the builder, so Last() is this node's table.
-            BuildMeasurementResultsMetadata(scriptBuilder);
-            var metadata = scriptBuilder.MeasurementResultsMetadata.Last();
-            DeclareMeasurementResult(scriptBuilder, measurementResults.Name, metadata.Name, metadata.Columns);
-            scriptBuilder.Subroutines.Append($"Script.ShowTable({measurementResults.Name})".Indent(scriptBuilder.CurrentIndent));
-
             // The names carry the address suffix so two nodes of this type do not declare the same
             // Dim names.
             var resultsTab = new VariableInfo("ivCurveTab_" + ScriptFriendlyAddress, nameof(ResultsTab));
@@ -580,21 +366,14 @@ namespace PrisaDex.MeasurementNodes
                 $"{chart.Name}.{nameof(Chart.AddSeries)}({measurementResults.Name}, {xAxis.Name}, \"Current\", {yAxis.Name}, \"Voltage\", {chartPen.Name})",
             };
 
-            foreach (var line in lines)
-            {
-                scriptBuilder.Subroutines.Append(line.Indent(scriptBuilder.CurrentIndent));
-            }
-
-            scriptBuilder.UnIndent();
-            scriptBuilder.Subroutines.AppendLine("End Sub");
-            return initSubroutineName;
+            return BuildInitSubroutine(scriptBuilder, measurementResults, $"InitFourWireIvCurve_{ScriptFriendlyAddress}", lines);
         }
 
         /// <summary>
         /// The points are written into the script as an array; each is measured and kept as an
         /// IvCurvePoint, which gives the row.
         /// </summary>
-        private void AssembleNodeCode(IScriptBuilder scriptBuilder, VariableInfo measurementResults)
+        protected override void AssembleNodeCode(IScriptBuilder scriptBuilder, VariableInfo measurementResults)
         {
             var runFunctionName = GenerateRunPointFunction(scriptBuilder);
             var excitation = new VariableInfo($"ivExcitation_{ScriptFriendlyAddress}", nameof(Double));
@@ -602,18 +381,7 @@ namespace PrisaDex.MeasurementNodes
             var point = new VariableInfo($"ivPoint_{ScriptFriendlyAddress}", nameof(IvCurvePoint));
             var points = string.Join(", ", ExcitationPoints.Select(p => p.ToString("R", System.Globalization.CultureInfo.InvariantCulture)));
 
-            // Enclosing loops come first, outermost first, as GetMeasurementResultsMetadata puts
-            // their columns.
-            var values = new List<string>();
-            foreach (var loop in scriptBuilder.Loops.Reverse())
-            {
-                values.Add(loop.NominalValueVar.Name);
-                if (loop.MeasuredValueVar != null)
-                {
-                    values.Add(loop.MeasuredValueVar.InlineCode);
-                }
-            }
-
+            var values = GetLoopValues(scriptBuilder);
             values.AddRange(new[]
             {
                 nameof(IvCurvePoint.Source),
@@ -642,58 +410,24 @@ namespace PrisaDex.MeasurementNodes
         /// </summary>
         private string GenerateRunPointFunction(IScriptBuilder scriptBuilder)
         {
-            var functionName = $"RunFourWireIvPoint_{ScriptFriendlyAddress}";
             var excitation = new VariableInfo("excitation", nameof(Double));
-            var setup = new VariableInfo("setup", nameof(FourWireMeasurementSetup));
-
-            scriptBuilder.Subroutines.AppendLine();
-            scriptBuilder.Subroutines.AppendLine($"Function {functionName}({excitation.Name} As {excitation.Type}) As {nameof(FourWireMeasurementResult)}");
-            scriptBuilder.Indent();
-            scriptBuilder.Subroutines.Append($"Dim {setup.Name} As {setup.Type} = {setup.Type}.{nameof(FourWireMeasurementSetup.Create)}()".Indent(scriptBuilder.CurrentIndent));
-            scriptBuilder.Subroutines.Append($"With {setup.Name}".Indent(scriptBuilder.CurrentIndent));
-            scriptBuilder.Indent();
 
             // In current mode the compliance is a voltage; in voltage mode it is a current in amps.
-            var lines = new List<string>
+            var excitationLines = new[]
             {
-                $".{nameof(FourWireMeasurementSetup.ContactPairExcitation)} = {nameof(ContactPair)}.{nameof(ContactPair.Create)}({ExcitationContactOne}, {ExcitationContactTwo})",
-                $".{nameof(FourWireMeasurementSetup.ContactPairSense)} = {nameof(ContactPair)}.{nameof(ContactPair.Create)}({SenseContactOne}, {SenseContactTwo})",
-                $".{nameof(FourWireMeasurementSetup.ExcitationType)} = {nameof(ExcitationType)}.{ExcitationType}",
                 $".{nameof(FourWireMeasurementSetup.ExcitationValue)} = {excitation.Name}",
                 FormattableString.Invariant($".{nameof(FourWireMeasurementSetup.ComplianceLimit)} = {(UseSourceCurrent ? ComplianceVoltageInVolts : CurrentLimitInAmps)}"),
-                FormattableString.Invariant($".{nameof(FourWireMeasurementSetup.BlankingTimeInSeconds)} = {nameof(SpecialDouble)}.{nameof(SpecialDouble.Create)}({BlankingTimeInMilliseconds / 1000})"),
-                $".{nameof(FourWireMeasurementSetup.MaximumNumberOfSamples)} = {nameof(SpecialInteger)}.{nameof(SpecialInteger.Create)}({MaximumNumberOfSamples})",
             };
 
-            // No SNR means an SNR that is never reached; otherwise the custom value or the
-            // setup's default.
-            if (TurnOffSnr)
-            {
-                lines.Add($".{nameof(FourWireMeasurementSetup.MinimumResistanceSnr)} = {nameof(SpecialDouble)}.{nameof(SpecialDouble.Infinity)}");
-            }
-            else if (UseCustomMinimumSnrValue)
-            {
-                lines.Add(FormattableString.Invariant($".{nameof(FourWireMeasurementSetup.MinimumResistanceSnr)} = {nameof(SpecialDouble)}.{nameof(SpecialDouble.Create)}({MinimumSnr})"));
-            }
-
+            var rangeLines = new List<string>();
             if (!ExcitationAutoRange)
             {
                 var range = ExcitationPoints.Max(Math.Abs);
-                lines.Add($".{nameof(FourWireMeasurementSetup.ExcitationAutoRange)} = False");
-                lines.Add(FormattableString.Invariant($".{nameof(FourWireMeasurementSetup.ExcitationRange)} = {nameof(SpecialDouble)}.{nameof(SpecialDouble.Create)}({range})"));
+                rangeLines.Add($".{nameof(FourWireMeasurementSetup.ExcitationAutoRange)} = False");
+                rangeLines.Add(FormattableString.Invariant($".{nameof(FourWireMeasurementSetup.ExcitationRange)} = {nameof(SpecialDouble)}.{nameof(SpecialDouble.Create)}({range})"));
             }
 
-            foreach (var line in lines)
-            {
-                scriptBuilder.Subroutines.Append(line.Indent(scriptBuilder.CurrentIndent));
-            }
-
-            scriptBuilder.UnIndent();
-            scriptBuilder.Subroutines.Append("End With".Indent(scriptBuilder.CurrentIndent));
-            scriptBuilder.Subroutines.Append($"Return {InstrumentName}.{nameof(M91FastHallDriver.MeasureFourWire)}({setup.Name})".Indent(scriptBuilder.CurrentIndent));
-            scriptBuilder.UnIndent();
-            scriptBuilder.Subroutines.AppendLine("End Function");
-            return functionName;
+            return GenerateMeasureFunction(scriptBuilder, $"RunFourWireIvPoint_{ScriptFriendlyAddress}", $"{excitation.Name} As {excitation.Type}", excitationLines, MaximumNumberOfSamples, MinimumSnr, rangeLines);
         }
 
         /// <summary>

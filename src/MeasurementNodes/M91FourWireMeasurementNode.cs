@@ -9,7 +9,6 @@ using PrisaDex.MLInfrastructure.Types;
 using PrisaDex.MCSPlatform.Models;
 using PrisaDex.MCSPlatform.Sequence.Interfaces;
 using PrisaDex.MCSPlatform.Sequence.ScriptGenerator;
-using MCSPlatformCommon.Models;
 
 namespace PrisaDex.MeasurementNodes
 {
@@ -18,7 +17,7 @@ namespace PrisaDex.MeasurementNodes
     /// row to the results table.
     /// </summary>
     [DataContract(Namespace = "")]
-    public class M91FourWireMeasurementNode : NodeWithResults
+    public class M91FourWireMeasurementNode : M91FourWireNodeBase
     {
         #region Private Fields
 
@@ -27,7 +26,6 @@ namespace PrisaDex.MeasurementNodes
         private const double DefaultVoltageInVolts = 5.0;
         private const double DefaultComplianceVoltage = 10.0;
         private const double DefaultComplianceCurrentInMilliamps = 100.0;
-        private const double DefaultBlankingTimeInMilliseconds = 2.0;
         private const int DefaultMaxSamples = 30;
         private const double DefaultSnrValue = 30;
         private const double DefaultVoltageRange = 1;
@@ -35,19 +33,11 @@ namespace PrisaDex.MeasurementNodes
 
         private M91FourWireMeasurementNodeValidator validator;
 
-        private int excitationContactOne;
-        private int excitationContactTwo;
-        private int senseContactOne;
-        private int senseContactTwo;
-        private ExcitationType excitationType;
         private double currentInMilliamps;
         private double voltageInVolts;
         private double complianceVoltage;
         private double complianceCurrentInMilliamps;
-        private double blankingTimeInMilliseconds;
         private int maxSamples;
-        private bool turnOffSnr;
-        private bool useCustomMinimumSnrValue;
         private double snrValue;
         private bool applyAutoRange;
         private double currentRangeInAmps;
@@ -58,25 +48,14 @@ namespace PrisaDex.MeasurementNodes
         #region Constructors
 
         public M91FourWireMeasurementNode()
+            : base(TitleText)
         {
             validator = new M91FourWireMeasurementNodeValidator();
-            Name = TitleText;
-            IsBranchNode = false;
-            Icon = ImageResourceLoader.LoadCallingAssemblyBitmap("4-wireMeasurement.png");
-
-            // Current goes through the outer contacts and the voltage is sensed on the inner ones.
-            ExcitationContactOne = 1;
-            ExcitationContactTwo = 4;
-            SenseContactOne = 2;
-            SenseContactTwo = 3;
-            ExcitationType = ExcitationType.Current;
             CurrentInMilliamps = DefaultCurrentInMilliamps;
             VoltageInVolts = DefaultVoltageInVolts;
             ComplianceVoltage = DefaultComplianceVoltage;
             ComplianceCurrentInMilliamps = DefaultComplianceCurrentInMilliamps;
-            BlankingTimeInMilliseconds = DefaultBlankingTimeInMilliseconds;
             MaxSamples = DefaultMaxSamples;
-            UseCustomMinimumSnrValue = true;
             SnrValue = DefaultSnrValue;
             ApplyAutoRange = true;
             CurrentRangeInAmps = DefaultCurrentRange;
@@ -92,109 +71,9 @@ namespace PrisaDex.MeasurementNodes
         /// </summary>
         public override bool IsSingleRowMeasurement => true;
 
-        /// <summary>
-        /// The selected instrument is the first DeviceMetadata entry. Setting it replaces every
-        /// entry, and null leaves the list empty.
-        /// </summary>
-        public DeviceInfo SelectedInstrument
-        {
-            get => DeviceMetadata.FirstOrDefault();
-            set
-            {
-                DeviceMetadata.Clear();
-                if (value != null)
-                {
-                    DeviceMetadata.Add(value);
-                }
-                ValidateModel();
-            }
-        }
-
-        /// <summary>
-        /// The two source choices are views of ExcitationType, so exactly one is true.
-        /// </summary>
-        public bool UseSourceCurrent
-        {
-            get => ExcitationType == ExcitationType.Current;
-            set => ExcitationType = value ? ExcitationType.Current : ExcitationType.Voltage;
-        }
-
-        public bool UseSourceVoltage
-        {
-            get => ExcitationType == ExcitationType.Voltage;
-            set => ExcitationType = value ? ExcitationType.Voltage : ExcitationType.Current;
-        }
-
         #endregion
 
         #region Public Data Members
-
-        [DataMember]
-        public int ExcitationContactOne
-        {
-            get => excitationContactOne;
-            set
-            {
-                if (SetProperty(ref excitationContactOne, value))
-                {
-                    ValidateModel();
-                }
-            }
-        }
-
-        [DataMember]
-        public int ExcitationContactTwo
-        {
-            get => excitationContactTwo;
-            set
-            {
-                if (SetProperty(ref excitationContactTwo, value))
-                {
-                    ValidateModel();
-                }
-            }
-        }
-
-        [DataMember]
-        public int SenseContactOne
-        {
-            get => senseContactOne;
-            set
-            {
-                if (SetProperty(ref senseContactOne, value))
-                {
-                    ValidateModel();
-                }
-            }
-        }
-
-        [DataMember]
-        public int SenseContactTwo
-        {
-            get => senseContactTwo;
-            set
-            {
-                if (SetProperty(ref senseContactTwo, value))
-                {
-                    ValidateModel();
-                }
-            }
-        }
-
-        [DataMember]
-        public ExcitationType ExcitationType
-        {
-            get => excitationType;
-            set
-            {
-                if (SetProperty(ref excitationType, value))
-                {
-                    RaisePropertyChanged(nameof(UseSourceCurrent));
-                    RaisePropertyChanged(nameof(UseSourceVoltage));
-                    ValidateModel();
-                }
-            }
-        }
 
         [DataMember]
         public double CurrentInMilliamps
@@ -255,55 +134,12 @@ namespace PrisaDex.MeasurementNodes
         }
 
         [DataMember]
-        public double BlankingTimeInMilliseconds
-        {
-            get => blankingTimeInMilliseconds;
-            set
-            {
-                if (SetProperty(ref blankingTimeInMilliseconds, value))
-                {
-                    ValidateModel();
-                }
-            }
-        }
-
-        [DataMember]
         public int MaxSamples
         {
             get => maxSamples;
             set
             {
                 if (SetProperty(ref maxSamples, value))
-                {
-                    ValidateModel();
-                }
-            }
-        }
-
-        /// <summary>
-        /// No minimum SNR: the measurement takes all MaxSamples samples. It wins over
-        /// UseCustomMinimumSnrValue; with neither set, the instrument's default SNR is used.
-        /// </summary>
-        [DataMember]
-        public bool TurnOffSnr
-        {
-            get => turnOffSnr;
-            set
-            {
-                if (SetProperty(ref turnOffSnr, value))
-                {
-                    ValidateModel();
-                }
-            }
-        }
-
-        [DataMember]
-        public bool UseCustomMinimumSnrValue
-        {
-            get => useCustomMinimumSnrValue;
-            set
-            {
-                if (SetProperty(ref useCustomMinimumSnrValue, value))
                 {
                     ValidateModel();
                 }
@@ -367,30 +203,7 @@ namespace PrisaDex.MeasurementNodes
 
         #endregion
 
-        #region Private Properties
-
-        /// <summary>
-        /// The script falls back to the fixed instrument variable name when no device is selected.
-        /// </summary>
-        private string InstrumentName => SelectedInstrument?.Name ?? "M91FastHall";
-
-        #endregion
-
         #region Public Methods
-
-        /// <summary>
-        /// The results table is a script global, made once at the start of Main; the node code
-        /// measures and adds the row where the node stands, so enclosing loop variables are in scope.
-        /// </summary>
-        public override void BuildScript(IScriptBuilder scriptBuilder)
-        {
-            var measurementResults = new VariableInfo(GetMeasurementResultsVariableName(), nameof(MeasurementResults));
-            scriptBuilder.GlobalVariables.Add(measurementResults);
-
-            var initSubroutine = BuildInitSubroutine(scriptBuilder, measurementResults);
-            scriptBuilder.StartOfMain.AppendLine($"Call {initSubroutine}");
-            AssembleNodeCode(scriptBuilder, measurementResults);
-        }
 
         public override void BuildMeasurementResultsMetadata(IMeasurementResultsMetadataBuilder metadataBuilder)
         {
@@ -411,20 +224,11 @@ namespace PrisaDex.MeasurementNodes
                 return false;
             }
 
-            return DeviceMetadata.Equals(other.DeviceMetadata) &&
-                   ExcitationContactOne == other.ExcitationContactOne &&
-                   ExcitationContactTwo == other.ExcitationContactTwo &&
-                   SenseContactOne == other.SenseContactOne &&
-                   SenseContactTwo == other.SenseContactTwo &&
-                   ExcitationType == other.ExcitationType &&
-                   MathHelper.AreEqual(CurrentInMilliamps, other.CurrentInMilliamps) &&
+            return MathHelper.AreEqual(CurrentInMilliamps, other.CurrentInMilliamps) &&
                    MathHelper.AreEqual(VoltageInVolts, other.VoltageInVolts) &&
                    MathHelper.AreEqual(ComplianceVoltage, other.ComplianceVoltage) &&
                    MathHelper.AreEqual(ComplianceCurrentInMilliamps, other.ComplianceCurrentInMilliamps) &&
-                   MathHelper.AreEqual(BlankingTimeInMilliseconds, other.BlankingTimeInMilliseconds) &&
                    MaxSamples == other.MaxSamples &&
-                   TurnOffSnr == other.TurnOffSnr &&
-                   UseCustomMinimumSnrValue == other.UseCustomMinimumSnrValue &&
                    MathHelper.AreEqual(SnrValue, other.SnrValue) &&
                    ApplyAutoRange == other.ApplyAutoRange &&
                    MathHelper.AreEqual(CurrentRangeInAmps, other.CurrentRangeInAmps) &&
@@ -437,27 +241,17 @@ namespace PrisaDex.MeasurementNodes
         {
             var copy = new M91FourWireMeasurementNode
             {
-                ExcitationContactOne = ExcitationContactOne,
-                ExcitationContactTwo = ExcitationContactTwo,
-                SenseContactOne = SenseContactOne,
-                SenseContactTwo = SenseContactTwo,
-                ExcitationType = ExcitationType,
                 CurrentInMilliamps = CurrentInMilliamps,
                 VoltageInVolts = VoltageInVolts,
                 ComplianceVoltage = ComplianceVoltage,
                 ComplianceCurrentInMilliamps = ComplianceCurrentInMilliamps,
-                BlankingTimeInMilliseconds = BlankingTimeInMilliseconds,
                 MaxSamples = MaxSamples,
-                TurnOffSnr = TurnOffSnr,
-                UseCustomMinimumSnrValue = UseCustomMinimumSnrValue,
                 SnrValue = SnrValue,
                 ApplyAutoRange = ApplyAutoRange,
                 CurrentRangeInAmps = CurrentRangeInAmps,
                 VoltageRangeInVolts = VoltageRangeInVolts,
             };
 
-            // Every device entry is copied, not only the selected instrument.
-            copy.DeviceMetadata.AddRange(DeviceMetadata);
             CopyHelper(copy);
             copy.ValidateModel();
             return copy;
@@ -471,7 +265,7 @@ namespace PrisaDex.MeasurementNodes
 
         protected override ValidationResult Validate() => validator?.Validate(this) ?? new ValidationResult();
 
-        private string GetMeasurementResultsVariableName()
+        protected override string GetMeasurementResultsVariableName()
         {
             return $"fourWireMeasurementResults_{ScriptFriendlyAddress}";
         }
@@ -494,25 +288,12 @@ namespace PrisaDex.MeasurementNodes
             };
         }
 
-        private string BuildInitSubroutine(IScriptBuilder scriptBuilder, VariableInfo measurementResults)
+        protected override string BuildInitSubroutine(IScriptBuilder scriptBuilder, VariableInfo measurementResults)
         {
-            var initSubroutineName = $"InitFourWireMeasurement_{ScriptFriendlyAddress}";
-            scriptBuilder.Subroutines.AppendLine();
-            scriptBuilder.Subroutines.AppendLine($"Sub {initSubroutineName}");
-            scriptBuilder.Indent();
-
-            // This appends this node's metadata to the builder, so Last() is this node's table.
-            BuildMeasurementResultsMetadata(scriptBuilder);
-            var metadata = scriptBuilder.MeasurementResultsMetadata.Last();
-            DeclareMeasurementResult(scriptBuilder, measurementResults.Name, metadata.Name, metadata.Columns);
-            scriptBuilder.Subroutines.Append($"Script.ShowTable({measurementResults.Name})".Indent(scriptBuilder.CurrentIndent));
-
-            scriptBuilder.UnIndent();
-            scriptBuilder.Subroutines.AppendLine("End Sub");
-            return initSubroutineName;
+            return BuildInitSubroutine(scriptBuilder, measurementResults, $"InitFourWireMeasurement_{ScriptFriendlyAddress}", Array.Empty<string>());
         }
 
-        private void AssembleNodeCode(IScriptBuilder scriptBuilder, VariableInfo measurementResults)
+        protected override void AssembleNodeCode(IScriptBuilder scriptBuilder, VariableInfo measurementResults)
         {
             var runFunctionName = GenerateRunFourWireFunction(scriptBuilder);
             var result = new VariableInfo($"fourWireResult_{ScriptFriendlyAddress}", nameof(FourWireMeasurementResult));
@@ -520,18 +301,7 @@ namespace PrisaDex.MeasurementNodes
             scriptBuilder.NodeCode.Append($"Script.{nameof(IScript.SetRunningStep)}(\"{CurrentAddress}\")".Indent(scriptBuilder.CurrentIndent));
             scriptBuilder.NodeCode.Append($"Dim {result.Name} As {result.Type} = {runFunctionName}()".Indent(scriptBuilder.CurrentIndent));
 
-            // Enclosing loops come first, outermost first, as GetMeasurementResultsMetadata puts
-            // their columns.
-            var values = new List<string>();
-            foreach (var loop in scriptBuilder.Loops.Reverse())
-            {
-                values.Add(loop.NominalValueVar.Name);
-                if (loop.MeasuredValueVar != null)
-                {
-                    values.Add(loop.MeasuredValueVar.InlineCode);
-                }
-            }
-
+            var values = GetLoopValues(scriptBuilder);
             values.AddRange(new[]
             {
                 nameof(FourWireMeasurementResult.ResistanceAverageInOhms),
@@ -553,71 +323,32 @@ namespace PrisaDex.MeasurementNodes
         /// </summary>
         private string GenerateRunFourWireFunction(IScriptBuilder scriptBuilder)
         {
-            var functionName = $"RunFourWire_{ScriptFriendlyAddress}";
-            var setup = new VariableInfo("setup", nameof(FourWireMeasurementSetup));
-
-            scriptBuilder.Subroutines.AppendLine();
-            scriptBuilder.Subroutines.AppendLine($"Function {functionName}() As {nameof(FourWireMeasurementResult)}");
-            scriptBuilder.Indent();
-            scriptBuilder.Subroutines.Append($"Dim {setup.Name} As {setup.Type} = {setup.Type}.{nameof(FourWireMeasurementSetup.Create)}()".Indent(scriptBuilder.CurrentIndent));
-            scriptBuilder.Subroutines.Append($"With {setup.Name}".Indent(scriptBuilder.CurrentIndent));
-            scriptBuilder.Indent();
-
-            var lines = new List<string>
-            {
-                $".{nameof(FourWireMeasurementSetup.ContactPairExcitation)} = {nameof(ContactPair)}.{nameof(ContactPair.Create)}({ExcitationContactOne}, {ExcitationContactTwo})",
-                $".{nameof(FourWireMeasurementSetup.ContactPairSense)} = {nameof(ContactPair)}.{nameof(ContactPair.Create)}({SenseContactOne}, {SenseContactTwo})",
-                $".{nameof(FourWireMeasurementSetup.ExcitationType)} = {nameof(ExcitationType)}.{ExcitationType}",
-            };
-
             // In current mode the compliance is a voltage and the excitation is written in amps,
             // so 10 mA is written as 0.01; in voltage mode the compliance is a current in amps.
+            var excitationLines = new List<string>();
             if (UseSourceCurrent)
             {
-                lines.Add(FormattableString.Invariant($".{nameof(FourWireMeasurementSetup.ExcitationValue)} = {CurrentInMilliamps / 1000}"));
-                lines.Add(FormattableString.Invariant($".{nameof(FourWireMeasurementSetup.ComplianceLimit)} = {ComplianceVoltage}"));
+                excitationLines.Add(FormattableString.Invariant($".{nameof(FourWireMeasurementSetup.ExcitationValue)} = {CurrentInMilliamps / 1000}"));
+                excitationLines.Add(FormattableString.Invariant($".{nameof(FourWireMeasurementSetup.ComplianceLimit)} = {ComplianceVoltage}"));
             }
             else
             {
-                lines.Add(FormattableString.Invariant($".{nameof(FourWireMeasurementSetup.ExcitationValue)} = {VoltageInVolts}"));
-                lines.Add(FormattableString.Invariant($".{nameof(FourWireMeasurementSetup.ComplianceLimit)} = {ComplianceCurrentInMilliamps / 1000}"));
-            }
-
-            lines.Add(FormattableString.Invariant($".{nameof(FourWireMeasurementSetup.BlankingTimeInSeconds)} = {nameof(SpecialDouble)}.{nameof(SpecialDouble.Create)}({BlankingTimeInMilliseconds / 1000})"));
-            lines.Add($".{nameof(FourWireMeasurementSetup.MaximumNumberOfSamples)} = {nameof(SpecialInteger)}.{nameof(SpecialInteger.Create)}({MaxSamples})");
-
-            // No SNR means an SNR that is never reached; otherwise the custom value or the
-            // setup's default.
-            if (TurnOffSnr)
-            {
-                lines.Add($".{nameof(FourWireMeasurementSetup.MinimumResistanceSnr)} = {nameof(SpecialDouble)}.{nameof(SpecialDouble.Infinity)}");
-            }
-            else if (UseCustomMinimumSnrValue)
-            {
-                lines.Add(FormattableString.Invariant($".{nameof(FourWireMeasurementSetup.MinimumResistanceSnr)} = {nameof(SpecialDouble)}.{nameof(SpecialDouble.Create)}({SnrValue})"));
+                excitationLines.Add(FormattableString.Invariant($".{nameof(FourWireMeasurementSetup.ExcitationValue)} = {VoltageInVolts}"));
+                excitationLines.Add(FormattableString.Invariant($".{nameof(FourWireMeasurementSetup.ComplianceLimit)} = {ComplianceCurrentInMilliamps / 1000}"));
             }
 
             // The ranges are assigned as in the Voltage vs. Settle step: in voltage mode the two
             // swap places.
+            var rangeLines = new List<string>();
             if (!ApplyAutoRange)
             {
                 var currentRange = FormattableString.Invariant($"{nameof(SpecialDouble)}.{nameof(SpecialDouble.Create)}({CurrentRangeInAmps})");
                 var voltageRange = FormattableString.Invariant($"{nameof(SpecialDouble)}.{nameof(SpecialDouble.Create)}({VoltageRangeInVolts})");
-                lines.Add($".{nameof(FourWireMeasurementSetup.MeasurementRange)} = {(UseSourceCurrent ? voltageRange : currentRange)}");
-                lines.Add($".{nameof(FourWireMeasurementSetup.ExcitationMeasurementRange)} = {(UseSourceCurrent ? currentRange : voltageRange)}");
+                rangeLines.Add($".{nameof(FourWireMeasurementSetup.MeasurementRange)} = {(UseSourceCurrent ? voltageRange : currentRange)}");
+                rangeLines.Add($".{nameof(FourWireMeasurementSetup.ExcitationMeasurementRange)} = {(UseSourceCurrent ? currentRange : voltageRange)}");
             }
 
-            foreach (var line in lines)
-            {
-                scriptBuilder.Subroutines.Append(line.Indent(scriptBuilder.CurrentIndent));
-            }
-
-            scriptBuilder.UnIndent();
-            scriptBuilder.Subroutines.Append("End With".Indent(scriptBuilder.CurrentIndent));
-            scriptBuilder.Subroutines.Append($"Return {InstrumentName}.{nameof(M91FastHallDriver.MeasureFourWire)}({setup.Name})".Indent(scriptBuilder.CurrentIndent));
-            scriptBuilder.UnIndent();
-            scriptBuilder.Subroutines.AppendLine("End Function");
-            return functionName;
+            return GenerateMeasureFunction(scriptBuilder, $"RunFourWire_{ScriptFriendlyAddress}", string.Empty, excitationLines, MaxSamples, SnrValue, rangeLines);
         }
 
         /// <summary>

@@ -22,6 +22,26 @@ namespace PrisaDex.MeasurementNodes
     [DataContract(Namespace = "")]
     public partial class M91VariableFieldFastHallMeasurementNode : M91HallMeasurementBase, IVariableFieldHallMeasurementNode
     {
+        private Field fieldLoopStartField;
+        private Field fieldLoopEndField;
+        private FieldLoopType fieldLoopType;
+        private FieldLoopSpacing fieldLoopSpacing;
+        private int fieldLoopNumberOfPoints;
+        private int fieldLoopPointsPerDecade;
+        private Field rampRateInFieldPerMinute;
+        private double? fieldLoopAdditionalWaitTimeInSeconds;
+        private FieldLoopRampBehavior fieldLoopRampBehavior;
+        private FieldLoopIntervalType fieldLoopIntervalType;
+        private double? fieldLoopTimeInterval;
+        private Field fieldLoopFieldInterval;
+        private bool fieldLoopRoundTrip;
+        private FieldLoopDataCollectionBehavior fieldLoopDataCollectionBehavior;
+        private int fieldLoopDataCollectionNumberOfPoints;
+        private FieldLoopMeasurementBehavior fieldLoopResistivityMeasurementBehavior;
+        private FieldLoopMeasurementBehavior fieldLoopContactCheckMeasurementBehavior;
+        private bool plotFieldVsMobility;
+        private bool saveQmsaInputData;
+
         public const string TitleText = "Variable Field FastHall Measurement";
         public const double DefaultFieldLoopStartFieldInTesla = 0;
         public const double DefaultFieldLoopEndFieldInTesla = 1;
@@ -52,43 +72,233 @@ namespace PrisaDex.MeasurementNodes
 
         protected override HallSampleMode DefaultSelectedHallSampleMode => HallSampleMode.FastHall;
 
-        [DataMember] public Field FieldLoopStartField { get; set; }
+        [DataMember] public Field FieldLoopStartField
+        {
+            get => fieldLoopStartField;
+            set
+            {
+                if (SetProperty(ref fieldLoopStartField, value))
+                {
+                    ValidateModel();
+                }
+            }
+        }
 
-        [DataMember] public Field FieldLoopEndField { get; set; }
+        [DataMember] public Field FieldLoopEndField
+        {
+            get => fieldLoopEndField;
+            set
+            {
+                if (SetProperty(ref fieldLoopEndField, value))
+                {
+                    ValidateModel();
+                }
+            }
+        }
 
-        [DataMember] public FieldLoopType FieldLoopType { get; set; }
+        [DataMember] public FieldLoopType FieldLoopType
+        {
+            get => fieldLoopType;
+            set
+            {
+                if (SetProperty(ref fieldLoopType, value))
+                {
+                    ValidateModel();
+                }
+            }
+        }
 
-        [DataMember] public FieldLoopSpacing FieldLoopSpacing { get; set; }
+        [DataMember] public FieldLoopSpacing FieldLoopSpacing
+        {
+            get => fieldLoopSpacing;
+            set
+            {
+                if (SetProperty(ref fieldLoopSpacing, value))
+                {
+                    ValidateModel();
+                }
+            }
+        }
 
-        [DataMember] public int FieldLoopNumberOfPoints { get; set; }
+        [DataMember] public int FieldLoopNumberOfPoints
+        {
+            get => fieldLoopNumberOfPoints;
+            set
+            {
+                if (SetProperty(ref fieldLoopNumberOfPoints, value))
+                {
+                    ValidateModel();
+                }
+            }
+        }
 
-        [DataMember] public int FieldLoopPointsPerDecade { get; set; }
+        [DataMember] public int FieldLoopPointsPerDecade
+        {
+            get => fieldLoopPointsPerDecade;
+            set
+            {
+                if (SetProperty(ref fieldLoopPointsPerDecade, value))
+                {
+                    ValidateModel();
+                }
+            }
+        }
 
-        [DataMember] public Field RampRateInFieldPerMinute { get; set; }
+        [DataMember] public Field RampRateInFieldPerMinute
+        {
+            get => rampRateInFieldPerMinute;
+            set
+            {
+                if (SetProperty(ref rampRateInFieldPerMinute, value))
+                {
+                    ValidateModel();
+                }
+            }
+        }
 
-        [DataMember] public double? FieldLoopAdditionalWaitTimeInSeconds { get; set; }
+        [DataMember] public double? FieldLoopAdditionalWaitTimeInSeconds
+        {
+            get => fieldLoopAdditionalWaitTimeInSeconds;
+            set
+            {
+                if (SetProperty(ref fieldLoopAdditionalWaitTimeInSeconds, value))
+                {
+                    ValidateModel();
+                }
+            }
+        }
 
-        [DataMember] public FieldLoopRampBehavior FieldLoopRampBehavior { get; set; }
+        [DataMember] public FieldLoopRampBehavior FieldLoopRampBehavior
+        {
+            get => fieldLoopRampBehavior;
+            set
+            {
+                if (SetProperty(ref fieldLoopRampBehavior, value))
+                {
+                    ValidateModel();
+                }
+            }
+        }
 
-        [DataMember] public FieldLoopIntervalType FieldLoopIntervalType { get; set; }
+        [DataMember] public FieldLoopIntervalType FieldLoopIntervalType
+        {
+            get => fieldLoopIntervalType;
+            set
+            {
+                if (SetProperty(ref fieldLoopIntervalType, value))
+                {
+                    ValidateModel();
+                }
+            }
+        }
 
-        [DataMember] public double? FieldLoopTimeInterval { get; set; }
+        [DataMember] public double? FieldLoopTimeInterval
+        {
+            get => fieldLoopTimeInterval;
+            set
+            {
+                if (SetProperty(ref fieldLoopTimeInterval, value))
+                {
+                    ValidateModel();
+                }
+            }
+        }
 
-        [DataMember] public Field FieldLoopFieldInterval { get; set; }
+        [DataMember] public Field FieldLoopFieldInterval
+        {
+            get => fieldLoopFieldInterval;
+            set
+            {
+                if (SetProperty(ref fieldLoopFieldInterval, value))
+                {
+                    ValidateModel();
+                }
+            }
+        }
 
-        [DataMember] public bool FieldLoopRoundTrip { get; set; }
+        [DataMember] public bool FieldLoopRoundTrip
+        {
+            get => fieldLoopRoundTrip;
+            set
+            {
+                if (SetProperty(ref fieldLoopRoundTrip, value))
+                {
+                    ValidateModel();
+                }
+            }
+        }
 
-        [DataMember] public FieldLoopDataCollectionBehavior FieldLoopDataCollectionBehavior { get; set; }
+        [DataMember] public FieldLoopDataCollectionBehavior FieldLoopDataCollectionBehavior
+        {
+            get => fieldLoopDataCollectionBehavior;
+            set
+            {
+                if (SetProperty(ref fieldLoopDataCollectionBehavior, value))
+                {
+                    ValidateModel();
+                }
+            }
+        }
 
-        [DataMember] public int FieldLoopDataCollectionNumberOfPoints { get; set; }
+        [DataMember] public int FieldLoopDataCollectionNumberOfPoints
+        {
+            get => fieldLoopDataCollectionNumberOfPoints;
+            set
+            {
+                if (SetProperty(ref fieldLoopDataCollectionNumberOfPoints, value))
+                {
+                    ValidateModel();
+                }
+            }
+        }
 
-        [DataMember] public FieldLoopMeasurementBehavior FieldLoopResistivityMeasurementBehavior { get; set; }
+        [DataMember] public FieldLoopMeasurementBehavior FieldLoopResistivityMeasurementBehavior
+        {
+            get => fieldLoopResistivityMeasurementBehavior;
+            set
+            {
+                if (SetProperty(ref fieldLoopResistivityMeasurementBehavior, value))
+                {
+                    ValidateModel();
+                }
+            }
+        }
 
-        [DataMember] public FieldLoopMeasurementBehavior FieldLoopContactCheckMeasurementBehavior { get; set; }
+        [DataMember] public FieldLoopMeasurementBehavior FieldLoopContactCheckMeasurementBehavior
+        {
+            get => fieldLoopContactCheckMeasurementBehavior;
+            set
+            {
+                if (SetProperty(ref fieldLoopContactCheckMeasurementBehavior, value))
+                {
+                    ValidateModel();
+                }
+            }
+        }
 
-        [DataMember] public bool PlotFieldVsMobility { get; set; }
+        [DataMember] public bool PlotFieldVsMobility
+        {
+            get => plotFieldVsMobility;
+            set
+            {
+                if (SetProperty(ref plotFieldVsMobility, value))
+                {
+                    ValidateModel();
+                }
+            }
+        }
 
-        [DataMember] public bool SaveQmsaInputData { get; set; }
+        [DataMember] public bool SaveQmsaInputData
+        {
+            get => saveQmsaInputData;
+            set
+            {
+                if (SetProperty(ref saveQmsaInputData, value))
+                {
+                    ValidateModel();
+                }
+            }
+        }
 
         /// <summary>Show the results tables (each once, filled as the sweep goes on).</summary>
         [DataMember] public bool ShowTables { get; set; }

@@ -16,27 +16,7 @@ namespace PrisaDex.Tests
     {
         static FourWireTests()
         {
-            // As the module's OnInitialized registers them.
-            foreach (Type type in new[] { typeof(M91FourWireMeasurementNode), typeof(M91FourWireIvCurveNode) })
-            {
-                SerializerKnownTypes.RegisterType(typeof(ProfileSequence), type);
-                SerializerKnownTypes.RegisterType(typeof(NodeList), type);
-            }
-        }
-
-        /// <summary>Creates the step as the start does, runs its script, and gives the step and its table's own columns.</summary>
-        private static (NodeWithResults Node, Script Script, object[][] Rows) Run(string type, string settings)
-        {
-            using ExampleHost host = ExampleHost.Start(new StringWriter());
-            NodeWithResults node = host.CreateStep(type, settings.Split(';'));
-            node.ValidateModel();
-            Assert.False(node.HasErrors, string.Join("; ", node.ValidationErrors));
-            var builder = new ScriptBuilder();
-            node.BuildMeasurementResultsMetadata(builder);
-            node.BuildScript(builder);
-            Script script = ScriptRunner.Run(builder, host.Devices, host.Output, 0);
-            var results = script.MeasurementResults.Single();
-            return (node, script, Enumerable.Range(0, results.RowCount).Select(i => ((object[])results.GetRow(i)).Skip(3).ToArray()).ToArray());
+            StepTestHelper.Register(typeof(M91FourWireMeasurementNode), typeof(M91FourWireIvCurveNode));
         }
 
         // The simulator's sample is 150 ohm with an SNR of 20 and no spread.
@@ -45,7 +25,7 @@ namespace PrisaDex.Tests
         [InlineData("UseSourceVoltage=true;VoltageInVolts=3;TurnOffSnr=true;ApplyAutoRange=false", 3.0, 0.02)]
         public void FourWireStepAddsTheMeasuredResistanceRow(string settings, double volts, double amps)
         {
-            var (_, _, rows) = Run(nameof(M91FourWireMeasurementNode), settings);
+            var (_, _, rows) = StepTestHelper.Run(nameof(M91FourWireMeasurementNode), settings.Split(';'));
 
             object[] row = Assert.Single(rows);
             Assert.Equal(new object[] { 150.0, 0.0, 20.0 }, row.Take(3));
@@ -59,7 +39,7 @@ namespace PrisaDex.Tests
         [InlineData("UseSourceVoltage=true;Spacing=Logarithmic;VoltageExcitationStartInVolts=0.01;VoltageExcitationEndInVolts=10;NumberOfPoints=4;ExcitationAutoRange=false")]
         public void IvCurveStepAddsARowPerPointAndChartsVoltageAgainstCurrent(string settings)
         {
-            var (node, script, rows) = Run(nameof(M91FourWireIvCurveNode), settings);
+            var (node, script, rows) = StepTestHelper.Run(nameof(M91FourWireIvCurveNode), settings.Split(';'));
 
             Assert.Equal(((M91FourWireIvCurveNode)node).ExcitationPoints, rows.Select(r => (double)r[0]));
             Assert.All(rows, r => Assert.Equal(150.0 * (double)r[3], (double)r[2], 12));

@@ -239,5 +239,34 @@ namespace PrisaDex.Tests
             Assert.Equal(TimeSpan.Zero, viewModel.EstimatedTime);
             Assert.NotEmpty(Errors(node, nameof(node.BlankingTime)));
         }
+
+        [Fact]
+        public void VariableFieldScreenTakesItsEstimateFromTheEstimatorFollowsTheSpacingAndRestoresTheRamp()
+        {
+            using ExampleHost host = ExampleHost.Start(new StringWriter());
+            var viewModel = new M91VariableFieldFastHallMeasurementNodeViewModel(null);
+            M91VariableFieldFastHallMeasurementNode node = Open(host, viewModel);
+
+            TimeSpan before = viewModel.EstimatedTime;
+            node.HallMaxNumberOfSamples = 200;
+            Assert.NotEqual(before, viewModel.EstimatedTime);
+            Assert.Equal(M91HallTimeEstimator.Calculate(node), viewModel.EstimatedTime);
+
+            var changed = new System.Collections.Generic.List<string>();
+            viewModel.PropertyChanged += (s, e) => changed.Add(e.PropertyName);
+            viewModel.Node.FieldLoopSpacing = FieldLoopSpacing.Log;
+            Assert.Contains(nameof(viewModel.EnablePointsPerDecade), changed);
+            Assert.Equal((false, true), (viewModel.EnableNumberOfPoints, viewModel.EnablePointsPerDecade));
+            viewModel.Node.FieldLoopSpacing = FieldLoopSpacing.Linear;
+            Assert.Equal((true, false), (viewModel.EnableNumberOfPoints, viewModel.EnablePointsPerDecade));
+
+            node.RampRateInFieldPerMinute = Field.Tesla(0.5);
+            node.FieldLoopIntervalType = FieldLoopIntervalType.Field;
+            node.FieldLoopDataCollectionNumberOfPoints = 3;
+            viewModel.RestoreRampValuesCommand.Execute();
+            Assert.Equal(Field.Tesla(M91VariableFieldFastHallMeasurementNode.DefaultRampRateInTeslaPerMinute), node.RampRateInFieldPerMinute);
+            Assert.Equal(FieldLoopIntervalType.Time, node.FieldLoopIntervalType);
+            Assert.Equal(M91VariableFieldFastHallMeasurementNode.DefaultFieldLoopDataCollectionNumberOfPoints, node.FieldLoopDataCollectionNumberOfPoints);
+        }
     }
 }

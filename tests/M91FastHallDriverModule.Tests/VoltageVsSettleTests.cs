@@ -16,27 +16,7 @@ namespace PrisaDex.Tests
     {
         static VoltageVsSettleTests()
         {
-            // As the module's OnInitialized registers them.
-            foreach (Type type in new[] { typeof(M91VoltageVsSettleTimeNode), typeof(M91VoltageVsSettleNode) })
-            {
-                SerializerKnownTypes.RegisterType(typeof(ProfileSequence), type);
-                SerializerKnownTypes.RegisterType(typeof(NodeList), type);
-            }
-        }
-
-        /// <summary>Creates the step as the start does, runs its script without waiting, and gives its table.</summary>
-        private static (Script Script, object[][] Rows) Run(string type, params string[] settings)
-        {
-            using ExampleHost host = ExampleHost.Start(new StringWriter());
-            NodeWithResults node = host.CreateStep(type, settings);
-            node.ValidateModel();
-            Assert.False(node.HasErrors, string.Join("; ", node.ValidationErrors));
-            var builder = new ScriptBuilder();
-            node.BuildMeasurementResultsMetadata(builder);
-            node.BuildScript(builder);
-            Script script = ScriptRunner.Run(builder, host.Devices, host.Output, 0);
-            var results = script.MeasurementResults.Single();
-            return (script, Enumerable.Range(0, results.RowCount).Select(i => ((object[])results.GetRow(i)).Skip(3).ToArray()).ToArray());
+            StepTestHelper.Register(typeof(M91VoltageVsSettleTimeNode), typeof(M91VoltageVsSettleNode));
         }
 
         [Theory]
@@ -44,7 +24,7 @@ namespace PrisaDex.Tests
         [InlineData("Voltage", 2, 0.5)]
         public void SettleTimeStepGivesOneRowPerSampleAndItsCharts(string excitation, int sourcedColumn, double amplitude)
         {
-            var (script, rows) = Run(nameof(M91VoltageVsSettleTimeNode), "ExcitationType=" + excitation, "CurrentAmplitude=0.01", "VoltageAmplitude=0.5", "NumberOfSamples=3", "SampleTime=0.5");
+            var (_, script, rows) = StepTestHelper.Run(nameof(M91VoltageVsSettleTimeNode), "ExcitationType=" + excitation, "CurrentAmplitude=0.01", "VoltageAmplitude=0.5", "NumberOfSamples=3", "SampleTime=0.5");
 
             Assert.Equal(new[] { 0.0, 0.5, 1.0 }, rows.Select(r => (double)r[0]));
             Assert.All(rows, r => Assert.Equal(amplitude, (double)r[sourcedColumn]));
@@ -56,7 +36,7 @@ namespace PrisaDex.Tests
         [Fact]
         public void SettleStepMeasuresFastHallOncePerSettleTime()
         {
-            var (script, rows) = Run(nameof(M91VoltageVsSettleNode), "SettleTimes=0.5,0,2", "ExcitationType=Current");
+            var (_, script, rows) = StepTestHelper.Run(nameof(M91VoltageVsSettleNode), "SettleTimes=0.5,0,2", "ExcitationType=Current");
 
             Assert.Equal(new[] { 0.5, 0.0, 2.0 }, rows.Select(r => (double)r[0]));
             Assert.All(rows, r => Assert.True(Math.Abs((double)r[1]) is > 0 and < 1));

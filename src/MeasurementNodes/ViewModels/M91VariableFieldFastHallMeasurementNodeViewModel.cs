@@ -226,7 +226,7 @@ namespace PrisaDex.MeasurementNodes.ViewModels
             // Validation runs before the first estimate so that it is computed from validated node
             // values.
             Node.ValidateModel();
-            CalculateTimeEstimate();
+            EstimatedTime = M91HallTimeEstimator.Calculate(Node);
             // The results tab manager needs its region and region manager set, as done above,
             // before LoadAndDisplay runs.
             LoadResultsTabs();
@@ -245,9 +245,100 @@ namespace PrisaDex.MeasurementNodes.ViewModels
             Node.RestoreRampDefaults();
         }
 
+        /// <summary>
+        /// Estimates run time in whole seconds from the blanking time and the sample counts of each
+        /// enabled test. Example: Fast Hall with 10 samples, voltage auto range on and 0.01 s
+        /// blanking gives 11 × (4 × 0.01 + 1/15) ≈ 1.17 s, shown as 1 s.
+        /// </summary>
         private void CalculateTimeEstimate()
         {
-            EstimatedTime = M91HallTimeEstimator.Calculate(Node);
+            var blankingTime = Node.BlankingTime;
+
+            // With no blanking time nothing is computed, and EstimatedTime keeps whatever value it
+            // last had rather than dropping to zero.
+            if (!blankingTime.HasValue)
+            {
+                return;
+            }
+
+            double estimatedValue = 0.0;
+
+            if (Node.EnableHall)
+            {
+                int maxPoints = Node.HallMaxNumberOfSamples;
+
+                // Auto range counts as one extra sample per test, matching the +1 used in the
+                // resistivity and contact-check blocks.
+                if (Node.HallVoltageAutoRange)
+                {
+                    maxPoints += 1;
+                }
+
+                // Only FastHall and DcHall add sampling time. DcHallNoReversal, DcHallOptimized
+                // and any other mode add nothing here, though the extra field wait below still
+                // counts.
+                switch (Node.SelectedHallSampleMode)
+                {
+                    case HallSampleMode.FastHall:
+                        estimatedValue += maxPoints * (4.0 * blankingTime.Value + 1.0/15);
+                        break;
+                    case HallSampleMode.DcHall:
+                        // Field reversal doubles the per-sample cost: eight blanking periods and
+                        // 2/15 s instead of four and 1/15 s.
+                        if (Node.UseFieldReversal)
+                        {
+                            estimatedValue += maxPoints * (8.0 * blankingTime.Value + 2.0/15);
+                        }
+                        else
+                        {
+                            estimatedValue += maxPoints * (4.0 * blankingTime.Value + 1.0/15);
+                        }
+
+                        break;
+                    default:
+                        break;
+                }
+
+                //additional wait time
+                if (Node.AdditionalHallFieldWaitTime != null)
+                {
+                    estimatedValue += (double)Node.AdditionalHallFieldWaitTime;
+                }
+            }
+
+            if (Node.EnableResistivity)
+            {
+                int maxPoints = Node.ResistivityMaxNumberOfSamples;
+
+                if (Node.ResistivityVoltageAutoRange)
+                {
+                    maxPoints += 1;
+                }
+
+                // Resistivity always uses the eight-period cost, whatever the Hall sample mode.
+                estimatedValue += maxPoints * (8.0 * blankingTime.Value + 2.0/15);
+            }
+
+            // This uses the same condition as EnableContactCheck, so full optimization adds
+            // contact-check time even when contact check is not ticked.
+            if (Node.EnableContactCheck || Node.FullOptimization)
+            {
+                int maxPoints = Node.ContactCheckNumberOfPoints;
+
+                if (Node.ContactCheckVoltageAutoRange)
+                {
+                    maxPoints += 1;
+                }
+
+                estimatedValue += maxPoints * (8.0 * blankingTime.Value + 2.0/15);
+            }
+
+            // The cast to int truncates toward zero, so fractions of a second are dropped, not
+            // rounded.
+            if (estimatedValue >= 0.0)
+            {
+                EstimatedTime = TimeSpan.FromSeconds((int)estimatedValue);
+            }
         }
 
         private void LoadResultsTabs()
@@ -497,7 +588,7 @@ namespace PrisaDex.MeasurementNodes.ViewModels
                 RaisePropertyChanged(nameof(EnableResistivitySnr));
                 RaisePropertyChanged(nameof(EnableResistivityNplc));
                 // Turning resistivity on or off adds or removes its part of the estimate.
-                CalculateTimeEstimate();
+                EstimatedTime = M91HallTimeEstimator.Calculate(Node);
             }
 
             if (e.PropertyName == nameof(Node.UseCustomResistivitySnrValue))
@@ -510,7 +601,7 @@ namespace PrisaDex.MeasurementNodes.ViewModels
                 RaisePropertyChanged(nameof(EnableHall));
                 RaisePropertyChanged(nameof(EnableHallSnr));
                 RaisePropertyChanged(nameof(EnableHallNplc));
-                CalculateTimeEstimate();
+                EstimatedTime = M91HallTimeEstimator.Calculate(Node);
             }
 
             if (e.PropertyName == nameof(Node.UseCustomHallSnrValue))
@@ -558,7 +649,7 @@ namespace PrisaDex.MeasurementNodes.ViewModels
                 e.PropertyName == nameof(Node.ResistivityVoltageAutoRange)
                 )
             {
-                CalculateTimeEstimate();
+                EstimatedTime = M91HallTimeEstimator.Calculate(Node);
             }
         }
 
