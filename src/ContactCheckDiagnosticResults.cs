@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Runtime.Serialization;
 using PrisaDex.MLInfrastructure;
-using PrisaDex.MLInfrastructure.Types;
 using Newtonsoft.Json;
 
 namespace PrisaDex

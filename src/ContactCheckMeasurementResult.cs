@@ -5,7 +5,6 @@ using System.Runtime.Serialization;
 using PrisaDex.MCSPlatform.Sequence.Interfaces;
 using PrisaDex.MeasurementNodes;
 using PrisaDex.MLInfrastructure;
-using PrisaDex.MLInfrastructure.Types;
 
 namespace PrisaDex
 {

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.Serialization;
 using PrisaDex.MLInfrastructure;
-using PrisaDex.MLInfrastructure.Types;
 using Newtonsoft.Json;
 
 namespace PrisaDex

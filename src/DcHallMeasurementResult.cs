@@ -6,7 +6,6 @@ using PrisaDex.MCSPlatform.Sequence.Interfaces;
 using PrisaDex.MCSPlatform.Sequence.ScriptGenerator;
 using PrisaDex.MeasurementNodes;
 using PrisaDex.MLInfrastructure;
-using PrisaDex.MLInfrastructure.Types;
 using Newtonsoft.Json;
 
 namespace PrisaDex

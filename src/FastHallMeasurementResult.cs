@@ -5,7 +5,6 @@ namespace PrisaDex
     using MCSPlatform.Sequence.Interfaces;
     using MCSPlatform.Sequence.ScriptGenerator;
     using MLInfrastructure;
-    using MLInfrastructure.Types;
     using System;
     using System.Linq;
     using MeasurementNodes;

@@ -7,7 +7,6 @@ using PrisaDex.MLInfrastructure.Types;
 using MCSPlatformCommon.Drivers;
 using Newtonsoft.Json;
 using MathNet.Numerics.Statistics;
-using MCSPlatformCommon;
 
 namespace PrisaDex
 {

@@ -6,9 +6,7 @@ using Ivi.Visa;
 using PrisaDex.MCSPlatform.Utilities;
 using Prism.Ioc;
 using Prism.Regions;
-using MCSPlatformCommon.Drivers;
 using MCSPlatformCommon.Settings;
-using PrisaDex.MLInfrastructure;
 using PrisaDex.MLInfrastructure.Enums;
 using PrisaDex.MLInfrastructure.Interfaces;
 

@@ -1,7 +1,5 @@
 using PrisaDex.MLInfrastructure;
-using PrisaDex.MLInfrastructure.Enums;
 using PrisaDex.MLInfrastructure.Exceptions;
-using MCSPlatformCommon.Drivers;
 using MCSPlatformCommon.Interfaces;
 using Prism.Ioc;
 using System;

@@ -6,7 +6,6 @@ using System.Runtime.Serialization;
 using PrisaDex.MCSPlatform.Sequence.Interfaces;
 using PrisaDex.MCSPlatform.Sequence.ScriptGenerator;
 using PrisaDex.MLInfrastructure;
-using PrisaDex.MLInfrastructure.Types;
 using PrisaDex.MeasurementNodes;
 using MathNet.Numerics;
 using MathNet.Numerics.Statistics;

@@ -310,11 +310,7 @@ namespace MCSPlatformCommon.Drivers
             set => timer.Interval = value.TotalMilliseconds;
         }
 
-        public bool IsEnabled => timer.Enabled;
-
         public void Start() => timer.Start();
-
-        public void Stop() => timer.Stop();
 
         /// <summary>Raises one tick now, as the elapsed interval would.</summary>
         public void RaiseTick() => Tick?.Invoke(this, EventArgs.Empty);

@@ -21,8 +21,6 @@ namespace Prism.Ioc
 
         IContainerRegistry Register<TFrom, TTo>() where TTo : TFrom;
 
-        IContainerRegistry RegisterSingleton<TFrom, TTo>() where TTo : TFrom;
-
         /// <summary>Registers a view by name for region navigation.</summary>
         IContainerRegistry RegisterForNavigation<TView>(string name = null);
     }
@@ -52,13 +50,6 @@ namespace Prism.Ioc
         public IContainerRegistry Register<TFrom, TTo>() where TTo : TFrom
         {
             registrations[typeof(TFrom)] = () => Build(typeof(TTo));
-            return this;
-        }
-
-        public IContainerRegistry RegisterSingleton<TFrom, TTo>() where TTo : TFrom
-        {
-            var instance = new Lazy<object>(() => Build(typeof(TTo)));
-            registrations[typeof(TFrom)] = () => instance.Value;
             return this;
         }
 
@@ -160,15 +151,6 @@ namespace Prism.Events
             if (!events.TryGetValue(typeof(TEvent), out object e)) events[typeof(TEvent)] = e = new TEvent();
             return (TEvent)e;
         }
-    }
-
-    public class PubSubEvent<TPayload>
-    {
-        private readonly List<Action<TPayload>> subscribers = new List<Action<TPayload>>();
-
-        public void Subscribe(Action<TPayload> action) => subscribers.Add(action);
-
-        public void Publish(TPayload payload) => subscribers.ForEach(s => s(payload));
     }
 }
 

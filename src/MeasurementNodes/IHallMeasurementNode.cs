@@ -5,7 +5,6 @@ using PrisaDex.MCSPlatform.Sequence.Interfaces;
 using PrisaDex.MCSPlatform.Sequence.ScriptGenerator;
 using PrisaDex.MLInfrastructure;
 
-using MCSPlatformCommon.Drivers;
 using MCSPlatformCommon.Interfaces;
 using MCSPlatformCommon.Models;
 

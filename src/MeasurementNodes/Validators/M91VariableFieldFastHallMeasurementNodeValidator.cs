@@ -1,6 +1,5 @@
 using FluentValidation;
 using PrisaDex.MCSPlatform.FieldSteps.Validators;
-using PrisaDex.MCSPlatform.Models;
 
 namespace PrisaDex.MeasurementNodes.Validators
 {

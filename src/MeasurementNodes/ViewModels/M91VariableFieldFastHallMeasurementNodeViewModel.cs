@@ -1,8 +1,6 @@
-using PrisaDex.MCSPlatform.Models;
 using PrisaDex.MCSPlatform.Sequence.ViewModels;
 using MCSPlatformCommon.Drivers;
 using PrisaDex.MCSPlatform.Interfaces;
-using PrisaDex.ResultsDisplay.Tabs;
 using PrisaDex.MLInfrastructure;
 using PrisaDex.MLInfrastructure.PrismExtensions;
 using Prism.Commands;
