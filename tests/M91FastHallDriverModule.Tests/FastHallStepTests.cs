@@ -16,9 +16,7 @@ namespace PrisaDex.Tests
     {
         static FastHallStepTests()
         {
-            // As the module's OnInitialized registers it.
-            SerializerKnownTypes.RegisterType(typeof(ProfileSequence), typeof(M91FastHallMeasurementNode));
-            SerializerKnownTypes.RegisterType(typeof(NodeList), typeof(M91FastHallMeasurementNode));
+            StepTestHelper.Register(typeof(M91FastHallMeasurementNode));
         }
 
         private static M91FastHallMeasurementNode Create(ExampleHost host, string settings)

@@ -17,9 +17,7 @@ namespace PrisaDex.Tests
     {
         static VariableFieldTests()
         {
-            // As the module's OnInitialized registers it.
-            SerializerKnownTypes.RegisterType(typeof(ProfileSequence), typeof(M91VariableFieldFastHallMeasurementNode));
-            SerializerKnownTypes.RegisterType(typeof(NodeList), typeof(M91VariableFieldFastHallMeasurementNode));
+            StepTestHelper.Register(typeof(M91VariableFieldFastHallMeasurementNode));
         }
 
         private static M91VariableFieldFastHallMeasurementNode Create(ExampleHost host, string settings)
