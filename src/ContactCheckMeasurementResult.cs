@@ -130,12 +130,6 @@ namespace PrisaDex
         /// </summary>
         public static void BuildMeasurementResultsMetadata(IMeasurementResultsMetadataBuilder metadataBuilder, SampleType sampleType, bool isHighResistance, IHallMeasurementNode hallNode, string variableName = "hall", string tableName = "Hall")
         {
-            // MetadataOffsets marks where each of the step's table groups starts and ends in the builder.
-            if (hallNode.MetadataOffsets.Count == 0)
-            {
-                hallNode.MetadataOffsets.Add(metadataBuilder.MeasurementResultsMetadata.Count);
-            }
-
             var contactList = BuildContactList(sampleType);
 
             // High-resistance samples are driven by voltage, so the first column is labelled and

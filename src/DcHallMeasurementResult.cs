@@ -357,12 +357,6 @@ namespace PrisaDex
         public static void BuildMeasurementResultsMetadata(IMeasurementResultsMetadataBuilder metadataBuilder,
             IHallMeasurementNode hallNode)
         {
-            // MetadataOffsets marks where each of the step's table groups starts and ends in the builder.
-            if (hallNode.MetadataOffsets.Count == 0)
-            {
-                hallNode.MetadataOffsets.Add(metadataBuilder.MeasurementResultsMetadata.Count);
-            }
-
             {
                 // Measurement Results Metadata with loops
                 var outputId = $"hall_{hallNode.ScriptFriendlyAddress}_DcHallSamples";

@@ -242,12 +242,6 @@ namespace PrisaDex
         public static void BuildMeasurementResultsMetadata(IMeasurementResultsMetadataBuilder metadataBuilder,
             IHallMeasurementNode hallNode)
         {
-            // MetadataOffsets marks where each of the step's table groups starts and ends in the builder.
-            if (hallNode.MetadataOffsets.Count == 0)
-            {
-                hallNode.MetadataOffsets.Add(metadataBuilder.MeasurementResultsMetadata.Count);
-            }
-
             #region Samples
 
             // The samples table is described first and the summary second. Both tables start from

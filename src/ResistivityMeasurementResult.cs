@@ -201,12 +201,6 @@ public class ResistivityMeasurementResult : MeasurementResultBase
     public static void BuildMeasurementResultsMetadata(IMeasurementResultsMetadataBuilder metadataBuilder, 
         IHallMeasurementNode hallNode, string variableName = "hall", string tableName = "Hall")
     {
-        // MetadataOffsets marks where each of the step's table groups starts and ends in the builder.
-        if (hallNode.MetadataOffsets.Count == 0)
-        {
-            hallNode.MetadataOffsets.Add(metadataBuilder.MeasurementResultsMetadata.Count);
-        }
-
         // Bulk samples use SI or CGS units depending on the node setting. Non-bulk samples use
         // sheet units.
         var units = hallNode.IsBulk ? hallNode.UseSiUnits ? 

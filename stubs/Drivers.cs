@@ -311,9 +311,6 @@ namespace MCSPlatformCommon.Drivers
         }
 
         public void Start() => timer.Start();
-
-        /// <summary>Raises one tick now, as the elapsed interval would.</summary>
-        public void RaiseTick() => Tick?.Invoke(this, EventArgs.Empty);
     }
 
     /// <summary>One device's entry in the monitor pane.</summary>

@@ -21,6 +21,7 @@ using PrisaDex.MCSPlatform.Sequence.Interfaces;
 using PrisaDex.MCSPlatform.Sequence.ScriptGenerator;
 using PrisaDex.MLInfrastructure;
 using PrisaDex.ResultsDisplay.Charts;
+using PrisaDex.MLInfrastructure.Services;
 
 namespace PrisaDex.MCSPlatform.Sequence.ScriptGenerator
 {
@@ -85,8 +86,6 @@ namespace PrisaDex.MCSPlatform.Sequence.ScriptGenerator
         /// <summary>What the host would show (tabs, tables, charts, reports), in the order shown.</summary>
         public IReadOnlyList<object> Shown => shown;
 
-        public string LastStatus { get; private set; }
-
         public void SetRunningStep(string address)
         {
             runningStep = address;
@@ -142,20 +141,7 @@ namespace PrisaDex.MCSPlatform.Sequence.ScriptGenerator
         }
 
         /// <summary>The value with an SI prefix and the full unit name, to the digits its relative error calls for.</summary>
-        public string FormatEngineeringWithFullUnits(double value, double relativeError, string units)
-        {
-            if (double.IsNaN(value) || double.IsInfinity(value) || value == 0)
-            {
-                return $"{value.ToString(CultureInfo.InvariantCulture)} {units}";
-            }
-
-            string[] prefixes = { "pico", "nano", "micro", "milli", "", "kilo", "mega", "giga", "tera" };
-            int exponent = (int)Math.Floor(Math.Log10(Math.Abs(value)) / 3);
-            exponent = Math.Clamp(exponent, -4, 4);
-            double scaled = value / Math.Pow(1000, exponent);
-            int digits = relativeError > 0 && !double.IsNaN(relativeError) ? Math.Clamp((int)Math.Ceiling(-Math.Log10(relativeError)), 1, 9) : 4;
-            return $"{scaled.ToString("G" + digits, CultureInfo.InvariantCulture)} {prefixes[exponent + 4]}{units}";
-        }
+        public string FormatEngineeringWithFullUnits(double value, double relativeError, string units) => FormatEngineeringHelper.FormatEngineeringWithFullUnits(value, relativeError, units);
 
         public void ProgressShow(string title, string message) => Output.WriteLine($"[progress] {title}: {message}");
 
@@ -167,7 +153,6 @@ namespace PrisaDex.MCSPlatform.Sequence.ScriptGenerator
 
         public void UpdateStatusBar(string message)
         {
-            LastStatus = message;
             Output.WriteLine($"[status] {message}");
         }
 
@@ -290,15 +275,9 @@ namespace PrisaDex.MCSPlatform.Sequence.ScriptGenerator
         {
             this.script = script;
             Caption = caption;
-            Rows = rows;
-            Columns = columns;
         }
 
         public string Caption { get; }
-
-        public int Rows { get; }
-
-        public int Columns { get; }
 
         public List<object> Items { get; } = new List<object>();
 
@@ -570,22 +549,7 @@ namespace PrisaDex.ResultsDisplay.Charts
     {
         public ChartPen(Color color, PointShape pointShape, double pointSize, LineStyle lineStyle, double lineWidth)
         {
-            Color = color;
-            PointShape = pointShape;
-            PointSize = pointSize;
-            LineStyle = lineStyle;
-            LineWidth = lineWidth;
         }
-
-        public Color Color { get; }
-
-        public PointShape PointShape { get; }
-
-        public double PointSize { get; }
-
-        public LineStyle LineStyle { get; }
-
-        public double LineWidth { get; }
     }
 
     public class XAxis
@@ -593,15 +557,9 @@ namespace PrisaDex.ResultsDisplay.Charts
         public XAxis(string title, string format, XAxisScale scale)
         {
             Title = title;
-            Format = format;
-            Scale = scale;
         }
 
         public string Title { get; }
-
-        public string Format { get; }
-
-        public XAxisScale Scale { get; }
     }
 
     public class YAxis
@@ -609,15 +567,9 @@ namespace PrisaDex.ResultsDisplay.Charts
         public YAxis(string title, string format, YAxisScale scale)
         {
             Title = title;
-            Format = format;
-            Scale = scale;
         }
 
         public string Title { get; }
-
-        public string Format { get; }
-
-        public YAxisScale Scale { get; }
     }
 
     /// <summary>A chart of series, each two columns of a results table; it shows the rows the table has.</summary>

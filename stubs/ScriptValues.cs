@@ -43,8 +43,6 @@ namespace PrisaDex.MLInfrastructure
 
         public static Field Gauss(double? value) => new Field(value, FieldUnits.Gauss);
 
-        public static Field Oersted(double? value) => new Field(value, FieldUnits.Oersted);
-
         /// <summary>The same field in other units (1 T = 10000 G = 10000 Oe).</summary>
         public Field ConvertTo(FieldUnits units)
         {
@@ -200,9 +198,6 @@ namespace PrisaDex.MLInfrastructure
 
         public bool IsDefaultDataFolderRoot => DataFolderRoot == DefaultDataFolderRoot;
 
-        /// <summary>The files written so far.</summary>
-        public List<string> SavedFiles { get; } = new List<string>();
-
         public static DataWriter Create() => new DataWriter();
 
         public string Save(string name, string content, string extension) => Save(name, content, extension, null);
@@ -220,7 +215,6 @@ namespace PrisaDex.MLInfrastructure
             }
 
             File.WriteAllText(path, content ?? string.Empty);
-            SavedFiles.Add(path);
             return path;
         }
 

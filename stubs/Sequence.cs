@@ -194,8 +194,6 @@ namespace PrisaDex.MCSPlatform.Sequence.ScriptGenerator
             Name = name;
             Type = type;
             InitialValue = initialValue;
-            ReturnDeclaration = returnDeclaration;
-            ByRef = byRef;
             this.inlineCode = inlineCode;
         }
 
@@ -209,10 +207,6 @@ namespace PrisaDex.MCSPlatform.Sequence.ScriptGenerator
 
         /// <summary>The expression that reads the value; the name unless one was given.</summary>
         public string InlineCode => inlineCode ?? Name;
-
-        public bool ReturnDeclaration { get; }
-
-        public bool ByRef { get; }
 
         /// <summary>The Dim line, indented <paramref name="iteratorCount"/> levels, with its initial value unless told not to.</summary>
         public string BuildCode(int iteratorCount = 0, bool loadInitValue = true)

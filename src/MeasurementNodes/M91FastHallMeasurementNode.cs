@@ -41,7 +41,9 @@ namespace PrisaDex.MeasurementNodes
         /// </summary>
         public override void BuildMeasurementResultsMetadata(IMeasurementResultsMetadataBuilder metadataBuilder)
         {
+            // MetadataOffsets marks where each of the step's table groups starts and ends in the builder.
             MetadataOffsets.Clear();
+            MetadataOffsets.Add(metadataBuilder.MeasurementResultsMetadata.Count);
             if (EnableContactCheck)
             {
                 ContactCheckMeasurementResult.BuildMeasurementResultsMetadata(metadataBuilder, SampleGeometry, MeasurementMode == HallMeasurementMode.HighResistance, this);

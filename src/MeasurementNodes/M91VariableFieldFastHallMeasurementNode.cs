@@ -390,7 +390,9 @@ namespace PrisaDex.MeasurementNodes
         /// </summary>
         public override void BuildMeasurementResultsMetadata(IMeasurementResultsMetadataBuilder metadataBuilder)
         {
+            // MetadataOffsets marks where each of the step's table groups starts and ends in the builder.
             MetadataOffsets.Clear();
+            MetadataOffsets.Add(metadataBuilder.MeasurementResultsMetadata.Count);
             var fieldLoop = new LoopInfo(new VariableInfo("loopField", nameof(Double)), null, "Field", "Field", new ColumnInfo(Id, FieldColumnName, DataType.Double));
             var loopBuilder = new FieldLoopMetadataBuilder(metadataBuilder, fieldLoop);
             if (EnableContactCheck)

@@ -45,8 +45,11 @@ namespace PrisaDex.Tests
             Assert.Equal("Simulator", pane.StatusTooltip);
 
             pane.Status = "stale";
-            pane.RefreshTimer.RaiseTick();
+            pane.RefreshTimer.Interval = TimeSpan.FromMilliseconds(10);
+            for (int i = 0; i < 200 && pane.Status == "stale"; i++) System.Threading.Thread.Sleep(10);
             Assert.Equal("Connected, idle", pane.Status);
+            pane.RefreshTimer.Interval = TimeSpan.FromHours(1);
+            System.Threading.Thread.Sleep(50);
 
             host.M91.Disconnect();
             Assert.Equal("Disconnected", pane.Status);
