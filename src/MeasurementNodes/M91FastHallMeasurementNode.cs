@@ -2,7 +2,6 @@ using System;
 using System.Runtime.Serialization;
 using System.Text;
 using FluentValidation.Results;
-using MCSPlatformCommon.Drivers;
 using PrisaDex.MCSPlatform.Models;
 using PrisaDex.MCSPlatform.Sequence.Interfaces;
 using PrisaDex.MCSPlatform.Sequence.ScriptGenerator;
@@ -221,7 +220,6 @@ namespace PrisaDex.MeasurementNodes
         {
             var isFastHall = SelectedHallSampleMode == HallSampleMode.FastHall;
             var resultType = isFastHall ? nameof(FastHallMeasurementResult) : nameof(DcHallMeasurementResult);
-            var loopParams = string.IsNullOrEmpty(loopVarParams) ? string.Empty : ", " + loopVarParams;
             scriptBuilder.Subroutines.AppendLine();
             scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"Function {(isFastHall ? FastHallFunctionName : DcHallFunctionName)}({loopVarSignature}) As {resultType}", scriptBuilder.CurrentIndent));
             scriptBuilder.Indent();
@@ -230,49 +228,7 @@ namespace PrisaDex.MeasurementNodes
                 GoToField(scriptBuilder, HallField, "Hall field reached", AdditionalHallFieldWaitTime ?? double.NaN);
             }
 
-            if (isFastHall)
-            {
-                UpdateProgress(scriptBuilder.Subroutines, scriptBuilder.CurrentIndent, "Performing FastHall measurement");
-            }
-            else
-            {
-                AddDcHallPreMeasurementScript(scriptBuilder);
-            }
-
-            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent(FormattableString.Invariant($"Dim fieldInTesla As Double = {HallField.ConvertTo(FieldUnits.Tesla).Value}"), scriptBuilder.CurrentIndent));
-            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"Dim resistivity As {nameof(ResistivityMeasurementResult)} = {(EnableResistivity ? zeroFieldResistivity.Name : "Nothing")}", scriptBuilder.CurrentIndent));
-            if (isFastHall)
-            {
-                AddFastHallDeviceSetupScript(scriptBuilder);
-                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"Dim result As {resultType} = {HallInstrumentName}.{nameof(M91FastHallDriver.MeasureFastHall)}(setup)", scriptBuilder.CurrentIndent));
-                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{rawHallReport.Name}.{nameof(IReport.AppendText)}(Script.{nameof(Script.FormatJson)}({HallInstrumentName}.{nameof(M91FastHallDriver.GetFastHallMeasurementResultsJson)}()))", scriptBuilder.CurrentIndent));
-                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"result.{nameof(FastHallMeasurementResult.ConvertToSampleMeasurementResults)}({hallSampleMeasurementResults.Name}, {UseSiUnits.ToVb()}{loopParams})", scriptBuilder.CurrentIndent));
-            }
-            else
-            {
-                AddDcHallDeviceSetupScript(scriptBuilder);
-                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{HallInstrumentName}.{nameof(M91FastHallDriver.MeasureDcHall)}(setup)", scriptBuilder.CurrentIndent));
-                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"Dim result As {resultType}", scriptBuilder.CurrentIndent));
-                if (UseFieldReversal)
-                {
-                    // The instrument waits at the reversed field until it is told to continue.
-                    if (EnableFieldControl)
-                    {
-                        GoToField(scriptBuilder, new Field(-HallField.Value, HallField.Units), "Reversed field reached", AdditionalHallFieldWaitTime ?? double.NaN);
-                    }
-
-                    scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"result = {HallInstrumentName}.{nameof(M91FastHallDriver.MeasureDcHallContinue)}()", scriptBuilder.CurrentIndent));
-                }
-                else
-                {
-                    scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"result = {HallInstrumentName}.{nameof(M91FastHallDriver.GetDcHallMeasurementResults)}()", scriptBuilder.CurrentIndent));
-                }
-
-                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{rawHallReport.Name}.{nameof(IReport.AppendText)}(Script.{nameof(Script.FormatJson)}({HallInstrumentName}.{nameof(M91FastHallDriver.GetDcHallMeasurementResultsJson)}()))", scriptBuilder.CurrentIndent));
-                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"result.{nameof(DcHallMeasurementResult.ConvertToSampleMeasurementResults)}({hallSampleMeasurementResults.Name}{loopParams})", scriptBuilder.CurrentIndent));
-            }
-
-            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"result.ConvertToSummaryMeasurementResults({hallSummaryMeasurementResults.Name}, {UseSiUnits.ToVb()}{loopParams})", scriptBuilder.CurrentIndent));
+            AddHallMeasurementScript(scriptBuilder, FormattableString.Invariant($"{HallField.ConvertTo(FieldUnits.Tesla).Value}"), () => GoToField(scriptBuilder, new Field(-HallField.Value, HallField.Units), "Reversed field reached", AdditionalHallFieldWaitTime ?? double.NaN), loopVarParams, zeroFieldResistivity, rawHallReport, hallSampleMeasurementResults, hallSummaryMeasurementResults);
             var caption = isFastHall ? "FastHall" : "DC Hall";
             AddTable(scriptBuilder.Subroutines, scriptBuilder.CurrentIndent, hallSampleMeasurementResults, "samplesTable", "samplesTab", $"{caption} Samples");
             AddTable(scriptBuilder.Subroutines, scriptBuilder.CurrentIndent, hallSummaryMeasurementResults, "summaryTable", "summaryTab", $"{caption} Results");

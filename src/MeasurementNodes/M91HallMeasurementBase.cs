@@ -768,6 +768,70 @@ namespace PrisaDex.MeasurementNodes
 			sb.Subroutines.Append(ScriptHelpers.Indent("End With", sb.CurrentIndent));
 		}
 
+		/// <summary>
+		/// Emits, inside a Hall Function, the measurement of the selected Hall sample mode at the
+		/// field fieldInTesla (script code) gives: setup, measure (for DC Hall with field reversal,
+		/// goToReversedField with field control, then continue), the raw data into rawHallReport
+		/// when one is given, and the sample and summary conversions. Returns the name of the driver
+		/// method that gives the raw data as JSON.
+		/// </summary>
+		public string AddHallMeasurementScript(IScriptBuilder sb, string fieldInTesla, Action goToReversedField, string loopVarParams, VariableInfo zeroFieldResistivity, VariableInfo rawHallReport, VariableInfo hallSampleMeasurementResults, VariableInfo hallSummaryMeasurementResults)
+		{
+			var isFastHall = SelectedHallSampleMode == HallSampleMode.FastHall;
+			var loopParams = string.IsNullOrEmpty(loopVarParams) ? string.Empty : ", " + loopVarParams;
+			if (isFastHall)
+			{
+				UpdateProgress(sb.Subroutines, sb.CurrentIndent, "Performing FastHall measurement");
+			}
+			else
+			{
+				AddDcHallPreMeasurementScript(sb);
+			}
+
+			sb.Subroutines.Append(ScriptHelpers.Indent($"Dim fieldInTesla As Double = {fieldInTesla}", sb.CurrentIndent));
+			sb.Subroutines.Append(ScriptHelpers.Indent($"Dim resistivity As {nameof(ResistivityMeasurementResult)} = {(EnableResistivity ? zeroFieldResistivity.Name : "Nothing")}", sb.CurrentIndent));
+			string json;
+			if (isFastHall)
+			{
+				AddFastHallDeviceSetupScript(sb);
+				sb.Subroutines.Append(ScriptHelpers.Indent($"Dim result As {nameof(FastHallMeasurementResult)} = {HallInstrumentName}.{nameof(M91FastHallDriver.MeasureFastHall)}(setup)", sb.CurrentIndent));
+				json = nameof(M91FastHallDriver.GetFastHallMeasurementResultsJson);
+			}
+			else
+			{
+				AddDcHallDeviceSetupScript(sb);
+				sb.Subroutines.Append(ScriptHelpers.Indent($"{HallInstrumentName}.{nameof(M91FastHallDriver.MeasureDcHall)}(setup)", sb.CurrentIndent));
+				sb.Subroutines.Append(ScriptHelpers.Indent($"Dim result As {nameof(DcHallMeasurementResult)}", sb.CurrentIndent));
+				if (UseFieldReversal)
+				{
+					// The instrument waits at the reversed field until it is told to continue.
+					if (EnableFieldControl)
+					{
+						goToReversedField();
+					}
+
+					sb.Subroutines.Append(ScriptHelpers.Indent($"result = {HallInstrumentName}.{nameof(M91FastHallDriver.MeasureDcHallContinue)}()", sb.CurrentIndent));
+				}
+				else
+				{
+					sb.Subroutines.Append(ScriptHelpers.Indent($"result = {HallInstrumentName}.{nameof(M91FastHallDriver.GetDcHallMeasurementResults)}()", sb.CurrentIndent));
+				}
+
+				json = nameof(M91FastHallDriver.GetDcHallMeasurementResultsJson);
+			}
+
+			if (rawHallReport != null)
+			{
+				sb.Subroutines.Append(ScriptHelpers.Indent($"{rawHallReport.Name}.{nameof(IReport.AppendText)}(Script.{nameof(Script.FormatJson)}({HallInstrumentName}.{json}()))", sb.CurrentIndent));
+			}
+
+			// Only FastHall's sample conversion takes the SI units flag.
+			var siUnits = isFastHall ? ", " + UseSiUnits.ToVb() : string.Empty;
+			sb.Subroutines.Append(ScriptHelpers.Indent($"result.{nameof(FastHallMeasurementResult.ConvertToSampleMeasurementResults)}({hallSampleMeasurementResults.Name}{siUnits}{loopParams})", sb.CurrentIndent));
+			sb.Subroutines.Append(ScriptHelpers.Indent($"result.ConvertToSummaryMeasurementResults({hallSummaryMeasurementResults.Name}, {UseSiUnits.ToVb()}{loopParams})", sb.CurrentIndent));
+			return json;
+		}
+
 		/// <summary>M91 has no AC Hall: emits nothing.</summary>
 		public void AddAcHallPreMeasurementScript(IScriptBuilder scriptBuilder)
 		{

@@ -2,7 +2,6 @@ using System;
 using PrisaDex.MCSPlatform.Sequence.Interfaces;
 using PrisaDex.MCSPlatform.Sequence.ScriptGenerator;
 using PrisaDex.MLInfrastructure;
-using MCSPlatformCommon.Drivers;
 
 namespace PrisaDex.MeasurementNodes;
 
@@ -19,57 +18,16 @@ public partial class M91VariableFieldFastHallMeasurementNode
     {
         var isFastHall = SelectedHallSampleMode == HallSampleMode.FastHall;
         var resultType = isFastHall ? nameof(FastHallMeasurementResult) : nameof(DcHallMeasurementResult);
-        var loopParams = string.IsNullOrEmpty(loopVarParams) ? string.Empty : ", " + loopVarParams;
         var loopFieldDescription = new VariableInfo("loopFieldDescription", nameof(String));
         var units = $"{nameof(FieldUnits)}.{UserPreferences.PreferredFieldUnits}";
         scriptBuilder.Subroutines.AppendLine();
         scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"Function {(isFastHall ? FastHallFunctionName : DcHallFunctionName)}({loopVarSignature}, {loopFieldDescription.Name} As {loopFieldDescription.Type}) As {resultType}", scriptBuilder.CurrentIndent));
         scriptBuilder.Indent();
-        if (isFastHall)
+        var json = AddHallMeasurementScript(scriptBuilder, $"{nameof(Field)}.{nameof(Field.Create)}(loopField, {units}).{nameof(Field.ConvertTo)}({nameof(FieldUnits)}.{nameof(FieldUnits.Tesla)}).Value", () =>
         {
-            UpdateProgress(scriptBuilder.Subroutines, scriptBuilder.CurrentIndent, "Performing FastHall measurement");
-        }
-        else
-        {
-            AddDcHallPreMeasurementScript(scriptBuilder);
-        }
-
-        scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"Dim fieldInTesla As Double = {nameof(Field)}.{nameof(Field.Create)}(loopField, {units}).{nameof(Field.ConvertTo)}({nameof(FieldUnits)}.{nameof(FieldUnits.Tesla)}).Value", scriptBuilder.CurrentIndent));
-        scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"Dim resistivity As {nameof(ResistivityMeasurementResult)} = {(EnableResistivity ? zeroFieldResistivity.Name : "Nothing")}", scriptBuilder.CurrentIndent));
-        string json;
-        if (isFastHall)
-        {
-            AddFastHallDeviceSetupScript(scriptBuilder);
-            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"Dim result As {resultType} = {HallInstrumentName}.{nameof(M91FastHallDriver.MeasureFastHall)}(setup)", scriptBuilder.CurrentIndent));
-            json = nameof(M91FastHallDriver.GetFastHallMeasurementResultsJson);
-            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"result.{nameof(FastHallMeasurementResult.ConvertToSampleMeasurementResults)}({hallSampleMeasurementResults.Name}, {UseSiUnits.ToVb()}{loopParams})", scriptBuilder.CurrentIndent));
-        }
-        else
-        {
-            AddDcHallDeviceSetupScript(scriptBuilder);
-            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{HallInstrumentName}.{nameof(M91FastHallDriver.MeasureDcHall)}(setup)", scriptBuilder.CurrentIndent));
-            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"Dim result As {resultType}", scriptBuilder.CurrentIndent));
-            if (UseFieldReversal)
-            {
-                // The instrument waits at the reversed field until it is told to continue.
-                if (EnableFieldControl)
-                {
-                    UpdateProgress(scriptBuilder.Subroutines, scriptBuilder.CurrentIndent, "Ramping to the reversed field");
-                    scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{FieldControllerInstrumentName}.GoToField({nameof(Field)}.{nameof(Field.Create)}(-loopField, {units}))", scriptBuilder.CurrentIndent));
-                }
-
-                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"result = {HallInstrumentName}.{nameof(M91FastHallDriver.MeasureDcHallContinue)}()", scriptBuilder.CurrentIndent));
-            }
-            else
-            {
-                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"result = {HallInstrumentName}.{nameof(M91FastHallDriver.GetDcHallMeasurementResults)}()", scriptBuilder.CurrentIndent));
-            }
-
-            json = nameof(M91FastHallDriver.GetDcHallMeasurementResultsJson);
-            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"result.{nameof(DcHallMeasurementResult.ConvertToSampleMeasurementResults)}({hallSampleMeasurementResults.Name}{loopParams})", scriptBuilder.CurrentIndent));
-        }
-
-        scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"result.ConvertToSummaryMeasurementResults({hallSummaryMeasurementResults.Name}, {UseSiUnits.ToVb()}{loopParams})", scriptBuilder.CurrentIndent));
+            UpdateProgress(scriptBuilder.Subroutines, scriptBuilder.CurrentIndent, "Ramping to the reversed field");
+            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{FieldControllerInstrumentName}.GoToField({nameof(Field)}.{nameof(Field.Create)}(-loopField, {units}))", scriptBuilder.CurrentIndent));
+        }, loopVarParams, zeroFieldResistivity, rawHallReport: null, hallSampleMeasurementResults, hallSummaryMeasurementResults);
         if (ShowRawData || SaveRawData)
         {
             scriptBuilder.Subroutines.Append(ScriptHelpers.Indent("Dim rawHeader As String = ", scriptBuilder.CurrentIndent));
