@@ -19,12 +19,7 @@ namespace PrisaDex.Tests
             StepTestHelper.Register(typeof(M91FastHallMeasurementNode));
         }
 
-        private static M91FastHallMeasurementNode Create(ExampleHost host, string settings)
-        {
-            var node = (M91FastHallMeasurementNode)host.CreateStep(nameof(M91FastHallMeasurementNode), settings.Split(';', StringSplitOptions.RemoveEmptyEntries));
-            node.ValidateModel();
-            return node;
-        }
+        private static M91FastHallMeasurementNode Create(ExampleHost host, string settings) => StepTestHelper.Create<M91FastHallMeasurementNode>(host, settings.Split(';', StringSplitOptions.RemoveEmptyEntries));
 
         [Theory]
         [InlineData("", "Fast Hall 1", "FastHall Results (Optimized) [Field = 1 T]", "Geometry B F value")]

@@ -22,12 +22,21 @@ namespace PrisaDex.Tests
             }
         }
 
+        /// <summary>Creates the step as the start does, by its class name, and validates it.</summary>
+        public static T Create<T>(ExampleHost host, params string[] settings) where T : NodeWithResults => Create<T>(host, typeof(T).Name, settings);
+
+        private static T Create<T>(ExampleHost host, string type, string[] settings) where T : NodeWithResults
+        {
+            var node = (T)host.CreateStep(type, settings);
+            node.ValidateModel();
+            return node;
+        }
+
         /// <summary>Creates the step as the start does, runs its script without waiting, and gives the step, the script and its table's own columns.</summary>
         public static (NodeWithResults Node, Script Script, object[][] Rows) Run(string type, params string[] settings)
         {
             using ExampleHost host = ExampleHost.Start(new StringWriter());
-            NodeWithResults node = host.CreateStep(type, settings);
-            node.ValidateModel();
+            NodeWithResults node = Create<NodeWithResults>(host, type, settings);
             Assert.False(node.HasErrors, string.Join("; ", node.ValidationErrors));
             var builder = new ScriptBuilder();
             node.BuildMeasurementResultsMetadata(builder);

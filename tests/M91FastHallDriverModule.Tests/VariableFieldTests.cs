@@ -20,12 +20,7 @@ namespace PrisaDex.Tests
             StepTestHelper.Register(typeof(M91VariableFieldFastHallMeasurementNode));
         }
 
-        private static M91VariableFieldFastHallMeasurementNode Create(ExampleHost host, string settings)
-        {
-            var node = (M91VariableFieldFastHallMeasurementNode)host.CreateStep(nameof(M91VariableFieldFastHallMeasurementNode), settings.Split(';', StringSplitOptions.RemoveEmptyEntries));
-            node.ValidateModel();
-            return node;
-        }
+        private static M91VariableFieldFastHallMeasurementNode Create(ExampleHost host, string settings) => StepTestHelper.Create<M91VariableFieldFastHallMeasurementNode>(host, settings.Split(';', StringSplitOptions.RemoveEmptyEntries));
 
         private static ScriptBuilder Build(M91VariableFieldFastHallMeasurementNode node)
         {
