@@ -203,6 +203,7 @@ namespace PrisaDex
                                                   { "STATus:QUEStionable:CONDition?", "0" },
                                                   { "STATus:QUEStionable:EVENt?", "0" },
                                                   { "SYSTem:ERRor:ALL?", "0,\"No error\"" },
+                                                  { "*OPC?", "1" },
                                                   { "ANALog:INPut:LEVel?", "0" },
                                                   { "ANALog:OUTPut:SETTing?", "0" },
                                                   { "DIGital:IDATa?", "0" },

@@ -43,6 +43,8 @@ namespace PrisaDex.MLInfrastructure
 
         public static Field Gauss(double? value) => new Field(value, FieldUnits.Gauss);
 
+        public static Field Oersted(double? value) => new Field(value, FieldUnits.Oersted);
+
         /// <summary>The same field in other units (1 T = 10000 G = 10000 Oe).</summary>
         public Field ConvertTo(FieldUnits units)
         {

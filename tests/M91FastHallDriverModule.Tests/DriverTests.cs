@@ -113,6 +113,25 @@ namespace PrisaDex.Tests
         }
 
         [Fact]
+        public void ResetOfAWaitingDcHallFromAUserScriptLetsTheNextMeasurementRun()
+        {
+            var output = new StringWriter();
+            using (ExampleHost host = Start(output))
+            {
+                host.RunScript(string.Join("\n",
+                    "Dim dc = DcHallMeasurementSetup.Create()",
+                    "dc.WithFieldReversal = True",
+                    "M91FastHall.MeasureDcHall(dc)",
+                    "M91FastHall.ResetRunningMeasurement()",
+                    "Console.WriteLine(\"Reset, running: \" & M91FastHall.MeasurementRunning)",
+                    "Console.WriteLine(\"Four-wire: \" & M91FastHall.MeasureFourWire(FourWireMeasurementSetup.Create()).ResistanceAverageInOhms)"));
+            }
+
+            Assert.Contains("Reset, running: False", output.ToString());
+            Assert.Contains("Four-wire: 150", output.ToString());
+        }
+
+        [Fact]
         public void FastHallCountsItsNTypeSamplesAndDividesTheSheetDensityByTheThickness()
         {
             using ExampleHost host = Start();
