@@ -107,8 +107,11 @@ namespace PrisaDex.Example
             foreach (string assignment in assignments)
             {
                 string[] parts = assignment.Split('=', 2);
-                PropertyInfo property = type.GetProperty(parts[0]) ?? throw new ArgumentException($"{typeName} has no setting {parts[0]}");
-                property.SetValue(node, ConvertText(parts.Length > 1 ? parts[1] : string.Empty, property.PropertyType));
+                // A dotted name sets a setting of a setting, such as DataWriter.SelectedSaveOption.
+                string[] path = parts[0].Split('.');
+                object target = path[..^1].Aggregate((object)node, (owner, name) => owner.GetType().GetProperty(name)?.GetValue(owner) ?? throw new ArgumentException($"{typeName} has no setting {parts[0]}"));
+                PropertyInfo property = target.GetType().GetProperty(path[^1]) ?? throw new ArgumentException($"{typeName} has no setting {parts[0]}");
+                property.SetValue(target, ConvertText(parts.Length > 1 ? parts[1] : string.Empty, property.PropertyType));
             }
 
             return node;

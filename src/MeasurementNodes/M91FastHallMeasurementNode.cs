@@ -143,7 +143,7 @@ namespace PrisaDex.MeasurementNodes
             }
 
             BuildSummaryReportDataSave(scriptBuilder, dataWriter, summaryReport);
-            if (EnableHall && DataWriter.SaveExternalData)
+            if (EnableHall && DataWriter.SaveExternalData && DataWriter.SelectedSaveOption != 1)
             {
                 DataSaveScript.Append(ScriptHelpers.Indent($"{dataWriter.Name}.{nameof(DataWriter.Save)}(\"Hall raw data\", {rawHallReport.Name}.Content, \".html\")", scriptBuilder.CurrentIndent));
             }

@@ -355,7 +355,9 @@ namespace PrisaDex.MeasurementNodes
         public double[] GetLoopFields()
         {
             var units = UserPreferences.PreferredFieldUnits;
-            double start = FieldLoopStartField.ConvertTo(units).Value.Value;
+            // A continuous ramp from the current field sets off from zero, where the step's start
+            // and its zero-field measurements leave the magnet.
+            double start = FieldLoopType == FieldLoopType.Continuous && FieldLoopRampBehavior == FieldLoopRampBehavior.RampFromCurrentField ? 0 : FieldLoopStartField.ConvertTo(units).Value.Value;
             double end = FieldLoopEndField.ConvertTo(units).Value.Value;
             var fields = new List<double> { start };
             if (FieldLoopType == FieldLoopType.Continuous)
@@ -494,7 +496,7 @@ namespace PrisaDex.MeasurementNodes
 
             if (EnableHall)
             {
-                GenerateHallSubroutine(scriptBuilder, loopSignature, loopParams, contactCheckResults, resistivityAtZeroField ? zeroFieldResistivity : loopResistivity, rawHallReport, hallSamples, hallSummary);
+                GenerateHallSubroutine(scriptBuilder, loopSignature, loopParams, contactCheckResults, resistivityAtZeroField && SelectedHallSampleMode != HallSampleMode.DcHallOptimized ? zeroFieldResistivity : loopResistivity, rawHallReport, hallSamples, hallSummary);
                 if (showOrSaveSummary)
                 {
                     GenerateBuildHallSummaryReportSubroutine(scriptBuilder);
@@ -595,8 +597,8 @@ namespace PrisaDex.MeasurementNodes
                 var loopField = new Field(fields[i], units);
                 var wait = FieldLoopType == FieldLoopType.Discrete
                     ? FieldLoopAdditionalWaitTimeInSeconds ?? double.NaN
-                    : i > 0 ? Math.Abs(fields[i] - fields[i - 1]) / rampRate * 60 : FieldLoopRampBehavior == FieldLoopRampBehavior.RampFromStartField ? FieldLoopAdditionalWaitTimeInSeconds ?? double.NaN : double.NaN;
-                if (EnableFieldControl)
+                    : i > 0 ? Math.Abs(fields[i] - fields[i - 1]) / rampRate * 60 : FieldLoopAdditionalWaitTimeInSeconds ?? double.NaN;
+                if (EnableFieldControl && (i > 0 || FieldLoopType == FieldLoopType.Discrete || FieldLoopRampBehavior == FieldLoopRampBehavior.RampFromStartField))
                 {
                     GoToField(scriptBuilder, loopField, string.Empty, wait);
                 }
@@ -611,6 +613,8 @@ namespace PrisaDex.MeasurementNodes
 
             if (WritesQmsaFile)
             {
+                // The file states the sweep's way out as measured: its ends and number of fields.
+                var oneWayPoints = FieldLoopRoundTrip ? (fields.Length + 1) / 2 : fields.Length;
                 scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"With {qmsaWriter.Name}", scriptBuilder.CurrentIndent));
                 scriptBuilder.Indent();
                 foreach (var line in new[]
@@ -618,10 +622,10 @@ namespace PrisaDex.MeasurementNodes
                     $".{nameof(QmsaDataWriter.DataWriter)} = {dataWriter.Name}",
                     $".{nameof(QmsaDataWriter.QmsaLoopResults)} = {qmsaResults.Name}",
                     $".{nameof(QmsaDataWriter.UseSiUnits)} = True",
-                    FormattableString.Invariant($".{nameof(QmsaDataWriter.FieldLoopStartFieldInGauss)} = {FieldLoopStartField.ConvertTo(FieldUnits.Gauss).Value}"),
-                    FormattableString.Invariant($".{nameof(QmsaDataWriter.FieldLoopEndFieldInGauss)} = {FieldLoopEndField.ConvertTo(FieldUnits.Gauss).Value}"),
+                    FormattableString.Invariant($".{nameof(QmsaDataWriter.FieldLoopStartFieldInGauss)} = {new Field(fields[0], units).ConvertTo(FieldUnits.Gauss).Value}"),
+                    FormattableString.Invariant($".{nameof(QmsaDataWriter.FieldLoopEndFieldInGauss)} = {new Field(fields[oneWayPoints - 1], units).ConvertTo(FieldUnits.Gauss).Value}"),
                     $".{nameof(QmsaDataWriter.FieldLoopSpacing)} = {nameof(FieldLoopSpacing)}.{FieldLoopSpacing}",
-                    $".{nameof(QmsaDataWriter.FieldLoopNumberOfPoints)} = {FieldLoopNumberOfPoints}",
+                    $".{nameof(QmsaDataWriter.FieldLoopNumberOfPoints)} = {oneWayPoints}",
                     $".{nameof(QmsaDataWriter.FieldLoopPointsPerDecade)} = {FieldLoopPointsPerDecade}",
                     $".{nameof(QmsaDataWriter.MeasurementMode)} = {nameof(HallMeasurementMode)}.{MeasurementMode}",
                     $".{nameof(QmsaDataWriter.SampleType)} = {nameof(SampleType)}.{SampleGeometry}",
@@ -695,6 +699,37 @@ namespace PrisaDex.MeasurementNodes
             copy.ShowRawData = ShowRawData;
             copy.ShowSummaryReports = ShowSummaryReports;
             return copy;
+        }
+
+        public override bool Equals(Node model)
+        {
+            if (!base.Equals(model) || model is not M91VariableFieldFastHallMeasurementNode other)
+            {
+                return false;
+            }
+
+            return Equals(FieldLoopStartField, other.FieldLoopStartField) &&
+                   Equals(FieldLoopEndField, other.FieldLoopEndField) &&
+                   FieldLoopType == other.FieldLoopType &&
+                   FieldLoopSpacing == other.FieldLoopSpacing &&
+                   FieldLoopNumberOfPoints == other.FieldLoopNumberOfPoints &&
+                   FieldLoopPointsPerDecade == other.FieldLoopPointsPerDecade &&
+                   Equals(RampRateInFieldPerMinute, other.RampRateInFieldPerMinute) &&
+                   MathHelper.AreEqual(FieldLoopAdditionalWaitTimeInSeconds, other.FieldLoopAdditionalWaitTimeInSeconds) &&
+                   FieldLoopRampBehavior == other.FieldLoopRampBehavior &&
+                   FieldLoopIntervalType == other.FieldLoopIntervalType &&
+                   MathHelper.AreEqual(FieldLoopTimeInterval, other.FieldLoopTimeInterval) &&
+                   Equals(FieldLoopFieldInterval, other.FieldLoopFieldInterval) &&
+                   FieldLoopRoundTrip == other.FieldLoopRoundTrip &&
+                   FieldLoopDataCollectionBehavior == other.FieldLoopDataCollectionBehavior &&
+                   FieldLoopDataCollectionNumberOfPoints == other.FieldLoopDataCollectionNumberOfPoints &&
+                   FieldLoopResistivityMeasurementBehavior == other.FieldLoopResistivityMeasurementBehavior &&
+                   FieldLoopContactCheckMeasurementBehavior == other.FieldLoopContactCheckMeasurementBehavior &&
+                   PlotFieldVsMobility == other.PlotFieldVsMobility &&
+                   SaveQmsaInputData == other.SaveQmsaInputData &&
+                   ShowTables == other.ShowTables &&
+                   ShowRawData == other.ShowRawData &&
+                   ShowSummaryReports == other.ShowSummaryReports;
         }
 
         /// <summary>If the validator is null, an empty ValidationResult is returned, which counts as valid.</summary>
