@@ -652,6 +652,7 @@ namespace PrisaDex
                     nowInternal,
                     nowUtc,
                     (nowUtc - nowInternal).TotalSeconds);
+                result.CalculateStatisticalResults();
                 var resultJson = JsonSerializer<ResistivityMeasurementResult>.SaveToString(result, SpecialConverters);
                 // The event is never set, so Wait acts as a delay of delayTime that cancellation
                 // can cut short. Cancelling throws OperationCanceledException, which makes this

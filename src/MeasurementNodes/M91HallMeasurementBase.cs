@@ -133,6 +133,7 @@ namespace PrisaDex.MeasurementNodes
 			//// Configure resistivity setup
 			scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"With {setupVar.Name}", scriptBuilder.CurrentIndent));
 			scriptBuilder.Indent();
+			scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($".MeasurementMode = {nameof(HallMeasurementMode)}.{MeasurementMode}", scriptBuilder.CurrentIndent));
 			if (!FullOptimization)
 			{
 				// The ranges are formatted with the invariant culture so the script always gets a
