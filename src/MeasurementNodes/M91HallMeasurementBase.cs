@@ -741,15 +741,16 @@ namespace PrisaDex.MeasurementNodes
 
 		/// <summary>
 		/// Emits the FastHall "setup" variable: linked to the last contact check and resistivity with
-		/// full optimization, else set from the node's Hall settings. The script's fieldInTesla and
-		/// resistivity variables give the field reading and the resistivity result.
+		/// full optimization when resistivity is measured, else set from the node's Hall settings.
+		/// The script's fieldInTesla and resistivity variables give the field reading and the
+		/// resistivity result.
 		/// </summary>
 		public void AddFastHallDeviceSetupScript(IScriptBuilder sb)
 		{
 			sb.Subroutines.Append(ScriptHelpers.Indent($"Dim setup As {nameof(FastHallMeasurementSetup)} = {nameof(FastHallMeasurementSetup)}.Create()", sb.CurrentIndent));
 			sb.Subroutines.Append(ScriptHelpers.Indent("With setup", sb.CurrentIndent));
 			sb.Indent();
-			if (FullOptimization)
+			if (FullOptimization && EnableResistivity)
 			{
 				sb.Subroutines.Append(ScriptHelpers.Indent(".LinkToLastContactCheckAndResistivity = True", sb.CurrentIndent));
 				sb.Subroutines.Append(ScriptHelpers.Indent(".UserDefinedFieldReadingInTesla = fieldInTesla", sb.CurrentIndent));
