@@ -458,7 +458,9 @@ namespace PrisaDex.MeasurementNodes
             // are added before any report is generated.
             scriptBuilder.GlobalVariables.AddRange(new[] { dataWriter, contactCheckCollection, resistivityCollection, contactCheckResults, zeroFieldResistivity, loopResistivity, summaryReport, rawContactCheckReport, rawZeroFieldContactCheckReport, rawResistivityReport, rawHallReport, contactCheckTablesShown, fieldVsMobilityChart, qmsaWriter });
 
-            var contactCheckAtZeroField = EnableContactCheck && MeasuresAtZeroField(FieldLoopContactCheckMeasurementBehavior);
+            // Full optimization runs its optimization before the zero-field resistivity, which links
+            // to it, whatever the contact check's field setting.
+            var contactCheckAtZeroField = EnableContactCheck && (MeasuresAtZeroField(FieldLoopContactCheckMeasurementBehavior) || FullOptimization && EnableResistivity && MeasuresAtZeroField(FieldLoopResistivityMeasurementBehavior));
             var contactCheckInLoop = EnableContactCheck && MeasuresInLoop(FieldLoopContactCheckMeasurementBehavior);
             var resistivityAtZeroField = EnableResistivity && MeasuresAtZeroField(FieldLoopResistivityMeasurementBehavior);
             var resistivityInLoop = EnableResistivity && MeasuresInLoop(FieldLoopResistivityMeasurementBehavior);
