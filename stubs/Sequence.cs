@@ -235,29 +235,6 @@ namespace PrisaDex.MCSPlatform.Sequence.ScriptGenerator
     }
 }
 
-namespace PrisaDex.MCSPlatform.Sequence.Extensions
-{
-    public static class SequenceExtensions
-    {
-        /// <summary>A column name made into a script identifier: letters, digits and underscores.</summary>
-        public static string ColumnNameToVariableName(this string columnName)
-        {
-            var text = new StringBuilder();
-            foreach (char c in columnName ?? string.Empty)
-            {
-                text.Append(char.IsLetterOrDigit(c) ? c : '_');
-            }
-
-            if (text.Length == 0 || char.IsDigit(text[0]))
-            {
-                text.Insert(0, '_');
-            }
-
-            return text.ToString();
-        }
-    }
-}
-
 namespace PrisaDex.MCSPlatform.Resources
 {
     /// <summary>The host's shared message texts.</summary>

@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using PrisaDex.MCSPlatform.Sequence.ScriptGenerator;
 using PrisaDex.MCSPlatform.Sequence.Interfaces;
-using PrisaDex.MCSPlatform.Sequence.Extensions;
 using PrisaDex.MLInfrastructure.Types;
 using MCSPlatformCommon.Drivers;
 
@@ -346,7 +345,7 @@ namespace PrisaDex.MeasurementNodes
 
                 // Single braces in the output turn this text into a placeholder when it is
                 // embedded in a script interpolated string.
-                loopVariableString += $"{separator}{loopStr} {{{L.ResultsColumns[0].Name.ColumnNameToVariableName()}}}";
+                loopVariableString += $"{separator}{loopStr} {{{L.NominalValueVar.Name}}}";
                 separator= ", ";
             }
 

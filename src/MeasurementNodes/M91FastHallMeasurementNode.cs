@@ -81,15 +81,16 @@ namespace PrisaDex.MeasurementNodes
             scriptBuilder.GlobalVariables.AddRange(new[] { dataWriter, contactCheckCollection, resistivityCollection, contactCheckResults, resistivityResults, summaryReport, rawHallReport });
 
             var initCall = BuildInitSubroutine(scriptBuilder, dataWriter, contactCheckCollection, resistivityCollection);
+            var (loopSignature, loopParams) = GetLoopVariables(scriptBuilder);
             if (EnableContactCheck)
             {
-                GenerateContactCheckSubroutine(scriptBuilder, contactCheckCollection);
+                GenerateContactCheckSubroutine(scriptBuilder, loopSignature, loopParams, contactCheckCollection);
                 this.GenerateBuildContactCheckSummaryReportSubroutine(scriptBuilder, contactCheckResults);
             }
 
             if (EnableResistivity)
             {
-                GenerateResistivitySubroutine(scriptBuilder, resistivityCollection);
+                GenerateResistivitySubroutine(scriptBuilder, loopSignature, loopParams, resistivityCollection);
                 this.GenerateBuildResistivitySummaryReportSubroutine(scriptBuilder);
             }
 
@@ -97,32 +98,32 @@ namespace PrisaDex.MeasurementNodes
             var hallSummary = new VariableInfo($"hall_{ScriptFriendlyAddress}_{(SelectedHallSampleMode == HallSampleMode.FastHall ? "FastHall" : "DcHall")}", nameof(MeasurementResults));
             if (EnableHall)
             {
-                GenerateHallSubroutine(scriptBuilder, string.Empty, string.Empty, contactCheckResults, resistivityResults, rawHallReport, hallSamples, hallSummary);
+                GenerateHallSubroutine(scriptBuilder, loopSignature, loopParams, contactCheckResults, resistivityResults, rawHallReport, hallSamples, hallSummary);
                 GenerateBuildHallSummaryReportSubroutine(scriptBuilder);
             }
 
             // The step's own subroutine: measure at zero field, then at the Hall field, then
             // gather the summaries into one report.
             scriptBuilder.Subroutines.AppendLine();
-            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"Sub {HallMeasurementSubroutineName}()", scriptBuilder.CurrentIndent));
+            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"Sub {HallMeasurementSubroutineName}({loopSignature})", scriptBuilder.CurrentIndent));
             scriptBuilder.Indent();
             scriptBuilder.Subroutines.Append(ScriptHelpers.Indent(initCall, scriptBuilder.CurrentIndent));
             ShowProgress(scriptBuilder.Subroutines, scriptBuilder.CurrentIndent);
             scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{rawHallReport.Name} = Script.{nameof(Script.CreateReport)}()", scriptBuilder.CurrentIndent));
             if (EnableContactCheck)
             {
-                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{contactCheckResults.Name} = {(FullOptimization ? OptimizationFunctionName : ContactCheckFunctionName)}()", scriptBuilder.CurrentIndent));
+                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{contactCheckResults.Name} = {(FullOptimization ? OptimizationFunctionName : ContactCheckFunctionName)}({loopParams})", scriptBuilder.CurrentIndent));
             }
 
             if (EnableResistivity)
             {
-                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{resistivityResults.Name} = {ResistivityFunctionName}()", scriptBuilder.CurrentIndent));
+                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{resistivityResults.Name} = {ResistivityFunctionName}({loopParams})", scriptBuilder.CurrentIndent));
             }
 
             var isFastHall = SelectedHallSampleMode == HallSampleMode.FastHall;
             if (EnableHall)
             {
-                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"Dim hallResult As {(isFastHall ? nameof(FastHallMeasurementResult) : nameof(DcHallMeasurementResult))} = {(isFastHall ? FastHallFunctionName : DcHallFunctionName)}()", scriptBuilder.CurrentIndent));
+                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"Dim hallResult As {(isFastHall ? nameof(FastHallMeasurementResult) : nameof(DcHallMeasurementResult))} = {(isFastHall ? FastHallFunctionName : DcHallFunctionName)}({loopParams})", scriptBuilder.CurrentIndent));
             }
 
             scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{summaryReport.Name} = Script.{nameof(Script.ShowReport)}(\"Hall Measurement {CurrentAddress} Summary\")", scriptBuilder.CurrentIndent));
@@ -153,7 +154,7 @@ namespace PrisaDex.MeasurementNodes
             scriptBuilder.UnIndent();
             scriptBuilder.Subroutines.Append(ScriptHelpers.Indent("End Sub", scriptBuilder.CurrentIndent));
 
-            scriptBuilder.NodeCode.Append(ScriptHelpers.Indent($"{HallMeasurementSubroutineName}()", scriptBuilder.CurrentIndent));
+            scriptBuilder.NodeCode.Append(ScriptHelpers.Indent($"{HallMeasurementSubroutineName}({loopParams})", scriptBuilder.CurrentIndent));
         }
 
         /// <summary>
@@ -161,17 +162,17 @@ namespace PrisaDex.MeasurementNodes
         /// ContactCheckFunctionName) that checks the contacts, fills the contact tables, shows them
         /// and returns the result.
         /// </summary>
-        private void GenerateContactCheckSubroutine(IScriptBuilder scriptBuilder, VariableInfo contactCheckCollection)
+        private void GenerateContactCheckSubroutine(IScriptBuilder scriptBuilder, string loopVarSignature, string loopVarParams, VariableInfo contactCheckCollection)
         {
             scriptBuilder.Subroutines.AppendLine();
             var functionName = FullOptimization ? OptimizationFunctionName : ContactCheckFunctionName;
-            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"Function {functionName}() As {nameof(ContactCheckMeasurementResult)}", scriptBuilder.CurrentIndent));
+            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"Function {functionName}({loopVarSignature}) As {nameof(ContactCheckMeasurementResult)}", scriptBuilder.CurrentIndent));
             scriptBuilder.Indent();
             AddContactCheckPreMeasurementScript(scriptBuilder);
             AddContactCheckDeviceSetupScript(scriptBuilder);
             var command = FullOptimization ? HallInstrumentName + ".MeasureContactCheckOptimization" : HallInstrumentContactCheckCommand;
             scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"Dim result As {nameof(ContactCheckMeasurementResult)} = {command}(setup)", scriptBuilder.CurrentIndent));
-            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"result.{nameof(ContactCheckMeasurementResult.ConvertToMeasurementResults)}({contactCheckCollection.Name})", scriptBuilder.CurrentIndent));
+            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"result.{nameof(ContactCheckMeasurementResult.ConvertToMeasurementResults)}({contactCheckCollection.Name}{(loopVarParams.Length > 0 ? ", " + loopVarParams : string.Empty)})", scriptBuilder.CurrentIndent));
 
             // One tab holds a table per contact pair, one above the other.
             scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"Dim contactCheckTab As {nameof(ResultsTab)} = Script.{nameof(Script.CreateResultsTab)}(\"Contact Check Results Tables\", {contactCheckCollection.Name}.Count, 1)", scriptBuilder.CurrentIndent));
@@ -191,15 +192,15 @@ namespace PrisaDex.MeasurementNodes
         /// Emits the ResistivityFunctionName Function that measures resistivity, fills and shows
         /// the geometry A and B tables and returns the result.
         /// </summary>
-        private void GenerateResistivitySubroutine(IScriptBuilder scriptBuilder, VariableInfo resistivityCollection)
+        private void GenerateResistivitySubroutine(IScriptBuilder scriptBuilder, string loopVarSignature, string loopVarParams, VariableInfo resistivityCollection)
         {
             scriptBuilder.Subroutines.AppendLine();
-            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"Function {ResistivityFunctionName}() As {nameof(ResistivityMeasurementResult)}", scriptBuilder.CurrentIndent));
+            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"Function {ResistivityFunctionName}({loopVarSignature}) As {nameof(ResistivityMeasurementResult)}", scriptBuilder.CurrentIndent));
             scriptBuilder.Indent();
             AddResistivityPreMeasurementScript(scriptBuilder);
             var setupVar = GenerateResistivitySetup(scriptBuilder, out var workingSampleThickness);
             scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"Dim result As {nameof(ResistivityMeasurementResult)} = {HallInstrumentResistivityCommand}({setupVar.Name})", scriptBuilder.CurrentIndent));
-            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent(FormattableString.Invariant($"result.{nameof(ResistivityMeasurementResult.ConvertToMeasurementResults)}({resistivityCollection.Name}, {nameof(SampleType)}.{SampleGeometry}, {workingSampleThickness})"), scriptBuilder.CurrentIndent));
+            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent(FormattableString.Invariant($"result.{nameof(ResistivityMeasurementResult.ConvertToMeasurementResults)}({resistivityCollection.Name}, {nameof(SampleType)}.{SampleGeometry}, {workingSampleThickness}{(loopVarParams.Length > 0 ? ", " + loopVarParams : string.Empty)})"), scriptBuilder.CurrentIndent));
             scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"Dim resistivityTab As {nameof(ResultsTab)} = Script.{nameof(Script.CreateResultsTab)}(\"Resistivity Results Tables\", 2, 1)", scriptBuilder.CurrentIndent));
             scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"resistivityTab.{nameof(ResultsTab.Add)}(Script.{nameof(Script.CreateTable)}({resistivityCollection.Name}(0)), 0, 0)", scriptBuilder.CurrentIndent));
             scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"resistivityTab.{nameof(ResultsTab.Add)}(Script.{nameof(Script.CreateTable)}({resistivityCollection.Name}(1)), 1, 0)", scriptBuilder.CurrentIndent));

@@ -882,6 +882,16 @@ namespace PrisaDex.MeasurementNodes
 			sb.Subroutines.Append(ScriptHelpers.Indent("If resistivity IsNot Nothing Then .Resistivity = SpecialDouble.Create(resistivity.SheetResistivityAverageInOhmsPerSquare)", sb.CurrentIndent));
 		}
 
+		/// <summary>
+		/// The enclosing loops' variables, outermost first as their columns stand in the step's
+		/// tables, then the given ones: as a Function's parameters and as the names that pass them on.
+		/// </summary>
+		protected static (string Signature, string Params) GetLoopVariables(IScriptBuilder scriptBuilder, params VariableInfo[] innerVariables)
+		{
+			var variables = scriptBuilder.Loops.Reverse().SelectMany(loop => new[] { loop.NominalValueVar, loop.MeasuredValueVar }).Where(v => v != null).Concat(innerVariables).ToList();
+			return (string.Join(", ", variables.Select(v => $"{v.Name} As {v.Type}")), string.Join(", ", variables.Select(v => v.Name)));
+		}
+
 		/// <summary>A range setting as script code: NaN is autorange.</summary>
 		private static string RangeCode(double range) => double.IsNaN(range)
 			? $"{nameof(SpecialDouble)}.Auto"

@@ -467,12 +467,15 @@ namespace PrisaDex.MeasurementNodes
             var showOrSaveSummary = ShowSummaryReports || SaveSummaryReports;
             var units = UserPreferences.PreferredFieldUnits;
             var zeroField = new Field(0.0, units);
-            var zeroFieldArguments = $"0, \"{zeroField}\"";
+            // The enclosing loops' values come before the sweep's field in every table, and in
+            // every call that fills one.
+            var enclosingLoops = GetLoopVariables(scriptBuilder);
+            var enclosingArguments = enclosingLoops.Params.Length > 0 ? enclosingLoops.Params + ", " : string.Empty;
+            var zeroFieldArguments = $"{enclosingArguments}0, \"{zeroField}\"";
 
             var initCall = BuildInitSubroutine(scriptBuilder, dataWriter, contactCheckCollection, resistivityCollection);
             // VB names are not case-sensitive, so a variable named "field" would hide the Field type.
-            const string loopSignature = "loopField As Double";
-            const string loopParams = "loopField";
+            var (loopSignature, loopParams) = GetLoopVariables(scriptBuilder, new VariableInfo("loopField", nameof(Double)));
             if (contactCheckAtZeroField)
             {
                 GenerateZeroFieldOptimizationSubroutine(scriptBuilder, loopSignature, loopParams, rawZeroFieldContactCheckReport, contactCheckCollection);
@@ -509,19 +512,19 @@ namespace PrisaDex.MeasurementNodes
             scriptBuilder.Indent();
             if (contactCheckInLoop)
             {
-                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{contactCheckResults.Name} = {OptimizationFunctionName}(loopField, loopFieldDescription)", scriptBuilder.CurrentIndent));
+                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{contactCheckResults.Name} = {OptimizationFunctionName}({loopParams}, loopFieldDescription)", scriptBuilder.CurrentIndent));
                 AppendSummary(scriptBuilder, summaryReport, $"{ContactCheckSummaryReportName}({contactCheckResults.Name}, \"{(FullOptimization ? "Contact Check Results (Optimized)" : "Contact Check Results")}\", loopFieldDescription)");
             }
 
             if (resistivityInLoop)
             {
-                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{loopResistivity.Name} = {ResistivityFunctionName}(loopField, loopFieldDescription)", scriptBuilder.CurrentIndent));
+                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{loopResistivity.Name} = {ResistivityFunctionName}({loopParams}, loopFieldDescription)", scriptBuilder.CurrentIndent));
                 AppendSummary(scriptBuilder, summaryReport, $"{ResistivitySummaryReportName}({loopResistivity.Name}, \"Resistivity Results\", loopFieldDescription)");
             }
 
             if (EnableHall)
             {
-                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"Dim hallResult As {(isFastHall ? nameof(FastHallMeasurementResult) : nameof(DcHallMeasurementResult))} = {(isFastHall ? FastHallFunctionName : DcHallFunctionName)}(loopField, loopFieldDescription)", scriptBuilder.CurrentIndent));
+                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"Dim hallResult As {(isFastHall ? nameof(FastHallMeasurementResult) : nameof(DcHallMeasurementResult))} = {(isFastHall ? FastHallFunctionName : DcHallFunctionName)}({loopParams}, loopFieldDescription)", scriptBuilder.CurrentIndent));
                 AppendSummary(scriptBuilder, summaryReport, isFastHall ? $"{FastHallSummaryReportName}(hallResult, loopFieldDescription)" : $"{DcHallSummaryReportName}(hallResult)");
                 if (PlotFieldVsMobility)
                 {
@@ -530,7 +533,7 @@ namespace PrisaDex.MeasurementNodes
 
                 if (WritesQmsaFile)
                 {
-                    scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{qmsaResults.Name}.{nameof(MeasurementResults.AddRow)}(loopField, {loopResistivity.Name}.SheetResistivityAverageInOhmsPerSquare, hallResult.SheetHallCoefficientAverageInMetersSquaredPerCoulomb, hallResult.CarrierType.ToString(), hallResult.SheetCarrierConcentrationAveragePerMetersSquared, hallResult.MobilityAverageInMetersSquaredPerVoltSecond, Double.NaN)", scriptBuilder.CurrentIndent));
+                    scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{qmsaResults.Name}.{nameof(MeasurementResults.AddRow)}({loopParams}, {loopResistivity.Name}.SheetResistivityAverageInOhmsPerSquare, hallResult.SheetHallCoefficientAverageInMetersSquaredPerCoulomb, hallResult.CarrierType.ToString(), hallResult.SheetCarrierConcentrationAveragePerMetersSquared, hallResult.MobilityAverageInMetersSquaredPerVoltSecond, Double.NaN)", scriptBuilder.CurrentIndent));
                 }
             }
 
@@ -540,7 +543,7 @@ namespace PrisaDex.MeasurementNodes
             // The step's own subroutine: measure at zero field, sweep the field measuring at each
             // loop field, then write the QMSA file and save the reports.
             scriptBuilder.Subroutines.AppendLine();
-            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"Sub {VariableFieldHallMeasurementSubroutineName}()", scriptBuilder.CurrentIndent));
+            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"Sub {VariableFieldHallMeasurementSubroutineName}({enclosingLoops.Signature})", scriptBuilder.CurrentIndent));
             scriptBuilder.Indent();
             scriptBuilder.Subroutines.Append(ScriptHelpers.Indent(initCall, scriptBuilder.CurrentIndent));
             ShowProgress(scriptBuilder.Subroutines, scriptBuilder.CurrentIndent);
@@ -603,7 +606,7 @@ namespace PrisaDex.MeasurementNodes
                     GoToField(scriptBuilder, loopField, string.Empty, wait);
                 }
 
-                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent(FormattableString.Invariant($"{LoopFieldMeasurementSubroutineName}({fields[i]}, \"{loopField}\")"), scriptBuilder.CurrentIndent));
+                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent(FormattableString.Invariant($"{LoopFieldMeasurementSubroutineName}({enclosingArguments}{fields[i]}, \"{loopField}\")"), scriptBuilder.CurrentIndent));
             }
 
             if (EnableFieldControl)
@@ -667,7 +670,7 @@ namespace PrisaDex.MeasurementNodes
             scriptBuilder.UnIndent();
             scriptBuilder.Subroutines.Append(ScriptHelpers.Indent("End Sub", scriptBuilder.CurrentIndent));
 
-            scriptBuilder.NodeCode.Append(ScriptHelpers.Indent($"{VariableFieldHallMeasurementSubroutineName}()", scriptBuilder.CurrentIndent));
+            scriptBuilder.NodeCode.Append(ScriptHelpers.Indent($"{VariableFieldHallMeasurementSubroutineName}({enclosingLoops.Params})", scriptBuilder.CurrentIndent));
         }
 
         public override Node CopyNode()

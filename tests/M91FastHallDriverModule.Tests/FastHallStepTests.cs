@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using PrisaDex.Example;
 using PrisaDex.MCSPlatform.Models;
+using PrisaDex.MCSPlatform.Sequence.Interfaces;
 using PrisaDex.MCSPlatform.Sequence.Models;
 using PrisaDex.MCSPlatform.Sequence.ScriptGenerator;
 using PrisaDex.MeasurementNodes;
@@ -48,6 +49,29 @@ namespace PrisaDex.Tests
             Assert.Contains("n-type count                   30", report);
             Assert.Equal(node.UseFieldReversal, output.ToString().Contains("Ramping field to -1 T"));
             Assert.Equal(0, host.FieldController.Field.Value);
+        }
+
+        [Theory]
+        [InlineData(nameof(M91FastHallMeasurementNode), "")]
+        [InlineData(nameof(M91VariableFieldFastHallMeasurementNode), "FieldLoopNumberOfPoints=2;SaveQmsaInputData=true;FieldLoopResistivityMeasurementBehavior=MeasureAtZeroFieldAndLoopValues")]
+        public void StepInsideATemperatureLoopPutsTheLoopsValueInItsColumnOfEachTable(string type, string settings)
+        {
+            using ExampleHost host = ExampleHost.Start(new StringWriter());
+            NodeWithResults node = StepTestHelper.Create<NodeWithResults>(host, type, settings.Split(';', StringSplitOptions.RemoveEmptyEntries));
+            var builder = new ScriptBuilder(new LoopInfo(new VariableInfo("temperature", "Double"), null, "Temperature", "T", new ColumnInfo(node.Id, "Temperature [K]", DataType.Double, null)));
+            node.BuildMeasurementResultsMetadata(builder);
+            // The sequence sets the loop's variable before the step's own code.
+            builder.NodeCode.Append("Dim temperature As Double = 300".Indent(0));
+            node.BuildScript(builder);
+
+            Script script = ScriptRunner.Run(builder, host.Devices, host.Output, 0);
+
+            Assert.Equal(builder.MeasurementResultsMetadata.Count, script.MeasurementResults.Count);
+            Assert.All(script.MeasurementResults, t =>
+            {
+                Assert.NotEqual(0, t.RowCount);
+                Assert.All(t.GetColumn("Temperature [K]"), value => Assert.Equal(300.0, value));
+            });
         }
 
         [Theory]

@@ -25,7 +25,8 @@ namespace PrisaDex.Tests
         /// <summary>Creates the step as the start does, by its class name, and validates it.</summary>
         public static T Create<T>(ExampleHost host, params string[] settings) where T : NodeWithResults => Create<T>(host, typeof(T).Name, settings);
 
-        private static T Create<T>(ExampleHost host, string type, string[] settings) where T : NodeWithResults
+        /// <summary>Creates the step as the start does, by the class name given, and validates it.</summary>
+        public static T Create<T>(ExampleHost host, string type, string[] settings) where T : NodeWithResults
         {
             var node = (T)host.CreateStep(type, settings);
             node.ValidateModel();
