@@ -52,6 +52,30 @@ namespace PrisaDex.Tests
         }
 
         [Theory]
+        [InlineData(nameof(M91FastHallMeasurementNode), "MeasurementMode=HighResistance", @"Average measured current\s+(9\.9|10\.0)\d* milliamp")]
+        [InlineData(nameof(M91FastHallMeasurementNode), "MeasurementMode=HighResistance;FullOptimization=false", @"Average measured current\s+\d+\.\d+ amp")]
+        [InlineData(nameof(M91FastHallMeasurementNode), "MeasurementMode=HighResistance;SelectedHallSampleMode=DcHall", @"Average measured current\s+(9\.9|10\.0)\d* milliamp")]
+        [InlineData(nameof(M91FastHallMeasurementNode), "EnableResistivity=false", "FastHall Results \\(Optimized\\)")]
+        [InlineData(nameof(M91VariableFieldFastHallMeasurementNode), "EnableResistivity=false;FieldLoopNumberOfPoints=2", "FastHall Results \\(Optimized\\) \\[Field = 1 T\\]")]
+        [InlineData(nameof(M91VariableFieldFastHallMeasurementNode), "FieldLoopContactCheckMeasurementBehavior=MeasureAtLoopValues;FieldLoopNumberOfPoints=2", "Zero-Field Resistivity Results")]
+        [InlineData(nameof(M91VariableFieldFastHallMeasurementNode), "SelectedHallSampleMode=DcHallOptimized;FieldLoopContactCheckMeasurementBehavior=MeasureAtLoopValues;FieldLoopResistivityMeasurementBehavior=MeasureAtZeroFieldAndLoopValues;FieldLoopNumberOfPoints=2", "Resistivity Results \\[Field = 1 T\\]")]
+        public void SettingTheValidatorAcceptsRunsAndShowsItsTablesAndReport(string type, string settings, string reportLine)
+        {
+            using ExampleHost host = ExampleHost.Start(new StringWriter());
+            NodeWithResults node = StepTestHelper.Create<NodeWithResults>(host, type, settings.Split(';'));
+            Assert.False(node.HasErrors, string.Join("; ", node.ValidationErrors));
+            var builder = new ScriptBuilder();
+            node.BuildMeasurementResultsMetadata(builder);
+            node.BuildScript(builder);
+
+            Script script = ScriptRunner.Run(builder, host.Devices, host.Output, 0);
+
+            Assert.Equal(builder.MeasurementResultsMetadata.Count, script.MeasurementResults.Count);
+            Assert.All(script.MeasurementResults, t => Assert.NotEqual(0, t.RowCount));
+            Assert.Matches(reportLine, script.Reports.Single(r => r.Title == "Hall Measurement 1 Summary").ToText());
+        }
+
+        [Theory]
         [InlineData(nameof(M91FastHallMeasurementNode), "")]
         [InlineData(nameof(M91VariableFieldFastHallMeasurementNode), "FieldLoopNumberOfPoints=2;SaveQmsaInputData=true;FieldLoopResistivityMeasurementBehavior=MeasureAtZeroFieldAndLoopValues")]
         public void StepInsideATemperatureLoopPutsTheLoopsValueInItsColumnOfEachTable(string type, string settings)
