@@ -133,6 +133,7 @@ namespace PrisaDex.MeasurementNodes
 			//// Configure resistivity setup
 			scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"With {setupVar.Name}", scriptBuilder.CurrentIndent));
 			scriptBuilder.Indent();
+			scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($".MeasurementMode = {nameof(HallMeasurementMode)}.{MeasurementMode}", scriptBuilder.CurrentIndent));
 			if (!FullOptimization)
 			{
 				// The ranges are formatted with the invariant culture so the script always gets a
@@ -740,15 +741,16 @@ namespace PrisaDex.MeasurementNodes
 
 		/// <summary>
 		/// Emits the FastHall "setup" variable: linked to the last contact check and resistivity with
-		/// full optimization, else set from the node's Hall settings. The script's fieldInTesla and
-		/// resistivity variables give the field reading and the resistivity result.
+		/// full optimization when resistivity is measured, else set from the node's Hall settings.
+		/// The script's fieldInTesla and resistivity variables give the field reading and the
+		/// resistivity result.
 		/// </summary>
 		public void AddFastHallDeviceSetupScript(IScriptBuilder sb)
 		{
 			sb.Subroutines.Append(ScriptHelpers.Indent($"Dim setup As {nameof(FastHallMeasurementSetup)} = {nameof(FastHallMeasurementSetup)}.Create()", sb.CurrentIndent));
 			sb.Subroutines.Append(ScriptHelpers.Indent("With setup", sb.CurrentIndent));
 			sb.Indent();
-			if (FullOptimization)
+			if (FullOptimization && EnableResistivity)
 			{
 				sb.Subroutines.Append(ScriptHelpers.Indent(".LinkToLastContactCheckAndResistivity = True", sb.CurrentIndent));
 				sb.Subroutines.Append(ScriptHelpers.Indent(".UserDefinedFieldReadingInTesla = fieldInTesla", sb.CurrentIndent));
@@ -878,6 +880,16 @@ namespace PrisaDex.MeasurementNodes
 
 			sb.Subroutines.Append(ScriptHelpers.Indent(".UserDefinedFieldReadingInTesla = fieldInTesla", sb.CurrentIndent));
 			sb.Subroutines.Append(ScriptHelpers.Indent("If resistivity IsNot Nothing Then .Resistivity = SpecialDouble.Create(resistivity.SheetResistivityAverageInOhmsPerSquare)", sb.CurrentIndent));
+		}
+
+		/// <summary>
+		/// The enclosing loops' variables, outermost first as their columns stand in the step's
+		/// tables, then the given ones: as a Function's parameters and as the names that pass them on.
+		/// </summary>
+		protected static (string Signature, string Params) GetLoopVariables(IScriptBuilder scriptBuilder, params VariableInfo[] innerVariables)
+		{
+			var variables = scriptBuilder.Loops.Reverse().SelectMany(loop => new[] { loop.NominalValueVar, loop.MeasuredValueVar }).Where(v => v != null).Concat(innerVariables).ToList();
+			return (string.Join(", ", variables.Select(v => $"{v.Name} As {v.Type}")), string.Join(", ", variables.Select(v => v.Name)));
 		}
 
 		/// <summary>A range setting as script code: NaN is autorange.</summary>
