@@ -3,6 +3,7 @@ using PrisaDex.MCSPlatform.Sequence.Enums;
 using PrisaDex.MCSPlatform.Sequence.Interfaces;
 using PrisaDex.MCSPlatform.Sequence.Models;
 using PrisaDex.MeasurementNodes;
+using PrisaDex.MeasurementNodes.Views;
 using PrisaDex.MLInfrastructure;
 using MCSPlatformCommon.Drivers;
 using MCSPlatformCommon.Settings;
@@ -27,6 +28,13 @@ namespace PrisaDex
         {
             // M91FastHallSettings.ShowProperties navigates the device settings tab to this name.
             containerRegistry.RegisterForNavigation<M91FastHallSettingsView>("M91FastHallSettingsView");
+            // The host opens a step's screen by navigating its node workspace to the step's view.
+            containerRegistry.RegisterForNavigation<M91FourWireMeasurementNodeView>("M91FourWireMeasurementNodeView");
+            containerRegistry.RegisterForNavigation<M91FourWireIvCurveNodeView>("M91FourWireIvCurveNodeView");
+            containerRegistry.RegisterForNavigation<M91VoltageVsSettleTimeNodeView>("M91VoltageVsSettleTimeNodeView");
+            containerRegistry.RegisterForNavigation<M91VoltageVsSettleNodeView>("M91VoltageVsSettleNodeView");
+            containerRegistry.RegisterForNavigation<M91FastHallMeasurementNodeView>("M91FastHallMeasurementNodeView");
+            containerRegistry.RegisterForNavigation<M91VariableFieldFastHallMeasurementNodeView>("M91VariableFieldFastHallMeasurementNodeView");
         }
 
         public void OnInitialized(IContainerProvider containerProvider)
