@@ -1,8 +1,8 @@
 // Stand-in for the host's screen framework: the base classes of a step's view model
 // (ProfileNodeViewModelBase) and of a device settings tab (DeviceSettingsTabViewModelBase), the
 // help service, the region-scope and navigation-return helpers, the enum lists that fill combo
-// boxes, the results tab manager, and the one WPF control a view looks for
-// (GenericUnitsEntryControl). Only the members the module uses; nothing here but that control
+// boxes, the results tab manager, and the two WPF controls the views use (GenericUnitsEntryControl
+// and DeviceSelectionComboBox). Only the members the module uses; nothing here but those controls
 // touches WPF, so view models run without it.
 using System;
 using System.Collections.Generic;
@@ -184,5 +184,21 @@ namespace PrisaDex.WpfControls
     /// <summary>The host's entry box for a value with units (a text box here).</summary>
     public class GenericUnitsEntryControl : System.Windows.Controls.TextBox
     {
+    }
+
+    /// <summary>
+    /// The host's device selection box: it offers the connected devices (as the step's device
+    /// entries) whose driver is of <see cref="DeviceFilterType"/> (a combo box here).
+    /// </summary>
+    public class DeviceSelectionComboBox : System.Windows.Controls.ComboBox
+    {
+        public static readonly System.Windows.DependencyProperty DeviceFilterTypeProperty =
+            System.Windows.DependencyProperty.Register(nameof(DeviceFilterType), typeof(Type), typeof(DeviceSelectionComboBox));
+
+        public Type DeviceFilterType
+        {
+            get => (Type)GetValue(DeviceFilterTypeProperty);
+            set => SetValue(DeviceFilterTypeProperty, value);
+        }
     }
 }
