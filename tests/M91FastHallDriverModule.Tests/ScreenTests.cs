@@ -219,6 +219,27 @@ namespace PrisaDex.Tests
         }
 
         [Fact]
+        public void HallScreensShowFieldReversalOnlyInTheDcHallModes()
+        {
+            using ExampleHost host = ExampleHost.Start(new StringWriter());
+            var fastHall = new M91FastHallMeasurementNodeViewModel(null);
+            M91FastHallMeasurementNode fastHallNode = Open(host, fastHall);
+            var variableField = new M91VariableFieldFastHallMeasurementNodeViewModel(null);
+            M91VariableFieldFastHallMeasurementNode variableFieldNode = Open(host, variableField);
+            var raised = new List<string>();
+            fastHall.PropertyChanged += (s, e) => raised.Add(e.PropertyName);
+            variableField.PropertyChanged += (s, e) => raised.Add(e.PropertyName);
+
+            fastHallNode.SelectedHallSampleMode = HallSampleMode.DcHall;
+            variableFieldNode.SelectedHallSampleMode = HallSampleMode.DcHallNoReversal;
+            Assert.True(fastHall.DcHallVisible && variableField.DcHallVisible);
+            fastHallNode.SelectedHallSampleMode = HallSampleMode.FastHall;
+            variableFieldNode.SelectedHallSampleMode = HallSampleMode.DcHallOptimized;
+            Assert.False(fastHall.DcHallVisible || variableField.DcHallVisible);
+            Assert.Equal(4, raised.Count(n => n == nameof(variableField.DcHallVisible)));
+        }
+
+        [Fact]
         public void FastHallScreenTakesItsEstimateFromTheEstimatorAndFlagsAFieldAboveTheMagnetsMaximum()
         {
             using ExampleHost host = ExampleHost.Start(new StringWriter());

@@ -618,6 +618,11 @@ namespace PrisaDex.MeasurementNodes.ViewModels
                 RaisePropertyChanged(nameof(IsVanDerPauwSampleType));
             }
 
+            if (e.PropertyName == nameof(Node.SelectedHallSampleMode))
+            {
+                RaisePropertyChanged(nameof(DcHallVisible));
+            }
+
             if (e.PropertyName == nameof(FieldLoopSpacing))
             {
                 RaisePropertyChanged(nameof(EnableNumberOfPoints));
