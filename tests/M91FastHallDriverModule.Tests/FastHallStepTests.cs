@@ -99,6 +99,24 @@ namespace PrisaDex.Tests
         }
 
         [Theory]
+        [InlineData(0, true)]
+        [InlineData(1, false)]
+        public void HallRawDataIsSavedUnlessTheSaveOptionIsOnlyTables(int saveOption, bool saved)
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "FastHallStepTests-" + Guid.NewGuid().ToString("N"));
+            using ExampleHost host = ExampleHost.Start(new StringWriter());
+            var node = StepTestHelper.Create<M91FastHallMeasurementNode>(host, "DataWriter.SaveExternalData=true", $"DataWriter.SelectedSaveOption={saveOption}", "DataWriter.DataFolderRoot=" + folder);
+            var builder = new ScriptBuilder();
+            node.BuildMeasurementResultsMetadata(builder);
+            node.BuildScript(builder);
+            ScriptRunner.Run(builder, host.Devices, host.Output, 0);
+
+            bool rawDataFile = File.Exists(Path.Combine(folder, "Hall raw data.html"));
+            Directory.Delete(folder, true);
+            Assert.Equal(saved, rawDataFile);
+        }
+
+        [Theory]
         [InlineData("SpecifySampleThickness=true;SampleThickness=-1", "The sample thickness must be greater than 0.")]
         [InlineData("EnableFieldControl=false;SelectedHallSampleMode=DcHall", "Field control must be enabled to use DC Hall sample mode.")]
         [InlineData("SampleGeometry=HallBar", "Optimization requires a Van der Pauw sample.")]

@@ -88,6 +88,49 @@ namespace PrisaDex.Tests
         }
 
         [Theory]
+        [InlineData("SelectedHallSampleMode=DcHallOptimized;FieldLoopResistivityMeasurementBehavior=MeasureAtZeroFieldAndLoopValues", "Dim resistivity As ResistivityMeasurementResult = loopResistivityResults_1", "Dim resistivity As ResistivityMeasurementResult = resistivityResults_1")]
+        [InlineData("FieldLoopType=Continuous;FieldLoopStartField=1;FieldLoopEndField=-1;FieldLoopIntervalType=Field;FieldLoopFieldInterval=0.5;FieldLoopRampBehavior=RampFromCurrentField", "MeasureAtLoopField_1(0, \"0 T\")", "Magnet.GoToField(Field.Tesla(1))")]
+        public void SettingChangesWhatTheSweepRuns(string settings, string runs, string doesNotRun)
+        {
+            using ExampleHost host = ExampleHost.Start(new StringWriter());
+            string script = Build(Create(host, settings)).Subroutines.ToString();
+
+            Assert.Contains(runs, script);
+            Assert.DoesNotContain(doesNotRun, script);
+        }
+
+        [Fact]
+        public void QmsaFileOfAContinuousSweepStatesTheStepOfTheFieldsMeasured()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "VariableFieldTests-" + Guid.NewGuid().ToString("N"));
+            using ExampleHost host = ExampleHost.Start(new StringWriter());
+            var node = Create(host, "FieldLoopType=Continuous;FieldLoopIntervalType=Field;FieldLoopFieldInterval=0.5;SaveQmsaInputData=true;FieldLoopResistivityMeasurementBehavior=MeasureAtZeroFieldAndLoopValues;DataWriter.SaveExternalData=true;DataWriter.DataFolderRoot=" + folder);
+            ScriptRunner.Run(Build(node), host.Devices, host.Output, 0);
+
+            string[] lines = File.ReadAllLines(Path.Combine(folder, "QMSA input data.txt"));
+            Directory.Delete(folder, true);
+            Assert.Contains("Field Step: 5000 [G]", lines);
+            Assert.StartsWith("5000.000\t", lines[^2]);
+        }
+
+        [Fact]
+        public void CopiesWithAnotherSweepSettingAreNotEqual()
+        {
+            using ExampleHost host = ExampleHost.Start(new StringWriter());
+            var node = Create(host, string.Empty);
+            var points = (M91VariableFieldFastHallMeasurementNode)node.CopyNode();
+            var roundTrip = (M91VariableFieldFastHallMeasurementNode)node.CopyNode();
+            var qmsa = (M91VariableFieldFastHallMeasurementNode)node.CopyNode();
+
+            points.FieldLoopNumberOfPoints = 7;
+            roundTrip.FieldLoopRoundTrip = true;
+            qmsa.SaveQmsaInputData = true;
+
+            Assert.True(node.Equals(node.CopyNode()));
+            Assert.False(node.Equals(points) || node.Equals(roundTrip) || node.Equals(qmsa));
+        }
+
+        [Theory]
         [InlineData("", null)]
         [InlineData("FieldLoopEndField=12", "End field must be within the field controller's maximum of ±9 T.")]
         [InlineData("FieldLoopEndField=0", "The number of points must be 1 when the start and end fields are equal.")]
