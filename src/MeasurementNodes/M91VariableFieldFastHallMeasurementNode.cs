@@ -637,7 +637,8 @@ namespace PrisaDex.MeasurementNodes
                     $".{nameof(QmsaDataWriter.ResistivityExcitationValue)} = {zeroFieldResistivity.Name}.Setup.ExcitationValue",
                     $".{nameof(QmsaDataWriter.ResistivityBlankingTimeInSeconds)} = {zeroFieldResistivity.Name}.Setup.BlankingTimeInSeconds.Value",
                     $".{nameof(QmsaDataWriter.SheetZeroFieldResistivity)} = {zeroFieldResistivity.Name}.SheetResistivityAverageInOhmsPerSquare",
-                    $".{nameof(QmsaDataWriter.WriteQmsaInputFile)}(\"QMSA input data\", 0)",
+                    // The file takes this run's rows, one per field, and the enclosing loops' values.
+                    $".{nameof(QmsaDataWriter.WriteQmsaInputFile)}(\"QMSA input data\", {qmsaResults.Name}.{nameof(MeasurementResults.RowCount)} - {fields.Length}{(enclosingLoops.Params.Length > 0 ? ", " + enclosingLoops.Params : string.Empty)})",
                 })
                 {
                     scriptBuilder.Subroutines.Append(ScriptHelpers.Indent(line, scriptBuilder.CurrentIndent));

@@ -81,7 +81,8 @@ namespace PrisaDex.Tests
         public void StepInsideATemperatureLoopPutsTheLoopsValueInItsColumnOfEachTable(string type, string settings)
         {
             using ExampleHost host = ExampleHost.Start(new StringWriter());
-            NodeWithResults node = StepTestHelper.Create<NodeWithResults>(host, type, settings.Split(';', StringSplitOptions.RemoveEmptyEntries));
+            var node = StepTestHelper.Create<HallMeasurementBase>(host, type, settings.Split(';', StringSplitOptions.RemoveEmptyEntries));
+            string folder = node.DataWriter.DataFolderRoot = Path.Combine(Path.GetTempPath(), "FastHallStepTests-" + Guid.NewGuid().ToString("N"));
             var builder = new ScriptBuilder(new LoopInfo(new VariableInfo("temperature", "Double"), null, "Temperature", "T", new ColumnInfo(node.Id, "Temperature [K]", DataType.Double, null)));
             node.BuildMeasurementResultsMetadata(builder);
             // The sequence sets the loop's variable before the step's own code.
@@ -96,6 +97,12 @@ namespace PrisaDex.Tests
                 Assert.NotEqual(0, t.RowCount);
                 Assert.All(t.GetColumn("Temperature [K]"), value => Assert.Equal(300.0, value));
             });
+            string[] qmsaFile = Directory.GetFiles(folder, "QMSA input data*");
+            string lastQmsaRow = qmsaFile.Select(File.ReadAllLines).SingleOrDefault()?[^1];
+            Directory.Delete(folder, true);
+            // The QMSA file is named by the loop's value, and its rows start with the field.
+            Assert.Equal(settings.Contains("SaveQmsaInputData") ? "10000.000" : null, lastQmsaRow?.Split('\t')[0]);
+            Assert.All(qmsaFile, name => Assert.Contains("300", name));
         }
 
         [Theory]
