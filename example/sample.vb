@@ -49,5 +49,6 @@ Console.WriteLine("Calibration reading: " & M91FastHall.QueryCalibrationVoltageM
 M91FastHall.AnalogOutput = 2.5
 M91FastHall.DigitalOutput = 5
 Console.WriteLine("Analog in " & M91FastHall.AnalogInput & " V, analog out " & M91FastHall.AnalogOutput & " V, digital in " & M91FastHall.DigitalInput & ", digital out " & M91FastHall.DigitalOutput)
+M91FastHall.MeasureDcHall(dcHall)
 M91FastHall.ResetRunningMeasurement()
-Console.WriteLine("Measurement running: " & M91FastHall.MeasurementRunning)
+Console.WriteLine("Reset the DC Hall waiting for field reversal; measurement running: " & M91FastHall.MeasurementRunning)
