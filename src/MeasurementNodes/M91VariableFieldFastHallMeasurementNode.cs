@@ -332,6 +332,12 @@ namespace PrisaDex.MeasurementNodes
 
         private bool MeasuresInLoop(FieldLoopMeasurementBehavior behavior) => behavior != FieldLoopMeasurementBehavior.MeasureAtZeroField;
 
+        /// <summary>
+        /// A continuous ramp from the current field sets off from zero, where the step's start and
+        /// its zero-field measurements leave the magnet, so it does not ramp to its first field.
+        /// </summary>
+        private bool RampsFromCurrentField => FieldLoopType == FieldLoopType.Continuous && FieldLoopRampBehavior == FieldLoopRampBehavior.RampFromCurrentField;
+
         private bool WritesQmsaFile => SaveQmsaInputData && EnableHall && EnableResistivity && DataWriter.SaveExternalData;
 
         /// <summary>Restores the continuous sweep's ramp settings to their defaults.</summary>
@@ -355,9 +361,7 @@ namespace PrisaDex.MeasurementNodes
         public double[] GetLoopFields()
         {
             var units = UserPreferences.PreferredFieldUnits;
-            // A continuous ramp from the current field sets off from zero, where the step's start
-            // and its zero-field measurements leave the magnet.
-            double start = FieldLoopType == FieldLoopType.Continuous && FieldLoopRampBehavior == FieldLoopRampBehavior.RampFromCurrentField ? 0 : FieldLoopStartField.ConvertTo(units).Value.Value;
+            double start = RampsFromCurrentField ? 0 : FieldLoopStartField.ConvertTo(units).Value.Value;
             double end = FieldLoopEndField.ConvertTo(units).Value.Value;
             var fields = new List<double> { start };
             if (FieldLoopType == FieldLoopType.Continuous)
@@ -603,7 +607,7 @@ namespace PrisaDex.MeasurementNodes
                 var wait = FieldLoopType == FieldLoopType.Discrete
                     ? FieldLoopAdditionalWaitTimeInSeconds ?? double.NaN
                     : i > 0 ? Math.Abs(fields[i] - fields[i - 1]) / rampRate * 60 : FieldLoopAdditionalWaitTimeInSeconds ?? double.NaN;
-                if (EnableFieldControl && (i > 0 || FieldLoopType == FieldLoopType.Discrete || FieldLoopRampBehavior == FieldLoopRampBehavior.RampFromStartField))
+                if (EnableFieldControl && (i > 0 || !RampsFromCurrentField))
                 {
                     GoToField(scriptBuilder, loopField, string.Empty, wait);
                 }
