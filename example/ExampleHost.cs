@@ -87,12 +87,19 @@ namespace PrisaDex.Example
                 return 1;
             }
 
-            var builder = new ScriptBuilder();
-            node.BuildMeasurementResultsMetadata(builder);
-            node.BuildScript(builder);
+            ScriptBuilder builder = BuildSequence(node);
             if (printScript) Output.WriteLine(ScriptRunner.BuildSource(builder, Devices));
             ScriptRunner.Run(builder, Devices, Output, WaitScale);
             return 0;
+        }
+
+        /// <summary>Builds a one-step sequence of the step, as the host builds a sequence: its results metadata, then its script.</summary>
+        public static ScriptBuilder BuildSequence(NodeWithResults node)
+        {
+            var builder = new ScriptBuilder();
+            node.BuildMeasurementResultsMetadata(builder);
+            node.BuildScript(builder);
+            return builder;
         }
 
         public NodeWithResults CreateStep(string typeName, IReadOnlyList<string> assignments)

@@ -31,10 +31,7 @@ namespace PrisaDex.Tests
             using ExampleHost host = ExampleHost.Start(output);
             M91FastHallMeasurementNode node = Create(host, settings);
             Assert.False(node.HasErrors, string.Join("; ", node.ValidationErrors));
-            var builder = new ScriptBuilder();
-            node.BuildMeasurementResultsMetadata(builder);
-            node.BuildScript(builder);
-            Script script = ScriptRunner.Run(builder, host.Devices, output, 0);
+            Script script = ScriptRunner.Run(ExampleHost.BuildSequence(node), host.Devices, output, 0);
 
             int pairs = node.IsHallBar ? 6 : 4;
             Assert.Equal(pairs + 4, script.MeasurementResults.Count);
@@ -64,9 +61,7 @@ namespace PrisaDex.Tests
             using ExampleHost host = ExampleHost.Start(new StringWriter());
             NodeWithResults node = StepTestHelper.Create<NodeWithResults>(host, type, settings.Split(';'));
             Assert.False(node.HasErrors, string.Join("; ", node.ValidationErrors));
-            var builder = new ScriptBuilder();
-            node.BuildMeasurementResultsMetadata(builder);
-            node.BuildScript(builder);
+            ScriptBuilder builder = ExampleHost.BuildSequence(node);
 
             Script script = ScriptRunner.Run(builder, host.Devices, host.Output, 0);
 
@@ -113,10 +108,7 @@ namespace PrisaDex.Tests
             string folder = Path.Combine(Path.GetTempPath(), "FastHallStepTests-" + Guid.NewGuid().ToString("N"));
             using ExampleHost host = ExampleHost.Start(new StringWriter());
             var node = StepTestHelper.Create<M91FastHallMeasurementNode>(host, "DataWriter.SaveExternalData=true", $"DataWriter.SelectedSaveOption={saveOption}", "DataWriter.DataFolderRoot=" + folder);
-            var builder = new ScriptBuilder();
-            node.BuildMeasurementResultsMetadata(builder);
-            node.BuildScript(builder);
-            ScriptRunner.Run(builder, host.Devices, host.Output, 0);
+            ScriptRunner.Run(ExampleHost.BuildSequence(node), host.Devices, host.Output, 0);
 
             bool rawDataFile = File.Exists(Path.Combine(folder, "Hall raw data.html"));
             Directory.Delete(folder, true);

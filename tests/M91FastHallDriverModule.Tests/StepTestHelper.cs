@@ -39,10 +39,7 @@ namespace PrisaDex.Tests
             using ExampleHost host = ExampleHost.Start(new StringWriter());
             NodeWithResults node = Create<NodeWithResults>(host, type, settings);
             Assert.False(node.HasErrors, string.Join("; ", node.ValidationErrors));
-            var builder = new ScriptBuilder();
-            node.BuildMeasurementResultsMetadata(builder);
-            node.BuildScript(builder);
-            Script script = ScriptRunner.Run(builder, host.Devices, host.Output, 0);
+            Script script = ScriptRunner.Run(ExampleHost.BuildSequence(node), host.Devices, host.Output, 0);
             var results = script.MeasurementResults.Single();
             return (node, script, Enumerable.Range(0, results.RowCount).Select(i => ((object[])results.GetRow(i)).Skip(3).ToArray()).ToArray());
         }

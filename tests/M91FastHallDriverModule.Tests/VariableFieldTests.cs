@@ -22,14 +22,6 @@ namespace PrisaDex.Tests
 
         private static M91VariableFieldFastHallMeasurementNode Create(ExampleHost host, string settings) => StepTestHelper.Create<M91VariableFieldFastHallMeasurementNode>(host, settings.Split(';', StringSplitOptions.RemoveEmptyEntries));
 
-        private static ScriptBuilder Build(M91VariableFieldFastHallMeasurementNode node)
-        {
-            var builder = new ScriptBuilder();
-            node.BuildMeasurementResultsMetadata(builder);
-            node.BuildScript(builder);
-            return builder;
-        }
-
         [Fact]
         public void StepMeasuresFastHallAtEachFieldOfTheSweep()
         {
@@ -38,7 +30,7 @@ namespace PrisaDex.Tests
             var node = Create(host, "FieldLoopNumberOfPoints=3;FieldLoopStartField=0.5;FieldLoopEndField=-0.5");
             Assert.False(node.HasErrors, string.Join("; ", node.ValidationErrors));
 
-            Script script = ScriptRunner.Run(Build(node), host.Devices, output, 0);
+            Script script = ScriptRunner.Run(ExampleHost.BuildSequence(node), host.Devices, output, 0);
 
             var summary = script.MeasurementResults.Single(t => t.Name == "Fast Hall 1");
             Assert.Equal(new object[] { 0.5, 0.0, -0.5 }, summary.GetColumn("Field [T]"));
@@ -59,7 +51,7 @@ namespace PrisaDex.Tests
         public void SweepRampsToEachLoopFieldThenToZero(string settings, string fields)
         {
             using ExampleHost host = ExampleHost.Start(new StringWriter());
-            string script = Build(Create(host, settings)).Subroutines.ToString();
+            string script = ExampleHost.BuildSequence(Create(host, settings)).Subroutines.ToString();
 
             var ramps = Regex.Matches(script, @"Magnet\.GoToField\(Field\.Tesla\((\S+)\)\)").Select(m => m.Groups[1].Value);
             // Init ramps to zero before the sweep, the step ramps to zero after it.
@@ -75,7 +67,7 @@ namespace PrisaDex.Tests
         {
             using ExampleHost host = ExampleHost.Start(new StringWriter());
             var node = Create(host, $"FullOptimization=false;FieldLoopContactCheckMeasurementBehavior={behavior};FieldLoopResistivityMeasurementBehavior={behavior}");
-            string script = Build(node).Subroutines.ToString();
+            string script = ExampleHost.BuildSequence(node).Subroutines.ToString();
 
             Assert.Equal(atZeroField, script.Contains("contactCheckResults_1 = RunZeroFieldOptimization_1(0, \"0 T\")"));
             Assert.Equal(atZeroField, script.Contains("resistivityResults_1 = RunResistivity_1(0, \"0 T\")"));
@@ -93,7 +85,7 @@ namespace PrisaDex.Tests
         public void SettingChangesWhatTheSweepRuns(string settings, string runs, string doesNotRun)
         {
             using ExampleHost host = ExampleHost.Start(new StringWriter());
-            string script = Build(Create(host, settings)).Subroutines.ToString();
+            string script = ExampleHost.BuildSequence(Create(host, settings)).Subroutines.ToString();
 
             Assert.Contains(runs, script);
             Assert.DoesNotContain(doesNotRun, script);
@@ -105,7 +97,7 @@ namespace PrisaDex.Tests
             string folder = Path.Combine(Path.GetTempPath(), "VariableFieldTests-" + Guid.NewGuid().ToString("N"));
             using ExampleHost host = ExampleHost.Start(new StringWriter());
             var node = Create(host, "FieldLoopType=Continuous;FieldLoopIntervalType=Field;FieldLoopFieldInterval=0.5;SaveQmsaInputData=true;FieldLoopResistivityMeasurementBehavior=MeasureAtZeroFieldAndLoopValues;DataWriter.SaveExternalData=true;DataWriter.DataFolderRoot=" + folder);
-            ScriptRunner.Run(Build(node), host.Devices, host.Output, 0);
+            ScriptRunner.Run(ExampleHost.BuildSequence(node), host.Devices, host.Output, 0);
 
             string[] lines = File.ReadAllLines(Path.Combine(folder, "QMSA input data.txt"));
             Directory.Delete(folder, true);
