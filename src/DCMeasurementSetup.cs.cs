@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Runtime.Serialization;
 using PrisaDex.MLInfrastructure;
 using PrisaDex.MLInfrastructure.Types;
@@ -211,12 +212,11 @@ namespace PrisaDex
             var complianceLimit = FormatValueForScpi(ExcitationType == ExcitationType.Current, ComplianceLimit);
             var blankingTimeInSeconds = FormatValueForScpi(BlankingTimeInSeconds, SpecialDouble.Default);
             var resistivity = FormatValueForScpi(Resistivity, SpecialDouble.Default);
-            // A null thickness is sent as the Default token. A concrete value goes through plain
-            // string interpolation, which uses the current culture. Under a comma-decimal culture
-            // such as de-DE, 0.0005 would come out as "0,0005" and shift every following
-            // parameter.
+            // A null thickness is sent as the Default token. A concrete value is written in the
+            // invariant culture: a comma-decimal culture such as de-DE would write 0.0005 as
+            // "0,0005" and shift every following parameter.
             var thickness = SampleThicknessInMeters ?? SpecialDouble.Default;
-            var sampleThicknessInMeters = thickness.HasValue ? $"{thickness.Value}" : thickness.ParameterValue;
+            var sampleThicknessInMeters = thickness.HasValue ? thickness.Value.ToString(CultureInfo.InvariantCulture) : thickness.ParameterValue;
             var optionalParameters = string.Empty;
             // Firmware versions are compared as yyyymmddNN-style integers, for example 2020061800.
             // Older firmware receives no SNR or sampling-time parameters, and the parameter count
@@ -243,7 +243,7 @@ namespace PrisaDex
                        $"{measurementRange}," +
                        $"{complianceLimit}," +
                        $"{MaxNumberOfSamples}," +
-                       $"{UserDefinedFieldReadingInTesla}," +
+                       $"{UserDefinedFieldReadingInTesla.ToString(CultureInfo.InvariantCulture)}," +
                        $"{(WithFieldReversal ? 1 : 0)}," +
                        $"{resistivity}," +
                        $"{blankingTimeInSeconds}," +
@@ -258,7 +258,7 @@ namespace PrisaDex
                    $"{measurementRange}," +
                    $"{complianceLimit}," +
                    $"{MaxNumberOfSamples}," +
-                   $"{UserDefinedFieldReadingInTesla}," +
+                   $"{UserDefinedFieldReadingInTesla.ToString(CultureInfo.InvariantCulture)}," +
                    $"{(WithFieldReversal ? 1 : 0)}," +
                    $"{resistivity}," +
                    $"{blankingTimeInSeconds}," +

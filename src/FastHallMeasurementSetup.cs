@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Runtime.Serialization;
 
 using PrisaDex.MLInfrastructure;
@@ -221,7 +222,7 @@ public sealed class FastHallMeasurementSetup
         {
             return
                 $"FASThall:STARt:LINk " +
-                $"{UserDefinedFieldReadingInTesla}," +
+                $"{UserDefinedFieldReadingInTesla.ToString(CultureInfo.InvariantCulture)}," +
                 $"{measurementRange}," +
                 $"{maxNumberOfSamples}," +
                 $"{minimumHallVoltageSnr}," +
@@ -238,7 +239,7 @@ public sealed class FastHallMeasurementSetup
             $"{excitationMeasurementRange}," +
             $"{measurementRange}," +
             $"{complianceLimit}," +
-            $"{UserDefinedFieldReadingInTesla}," +
+            $"{UserDefinedFieldReadingInTesla.ToString(CultureInfo.InvariantCulture)}," +
             $"{maxNumberOfSamples}," +
             $"{resistivity}," +
             $"{blankingTimeInSeconds}," +

@@ -766,7 +766,7 @@ namespace PrisaDex
 					}
 				}
 
-				Write($"{SetAnalogOutputCommand} {value}");
+				Write($"{SetAnalogOutputCommand} {value.ToString(CultureInfo.InvariantCulture)}");
 			}
 		}
 
@@ -847,7 +847,7 @@ namespace PrisaDex
 			}
 			else
 			{
-				return Query<double>($"{CalibrationCurrentMeasurementReadQuery} {averagingTime}");
+				return Query<double>($"{CalibrationCurrentMeasurementReadQuery} {averagingTime.ToString(CultureInfo.InvariantCulture)}");
 			}
 		}
 
@@ -872,7 +872,7 @@ namespace PrisaDex
 			}
 			else
 			{
-				return Query<double>($"{CalibrationVoltageMeasurementReadQuery} {averagingTime}");
+				return Query<double>($"{CalibrationVoltageMeasurementReadQuery} {averagingTime.ToString(CultureInfo.InvariantCulture)}");
 			}
 		}
 
@@ -892,7 +892,7 @@ namespace PrisaDex
 			if (IsSimulated) return new double[] { simulator.CalibrationCurrentMeasurementReading, simulator.CalibrationVoltageMeasurementReading };
 
 			// append averaging time if not NaN
-			string averagingTimeText = double.IsNaN(averagingTime) ? string.Empty : $" {averagingTime}";
+			string averagingTimeText = double.IsNaN(averagingTime) ? string.Empty : $" {averagingTime.ToString(CultureInfo.InvariantCulture)}";
 
 			// build command (use " ;:" between each command, otherwise instrument will droop the ":" on current/voltage commands)
 			string command = $"{CalibrationCurrentMeasurementReadQuery}{averagingTimeText};:{CalibrationVoltageMeasurementReadQuery}{averagingTimeText}";
@@ -986,7 +986,7 @@ namespace PrisaDex
 
 			// The second argument 1 selects the current source; the voltage source variant sends
 			// 0.
-			Write($"{CalibrationSourceCommand} {enabled.ToScpi()},1,{(int)range},{amplitude},{complianceVoltage}");
+			Write(string.Create(CultureInfo.InvariantCulture, $"{CalibrationSourceCommand} {enabled.ToScpi()},1,{(int)range},{amplitude},{complianceVoltage}"));
 		}
 
 		/// <summary>
@@ -1013,7 +1013,7 @@ namespace PrisaDex
 			// FixState is opposite of enable
 			enabled = !enabled;
 
-			Write($"{CalibrationSourceCommand} {enabled.ToScpi()},0,{(int)range},{amplitude},{complianceCurrent}");
+			Write(string.Create(CultureInfo.InvariantCulture, $"{CalibrationSourceCommand} {enabled.ToScpi()},0,{(int)range},{amplitude},{complianceCurrent}"));
 		}
 
 		/// <summary>

@@ -1,6 +1,7 @@
 using PrisaDex.MLInfrastructure;
 using PrisaDex.MLInfrastructure.Types;
 using System;
+using System.Globalization;
 using System.Runtime.Serialization;
 
 namespace PrisaDex
@@ -19,11 +20,12 @@ namespace PrisaDex
             {
                 // Non-voltage values use compact scientific notation, e.g. 0.00123 becomes
                 // "1.23e-3".
-                return $"{value:#.####e-0}";
+                return value.ToString("#.####e-0", CultureInfo.InvariantCulture);
             }
 
-            // Uses the current culture, so a comma decimal separator can appear in the command.
-            return $"{value}";
+            // The invariant culture keeps a decimal point, whatever the machine's culture; a comma
+            // would split the value into two command arguments.
+            return value.ToString(CultureInfo.InvariantCulture);
         }
 
         protected string FormatValueForScpi(bool formatAsVoltage, SpecialDouble value, SpecialDouble defaultValue)

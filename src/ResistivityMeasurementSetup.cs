@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Runtime.Serialization;
 using PrisaDex.MLInfrastructure;
 using PrisaDex.MLInfrastructure.Types;
@@ -49,8 +50,8 @@ namespace PrisaDex
         }
 
         /// <summary>
-        /// Hall bar or four-contact is chosen only here, since IsHallBarSample has no setter. The
-        /// CreateWithLink factories therefore always give four-contact setups.
+        /// Hall bar or four-contact is chosen only here, since IsHallBarSample has no public setter.
+        /// The CreateWithLink factories therefore always give four-contact setups.
         /// </summary>
         public ResistivityMeasurementSetup(bool isHallBarSample)
             : this()
@@ -116,7 +117,7 @@ namespace PrisaDex
 
         [DataMember]
         [Scriptable]
-        public bool IsHallBarSample { get; }
+        public bool IsHallBarSample { get; private set; }
 
         [DataMember]
         [Scriptable]
@@ -282,10 +283,10 @@ namespace PrisaDex
             var measurementRange = FormatValueForScpi(ExcitationType == ExcitationType.Current, MeasurementRange, SpecialDouble.Auto);
             var complianceLimit = FormatValueForScpi(ExcitationType == ExcitationType.Current, ComplianceLimit);
             var blankingTimeInSeconds = FormatValueForScpi(BlankingTimeInSeconds, SpecialDouble.Default);
-            // A missing width or arm separation is sent as 0.0. These two are written with default
-            // double formatting, not through FormatValueForScpi.
-            var sampleWidth = SampleWidthInMeters ?? 0.0;
-            var sampleArmSeparation = SampleArmSeparationInMeters ?? 0.0;
+            // A missing width or arm separation is sent as 0.0. These two are written in the
+            // invariant culture, not through FormatValueForScpi.
+            var sampleWidth = (SampleWidthInMeters ?? 0.0).ToString(CultureInfo.InvariantCulture);
+            var sampleArmSeparation = (SampleArmSeparationInMeters ?? 0.0).ToString(CultureInfo.InvariantCulture);
             var maxNumberOfSamples = FormatValueForScpi(MaxNumberOfSamples, SpecialInteger.Default);
             var sampleThickness = FormatValueForScpi(SampleThicknessInMeters, SpecialDouble.Default);
             var minimumSnr = FormatValueForScpi(MinimumSnr, SpecialDouble.Default);

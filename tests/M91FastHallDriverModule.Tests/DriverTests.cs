@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using MCSPlatformCommon.Drivers;
@@ -161,6 +162,49 @@ namespace PrisaDex.Tests
                 Assert.InRange(result.GeometryBSheetResistivityAverageInOhmsPerSquare.Value, 1.1, 1.3);
                 Assert.InRange(result.SheetResistivityAverageInOhmsPerSquare, 1.1, 1.3);
                 Assert.Equal(100, result.ResistivitySamples.Count);
+                Assert.Equal(hallBar, result.Setup.IsHallBarSample);
+            }
+        }
+
+        [Fact]
+        public void CommandsUnderACommaDecimalCultureKeepTheirDecimalPointsAndArgumentCounts()
+        {
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                Assert.Equal(",", CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator);
+                using ExampleHost host = Start();
+                int firmware = host.M91.FirmwareVersion;
+                static string[] Arguments(string command) => command[(command.IndexOf(' ') + 1)..].Split(',');
+
+                FastHallMeasurementSetup fastHall = FastHallMeasurementSetup.CreateWithLink(0.5, SpecialDouble.Create(5e-4));
+                string[] arguments = Arguments(fastHall.GenerateStartMeasurementCommand(firmware));
+                Assert.Equal((6, "0.5", "0.0005"), (arguments.Length, arguments[0], arguments[5]));
+                fastHall.LinkToLastContactCheckAndResistivity = false;
+                fastHall.ExcitationValue = 1.5e-3;
+                fastHall.ComplianceLimit = 2.5e-3;
+                arguments = Arguments(fastHall.GenerateStartMeasurementCommand(firmware));
+                Assert.Equal((13, "0.0015", "2.5e-3", "0.5", "0.0005"), (arguments.Length, arguments[1], arguments[5], arguments[6], arguments[11]));
+                Assert.Equal(0.5, host.M91.MeasureFastHall(fastHall).Setup.UserDefinedFieldReadingInTesla);
+
+                DcHallMeasurementSetup dcHall = DcHallMeasurementSetup.Create(SampleType.HallBar);
+                dcHall.ExcitationType = ExcitationType.Voltage;
+                dcHall.ExcitationValue = 0.25;
+                dcHall.UserDefinedFieldReadingInTesla = 0.5;
+                dcHall.SampleThicknessInMeters = SpecialDouble.Create(5e-4);
+                arguments = Arguments(dcHall.GenerateStartMeasurementCommand(firmware));
+                Assert.Equal((12, "0.25", "0.5", "0.0005"), (arguments.Length, arguments[1], arguments[7], arguments[11]));
+
+                ResistivityMeasurementSetup hallBar = ResistivityMeasurementSetup.Create(true);
+                hallBar.SampleWidthInMeters = 1.5e-3;
+                hallBar.SampleArmSeparationInMeters = 2.5e-3;
+                arguments = Arguments(hallBar.GenerateStartMeasurementCommand(firmware));
+                Assert.Equal((12, "0.0015", "0.0025"), (arguments.Length, arguments[6], arguments[7]));
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
             }
         }
 
