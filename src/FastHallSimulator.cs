@@ -392,6 +392,7 @@ namespace PrisaDex
             {
                 var setupCopy = new ContactCheckOptimizationMeasurementSetup(setup);
                 activeContactCheckMeasurementSetup = setupCopy;
+                new ManualResetEventSlim().Wait(delayTime, cancellationToken);
                 return BuildContactCheckOptimizationJsonResults(setupCopy, inCompliance, voltageOverload, currentOverload);
             }
             catch (OperationCanceledException)
@@ -902,6 +903,7 @@ namespace PrisaDex
                 );
 
                 var resultJson = JsonSerializer<FastHallMeasurementResult>.SaveToString(result, SpecialConverters);
+                new ManualResetEventSlim().Wait(delayTime, cancellationToken);
 
                 return resultJson;
             }
@@ -964,8 +966,8 @@ namespace PrisaDex
             {
                 activeDcHallMeasurementSetup = new DcHallMeasurementSetup(setup);
                 activeMeasurementFinishTime = DateTime.Now + TimeSpan.FromMilliseconds(delayTime);
-                // The delay blocks the calling thread and ignores the token.
-                Thread.Sleep(delayTime);
+                // The delay blocks the calling thread; cancelling the token cuts it short.
+                new ManualResetEventSlim().Wait(delayTime, token);
                 double simExcitation = setup.ExcitationValue * ((1.0 + ((-0.5 + random.NextDouble()) / 50.0)));
                 // MaxNumberOfSamples is used as list capacity, so it must not be negative.
                 var dcHallResultSamples = new List<DcHallResultSample>(setup.MaxNumberOfSamples);
@@ -1029,10 +1031,12 @@ namespace PrisaDex
                     }
                 }
 
-                // With zero samples the method returns here, leaving IsDcHallMeasurementRunning
-                // true and any earlier stored result in place.
+                // With zero samples the method returns here, with no measurement running and no
+                // earlier stored result left to be fetched.
                 if (dcHallResultSamples.Count == 0)
                 {
+                    IsDcHallMeasurementRunning = false;
+                    dcHallMeasurementResult = null;
                     return;
                 }
                 var hallVoltage = dcHallResultSamples.Average(s => s.HallVoltageInVolts);
@@ -1864,13 +1868,11 @@ namespace PrisaDex
                         resistance = ammeterReading / voltmeterReading;
                         results3.Add(new IvCurvePoint(setpoint, resistance, ammeterReading, voltmeterReading, inCompliance, voltageOverload, currentOverload));
                         ammeterReading = setpoint + setpoint * (0.5 - random.NextDouble()) / 1000.0;
-                        // The 5-4 and 6-1 pairs reuse the coefficients of index 3, so pairs 5-3,
-                        // 5-4 and 6-1 share one line and one R squared.
-                        voltmeterReading = ((addends[3] * ammeterReading) + slopes[3]) * (1 + ((0.5 - random.NextDouble()) / 1000.0));
+                        voltmeterReading = ((addends[4] * ammeterReading) + slopes[4]) * (1 + ((0.5 - random.NextDouble()) / 1000.0));
                         resistance = ammeterReading / voltmeterReading;
                         results4.Add(new IvCurvePoint(setpoint, resistance, ammeterReading, voltmeterReading, inCompliance, voltageOverload, currentOverload));
                         ammeterReading = setpoint + setpoint * (0.5 - random.NextDouble()) / 1000.0;
-                        voltmeterReading = ((addends[3] * ammeterReading) + slopes[3]) * (1 + ((0.5 - random.NextDouble()) / 1000.0));
+                        voltmeterReading = ((addends[5] * ammeterReading) + slopes[5]) * (1 + ((0.5 - random.NextDouble()) / 1000.0));
                         resistance = ammeterReading / voltmeterReading;
                         results5.Add(new IvCurvePoint(setpoint, resistance, ammeterReading, voltmeterReading, inCompliance, voltageOverload, currentOverload));
                         break;
@@ -1892,11 +1894,11 @@ namespace PrisaDex
                         resistance = ammeterReading / voltmeterReading;
                         results3.Add(new IvCurvePoint(setpoint, resistance, ammeterReading, voltmeterReading, inCompliance, voltageOverload, currentOverload));
                         voltmeterReading = setpoint + setpoint * (0.5 - random.NextDouble()) / 1000.0;
-                        ammeterReading = ((addends[3] * voltmeterReading) + slopes[3]) * (1 + ((0.5 - random.NextDouble()) / 1000.0));
+                        ammeterReading = ((addends[4] * voltmeterReading) + slopes[4]) * (1 + ((0.5 - random.NextDouble()) / 1000.0));
                         resistance = ammeterReading / voltmeterReading;
                         results4.Add(new IvCurvePoint(setpoint, resistance, ammeterReading, voltmeterReading, inCompliance, voltageOverload, currentOverload));
                         voltmeterReading = setpoint + setpoint * (0.5 - random.NextDouble()) / 1000.0;
-                        ammeterReading = ((addends[3] * voltmeterReading) + slopes[3]) * (1 + ((0.5 - random.NextDouble()) / 1000.0));
+                        ammeterReading = ((addends[5] * voltmeterReading) + slopes[5]) * (1 + ((0.5 - random.NextDouble()) / 1000.0));
                         resistance = ammeterReading / voltmeterReading;
                         results5.Add(new IvCurvePoint(setpoint, resistance, ammeterReading, voltmeterReading, inCompliance, voltageOverload, currentOverload));
                         break;
@@ -1909,9 +1911,8 @@ namespace PrisaDex
             var cp51 = new ContactPairData(new ContactPair(5, 1), slopes[1], addends[1], rSquareds[1], rSquareds[1] >= minimumRSquared, results1);
             var cp52 = new ContactPairData(new ContactPair(5, 2), slopes[2], addends[2], rSquareds[2], rSquareds[2] >= minimumRSquared, results2);
             var cp53 = new ContactPairData(new ContactPair(5, 3), slopes[3], addends[3], rSquareds[3], rSquareds[3] >= minimumRSquared, results3);
-            // These three pairs report identical fit values and pass or fail together.
-            var cp54 = new ContactPairData(new ContactPair(5, 4), slopes[3], addends[3], rSquareds[3], rSquareds[3] >= minimumRSquared, results4);
-            var cp61 = new ContactPairData(new ContactPair(6, 1), slopes[3], addends[3], rSquareds[3], rSquareds[3] >= minimumRSquared, results5);
+            var cp54 = new ContactPairData(new ContactPair(5, 4), slopes[4], addends[4], rSquareds[4], rSquareds[4] >= minimumRSquared, results4);
+            var cp61 = new ContactPairData(new ContactPair(6, 1), slopes[5], addends[5], rSquareds[5], rSquareds[5] >= minimumRSquared, results5);
             var contactPairData = new List<ContactPairData>() { cp56, cp51, cp52, cp53, cp54, cp61 };
             var nowInternal = DateTime.Now;
             var nowUtc = nowInternal.AddMilliseconds(1234);

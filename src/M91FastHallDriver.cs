@@ -2018,6 +2018,8 @@ namespace PrisaDex
 				// written afterwards as well.
 				cancellationTokenSource = new CancellationTokenSource();
 				simulator.MeasureDcHallContinueJson(cancellationTokenSource.Token, SimulatedDcHallMeasurementTime);
+				cancellationTokenSource.SafeDispose();
+				cancellationTokenSource = null;
 			}
 
 			Write(ContinueDcHallMeasurementCommand);
