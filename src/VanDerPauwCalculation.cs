@@ -130,7 +130,7 @@ namespace PrisaDex
             private const double Ln2 = 0.693147180559945;
 
             private readonly double q;
-            private readonly double df;
+            private double df;
 
             private double xh;
             private double xl;
@@ -232,8 +232,6 @@ namespace PrisaDex
                 else
                 {
                     dxold = dx;
-                    // df is fixed at the midpoint and never updated, so the Newton steps use a
-                    // constant slope.
                     dx = f / df;
                     rts -= dx;
                 }
@@ -244,6 +242,7 @@ namespace PrisaDex
                 }
 
                 f = VanDerPauwEquation(rts, q);
+                df = DerivativeOfVanDerPauw(rts);
 
                 if (f < 0.0)
                 {

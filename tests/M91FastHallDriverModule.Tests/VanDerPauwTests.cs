@@ -11,6 +11,7 @@ namespace PrisaDex.Tests
         [InlineData(0.5, 0.96028006)]
         [InlineData(10, 0.69925946)]
         [InlineData(1000, 0.26370148)]
+        [InlineData(1e6, 0.12178237)]
         public void FactorSolvesTheVanDerPauwEquationForTheRatioOrItsReciprocal(double q, double f)
         {
             Assert.Equal(f, VanDerPauwCalculation.CalculateFactor(q), 3);
