@@ -531,7 +531,7 @@ namespace PrisaDex
                 // Samples are numbered from zero in list order.
                 values[dcHallValuesOffset] = i;
                 values[dcHallValuesOffset + 1] = dcHallSample.HallVoltageInVolts;
-                values[dcHallValuesOffset + 2] = dcHallSample.CarrierType;
+                values[dcHallValuesOffset + 2] = dcHallSample.CarrierType.ToString();
                 dcHallMeasurementSampleResults.AddRow(values);
             }
         }

@@ -387,7 +387,7 @@ namespace PrisaDex
                 resultRow[loopSize + 1] = fastHallSample.HallResistanceInOhms;
                 resultRow[loopSize + 2] = fastHallSample.CurrentAverageInAmps;
                 resultRow[loopSize + 3] = fastHallSample.HallVoltageInVolts;
-                resultRow[loopSize + 4] = fastHallSample.CarrierType;
+                resultRow[loopSize + 4] = fastHallSample.CarrierType.ToString();
                 resultRow[loopSize + 5] = fastHallSample.MobilityInMetersSquaredPerVoltSecond * mobilityUnitFactor;
                 // Only one of bulk or sheet is written into the same two slots. The column label
                 // tells which one it is.

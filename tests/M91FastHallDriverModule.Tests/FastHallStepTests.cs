@@ -39,6 +39,8 @@ namespace PrisaDex.Tests
             object[] hall = (object[])script.MeasurementResults.Single(t => t.Name == hallTable).GetRow(0);
             Assert.Equal(30, hall[3]);
             Assert.Contains("N", hall);
+            // The carrier type is written as its name in every table, samples as summary, as its text column declares.
+            Assert.All(script.MeasurementResults.Where(t => t.Columns.Any(c => c.Name == "Type")).SelectMany(t => t.GetColumn("Type")), type => Assert.Equal("N", type));
             string report = script.Reports.Single(r => r.Title == "Hall Measurement 1 Summary").ToText();
             Assert.Contains(node.FullOptimization ? "Contact Check Results (Optimized)" : "Contact Check Results", report);
             Assert.Contains(resistivityLine, report);
