@@ -121,19 +121,18 @@ namespace PrisaDex
                         sampleThickness.Value)
                     : double.NaN;
 
-            // Unlike geometry A, this reads positions 2 and 3 of ContactConfigurationMeasurements
-            // by index rather than looking them up by name. The result therefore depends on the
-            // order of that list, while the F value above uses R4312 and R1423 by name.
+            // Measurements holds the configurations in the order looked up above, so positions 2
+            // and 3 are R4312 and R1423, the pair the F value uses, whatever the measured order.
             sample.GeometryBSheetResistivityInOhmsPerSquare = ResistivityCalculator.Calculate2DResistivity(
                 sample.GeometryBFValue.Value,
-                resistivityResult.ContactConfigurationMeasurements[2].ResistanceInOhms,
-                resistivityResult.ContactConfigurationMeasurements[3].ResistanceInOhms);
+                sample.Measurements[2].ResistanceInOhms,
+                sample.Measurements[3].ResistanceInOhms);
 
             sample.GeometryBResistivityInOhmMeters = sampleThickness.HasValue
                     ? ResistivityCalculator.Calculate3DResistivity(
                         sample.GeometryBFValue.Value,
-                        resistivityResult.ContactConfigurationMeasurements[2].ResistanceInOhms,
-                        resistivityResult.ContactConfigurationMeasurements[3].ResistanceInOhms,
+                        sample.Measurements[2].ResistanceInOhms,
+                        sample.Measurements[3].ResistanceInOhms,
                         sampleThickness.Value)
                     : double.NaN;
 

@@ -1,3 +1,4 @@
+using System.Linq;
 using Xunit;
 
 namespace PrisaDex.Tests
@@ -25,6 +26,21 @@ namespace PrisaDex.Tests
             Assert.Equal(2, ResistivityCalculator.CalculateQValue(2, 4));
             Assert.Equal(2, ResistivityCalculator.CalculateQValue(4, 2));
             Assert.True(double.IsNaN(ResistivityCalculator.CalculateQValue(0, 2)));
+        }
+
+        /// <summary>A resistivity reading of the given configurations, in the order given, at 1 mA each way.</summary>
+        private static ResistivityResult Measured(params (ContactConfiguration Configuration, double Ohms)[] contacts) =>
+            new ResistivityResult(true, contactConfigurationMeasurements: contacts.Select(c =>
+                new ResistivityContactData(c.Configuration.ToString(), new VoltageCurrent(c.Ohms * 1e-3, 1e-3), new VoltageCurrent(-c.Ohms * 1e-3, -1e-3), c.Ohms)).ToList());
+
+        [Fact]
+        public void GeometryBTakesItsResistancesByNameWhateverTheMeasuredOrder()
+        {
+            ResistivitySample sample = ResistivitySample.VanDerPauwSampleFrom(Measured(
+                (ContactConfiguration.R4312, 20), (ContactConfiguration.R1423, 20), (ContactConfiguration.R2134, 10), (ContactConfiguration.R3241, 10)));
+
+            Assert.Equal(2 * 45.3236, sample.GeometryBSheetResistivityInOhmsPerSquare, 3);
+            Assert.Equal(1.5 * 45.3236, sample.SheetResistivityInOhmsPerSquare, 3);
         }
     }
 }
