@@ -89,11 +89,12 @@ public class ResistivityMeasurementResult : MeasurementResultBase
     public ResistivityMeasurementSetup Setup { get; protected set; }
 
     /// <summary>
-    /// Derived from the sample list, so it can never disagree with the stored samples.
+    /// Derived from the sample list, so it can never disagree with the stored samples. The setter,
+    /// which the data contract serializer requires, drops the value read back.
     /// </summary>
     [DataMember]
     [Scriptable]
-    public int NumberOfSamples => ResistivitySamples.Count;
+    public int NumberOfSamples { get => ResistivitySamples.Count; private set { } }
 
     [DataMember]
     [Scriptable]

@@ -21,24 +21,24 @@ namespace PrisaDex
         }
 
         [Scriptable, DataMember(Order = 1)]
-        public double VoltageInVolts { get; }
+        public double VoltageInVolts { get; private set; }
 
         /// <summary>
         /// Optional second voltage channel. It is omitted from the serialized output when null.
         /// </summary>
         [Scriptable, DataMember(Order = 2, EmitDefaultValue = false)]
-        public double? VoltageYInVolts { get; }
+        public double? VoltageYInVolts { get; private set; }
 
         [Scriptable, DataMember(Order = 3)]
-        public double CurrentInAmps { get; }
+        public double CurrentInAmps { get; private set; }
 
         [Scriptable, DataMember(Order = 4)]
-        public bool InCompliance { get; }
+        public bool InCompliance { get; private set; }
 
         [Scriptable, DataMember(Order = 5)]
-        public bool VoltageOverload { get; }
+        public bool VoltageOverload { get; private set; }
 
         [Scriptable, DataMember(Order = 6)]
-        public bool CurrentOverload { get; }
+        public bool CurrentOverload { get; private set; }
     }
 }

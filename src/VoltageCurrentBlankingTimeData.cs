@@ -21,21 +21,21 @@ namespace PrisaDex
         }
 
         [Scriptable, DataMember]
-        public double Voltage { get; }
+        public double Voltage { get; private set; }
 
         [Scriptable, DataMember]
-        public double Current { get; }
+        public double Current { get; private set; }
 
         [Scriptable, DataMember]
-        public double Resistance { get; }
+        public double Resistance { get; private set; }
 
         [Scriptable, DataMember]
-        public bool InCompliance { get; }
+        public bool InCompliance { get; private set; }
 
         [Scriptable, DataMember]
-        public bool VoltageOverload { get; }
+        public bool VoltageOverload { get; private set; }
 
         [Scriptable, DataMember]
-        public bool CurrentOverload { get; }
+        public bool CurrentOverload { get; private set; }
     }
 }

@@ -1,4 +1,6 @@
+using System.IO;
 using System.Linq;
+using System.Runtime.Serialization;
 using Xunit;
 
 namespace PrisaDex.Tests
@@ -33,6 +35,16 @@ namespace PrisaDex.Tests
             new ResistivityResult(true, contactConfigurationMeasurements: contacts.Select(c =>
                 new ResistivityContactData(c.Configuration.ToString(), new VoltageCurrent(c.Ohms * 1e-3, 1e-3), new VoltageCurrent(-c.Ohms * 1e-3, -1e-3), c.Ohms)).ToList());
 
+        /// <summary>Writes the value with the data contract serializer that its attributes name, and reads it back.</summary>
+        private static T RoundTrip<T>(T value)
+        {
+            var serializer = new DataContractSerializer(typeof(T));
+            using var stream = new MemoryStream();
+            serializer.WriteObject(stream, value);
+            stream.Position = 0;
+            return (T)serializer.ReadObject(stream);
+        }
+
         [Fact]
         public void GeometryBTakesItsResistancesByNameWhateverTheMeasuredOrder()
         {
@@ -41,6 +53,21 @@ namespace PrisaDex.Tests
 
             Assert.Equal(2 * 45.3236, sample.GeometryBSheetResistivityInOhmsPerSquare, 3);
             Assert.Equal(1.5 * 45.3236, sample.SheetResistivityInOhmsPerSquare, 3);
+        }
+
+        [Fact]
+        public void ResistivityResultAndReadingsKeepTheirValuesThroughTheDataContractSerializer()
+        {
+            var result = new ResistivityMeasurementResult();
+            result.ResistivitySamples.Add(ResistivitySample.VanDerPauwSampleFrom(Measured(
+                (ContactConfiguration.R2134, 10), (ContactConfiguration.R3241, 10), (ContactConfiguration.R4312, 20), (ContactConfiguration.R1423, 20))));
+
+            ResistivityMeasurementResult read = RoundTrip(result);
+            Assert.Equal(1, read.NumberOfSamples);
+            Assert.Equal(result.ResistivitySamples[0].SheetResistivityInOhmsPerSquare, read.ResistivitySamples[0].SheetResistivityInOhmsPerSquare);
+            Assert.Equal(-0.02, read.ResistivitySamples[0].Measurements[3].NegativeExcitation.VoltageInVolts);
+            var blanking = RoundTrip(new VoltageCurrentBlankingTimeData(0.5, 1e-3, 500, inCompliance: true));
+            Assert.Equal((0.5, 1e-3, 500.0, true), (blanking.Voltage, blanking.Current, blanking.Resistance, blanking.InCompliance));
         }
     }
 }
