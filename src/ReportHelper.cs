@@ -20,7 +20,7 @@ namespace PrisaDex
             // out.
             if (standardError == 0 || double.IsNaN(standardError))
             {
-                return $"{label,-30} {FormatEngineeringHelper.FormatEngineeringWithFullUnits(value, standardError, units),-15}<br/>";
+                return $"{label,-30} {FormatEngineeringHelper.FormatEngineeringWithFullUnits(value, 0.001, units),-15}<br/>";
             }
 
             return $"{label,-30} {FormatEngineeringHelper.FormatEngineeringWithFullUnits(value, relativeError, units)} ± {FormatEngineeringHelper.FormatEngineeringWithFullUnits(standardError, 0.01, units),-15}<br/>";
