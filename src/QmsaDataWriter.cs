@@ -193,13 +193,12 @@ namespace PrisaDex
                 for (int i = 1; i <= excessPoint; i++)
                 {
                     // This pulls from the rows specified.
-                    var randomRow = (int)Math.Round(numberOfRows * random.NextDouble()) + startingRowIndex;
+                    var randomRow = random.Next(numberOfRows) + startingRowIndex + 1;
 
-                    // Redraws while the index is already picked, so each pick is distinct; a drawn
-                    // value of 0 is accepted even if it repeats.
+                    // Redraws while the index is already picked, so each pick is distinct.
                     while (Indices.IndexOf(randomRow) != -1 && randomRow != 0)
                     {
-                        randomRow = (int)Math.Round(numberOfRows * random.NextDouble()) + startingRowIndex;
+                        randomRow = random.Next(numberOfRows) + startingRowIndex + 1;
                     }
 
                     Indices.Add(randomRow);
@@ -316,8 +315,8 @@ namespace PrisaDex
                 }
                 else
                 {
-                    // The picked indices are compared with i + 1, one row on from the current
-                    // index, so the row sent to the excess file is the one after each drawn index.
+                    // The picked indices run from startingRowIndex + 1 to startingRowIndex +
+                    // numberOfRows and are compared with i + 1, so each picks one row.
                     if (Indices.IndexOf(i + 1) == -1)
                     {
                         FileContents.AppendLine(valuesToAppend.ToString());
