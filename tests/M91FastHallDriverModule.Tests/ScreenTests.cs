@@ -192,7 +192,7 @@ namespace PrisaDex.Tests
             node.EnableFieldControl = enableFieldControl;
             Assert.Equal(expected, viewModel.EnableFieldControl);
             Assert.Equal(stepEnabled && enableHall, viewModel.EnableHall);
-            Assert.Equal(2, raised.Count(n => n == nameof(viewModel.EnableFieldControl)));
+            Assert.Equal(stepEnabled ? 2 : 3, raised.Count(n => n == nameof(viewModel.EnableFieldControl)));
         }
 
         [Fact]
@@ -249,6 +249,8 @@ namespace PrisaDex.Tests
             node.HallMaxNumberOfSamples = 200;
             Assert.Equal(M91HallTimeEstimator.Calculate(node), viewModel.EstimatedTime);
             Assert.True(viewModel.EstimatedTime.TotalSeconds > 10 && node.IncludeProgressDialog);
+            node.ContactCheckNumberOfPoints = 200;
+            Assert.Equal(M91HallTimeEstimator.Calculate(node), viewModel.EstimatedTime);
 
             node.HallField = Field.Tesla(12);
             Assert.True(viewModel.HallFieldOutOfRange);
@@ -271,6 +273,8 @@ namespace PrisaDex.Tests
             TimeSpan before = viewModel.EstimatedTime;
             node.HallMaxNumberOfSamples = 200;
             Assert.NotEqual(before, viewModel.EstimatedTime);
+            Assert.Equal(M91HallTimeEstimator.Calculate(node), viewModel.EstimatedTime);
+            node.ContactCheckNumberOfPoints = 200;
             Assert.Equal(M91HallTimeEstimator.Calculate(node), viewModel.EstimatedTime);
 
             var changed = new System.Collections.Generic.List<string>();

@@ -282,6 +282,7 @@ namespace PrisaDex.MeasurementNodes.ViewModels
                 this.RaisePropertyChanged(nameof(this.EnableResistivity));
                 this.RaisePropertyChanged(nameof(this.EnableResistivityNplc));
                 this.RaisePropertyChanged(nameof(this.EnableHall));
+                this.RaisePropertyChanged(nameof(this.EnableFieldControl));
                 this.RaisePropertyChanged(nameof(this.EnableThickness));
                 this.RaisePropertyChanged(nameof(this.EnableResistivitySnr));
                 this.RaisePropertyChanged(nameof(this.EnableHallSnr));
@@ -357,7 +358,11 @@ namespace PrisaDex.MeasurementNodes.ViewModels
                 e.PropertyName == nameof(this.Node.UseFieldReversal) ||
                 e.PropertyName == nameof(this.Node.BlankingTime) ||
                 e.PropertyName == nameof(this.Node.HallVoltageAutoRange) ||
-                e.PropertyName == nameof(this.Node.ResistivityVoltageAutoRange))
+                e.PropertyName == nameof(this.Node.ResistivityVoltageAutoRange) ||
+                e.PropertyName == nameof(this.Node.ContactCheckNumberOfPoints) ||
+                e.PropertyName == nameof(this.Node.ContactCheckVoltageAutoRange) ||
+                e.PropertyName == nameof(this.Node.EnableContactCheck) ||
+                e.PropertyName == nameof(this.Node.FullOptimization))
             {
                 this.CalculateTimeEstimate();
             }

@@ -649,7 +649,11 @@ namespace PrisaDex.MeasurementNodes.ViewModels
                 e.PropertyName == nameof(Node.UseFieldReversal) ||
                 e.PropertyName == nameof(Node.BlankingTime) ||
                 e.PropertyName == nameof(Node.HallVoltageAutoRange) ||
-                e.PropertyName == nameof(Node.ResistivityVoltageAutoRange)
+                e.PropertyName == nameof(Node.ResistivityVoltageAutoRange) ||
+                e.PropertyName == nameof(Node.ContactCheckNumberOfPoints) ||
+                e.PropertyName == nameof(Node.ContactCheckVoltageAutoRange) ||
+                e.PropertyName == nameof(Node.EnableContactCheck) ||
+                e.PropertyName == nameof(Node.FullOptimization)
                 )
             {
                 EstimatedTime = M91HallTimeEstimator.Calculate(Node);
