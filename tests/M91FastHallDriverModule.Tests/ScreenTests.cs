@@ -240,6 +240,32 @@ namespace PrisaDex.Tests
         }
 
         [Fact]
+        public void HallAndIvCurveScreensHearOnlyTheTabsOfTheirPresentNode()
+        {
+            using ExampleHost host = ExampleHost.Start(new StringWriter());
+            var fastHall = new M91FastHallMeasurementNodeViewModel(null);
+            M91FastHallMeasurementNode fastHallNode = Open(host, fastHall);
+            var ivCurve = new M91FourWireIvCurveNodeViewModel(null, null);
+            M91FourWireIvCurveNode ivCurveNode = Open(host, ivCurve);
+            fastHall.SetModel(fastHallNode);
+            ivCurve.SetModel(ivCurveNode);
+            var raised = new List<string>();
+            fastHall.PropertyChanged += (s, e) => raised.Add(e.PropertyName);
+            ivCurve.PropertyChanged += (s, e) => raised.Add(e.PropertyName);
+
+            fastHallNode.ResultsTabCollection.Add("Hall");
+            ivCurveNode.ResultsTabCollection.Add("IV");
+            Assert.Equal(2, raised.Count(n => n == nameof(fastHall.ResultsVisible)));
+
+            Open(host, fastHall);
+            Open(host, ivCurve);
+            raised.Clear();
+            fastHallNode.ResultsTabCollection.Add("Hall 2");
+            ivCurveNode.ResultsTabCollection.Add("IV 2");
+            Assert.Empty(raised);
+        }
+
+        [Fact]
         public void FastHallScreenTakesItsEstimateFromTheEstimatorAndFlagsAFieldAboveTheMagnetsMaximum()
         {
             using ExampleHost host = ExampleHost.Start(new StringWriter());

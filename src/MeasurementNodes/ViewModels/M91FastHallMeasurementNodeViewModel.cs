@@ -204,6 +204,12 @@ namespace PrisaDex.MeasurementNodes.ViewModels
             this.LoadResultsTabs();
         }
 
+        protected override void UnMapNodeEvents()
+        {
+            base.UnMapNodeEvents();
+            this.Model.ResultsTabCollection.CollectionChanged -= ResultsTabCollection_CollectionChanged;
+        }
+
         protected override void SetNavigationReturnValue(NavigationReturnParameter navigationReturn)
         {
             navigationReturn.ReturnValue = this;
@@ -376,8 +382,7 @@ namespace PrisaDex.MeasurementNodes.ViewModels
         private void LoadResultsTabs()
         {
             this.Node.ResultsTabManager.LoadAndDisplay(this.Node.ResultsTabCollection, this.Node.MeasurementResultsCollection, this.Node.ResultsTabIndex);
-            // This handler is attached with a strong reference and is not removed in the code
-            // shown.
+            // This handler is attached with a strong reference; UnMapNodeEvents removes it.
             this.Node.ResultsTabCollection.CollectionChanged += ResultsTabCollection_CollectionChanged;
         }
 
@@ -490,9 +495,8 @@ namespace PrisaDex.MeasurementNodes.ViewModels
 
         private void ResultsTabCollection_CollectionChanged(object sender, System.Collections.Specialized.NotifyCollectionChangedEventArgs e)
         {
-            // Only Add and Reset refresh ResultsVisible. A removal that empties the collection
-            // does not raise the notification.
-            if (e.Action == System.Collections.Specialized.NotifyCollectionChangedAction.Add || e.Action == System.Collections.Specialized.NotifyCollectionChangedAction.Reset)
+            // Add, Remove and Reset refresh ResultsVisible, so removing the last tab hides the results.
+            if (e.Action == System.Collections.Specialized.NotifyCollectionChangedAction.Add || e.Action == System.Collections.Specialized.NotifyCollectionChangedAction.Remove || e.Action == System.Collections.Specialized.NotifyCollectionChangedAction.Reset)
             {
                 this.RaisePropertyChanged(nameof(this.ResultsVisible));
             }

@@ -106,6 +106,7 @@ namespace PrisaDex.MeasurementNodes.ViewModels
             base.UnMapNodeEvents();
             this.Model.ErrorsChanged -= Node_ErrorsChanged;
             this.Model.RemoveWeakPropertyChangedHandler(Node_PropertyChanged);
+            this.Model.ResultsTabCollection.CollectionChanged -= ResultsTabCollection_CollectionChanged;
         }
 
         protected override void SetNavigationReturnValue(NavigationReturnParameter navigationReturn)
@@ -121,8 +122,8 @@ namespace PrisaDex.MeasurementNodes.ViewModels
 
         private void ResultsTabCollection_CollectionChanged(object sender, System.Collections.Specialized.NotifyCollectionChangedEventArgs e)
         {
-            // Removals do not refresh ResultsVisible; only Add and Reset do.
-            if (e.Action == System.Collections.Specialized.NotifyCollectionChangedAction.Add || e.Action == System.Collections.Specialized.NotifyCollectionChangedAction.Reset)
+            // Add, Remove and Reset refresh ResultsVisible.
+            if (e.Action == System.Collections.Specialized.NotifyCollectionChangedAction.Add || e.Action == System.Collections.Specialized.NotifyCollectionChangedAction.Remove || e.Action == System.Collections.Specialized.NotifyCollectionChangedAction.Reset)
             {
                 this.RaisePropertyChanged(nameof(this.ResultsVisible));
             }

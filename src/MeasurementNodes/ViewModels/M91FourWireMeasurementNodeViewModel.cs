@@ -97,6 +97,7 @@ namespace PrisaDex.MeasurementNodes.ViewModels
             base.UnMapNodeEvents();
             this.Model.ErrorsChanged -= Node_ErrorsChanged;
             this.Model.RemoveWeakPropertyChangedHandler(Node_PropertyChanged);
+            this.Model.ResultsTabCollection.CollectionChanged -= ResultsTabCollection_CollectionChanged;
         }
 
         protected override void SetNavigationReturnValue(NavigationReturnParameter navigationReturn)
@@ -112,9 +113,8 @@ namespace PrisaDex.MeasurementNodes.ViewModels
 
         private void ResultsTabCollection_CollectionChanged(object sender, System.Collections.Specialized.NotifyCollectionChangedEventArgs e)
         {
-            // Only Add and Reset update ResultsVisible, so emptying the collection by removal
-            // leaves the flag unchanged.
-            if (e.Action == System.Collections.Specialized.NotifyCollectionChangedAction.Add || e.Action == System.Collections.Specialized.NotifyCollectionChangedAction.Reset)
+            // Add, Remove and Reset update ResultsVisible, so emptying the collection hides it.
+            if (e.Action == System.Collections.Specialized.NotifyCollectionChangedAction.Add || e.Action == System.Collections.Specialized.NotifyCollectionChangedAction.Remove || e.Action == System.Collections.Specialized.NotifyCollectionChangedAction.Reset)
             {
                 this.RaisePropertyChanged(nameof(this.ResultsVisible));
             }

@@ -230,6 +230,12 @@ namespace PrisaDex.MeasurementNodes.ViewModels
             LoadResultsTabs();
         }
 
+        protected override void UnMapNodeEvents()
+        {
+            base.UnMapNodeEvents();
+            Node.ResultsTabCollection.CollectionChanged -= ResultsTabCollection_CollectionChanged;
+        }
+
         /// <summary>
         /// Returns this view model itself to the caller that navigated here.
         /// </summary>
@@ -676,9 +682,8 @@ namespace PrisaDex.MeasurementNodes.ViewModels
 
         private void ResultsTabCollection_CollectionChanged(object sender, NotifyCollectionChangedEventArgs e)
         {
-            // Only Add and Reset raise ResultsVisible. Remove does not, so the flag stays as it
-            // was until the next add or reset.
-            if (e.Action == NotifyCollectionChangedAction.Add || e.Action == NotifyCollectionChangedAction.Reset)
+            // Add, Remove and Reset raise ResultsVisible, so removing the last tab hides the results.
+            if (e.Action == NotifyCollectionChangedAction.Add || e.Action == NotifyCollectionChangedAction.Remove || e.Action == NotifyCollectionChangedAction.Reset)
             {
                 RaisePropertyChanged("ResultsVisible");
             }

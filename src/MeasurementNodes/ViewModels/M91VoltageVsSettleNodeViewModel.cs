@@ -146,6 +146,12 @@ namespace PrisaDex.MeasurementNodes.ViewModels
 			LoadResultsTabs();
 		}
 
+		protected override void UnMapNodeEvents()
+		{
+			base.UnMapNodeEvents();
+			Node.ResultsTabCollection.CollectionChanged -= ResultsTabCollection_CollectionChanged;
+		}
+
 		protected override void SetNavigationReturnValue(NavigationReturnParameter navigationReturn)
 		{
 			navigationReturn.ReturnValue = this;
@@ -239,13 +245,13 @@ namespace PrisaDex.MeasurementNodes.ViewModels
 			Node.ResultsTabManager.LoadAndDisplay(Node.ResultsTabCollection, Node.MeasurementResultsCollection,
 													Node.ResultsTabIndex);
 			// A strong subscription, unlike the weak handler on the settle-time list, so the
-			// node's tab collection holds a reference to this view model.
+			// node's tab collection holds a reference to this view model until UnMapNodeEvents.
 			Node.ResultsTabCollection.CollectionChanged += ResultsTabCollection_CollectionChanged;
 		}
 
 		private void ResultsTabCollection_CollectionChanged(object sender, NotifyCollectionChangedEventArgs e)
 		{
-			if (e.Action == NotifyCollectionChangedAction.Add || e.Action == NotifyCollectionChangedAction.Reset)
+			if (e.Action == NotifyCollectionChangedAction.Add || e.Action == NotifyCollectionChangedAction.Remove || e.Action == NotifyCollectionChangedAction.Reset)
 			{
 				RaisePropertyChanged(nameof(ResultsVisible));
 			}

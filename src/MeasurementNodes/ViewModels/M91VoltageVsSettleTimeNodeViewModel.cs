@@ -66,6 +66,12 @@ namespace PrisaDex.MeasurementNodes.ViewModels
 			LoadResultsTabs();
 		}
 
+		protected override void UnMapNodeEvents()
+		{
+			base.UnMapNodeEvents();
+			Node.ResultsTabCollection.CollectionChanged -= ResultsTabCollection_CollectionChanged;
+		}
+
 		protected override void SetNavigationReturnValue(NavigationReturnParameter navigationReturn)
 		{
 			navigationReturn.ReturnValue = this;
@@ -81,9 +87,8 @@ namespace PrisaDex.MeasurementNodes.ViewModels
 
 		private void ResultsTabCollection_CollectionChanged(object sender, NotifyCollectionChangedEventArgs e)
 		{
-			// Only Add and Reset re-raise visibility, so removing every tab does not hide the
-			// results.
-			if (e.Action == NotifyCollectionChangedAction.Add || e.Action == NotifyCollectionChangedAction.Reset)
+			// Add, Remove and Reset re-raise visibility, so removing every tab hides the results.
+			if (e.Action == NotifyCollectionChangedAction.Add || e.Action == NotifyCollectionChangedAction.Remove || e.Action == NotifyCollectionChangedAction.Reset)
 			{
 				RaisePropertyChanged(nameof(ResultsVisible));
 			}
@@ -96,7 +101,7 @@ namespace PrisaDex.MeasurementNodes.ViewModels
 		{
 			Node.ResultsTabManager.LoadAndDisplay(Node.ResultsTabCollection, Node.MeasurementResultsCollection, Node.ResultsTabIndex);
 			// A strong subscription made after the first load, so tabs restored during
-			// LoadAndDisplay raise no event here.
+			// LoadAndDisplay raise no event here; UnMapNodeEvents removes it.
 			Node.ResultsTabCollection.CollectionChanged += ResultsTabCollection_CollectionChanged;
 		}
 		
