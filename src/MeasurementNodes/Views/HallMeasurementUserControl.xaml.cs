@@ -21,7 +21,7 @@ namespace PrisaDex.MeasurementNodes.Views
             UpdateEmpSettingsVisibility(this);
         }
 
-        public static readonly DependencyProperty ShowHallMeasurementExcitationFieldProperty = DependencyProperty.Register("ShowHallMeasurementExcitationField", typeof(bool), typeof(EmpDcHallSettingsUserControl), new PropertyMetadata(true));
+        public static readonly DependencyProperty ShowHallMeasurementExcitationFieldProperty = DependencyProperty.Register("ShowHallMeasurementExcitationField", typeof(bool), typeof(HallMeasurementUserControl), new PropertyMetadata(true));
 
         /// <summary>
         /// Default true: show the entered field value and hide the external field option.
