@@ -278,12 +278,12 @@ namespace PrisaDex.MeasurementNodes.ViewModels
                     maxPoints += 1;
                 }
 
-                // Only FastHall and DcHall add sampling time. DcHallNoReversal, DcHallOptimized
-                // and any other mode add nothing here, though the extra field wait below still
-                // counts.
+                // FastHall, DcHallNoReversal and DcHall add sampling time. DcHallOptimized and any
+                // other mode add nothing here, though the extra field wait below still counts.
                 switch (Node.SelectedHallSampleMode)
                 {
                     case HallSampleMode.FastHall:
+                    case HallSampleMode.DcHallNoReversal:
                         estimatedValue += maxPoints * (4.0 * blankingTime.Value + 1.0/15);
                         break;
                     case HallSampleMode.DcHall:
