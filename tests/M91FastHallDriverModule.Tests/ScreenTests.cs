@@ -192,7 +192,7 @@ namespace PrisaDex.Tests
             node.EnableFieldControl = enableFieldControl;
             Assert.Equal(expected, viewModel.EnableFieldControl);
             Assert.Equal(stepEnabled && enableHall, viewModel.EnableHall);
-            Assert.Equal(2, raised.Count(n => n == nameof(viewModel.EnableFieldControl)));
+            Assert.Equal(stepEnabled ? 2 : 3, raised.Count(n => n == nameof(viewModel.EnableFieldControl)));
         }
 
         [Fact]
@@ -240,6 +240,32 @@ namespace PrisaDex.Tests
         }
 
         [Fact]
+        public void HallAndIvCurveScreensHearOnlyTheTabsOfTheirPresentNode()
+        {
+            using ExampleHost host = ExampleHost.Start(new StringWriter());
+            var fastHall = new M91FastHallMeasurementNodeViewModel(null);
+            M91FastHallMeasurementNode fastHallNode = Open(host, fastHall);
+            var ivCurve = new M91FourWireIvCurveNodeViewModel(null, null);
+            M91FourWireIvCurveNode ivCurveNode = Open(host, ivCurve);
+            fastHall.SetModel(fastHallNode);
+            ivCurve.SetModel(ivCurveNode);
+            var raised = new List<string>();
+            fastHall.PropertyChanged += (s, e) => raised.Add(e.PropertyName);
+            ivCurve.PropertyChanged += (s, e) => raised.Add(e.PropertyName);
+
+            fastHallNode.ResultsTabCollection.Add("Hall");
+            ivCurveNode.ResultsTabCollection.Add("IV");
+            Assert.Equal(2, raised.Count(n => n == nameof(fastHall.ResultsVisible)));
+
+            Open(host, fastHall);
+            Open(host, ivCurve);
+            raised.Clear();
+            fastHallNode.ResultsTabCollection.Add("Hall 2");
+            ivCurveNode.ResultsTabCollection.Add("IV 2");
+            Assert.Empty(raised);
+        }
+
+        [Fact]
         public void FastHallScreenTakesItsEstimateFromTheEstimatorAndFlagsAFieldAboveTheMagnetsMaximum()
         {
             using ExampleHost host = ExampleHost.Start(new StringWriter());
@@ -249,6 +275,8 @@ namespace PrisaDex.Tests
             node.HallMaxNumberOfSamples = 200;
             Assert.Equal(M91HallTimeEstimator.Calculate(node), viewModel.EstimatedTime);
             Assert.True(viewModel.EstimatedTime.TotalSeconds > 10 && node.IncludeProgressDialog);
+            node.ContactCheckNumberOfPoints = 200;
+            Assert.Equal(M91HallTimeEstimator.Calculate(node), viewModel.EstimatedTime);
 
             node.HallField = Field.Tesla(12);
             Assert.True(viewModel.HallFieldOutOfRange);
@@ -271,6 +299,8 @@ namespace PrisaDex.Tests
             TimeSpan before = viewModel.EstimatedTime;
             node.HallMaxNumberOfSamples = 200;
             Assert.NotEqual(before, viewModel.EstimatedTime);
+            Assert.Equal(M91HallTimeEstimator.Calculate(node), viewModel.EstimatedTime);
+            node.ContactCheckNumberOfPoints = 200;
             Assert.Equal(M91HallTimeEstimator.Calculate(node), viewModel.EstimatedTime);
 
             var changed = new System.Collections.Generic.List<string>();

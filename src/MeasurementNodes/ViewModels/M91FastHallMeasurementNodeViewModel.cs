@@ -204,6 +204,12 @@ namespace PrisaDex.MeasurementNodes.ViewModels
             this.LoadResultsTabs();
         }
 
+        protected override void UnMapNodeEvents()
+        {
+            base.UnMapNodeEvents();
+            this.Model.ResultsTabCollection.CollectionChanged -= ResultsTabCollection_CollectionChanged;
+        }
+
         protected override void SetNavigationReturnValue(NavigationReturnParameter navigationReturn)
         {
             navigationReturn.ReturnValue = this;
@@ -282,6 +288,7 @@ namespace PrisaDex.MeasurementNodes.ViewModels
                 this.RaisePropertyChanged(nameof(this.EnableResistivity));
                 this.RaisePropertyChanged(nameof(this.EnableResistivityNplc));
                 this.RaisePropertyChanged(nameof(this.EnableHall));
+                this.RaisePropertyChanged(nameof(this.EnableFieldControl));
                 this.RaisePropertyChanged(nameof(this.EnableThickness));
                 this.RaisePropertyChanged(nameof(this.EnableResistivitySnr));
                 this.RaisePropertyChanged(nameof(this.EnableHallSnr));
@@ -357,7 +364,11 @@ namespace PrisaDex.MeasurementNodes.ViewModels
                 e.PropertyName == nameof(this.Node.UseFieldReversal) ||
                 e.PropertyName == nameof(this.Node.BlankingTime) ||
                 e.PropertyName == nameof(this.Node.HallVoltageAutoRange) ||
-                e.PropertyName == nameof(this.Node.ResistivityVoltageAutoRange))
+                e.PropertyName == nameof(this.Node.ResistivityVoltageAutoRange) ||
+                e.PropertyName == nameof(this.Node.ContactCheckNumberOfPoints) ||
+                e.PropertyName == nameof(this.Node.ContactCheckVoltageAutoRange) ||
+                e.PropertyName == nameof(this.Node.EnableContactCheck) ||
+                e.PropertyName == nameof(this.Node.FullOptimization))
             {
                 this.CalculateTimeEstimate();
             }
@@ -371,8 +382,7 @@ namespace PrisaDex.MeasurementNodes.ViewModels
         private void LoadResultsTabs()
         {
             this.Node.ResultsTabManager.LoadAndDisplay(this.Node.ResultsTabCollection, this.Node.MeasurementResultsCollection, this.Node.ResultsTabIndex);
-            // This handler is attached with a strong reference and is not removed in the code
-            // shown.
+            // This handler is attached with a strong reference; UnMapNodeEvents removes it.
             this.Node.ResultsTabCollection.CollectionChanged += ResultsTabCollection_CollectionChanged;
         }
 
@@ -485,9 +495,8 @@ namespace PrisaDex.MeasurementNodes.ViewModels
 
         private void ResultsTabCollection_CollectionChanged(object sender, System.Collections.Specialized.NotifyCollectionChangedEventArgs e)
         {
-            // Only Add and Reset refresh ResultsVisible. A removal that empties the collection
-            // does not raise the notification.
-            if (e.Action == System.Collections.Specialized.NotifyCollectionChangedAction.Add || e.Action == System.Collections.Specialized.NotifyCollectionChangedAction.Reset)
+            // Add, Remove and Reset refresh ResultsVisible, so removing the last tab hides the results.
+            if (e.Action == System.Collections.Specialized.NotifyCollectionChangedAction.Add || e.Action == System.Collections.Specialized.NotifyCollectionChangedAction.Remove || e.Action == System.Collections.Specialized.NotifyCollectionChangedAction.Reset)
             {
                 this.RaisePropertyChanged(nameof(this.ResultsVisible));
             }

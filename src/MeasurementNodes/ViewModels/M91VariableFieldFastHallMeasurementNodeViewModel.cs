@@ -230,6 +230,12 @@ namespace PrisaDex.MeasurementNodes.ViewModels
             LoadResultsTabs();
         }
 
+        protected override void UnMapNodeEvents()
+        {
+            base.UnMapNodeEvents();
+            Node.ResultsTabCollection.CollectionChanged -= ResultsTabCollection_CollectionChanged;
+        }
+
         /// <summary>
         /// Returns this view model itself to the caller that navigated here.
         /// </summary>
@@ -272,12 +278,12 @@ namespace PrisaDex.MeasurementNodes.ViewModels
                     maxPoints += 1;
                 }
 
-                // Only FastHall and DcHall add sampling time. DcHallNoReversal, DcHallOptimized
-                // and any other mode add nothing here, though the extra field wait below still
-                // counts.
+                // FastHall, DcHallNoReversal and DcHall add sampling time. DcHallOptimized and any
+                // other mode add nothing here, though the extra field wait below still counts.
                 switch (Node.SelectedHallSampleMode)
                 {
                     case HallSampleMode.FastHall:
+                    case HallSampleMode.DcHallNoReversal:
                         estimatedValue += maxPoints * (4.0 * blankingTime.Value + 1.0/15);
                         break;
                     case HallSampleMode.DcHall:
@@ -649,7 +655,11 @@ namespace PrisaDex.MeasurementNodes.ViewModels
                 e.PropertyName == nameof(Node.UseFieldReversal) ||
                 e.PropertyName == nameof(Node.BlankingTime) ||
                 e.PropertyName == nameof(Node.HallVoltageAutoRange) ||
-                e.PropertyName == nameof(Node.ResistivityVoltageAutoRange)
+                e.PropertyName == nameof(Node.ResistivityVoltageAutoRange) ||
+                e.PropertyName == nameof(Node.ContactCheckNumberOfPoints) ||
+                e.PropertyName == nameof(Node.ContactCheckVoltageAutoRange) ||
+                e.PropertyName == nameof(Node.EnableContactCheck) ||
+                e.PropertyName == nameof(Node.FullOptimization)
                 )
             {
                 EstimatedTime = M91HallTimeEstimator.Calculate(Node);
@@ -672,9 +682,8 @@ namespace PrisaDex.MeasurementNodes.ViewModels
 
         private void ResultsTabCollection_CollectionChanged(object sender, NotifyCollectionChangedEventArgs e)
         {
-            // Only Add and Reset raise ResultsVisible. Remove does not, so the flag stays as it
-            // was until the next add or reset.
-            if (e.Action == NotifyCollectionChangedAction.Add || e.Action == NotifyCollectionChangedAction.Reset)
+            // Add, Remove and Reset raise ResultsVisible, so removing the last tab hides the results.
+            if (e.Action == NotifyCollectionChangedAction.Add || e.Action == NotifyCollectionChangedAction.Remove || e.Action == NotifyCollectionChangedAction.Reset)
             {
                 RaisePropertyChanged("ResultsVisible");
             }
