@@ -93,11 +93,8 @@ namespace PrisaDex.MeasurementNodes
             Name = TitleText;
             IsBranchNode = false;
             Icon = ImageResourceLoader.LoadCallingAssemblyBitmap("HallMeasurement.png");
+            // The setter attaches the change handler to this collection, as to any assigned later.
             SettleTimes = new ObservableCollection<SettleTimeValue>();
-            // The handler is attached to this constructor-made collection only. A collection
-            // assigned later through the SettleTimes setter, including one from deserialization,
-            // gets no handler here.
-            Utilities.AddWeakCollectionChangedHandler(SettleTimes, SettleTimes_CollectionChanged);
             SnrValue = DefaultSnrValue;
             CurrentRangeInAmps = DefaultCurrentRange;
             VoltageRangeInVolts = DefaultVoltageRange;
@@ -237,6 +234,12 @@ namespace PrisaDex.MeasurementNodes
             {
                 if (SetProperty(ref settleTimes, value))
                 {
+                    // A collection assigned here, as on load, brings items the add handler never saw.
+                    Utilities.AddWeakCollectionChangedHandler(settleTimes, SettleTimes_CollectionChanged);
+                    foreach (SettleTimeValue item in settleTimes)
+                    {
+                        Utilities.AddWeakPropertyChangedHandler(item, SettleTimeValue_PropertyChanged);
+                    }
                     ValidateModel();
                     TimeEstimateDirty = true;
                 }
@@ -430,10 +433,9 @@ namespace PrisaDex.MeasurementNodes
             // The copy's constructor has already added the three defaults. Clearing first stops
             // them from being kept ahead of the copied values.
             copy.SettleTimes.Clear();
-            // The same SettleTimeValue instances are added, not copies, so editing a value in one
-            // node changes it in the copy too. AddRange on the collection fires the change handler
-            // as it adds.
-            copy.SettleTimes.AddRange(SettleTimes);
+            // Each value is copied into a new SettleTimeValue, so editing a value in one node leaves
+            // the other. AddRange on the collection fires the change handler as it adds.
+            copy.SettleTimes.AddRange(SettleTimes.Select(time => new SettleTimeValue { Value = time.Value }));
 
             // Copy node parameters from base
             CopyHelper(copy);
@@ -560,9 +562,8 @@ namespace PrisaDex.MeasurementNodes
             // culture. For example, 0.5 stays "0.5" and does not become "0,5".
             var settleTimesString = SettleTimes.Aggregate("{", (current, time) => FormattableString.Invariant($"{current}{time.Value}, "));
             // This strips the trailing ", " left by Aggregate. For settle times 1, 2 and 3 this
-            // gives "{1, 2, 3}". With an empty list the seed "{" has length 1, so removing two
-            // characters throws ArgumentOutOfRangeException.
-            settleTimesString = settleTimesString.Remove(settleTimesString.Length - 2, 2);
+            // gives "{1, 2, 3}"; an empty list gives "{}".
+            settleTimesString = settleTimesString.TrimEnd(',', ' ');
             settleTimesString += "}";
             scriptBuilder.Subroutines.AppendLine(ScriptHelpers.Indent($"{settleArrayLine} = {settleTimesString}", scriptBuilder.CurrentIndent));
 

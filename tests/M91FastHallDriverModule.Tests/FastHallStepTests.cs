@@ -31,8 +31,10 @@ namespace PrisaDex.Tests
             using ExampleHost host = ExampleHost.Start(output);
             M91FastHallMeasurementNode node = Create(host, settings);
             Assert.False(node.HasErrors, string.Join("; ", node.ValidationErrors));
-            Script script = ScriptRunner.Run(ExampleHost.BuildSequence(node), host.Devices, output, 0);
+            ScriptBuilder builder = ExampleHost.BuildSequence(node);
+            Script script = ScriptRunner.Run(builder, host.Devices, output, 0);
 
+            Assert.Equal(!node.IsHallBar, builder.Subroutines.ToString().Contains(".GeometryBFValueAverage, 0, \"Geometry B F value\")"));
             int pairs = node.IsHallBar ? 6 : 4;
             Assert.Equal(pairs + 4, script.MeasurementResults.Count);
             Assert.All(script.MeasurementResults.Take(pairs), t => Assert.Equal(11, t.RowCount));

@@ -82,6 +82,8 @@ namespace PrisaDex.Tests
         [Theory]
         [InlineData("SelectedHallSampleMode=DcHallOptimized;FieldLoopResistivityMeasurementBehavior=MeasureAtZeroFieldAndLoopValues", "Dim resistivity As ResistivityMeasurementResult = loopResistivityResults_1", "Dim resistivity As ResistivityMeasurementResult = resistivityResults_1")]
         [InlineData("FieldLoopType=Continuous;FieldLoopStartField=1;FieldLoopEndField=-1;FieldLoopIntervalType=Field;FieldLoopFieldInterval=0.5;FieldLoopRampBehavior=RampFromCurrentField", "MeasureAtLoopField_1(0, \"0 T\")", "Magnet.GoToField(Field.Tesla(1))")]
+        [InlineData("", ".GeometryBFValueAverage, 0, \"Geometry B F value\")", ".GeometryAFValueAverage, 0, \"Geometry B F value\")")]
+        [InlineData("SpecifySampleThickness=true;SampleThickness=0.001;UseSiUnits=true", ".GeometryAResistivityAverageInOhmMeters, ", "InOhmMeters * 100.0")]
         public void SettingChangesWhatTheSweepRuns(string settings, string runs, string doesNotRun)
         {
             using ExampleHost host = ExampleHost.Start(new StringWriter());
@@ -184,7 +186,7 @@ namespace PrisaDex.Tests
             Assert.Equal(FieldLoopType.Continuous, loaded.FieldLoopType);
             Assert.Equal(Field.Gauss(5000), loaded.FieldLoopEndField);
             Assert.Equal(FieldLoopIntervalType.Field, loaded.FieldLoopIntervalType);
-            Assert.True(loaded.FieldLoopRoundTrip && loaded.PlotFieldVsMobility && loaded.ShowTables);
+            Assert.True(loaded.FieldLoopRoundTrip && loaded.PlotFieldVsMobility && loaded.ShowTables && loaded.FullOptimization);
             Assert.Equal(FieldLoopMeasurementBehavior.MeasureAtLoopValues, loaded.FieldLoopResistivityMeasurementBehavior);
             loaded.SelectedHallSampleMode = HallSampleMode.DcHall;
             Assert.Contains("DC Hall sample modes cannot be used with a continuous field loop.", loaded.ValidationErrors);

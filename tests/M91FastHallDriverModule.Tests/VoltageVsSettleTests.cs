@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using PrisaDex.Example;
 using PrisaDex.MCSPlatform.Models;
+using PrisaDex.MCSPlatform.Sequence.Interfaces;
 using PrisaDex.MCSPlatform.Sequence.Models;
 using PrisaDex.MCSPlatform.Sequence.ScriptGenerator;
 using PrisaDex.MeasurementNodes;
@@ -43,6 +44,7 @@ namespace PrisaDex.Tests
             var chart = script.Shown.OfType<Chart>().Single();
             Assert.Equal(("SettleTime", "Voltage"), (chart.Series.Single().X, chart.Series.Single().Y));
             Assert.Equal(3, chart.Increments);
+            Assert.Equal(DataType.Double, script.MeasurementResults.Single().Columns.Single(c => c.Name == "Voltage").DataType);
         }
 
         [Theory]
@@ -51,13 +53,16 @@ namespace PrisaDex.Tests
         [InlineData(nameof(M91VoltageVsSettleTimeNode), "CurrentAmplitude=-0.2", "Current must be between -100mA and 100mA.")]
         [InlineData(nameof(M91VoltageVsSettleTimeNode), "ComplianceVoltage=0.5", "Compliance Voltage must be between 1 V and 10 V.")]
         [InlineData(nameof(M91VoltageVsSettleTimeNode), "ComplianceCurrent=0", "Compliance Current must be between 100nA and 100mA.")]
+        [InlineData(nameof(M91VoltageVsSettleTimeNode), "ComplianceCurrent=0.00000005", "Compliance Current must be between 100nA and 100mA.")]
         [InlineData(nameof(M91VoltageVsSettleNode), "SettleTimes=", "At least one Settle Time must be defined.")]
         [InlineData(nameof(M91VoltageVsSettleNode), "SettleTimes=1,-0.5", "Settle Time \"-0.5 s\" must be greater than or equal to 0.")]
         [InlineData(nameof(M91VoltageVsSettleNode), "MaxNumberOfSamples=0", "Max Number of Samples must be greater than 0.")]
         [InlineData(nameof(M91VoltageVsSettleNode), "UseSnr=true;SnrValue=0", "Minimum SNR must be greater than 0")]
         [InlineData(nameof(M91VoltageVsSettleNode), "AutoRange=false;ExcitationType=Current;ComplianceVoltage=2", "Compliance Voltage must be within voltage range.")]
         [InlineData(nameof(M91VoltageVsSettleNode), "AutoRange=false;ExcitationType=Current;ComplianceVoltage=1;CurrentInMilliamps=150", "Source current must be within current range.")]
+        [InlineData(nameof(M91VoltageVsSettleNode), "AutoRange=false;ExcitationType=Current;ComplianceVoltage=1;CurrentInMilliamps=-150", "Source current must be within current range.")]
         [InlineData(nameof(M91VoltageVsSettleNode), "AutoRange=false;ExcitationType=Voltage;VoltageInVolts=2", "Source voltage must be within voltage range.")]
+        [InlineData(nameof(M91VoltageVsSettleNode), "AutoRange=false;ExcitationType=Voltage;VoltageInVolts=-2", "Source voltage must be within voltage range.")]
         [InlineData(nameof(M91VoltageVsSettleNode), "AutoRange=false;ExcitationType=Voltage;ComplianceCurrentInMilliamps=150", "Compliance current must be within current range.")]
         [InlineData(nameof(M91VoltageVsSettleNode), "AutoRange=true;ExcitationType=Voltage;VoltageInVolts=2;ComplianceCurrentInMilliamps=150", null)]
         public void ValidatorsReportEachBrokenRuleAlone(string type, string settings, string message)
@@ -92,6 +97,16 @@ namespace PrisaDex.Tests
             // The loaded step's devices are not bound until the host binds them again, and its rules still apply.
             loaded.ValidateModel();
             Assert.Contains(loaded.ValidationErrors, e => e.Contains("not"));
+            if (loaded is M91VoltageVsSettleNode settle)
+            {
+                // Its settle times revalidate when edited, a copy's are its own, and an emptied list still builds.
+                var copy = settle.Copy();
+                settle.SettleTimes[0].Value = -1;
+                Assert.Contains("Settle Time \"-1 s\" must be greater than or equal to 0.", settle.ValidationErrors);
+                Assert.Equal(0.25, copy.SettleTimes[0].Value);
+                settle.SettleTimes.Clear();
+                Assert.Contains("settleTimes As Double() = {}", ExampleHost.BuildSequence(settle).Subroutines.ToString());
+            }
         }
     }
 }

@@ -1,3 +1,4 @@
+using System;
 using FluentValidation;
 
 using PrisaDex.MCSPlatform.Resources;
@@ -101,7 +102,7 @@ namespace PrisaDex.MeasurementNodes.Validators
                 .WithMessage("Compliance Voltage must be within voltage range.");
 
             // Build the voltage rules.
-            RuleFor(vsn => vsn.VoltageInVolts).LessThanOrEqualTo(vsn => vsn.VoltageRangeInVolts)
+            RuleFor(vsn => vsn.VoltageInVolts).Must((vsn, volts) => Math.Abs(volts) <= vsn.VoltageRangeInVolts)
                 .When(vsn => !vsn.AutoRange)
                 .When(vsn => vsn.ExcitationType == ExcitationType.Voltage)
                 .WithMessage("Source voltage must be within voltage range.");
@@ -119,7 +120,7 @@ namespace PrisaDex.MeasurementNodes.Validators
                 .WithMessage("Compliance current must be within current range.");
 
             // Build the source current rules.
-            RuleFor(vsn => vsn.CurrentInMilliamps).LessThanOrEqualTo(vsn => vsn.CurrentRangeInAmps * 1000.0)
+            RuleFor(vsn => vsn.CurrentInMilliamps).Must((vsn, milliamps) => Math.Abs(milliamps) <= vsn.CurrentRangeInAmps * 1000.0)
                 .When(vsn => !vsn.AutoRange)
                 .When(vsn => vsn.ExcitationType == ExcitationType.Current)
                 .WithMessage("Source current must be within current range.");

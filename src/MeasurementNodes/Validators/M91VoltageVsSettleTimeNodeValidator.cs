@@ -48,8 +48,8 @@ public class M91VoltageVsSettleTimeNodeValidator : AbstractValidator<M91VoltageV
         RuleFor(n => n.VoltageAmplitude).InclusiveBetween(-10.0, 10.0)
             .WithMessage("Voltage must be between -10 V and 10 V.");
 
-        // The lower bound 0.000000001 A is 1 nA, although the message states 100 nA.
-        RuleFor(n => n.ComplianceCurrent).InclusiveBetween(0.000000001, 0.1)
+        // The lower bound 0.0000001 A is 100 nA, as the message states.
+        RuleFor(n => n.ComplianceCurrent).InclusiveBetween(0.0000001, 0.1)
             .WithMessage("Compliance Current must be between 100nA and 100mA.");
 
         // Unlike the amplitudes, compliance has no negative range, so 0.5 V fails here.
