@@ -222,8 +222,8 @@ namespace PrisaDex.MeasurementNodes
             scriptBuilder.Subroutines.Append((reportText.Name + " &= $\"<td style='text-align: center;{" + colorString.Name + "}'><span>&nbsp;{offsetString}&nbsp;</span></td>\"").Indent(scriptBuilder.CurrentIndent));
             scriptBuilder.Subroutines.Append((reportText.Name + " &= $\"<td style='text-align: center;{" + colorString.Name + "}'><span>&nbsp;{pairResults.VoltageOverload}&nbsp;</span></td>\"").Indent(scriptBuilder.CurrentIndent));
             scriptBuilder.Subroutines.Append((reportText.Name + " &= $\"<td style='text-align: center;{" + colorString.Name + "}'><span>&nbsp;{pairResults.CurrentOverload}&nbsp;</span></td>\"").Indent(scriptBuilder.CurrentIndent));
-            // No closing tr is emitted after the last cell of each data row.
             scriptBuilder.Subroutines.Append((reportText.Name + " &= $\"<td style='text-align: center;{" + colorString.Name + "}'><span>&nbsp;{pairResults.InCompliance}&nbsp;</span></td>\"").Indent(scriptBuilder.CurrentIndent));
+            scriptBuilder.Subroutines.Append((reportText.Name + " &= $\"</tr>\"").Indent(scriptBuilder.CurrentIndent));
 
             // Closes the loop indentation opened before the For line; Next must come after the
             // UnIndent so it aligns with For.
@@ -245,9 +245,9 @@ namespace PrisaDex.MeasurementNodes
             scriptBuilder.Subroutines.AppendLine();
 
             string outVarNameDurationInSeconds = contactCheckResult.Name + "." + nameof(ContactCheckMeasurementResult.DurationInSeconds);
-            // Runs longer than 3600 seconds include hours in the duration; shorter runs show only
+            // Runs of 3600 seconds or more include hours in the duration; shorter runs show only
             // minutes, seconds and milliseconds. For example, 125.5 s is shown as 02:05.500.
-            scriptBuilder.Subroutines.Append($"If {contactCheckResult.Name}.{nameof(ContactCheckMeasurementResult.DurationInSeconds)} > 3600 Then".Indent(scriptBuilder.CurrentIndent));
+            scriptBuilder.Subroutines.Append($"If {contactCheckResult.Name}.{nameof(ContactCheckMeasurementResult.DurationInSeconds)} >= 3600 Then".Indent(scriptBuilder.CurrentIndent));
             scriptBuilder.Indent();
             // The hh custom specifier shows only the hours part of the TimeSpan, so days are not
             // shown for runs of 24 hours or more.

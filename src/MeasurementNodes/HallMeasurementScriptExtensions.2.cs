@@ -296,9 +296,9 @@ namespace PrisaDex.MeasurementNodes
             scriptBuilder.Subroutines.AppendLine();
 
             string Duration = resistivityResults.Name + ".DurationInSeconds";
-            // Runs longer than an hour include an hours field. Shorter runs print only minutes and
+            // Runs of an hour or more include an hours field. Shorter runs print only minutes and
             // seconds, so 75.5 seconds appears as 01:15.500. The "hh" format wraps past 24 hours.
-            scriptBuilder.Subroutines.Append(("If " + Duration + " > 3600 Then").Indent(scriptBuilder.CurrentIndent));
+            scriptBuilder.Subroutines.Append(("If " + Duration + " >= 3600 Then").Indent(scriptBuilder.CurrentIndent));
             scriptBuilder.Indent();
             scriptBuilder.Subroutines.Append(
                 ($"{reportTextVar.Name} &= $\"     {{\"Duration\".PadRight(30)}} {{{nameof(TimeSpan)}.{nameof(TimeSpan.FromSeconds)}({Duration}).ToString(\"hh\\:mm\\:ss\\.fff\")}}<br/>\"")

@@ -287,10 +287,10 @@ namespace PrisaDex.MeasurementNodes
 
             // Measurement duration
             string durationValue = $"{parameter.Name}.DurationInSeconds";
-            // Durations over one hour include the hours field, so 4000 s shows as 01:06:40.000.
+            // Durations of one hour or more include the hours field, so 4000 s shows as 01:06:40.000.
             // Shorter durations show minutes and seconds only, so 90 s shows as 01:30.000.
             scriptBuilder.Subroutines.Append(
-                $"If {durationValue} > 3600 Then".Indent(
+                $"If {durationValue} >= 3600 Then".Indent(
                     scriptBuilder.CurrentIndent));
             scriptBuilder.Indent();
 

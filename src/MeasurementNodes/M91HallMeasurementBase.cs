@@ -576,14 +576,14 @@ namespace PrisaDex.MeasurementNodes
 
 			scriptBuilder.Subroutines.AppendLine();
 
-			//If result.DurationInSeconds > 3600 Then  ' Simple check for long-running times
+			//If result.DurationInSeconds >= 3600 Then  ' Simple check for long-running times
 			//  result &= $"Duration {TimeSpan::FromSeconds(result.DurationInSeconds).ToString("hh\\:mm\\:ss\\.fff")}<br/>"
 			//Else
 			//  result &= $"Duration {TimeSpan::FromSeconds(result.DurationInSeconds).ToString("mm\\:ss\\.fff")}<br/>"
 			//End If
 			var inSeconds = $"{resultVariable.Name}.DurationInSeconds";
 			scriptBuilder.Subroutines.Append(
-				$"If {inSeconds} > 3600 Then".Indent((int)scriptBuilder.CurrentIndent));
+				$"If {inSeconds} >= 3600 Then".Indent((int)scriptBuilder.CurrentIndent));
 
 			scriptBuilder.Indent();
 			scriptBuilder.Subroutines.Append(

@@ -170,6 +170,7 @@ public partial class M91VariableFieldFastHallMeasurementNode : M91HallMeasuremen
         scriptBuilder.Subroutines.Append($"{reportText.Name} &= $\"<td style='text-align: center;{{{colorString.Name}}}'><span>&nbsp;{{{pairResults.Name}.{nameof(ContactPairData.VoltageOverload)}}}&nbsp;</span></td>\"".Indent(scriptBuilder.CurrentIndent));
         scriptBuilder.Subroutines.Append($"{reportText.Name} &= $\"<td style='text-align: center;{{{colorString.Name}}}'><span>&nbsp;{{{pairResults.Name}.{nameof(ContactPairData.CurrentOverload)}}}&nbsp;</span></td>\"".Indent(scriptBuilder.CurrentIndent));
         scriptBuilder.Subroutines.Append($"{reportText.Name} &= $\"<td style='text-align: center;{{{colorString.Name}}}'><span>&nbsp;{{{pairResults.Name}.{nameof(ContactPairData.InCompliance)}}}&nbsp;</span></td>\"".Indent(scriptBuilder.CurrentIndent));
+        scriptBuilder.Subroutines.Append($"{reportText.Name} &= $\"</tr>\"".Indent(scriptBuilder.CurrentIndent));
         scriptBuilder.UnIndent();
         scriptBuilder.Subroutines.Append("Next".Indent(scriptBuilder.CurrentIndent));
 
@@ -191,9 +192,9 @@ public partial class M91VariableFieldFastHallMeasurementNode : M91HallMeasuremen
         // duration
         scriptBuilder.Subroutines.AppendLine();
         string scriptIntD = $"{contactCheckResult.Name}.{nameof(ContactCheckMeasurementResult.DurationInSeconds)}";
-        // Durations longer than an hour add the hours field. For example, 4000 s is shown as
+        // Durations of an hour or more add the hours field. For example, 4000 s is shown as
         // 01:06:40.000 and 125.5 s as 02:05.500.
-        scriptBuilder.Subroutines.Append($"If {contactCheckResult.Name}.{nameof(ContactCheckMeasurementResult.DurationInSeconds)} > 3600 Then".Indent(scriptBuilder.CurrentIndent));
+        scriptBuilder.Subroutines.Append($"If {contactCheckResult.Name}.{nameof(ContactCheckMeasurementResult.DurationInSeconds)} >= 3600 Then".Indent(scriptBuilder.CurrentIndent));
         scriptBuilder.Indent();
         // Backslashes escape the separators because TimeSpan custom formats treat ':' and '.' as
         // literal only when escaped. The "hh" field shows only the hours part, so whole days do

@@ -247,9 +247,9 @@ namespace PrisaDex.MeasurementNodes
             scriptBuilder.Subroutines.AppendLine();
 
             var durationInSeconds = resultVar.Name + ".DurationInSeconds";
-            // Runs longer than 3600 seconds get an hours field. For example, 4000 s prints as
+            // Runs of 3600 seconds or more get an hours field. For example, 4000 s prints as
             // 01:06:40.000, while 125.5 s prints as 02:05.500.
-            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent((string)("If " + durationInSeconds + " > 3600 Then"), (int)scriptBuilder.CurrentIndent));
+            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent((string)("If " + durationInSeconds + " >= 3600 Then"), (int)scriptBuilder.CurrentIndent));
             scriptBuilder.Indent();
             // The backslashes escape the separators, which a custom TimeSpan format requires.
             scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{reportTextVar.Name} &= $\"     {{\"Duration\".PadRight(30)}} {{{"TimeSpan"}.{"FromSeconds"}({durationInSeconds}).ToString(\"hh\\:mm\\:ss\\.fff\")}}<br/>\"", (int)scriptBuilder.CurrentIndent));
