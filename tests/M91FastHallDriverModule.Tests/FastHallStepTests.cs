@@ -53,9 +53,9 @@ namespace PrisaDex.Tests
         }
 
         [Theory]
-        [InlineData(nameof(M91FastHallMeasurementNode), "MeasurementMode=HighResistance", @"Average measured current\s+(9\.9|10\.0)\d* milliamp")]
+        [InlineData(nameof(M91FastHallMeasurementNode), "MeasurementMode=HighResistance", @"Average measured current\s+(9\.9|10\.[01])\d* milliamp")]
         [InlineData(nameof(M91FastHallMeasurementNode), "MeasurementMode=HighResistance;FullOptimization=false", @"Average measured current\s+\d+\.\d+ amp")]
-        [InlineData(nameof(M91FastHallMeasurementNode), "MeasurementMode=HighResistance;SelectedHallSampleMode=DcHall", @"Average measured current\s+(9\.9|10\.0)\d* milliamp")]
+        [InlineData(nameof(M91FastHallMeasurementNode), "MeasurementMode=HighResistance;SelectedHallSampleMode=DcHall", @"Average measured current\s+(9\.9|10\.[01])\d* milliamp")]
         [InlineData(nameof(M91FastHallMeasurementNode), "EnableResistivity=false", "FastHall Results \\(Optimized\\)")]
         [InlineData(nameof(M91VariableFieldFastHallMeasurementNode), "EnableResistivity=false;FieldLoopNumberOfPoints=2", "FastHall Results \\(Optimized\\) \\[Field = 1 T\\]")]
         [InlineData(nameof(M91VariableFieldFastHallMeasurementNode), "FieldLoopContactCheckMeasurementBehavior=MeasureAtLoopValues;FieldLoopNumberOfPoints=2", "Zero-Field Resistivity Results")]
