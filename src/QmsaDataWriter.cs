@@ -196,7 +196,7 @@ namespace PrisaDex
                     var randomRow = random.Next(numberOfRows) + startingRowIndex + 1;
 
                     // Redraws while the index is already picked, so each pick is distinct.
-                    while (Indices.IndexOf(randomRow) != -1 && randomRow != 0)
+                    while (Indices.IndexOf(randomRow) != -1)
                     {
                         randomRow = random.Next(numberOfRows) + startingRowIndex + 1;
                     }
