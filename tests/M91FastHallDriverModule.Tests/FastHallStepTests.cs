@@ -52,10 +52,11 @@ namespace PrisaDex.Tests
             Assert.Equal(0, host.FieldController.Field.Value);
         }
 
+        // The simulator's excitation varies by 1% and each positive leg by 2.5% more, so a 10 mA average lies within 9.776 to 10.226 mA.
         [Theory]
-        [InlineData(nameof(M91FastHallMeasurementNode), "MeasurementMode=HighResistance", @"Average measured current\s+(9\.9|10\.[01])\d* milliamp")]
+        [InlineData(nameof(M91FastHallMeasurementNode), "MeasurementMode=HighResistance", @"Average measured current\s+(9\.7[7-9]|9\.[89]|10\.[01]|10\.2[0-3])\d* milliamp")]
         [InlineData(nameof(M91FastHallMeasurementNode), "MeasurementMode=HighResistance;FullOptimization=false", @"Average measured current\s+\d+\.\d+ amp")]
-        [InlineData(nameof(M91FastHallMeasurementNode), "MeasurementMode=HighResistance;SelectedHallSampleMode=DcHall", @"Average measured current\s+(9\.9|10\.[01])\d* milliamp")]
+        [InlineData(nameof(M91FastHallMeasurementNode), "MeasurementMode=HighResistance;SelectedHallSampleMode=DcHall", @"Average measured current\s+(9\.7[7-9]|9\.[89]|10\.[01]|10\.2[0-3])\d* milliamp")]
         [InlineData(nameof(M91FastHallMeasurementNode), "EnableResistivity=false", "FastHall Results \\(Optimized\\)")]
         [InlineData(nameof(M91VariableFieldFastHallMeasurementNode), "EnableResistivity=false;FieldLoopNumberOfPoints=2", "FastHall Results \\(Optimized\\) \\[Field = 1 T\\]")]
         [InlineData(nameof(M91VariableFieldFastHallMeasurementNode), "FieldLoopContactCheckMeasurementBehavior=MeasureAtLoopValues;FieldLoopNumberOfPoints=2", "Zero-Field Resistivity Results")]
