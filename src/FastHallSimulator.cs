@@ -1622,7 +1622,7 @@ namespace PrisaDex
                 // Noise is 20, so the factor lies between 0.975 and 1.025, a spread of about plus
                 // or minus 2.5 percent.
                 current = (int)polarity * simExcitation * ((1.0 + ((-0.5 + random.NextDouble()) / Noise)));
-                voltage = ((double)(-1) * (int)polarity * R * current) + B;
+                voltage = ((-1) * (int)polarity * R * current) + B;
             }
             else
             {
@@ -2012,7 +2012,7 @@ namespace PrisaDex
                 // Same model as BuildFastHallExcitation: a jitter of about plus or minus 2.5
                 // percent, with the polarity sign applied twice so the voltage keeps one sign.
                 current = (int)polarity * simExcitation * ((1.0 + ((-0.5 + random.NextDouble()) / Noise)));
-                voltage = ((double)(-1) * (int)polarity * R * current) + B;
+                voltage = ((-1) * (int)polarity * R * current) + B;
             }
             else
             {

@@ -90,7 +90,7 @@ public abstract class HallMeasurementSetupBase : MeasurementSetupBase
         {
             // Ignoring null stops a missing legacy value from wiping out a DebounceTimeInSeconds
             // that was already set.
-            if ((object)value == null)
+            if (value is null)
                 return;
 
             // Legacy data that carries GroundingTimeInSeconds is moved into DebounceTimeInSeconds.

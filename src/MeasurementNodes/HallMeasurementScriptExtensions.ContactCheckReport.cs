@@ -155,13 +155,13 @@ namespace PrisaDex.MeasurementNodes
             scriptBuilder.Subroutines.AppendLine();
 
             VariableInfo index = new VariableInfo("i", "Integer", null, null, true);
-            string outVarNameContactPairResultsCount = $"{contactCheckResult.Name}.{"ContactPairIvResults"}.{nameof(List<ContactPairData>.Count)}";
+            string outVarNameContactPairResultsCount = $"{contactCheckResult.Name}.{nameof(ContactCheckMeasurementResult.ContactPairIvResults)}.{nameof(List<ContactPairData>.Count)}";
             // Zero-based loop up to Count - 1 over ContactPairIvResults; with an empty collection
             // the loop body never runs and the table has only its header row.
             scriptBuilder.Subroutines.Append($"For {index.Name} As {index.Type} = 0 To {outVarNameContactPairResultsCount} - 1".Indent(scriptBuilder.CurrentIndent));
             scriptBuilder.Indent();
 
-            VariableInfo pairResults = new VariableInfo("pairResults", "ContactPairData", $"{contactCheckResult.Name}.{"ContactPairIvResults"}({index.Name})", null, true);
+            VariableInfo pairResults = new VariableInfo("pairResults", "ContactPairData", $"{contactCheckResult.Name}.{nameof(ContactCheckMeasurementResult.ContactPairIvResults)}({index.Name})", null, true);
             scriptBuilder.Subroutines.Append(pairResults.BuildCode().Indent(scriptBuilder.CurrentIndent));
 
             scriptBuilder.Subroutines.AppendLine();

@@ -286,7 +286,7 @@ namespace PrisaDex.MeasurementNodes
                    ExcitationAutoRange == other.ExcitationAutoRange;
         }
 
-        public bool Equals(M91FourWireIvCurveNode other) => ((Node)this).Equals((Node)other);
+        public bool Equals(M91FourWireIvCurveNode other) => this.Equals((Node)other);
 
         public M91FourWireIvCurveNode Copy()
         {

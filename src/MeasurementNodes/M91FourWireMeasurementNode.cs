@@ -235,7 +235,7 @@ namespace PrisaDex.MeasurementNodes
                    MathHelper.AreEqual(VoltageRangeInVolts, other.VoltageRangeInVolts);
         }
 
-        public bool Equals(M91FourWireMeasurementNode other) => ((Node)this).Equals((Node)other);
+        public bool Equals(M91FourWireMeasurementNode other) => this.Equals((Node)other);
 
         public M91FourWireMeasurementNode Copy()
         {

@@ -5,6 +5,7 @@ using PrisaDex.MCSPlatform.Sequence.Interfaces;
 using PrisaDex.MCSPlatform.Sequence.ScriptGenerator;
 
 using MCSPlatformCommon.Drivers;
+using PrisaDex.MLInfrastructure.Types;
 
 namespace PrisaDex.MeasurementNodes
 {
@@ -35,14 +36,14 @@ namespace PrisaDex.MeasurementNodes
 
             // The function name comes from ResistivitySummaryReportName, so callers that use the
             // same property stay in step with this declaration.
-            scriptBuilder.Subroutines.AppendLine(ScriptHelpers.Indent($"Function {buildReportFunctionName}({resultVar.Name} As {resultVar.Type}, {titleVar.Name} As {titleVar.Type}, {fieldDescVar.Name} As {fieldDescVar.Type}) As String", (int)scriptBuilder.CurrentIndent));
+            scriptBuilder.Subroutines.AppendLine(ScriptHelpers.Indent($"Function {buildReportFunctionName}({resultVar.Name} As {resultVar.Type}, {titleVar.Name} As {titleVar.Type}, {fieldDescVar.Name} As {fieldDescVar.Type}) As String", scriptBuilder.CurrentIndent));
             scriptBuilder.Indent();
 
             var reportTextVar = new VariableInfo("reportText", "String", null, null, true);
             // The declaration is built at indent 0 and then indented here, so it lines up with the
             // rest of the function body.
-            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent(reportTextVar.BuildCode(0, false), (int)scriptBuilder.CurrentIndent));
-            scriptBuilder.Subroutines.AppendLine(ScriptHelpers.Indent($"{reportTextVar.Name} &= $\"<h2>{{{titleVar.Name}}} [Field = {{{fieldDescVar.Name}}}]</h2>\"", (int)scriptBuilder.CurrentIndent));
+            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent(reportTextVar.BuildCode(0, false), scriptBuilder.CurrentIndent));
+            scriptBuilder.Subroutines.AppendLine(ScriptHelpers.Indent($"{reportTextVar.Name} &= $\"<h2>{{{titleVar.Name}}} [Field = {{{fieldDescVar.Name}}}]</h2>\"", scriptBuilder.CurrentIndent));
 
             scriptBuilder.Subroutines.AppendLine();
 
@@ -60,9 +61,9 @@ namespace PrisaDex.MeasurementNodes
             // sheet units.
             var rhoUnits = IsBulk ? (UseSiUnits ? "ResistivityUnitsSi" : "ResistivityUnitsCgs") : "ResistivitySheetUnits";
 
-            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent((string)(reportTextVar.Name +" &= $\"<strong>Resistivity Setup </strong><br/><br/>\""), (int)scriptBuilder.CurrentIndent));
+            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent(reportTextVar.Name +" &= $\"<strong>Resistivity Setup </strong><br/><br/>\"", scriptBuilder.CurrentIndent));
 
-            var excType = $"{resultVar.Name}.{"Setup"}.{"ExcitationValue"}";
+            var excType = $"{resultVar.Name}.{nameof(ResistivityMeasurementResult.Setup)}.{nameof(ResistivityMeasurementSetup.ExcitationValue)}";
 
             // The contact check results are looked up by this node's address. If no such global
             // exists, the script passes Nothing instead.
@@ -72,124 +73,124 @@ namespace PrisaDex.MeasurementNodes
             // Doubled braces in this C# string become single braces in the script's interpolated
             // string. The two label and unit pairs let the helper choose current or voltage
             // wording from the measurement mode.
-            var s = $"{reportTextVar.Name} &= $\"     {{{"ReportHelper"}.{"FormatHighLowChoice"}({contactCheckResultsVariableName}, {ScpiUtilities.ToVb(FullOptimization)}, {"HallMeasurementMode"}.{MeasurementMode}, {excType}, {{\"Excitation source current\",\"Excitation source voltage\"}}, {{\"amp\", \"volt\"}})}}\"";
-            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent((string)s, (int)scriptBuilder.CurrentIndent));
+            var s = $"{reportTextVar.Name} &= $\"     {{{nameof(ReportHelper)}.{nameof(ReportHelper.FormatHighLowChoice)}({contactCheckResultsVariableName}, {ScpiUtilities.ToVb(FullOptimization)}, {nameof(HallMeasurementMode)}.{MeasurementMode}, {excType}, {{\"Excitation source current\",\"Excitation source voltage\"}}, {{\"amp\", \"volt\"}})}}\"";
+            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent(s, scriptBuilder.CurrentIndent));
 
-            var blankingTimeVal = $"{resultVar.Name}.{"Setup"}.{"BlankingTimeInSeconds"}.{"Value"}";
-            s = $"{reportTextVar.Name} &= $\"     {{{"ReportHelper"}.{"FormatSimpleWithUnits"}({blankingTimeVal}, 0.0, \"sec\", \"Blanking time\")}}\"";
-            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent((string)s, (int)scriptBuilder.CurrentIndent));
+            var blankingTimeVal = $"{resultVar.Name}.{nameof(ResistivityMeasurementResult.Setup)}.{nameof(ResistivityMeasurementSetup.BlankingTimeInSeconds)}.{nameof(SpecialDouble.Value)}";
+            s = $"{reportTextVar.Name} &= $\"     {{{nameof(ReportHelper)}.{nameof(ReportHelper.FormatSimpleWithUnits)}({blankingTimeVal}, 0.0, \"sec\", \"Blanking time\")}}\"";
+            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent(s, scriptBuilder.CurrentIndent));
 
             if (IsBulk)
             {
                 // No optimization of sample thickness
-                s = FormattableString.Invariant($"{reportTextVar.Name} &= $\"     {{{"ReportHelper"}.{"FormatSimpleWithUnits"}({SampleThickness}, 0.0, \"meter\", \"Sample thickness\")}}\"");
-                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent((string)s, (int)scriptBuilder.CurrentIndent));
+                s = FormattableString.Invariant($"{reportTextVar.Name} &= $\"     {{{nameof(ReportHelper)}.{nameof(ReportHelper.FormatSimpleWithUnits)}({SampleThickness}, 0.0, \"meter\", \"Sample thickness\")}}\"");
+                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent(s, scriptBuilder.CurrentIndent));
             }
 
             if (IsHallBar)
             {
                 // No optimization of Hall bar params
-                s = FormattableString.Invariant($"{reportTextVar.Name} &= $\"     {{{"ReportHelper"}.{"FormatSimpleWithUnits"}({HallBarSeparation}, 0.0, \"meter\", \"Hall bar separation\")}}\"");
-                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent((string)s, (int)scriptBuilder.CurrentIndent));
-                s = FormattableString.Invariant($"{reportTextVar.Name} &= $\"     {{{"ReportHelper"}.{"FormatSimpleWithUnits"}({HallBarWidth}, 0.0, \"meter\", \"Hall bar width\")}}\"");
-                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent((string)s, (int)scriptBuilder.CurrentIndent));
+                s = FormattableString.Invariant($"{reportTextVar.Name} &= $\"     {{{nameof(ReportHelper)}.{nameof(ReportHelper.FormatSimpleWithUnits)}({HallBarSeparation}, 0.0, \"meter\", \"Hall bar separation\")}}\"");
+                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent(s, scriptBuilder.CurrentIndent));
+                s = FormattableString.Invariant($"{reportTextVar.Name} &= $\"     {{{nameof(ReportHelper)}.{nameof(ReportHelper.FormatSimpleWithUnits)}({HallBarWidth}, 0.0, \"meter\", \"Hall bar width\")}}\"");
+                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent(s, scriptBuilder.CurrentIndent));
             }
 
-            var maxSampleVal = $"{resultVar.Name}.{"Setup"}.{"MaxNumberOfSamples"}.{"Value"}";
-            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{reportTextVar.Name} &= {"ReportHelper"}.{"FormatSimpleInt"}({maxSampleVal}, \"Maximum number of samples\")", (int)scriptBuilder.CurrentIndent));
+            var maxSampleVal = $"{resultVar.Name}.{nameof(ResistivityMeasurementResult.Setup)}.{nameof(ResistivityMeasurementSetup.MaxNumberOfSamples)}.{nameof(SpecialInteger.Value)}";
+            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{reportTextVar.Name} &= {nameof(ReportHelper)}.{nameof(ReportHelper.FormatSimpleInt)}({maxSampleVal}, \"Maximum number of samples\")", scriptBuilder.CurrentIndent));
             scriptBuilder.Subroutines.AppendLine();
 
             // The branch is chosen from the text form of MinimumSnr. This lets the named cases be
             // matched before the numeric Value is read.
-            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"Select Case {resultVar.Name}.{"Setup"}.{"MinimumSnr"}.{"ToString"}", (int)scriptBuilder.CurrentIndent));
+            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"Select Case {resultVar.Name}.{nameof(ResistivityMeasurementResult.Setup)}.{nameof(ResistivityMeasurementSetup.MinimumSnr)}.{nameof(SpecialDouble.ToString)}", scriptBuilder.CurrentIndent));
             scriptBuilder.Indent();
 
-            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent((string)$"Case Is = \"Default\"", (int)scriptBuilder.CurrentIndent));
+            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"Case Is = \"Default\"", scriptBuilder.CurrentIndent));
             scriptBuilder.Indent();
             // The "Default" case prints a fixed 30 and does not read Value.
-            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{reportTextVar.Name} &= $\"     {{{"ReportHelper"}.{"FormatSimple"}(30, 0, \"Minimum SNR (default)\")}}\"", (int)scriptBuilder.CurrentIndent));
+            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{reportTextVar.Name} &= $\"     {{{nameof(ReportHelper)}.{nameof(ReportHelper.FormatSimple)}(30, 0, \"Minimum SNR (default)\")}}\"", scriptBuilder.CurrentIndent));
             scriptBuilder.UnIndent();
 
             // this is unexpected
-            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent((string)$"Case Is = \"Infinity\"", (int)scriptBuilder.CurrentIndent));
+            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"Case Is = \"Infinity\"", scriptBuilder.CurrentIndent));
 
-            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent((string)$"Case Else", (int)scriptBuilder.CurrentIndent));
+            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"Case Else", scriptBuilder.CurrentIndent));
             scriptBuilder.Indent();
-            var minSNRVal =$"{resultVar.Name}.{"Setup"}.{"MinimumSnr"}.{"Value"}";
-            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{reportTextVar.Name} &= $\"     {{{"ReportHelper"}.{"FormatSimple"}({minSNRVal}, 0, \"Minimum SNR\")}}\"", (int)scriptBuilder.CurrentIndent));
+            var minSNRVal =$"{resultVar.Name}.{nameof(ResistivityMeasurementResult.Setup)}.{nameof(ResistivityMeasurementSetup.MinimumSnr)}.{nameof(SpecialDouble.Value)}";
+            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{reportTextVar.Name} &= $\"     {{{nameof(ReportHelper)}.{nameof(ReportHelper.FormatSimple)}({minSNRVal}, 0, \"Minimum SNR\")}}\"", scriptBuilder.CurrentIndent));
             scriptBuilder.UnIndent();
 
             // The first UnIndent closes the Case Else body and this one closes the Select, so "End
             // Select" lines up with "Select Case".
             scriptBuilder.UnIndent();
-            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent((string)"End Select", (int)scriptBuilder.CurrentIndent));
+            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent("End Select", scriptBuilder.CurrentIndent));
             scriptBuilder.Subroutines.AppendLine();
 
-            var excitationRangeVal = $"{resultVar.Name}.{"Setup"}.{"ExcitationMeasurementRange"}.{"Value"}";
-            s = $"{reportTextVar.Name} &= $\"     {{{"ReportHelper"}.{"FormatHighLowChoice"}({contactCheckResultsVariableName}, {ScpiUtilities.ToVb(FullOptimization)}, {"HallMeasurementMode"}.{MeasurementMode}, {excitationRangeVal}, {{\"Excitation current range\",\"Excitation voltage range\"}}, {{\"amp\", \"volt\"}})}}\"";
-            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent((string)s, (int)scriptBuilder.CurrentIndent));
+            var excitationRangeVal = $"{resultVar.Name}.{nameof(ResistivityMeasurementResult.Setup)}.{nameof(ResistivityMeasurementSetup.ExcitationMeasurementRange)}.{nameof(SpecialDouble.Value)}";
+            s = $"{reportTextVar.Name} &= $\"     {{{nameof(ReportHelper)}.{nameof(ReportHelper.FormatHighLowChoice)}({contactCheckResultsVariableName}, {ScpiUtilities.ToVb(FullOptimization)}, {nameof(HallMeasurementMode)}.{MeasurementMode}, {excitationRangeVal}, {{\"Excitation current range\",\"Excitation voltage range\"}}, {{\"amp\", \"volt\"}})}}\"";
+            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent(s, scriptBuilder.CurrentIndent));
 
-            var measurementRangeVal = $"{resultVar.Name}.{"Setup"}.{"MeasurementRange"}.{"Value"}";
+            var measurementRangeVal = $"{resultVar.Name}.{nameof(ResistivityMeasurementResult.Setup)}.{nameof(ResistivityMeasurementSetup.MeasurementRange)}.{nameof(SpecialDouble.Value)}";
             // The label pairs are in the opposite order from the excitation lines, because the
             // measured quantity is the opposite of the excitation for the same mode.
-            s = $"{reportTextVar.Name} &= $\"     {{{"ReportHelper"}.{"FormatHighLowChoice"}({contactCheckResultsVariableName}, {ScpiUtilities.ToVb(FullOptimization)}, {"HallMeasurementMode"}.{MeasurementMode}, {measurementRangeVal}, {{\"Voltage measurement range\",\"Current measurement range\"}}, {{\"volt\", \"amp\"}})}}\"";
-            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent((string)s, (int)scriptBuilder.CurrentIndent));
+            s = $"{reportTextVar.Name} &= $\"     {{{nameof(ReportHelper)}.{nameof(ReportHelper.FormatHighLowChoice)}({contactCheckResultsVariableName}, {ScpiUtilities.ToVb(FullOptimization)}, {nameof(HallMeasurementMode)}.{MeasurementMode}, {measurementRangeVal}, {{\"Voltage measurement range\",\"Current measurement range\"}}, {{\"volt\", \"amp\"}})}}\"";
+            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent(s, scriptBuilder.CurrentIndent));
 
             scriptBuilder.Subroutines.AppendLine();
 
-            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent(reportTextVar.Name + " &= $\"<br/><strong>Resistivity Results</strong> <br/><br/>\"", (int)scriptBuilder.CurrentIndent));
-            s = $"{reportTextVar.Name} &= $\"     {{{"ReportHelper"}.{"FormatUnits"}({resultVar.Name}.{rhoAverage}{rhoMultiplier}, {resultVar.Name}.{rhoStdError}{rhoMultiplier}, {resultVar.Name}.{rhoUnits}, \"Resistivity\")}}\"";
-            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent((string)s, (int)scriptBuilder.CurrentIndent));
+            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent(reportTextVar.Name + " &= $\"<br/><strong>Resistivity Results</strong> <br/><br/>\"", scriptBuilder.CurrentIndent));
+            s = $"{reportTextVar.Name} &= $\"     {{{nameof(ReportHelper)}.{nameof(ReportHelper.FormatUnits)}({resultVar.Name}.{rhoAverage}{rhoMultiplier}, {resultVar.Name}.{rhoStdError}{rhoMultiplier}, {resultVar.Name}.{rhoUnits}, \"Resistivity\")}}\"";
+            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent(s, scriptBuilder.CurrentIndent));
             scriptBuilder.Subroutines.AppendLine();
 
             var resValue = resultVar.Name + ".ResistivitySnr";
 
             // When the SNR is NaN, its line is left out of the report entirely.
-            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"If Not {"Double"}.{"IsNaN"}({resValue}) Then", (int)scriptBuilder.CurrentIndent));
+            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"If Not {nameof(Double)}.{nameof(Double.IsNaN)}({resValue}) Then", scriptBuilder.CurrentIndent));
             scriptBuilder.Indent();
-            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{reportTextVar.Name} &= $\"     {{{"ReportHelper"}.{"FormatSimple"}({resValue}, 0, \"Resistivity SNR\")}}\"", (int)scriptBuilder.CurrentIndent));
+            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{reportTextVar.Name} &= $\"     {{{nameof(ReportHelper)}.{nameof(ReportHelper.FormatSimple)}({resValue}, 0, \"Resistivity SNR\")}}\"", scriptBuilder.CurrentIndent));
             scriptBuilder.UnIndent();
-            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent((string)"End If", (int)scriptBuilder.CurrentIndent));
+            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent("End If", scriptBuilder.CurrentIndent));
             scriptBuilder.Subroutines.AppendLine();
 
             var numSamplesValue = resultVar.Name + ".NumberOfSamples";
-            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{reportTextVar.Name} &= $\"     {{{"ReportHelper"}.{"FormatSimple"}({numSamplesValue}, 0, \"Actual number of samples\")}}\"", (int)scriptBuilder.CurrentIndent));
+            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{reportTextVar.Name} &= $\"     {{{nameof(ReportHelper)}.{nameof(ReportHelper.FormatSimple)}({numSamplesValue}, 0, \"Actual number of samples\")}}\"", scriptBuilder.CurrentIndent));
 
 
             scriptBuilder.Subroutines.AppendLine();
-            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent(reportTextVar.Name + " &= $\"<br><B>    Geometry A Results </B><br><br>\"", (int)scriptBuilder.CurrentIndent));
+            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent(reportTextVar.Name + " &= $\"<br><B>    Geometry A Results </B><br><br>\"", scriptBuilder.CurrentIndent));
             scriptBuilder.Subroutines.AppendLine();
 
-            s = $"{reportTextVar.Name} &= $\"     {{{"ReportHelper"}.{"FormatUnits"}({resultVar.Name}.{geometryARhoAverage}{rhoMultiplier}, {resultVar.Name}.{geometryARhoStdError}{rhoMultiplier}, {resultVar.Name}.{rhoUnits}, \"resistivity\")}}\"";
-            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent((string)s, (int)scriptBuilder.CurrentIndent));
+            s = $"{reportTextVar.Name} &= $\"     {{{nameof(ReportHelper)}.{nameof(ReportHelper.FormatUnits)}({resultVar.Name}.{geometryARhoAverage}{rhoMultiplier}, {resultVar.Name}.{geometryARhoStdError}{rhoMultiplier}, {resultVar.Name}.{rhoUnits}, \"resistivity\")}}\"";
+            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent(s, scriptBuilder.CurrentIndent));
             scriptBuilder.Subroutines.AppendLine();
 
             // F values are reported only for non-Hall-bar samples.
             if (!IsHallBar)
             {
                 var fValueAverageA = resultVar.Name + ".GeometryAFValueAverage";
-                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{reportTextVar.Name} &= $\"     {{{"ReportHelper"}.{"FormatSimple"}({fValueAverageA}, 0, \"Geometry A F value\")}}\"", (int)scriptBuilder.CurrentIndent));
+                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{reportTextVar.Name} &= $\"     {{{nameof(ReportHelper)}.{nameof(ReportHelper.FormatSimple)}({fValueAverageA}, 0, \"Geometry A F value\")}}\"", scriptBuilder.CurrentIndent));
             }
 
             scriptBuilder.Subroutines.AppendLine();
-            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent(reportTextVar.Name + " &= $\"<br><B>    Geometry B Results </B><br><br>\"", (int)scriptBuilder.CurrentIndent));
+            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent(reportTextVar.Name + " &= $\"<br><B>    Geometry B Results </B><br><br>\"", scriptBuilder.CurrentIndent));
             scriptBuilder.Subroutines.AppendLine();
 
-            s = $"{reportTextVar.Name} &= $\"     {{{"ReportHelper"}.{"FormatUnits"}({resultVar.Name}.{geometryBRhoAverage}{rhoMultiplier}, {resultVar.Name}.{geometryBRhoStdError}{rhoMultiplier}, {resultVar.Name}.{rhoUnits}, \"resistivity\")}}\"";
-            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent((string)s, (int)scriptBuilder.CurrentIndent));
+            s = $"{reportTextVar.Name} &= $\"     {{{nameof(ReportHelper)}.{nameof(ReportHelper.FormatUnits)}({resultVar.Name}.{geometryBRhoAverage}{rhoMultiplier}, {resultVar.Name}.{geometryBRhoStdError}{rhoMultiplier}, {resultVar.Name}.{rhoUnits}, \"resistivity\")}}\"";
+            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent(s, scriptBuilder.CurrentIndent));
             scriptBuilder.Subroutines.AppendLine();
 
 
             if (!IsHallBar)
             {
                 var fValueAverageB = resultVar.Name + ".GeometryBFValueAverage";
-                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{reportTextVar.Name} &= $\"     {{{"ReportHelper"}.{"FormatSimple"}({fValueAverageB}, 0, \"Geometry B F value\")}}</br/>\"", (int)scriptBuilder.CurrentIndent));
+                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{reportTextVar.Name} &= $\"     {{{nameof(ReportHelper)}.{nameof(ReportHelper.FormatSimple)}({fValueAverageB}, 0, \"Geometry B F value\")}}</br/>\"", scriptBuilder.CurrentIndent));
             }
             else
             {
                 // Hall-bar samples still get the closing break that the F value line would
                 // otherwise add.
-                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent(reportTextVar.Name + " &= \"</br/>\"", (int)scriptBuilder.CurrentIndent));
+                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent(reportTextVar.Name + " &= \"</br/>\"", scriptBuilder.CurrentIndent));
             }
 
             scriptBuilder.Subroutines.AppendLine();
@@ -216,18 +217,18 @@ namespace PrisaDex.MeasurementNodes
             const string isFValueLowDisplayLabel = "F value < 0.95";
             // The F value flag is written inline, not through AddResultStatus. The span colour is
             // chosen at run time and then closed on the shared label line below.
-            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent((string)("If " + isFValueLowValue + " Then"), (int)scriptBuilder.CurrentIndent));
+            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent("If " + isFValueLowValue + " Then", scriptBuilder.CurrentIndent));
             scriptBuilder.Indent();
             // Doubled quotes are the script's escape for a quote inside a string literal.
-            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent((string)reportTextVar.Name + " &= $\"<span style=\"\"color:red;\"\">\"", (int)scriptBuilder.CurrentIndent));
+            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent(reportTextVar.Name + " &= $\"<span style=\"\"color:red;\"\">\"", scriptBuilder.CurrentIndent));
             scriptBuilder.UnIndent();
-            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent((string)"Else", (int)scriptBuilder.CurrentIndent));
+            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent("Else", scriptBuilder.CurrentIndent));
             scriptBuilder.Indent();
-            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent((string)reportTextVar.Name + " &= $\"<span style=\"\"color:black;\"\">\"", (int)scriptBuilder.CurrentIndent));
+            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent(reportTextVar.Name + " &= $\"<span style=\"\"color:black;\"\">\"", scriptBuilder.CurrentIndent));
             scriptBuilder.UnIndent();
-            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent((string)"End If", (int)scriptBuilder.CurrentIndent));
+            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent("End If", scriptBuilder.CurrentIndent));
             // PadRight(30) aligns the values in one column after labels of different lengths.
-            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{reportTextVar.Name} &= $\"     {{\"{isFValueLowDisplayLabel}\".PadRight(30)}} {{{isFValueLowValue}}}</span><br/>\"", (int)scriptBuilder.CurrentIndent));
+            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{reportTextVar.Name} &= $\"     {{\"{isFValueLowDisplayLabel}\".PadRight(30)}} {{{isFValueLowValue}}}</span><br/>\"", scriptBuilder.CurrentIndent));
 
             scriptBuilder.Subroutines.AppendLine();
             var isInconsistentGeoms = resultVar.Name + ".InconsistentGeometries";
@@ -238,34 +239,34 @@ namespace PrisaDex.MeasurementNodes
 
             var timeCodeStartValueName = resultVar.Name + ".StartTime";
             // Two breaks separate the status flags from the timing section.
-            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent((string)(reportTextVar.Name + " &= $\"<br/><br/>\""), (int)scriptBuilder.CurrentIndent));
+            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent(reportTextVar.Name + " &= $\"<br/><br/>\"", scriptBuilder.CurrentIndent));
             scriptBuilder.Subroutines.AppendLine();
 
-            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent((string)(reportTextVar.Name + " &= $\"     {\"Start\".PadRight(30)} {" + timeCodeStartValueName + "}<br/>\""), (int)scriptBuilder.CurrentIndent));
+            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent(reportTextVar.Name + " &= $\"     {\"Start\".PadRight(30)} {" + timeCodeStartValueName + "}<br/>\"", scriptBuilder.CurrentIndent));
             var timeCodeEndValueName = resultVar.Name + ".EndTime";
-            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent((string)(reportTextVar.Name + " &= $\"     {\"End\".PadRight(30)} {" + timeCodeEndValueName + "}<br/>\""), (int)scriptBuilder.CurrentIndent));
+            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent(reportTextVar.Name + " &= $\"     {\"End\".PadRight(30)} {" + timeCodeEndValueName + "}<br/>\"", scriptBuilder.CurrentIndent));
             scriptBuilder.Subroutines.AppendLine();
 
             var durationInSeconds = resultVar.Name + ".DurationInSeconds";
             // Runs of 3600 seconds or more get an hours field. For example, 4000 s prints as
             // 01:06:40.000, while 125.5 s prints as 02:05.500.
-            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent((string)("If " + durationInSeconds + " >= 3600 Then"), (int)scriptBuilder.CurrentIndent));
+            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent("If " + durationInSeconds + " >= 3600 Then", scriptBuilder.CurrentIndent));
             scriptBuilder.Indent();
             // The backslashes escape the separators, which a custom TimeSpan format requires.
-            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{reportTextVar.Name} &= $\"     {{\"Duration\".PadRight(30)}} {{{"TimeSpan"}.{"FromSeconds"}({durationInSeconds}).ToString(\"hh\\:mm\\:ss\\.fff\")}}<br/>\"", (int)scriptBuilder.CurrentIndent));
+            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{reportTextVar.Name} &= $\"     {{\"Duration\".PadRight(30)}} {{{nameof(TimeSpan)}.{nameof(TimeSpan.FromSeconds)}({durationInSeconds}).ToString(\"hh\\:mm\\:ss\\.fff\")}}<br/>\"", scriptBuilder.CurrentIndent));
             scriptBuilder.UnIndent();
-            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent((string)"Else", (int)scriptBuilder.CurrentIndent));
+            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent("Else", scriptBuilder.CurrentIndent));
             scriptBuilder.Indent();
-            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{reportTextVar.Name} &= $\"     {{\"Duration\".PadRight(30)}} {{{"TimeSpan"}.{"FromSeconds"}({durationInSeconds}).ToString(\"mm\\:ss\\.fff\")}}<br/>\"", (int)scriptBuilder.CurrentIndent));
+            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{reportTextVar.Name} &= $\"     {{\"Duration\".PadRight(30)}} {{{nameof(TimeSpan)}.{nameof(TimeSpan.FromSeconds)}({durationInSeconds}).ToString(\"mm\\:ss\\.fff\")}}<br/>\"", scriptBuilder.CurrentIndent));
             scriptBuilder.UnIndent();
-            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent((string)"End If", (int)scriptBuilder.CurrentIndent));
+            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent("End If", scriptBuilder.CurrentIndent));
             scriptBuilder.Subroutines.AppendLine();
 
             // The function returns the accumulated HTML. The final UnIndent restores the indent
             // the function started at.
-            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent((string)("return " + reportTextVar.Name), (int)scriptBuilder.CurrentIndent));
+            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent("return " + reportTextVar.Name, scriptBuilder.CurrentIndent));
             scriptBuilder.UnIndent();
-            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent((string)"End Function", (int)scriptBuilder.CurrentIndent));
+            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent("End Function", scriptBuilder.CurrentIndent));
         }
     }
 }

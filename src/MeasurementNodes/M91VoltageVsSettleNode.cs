@@ -406,7 +406,7 @@ namespace PrisaDex.MeasurementNodes
             return result;
         }
 
-        public bool Equals(M91VoltageVsSettleNode other) => ((Node)this).Equals((Node)other);
+        public bool Equals(M91VoltageVsSettleNode other) => this.Equals((Node)other);
 
         /// <summary>
         /// Creates a new M91VoltageVsSettleNode with DataContext equal to the calling object
