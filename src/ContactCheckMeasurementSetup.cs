@@ -186,7 +186,7 @@ namespace PrisaDex
             var optionalSamplingTimeArgument = string.Empty;
             // Firmware versions from 2020061800 on take an extra sampling-time argument; older
             // firmware gets the command without it.
-            if (firmwareVersion >= 2020061800)
+            if (firmwareVersion >= M91FastHallDriver.ScpiFirmwareVersionChange)
             {
                 var samplingTime = this.FormatValueForScpi(this.SamplingTimeInSeconds, SpecialDouble.Default);
                 optionalSamplingTimeArgument = "," + samplingTime;

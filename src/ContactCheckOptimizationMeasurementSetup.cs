@@ -98,7 +98,7 @@ namespace PrisaDex
             var optionalSamplingTimeArgument = string.Empty;
             // Same firmware threshold as the measurement setup for the optional sampling-time
             // argument.
-            if (firmwareVersion >= 2020061800)
+            if (firmwareVersion >= M91FastHallDriver.ScpiFirmwareVersionChange)
             {
                 var samplingTime = this.FormatValueForScpi(this.SamplingTimeInSeconds, SpecialDouble.Default);
                 optionalSamplingTimeArgument = "," + samplingTime;

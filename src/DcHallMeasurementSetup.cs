@@ -221,7 +221,7 @@ namespace PrisaDex
             // Firmware versions are compared as yyyymmddNN-style integers, for example 2020061800.
             // Older firmware receives no SNR or sampling-time parameters, and the parameter count
             // must match what the firmware expects.
-            if (firmwareVersion >= 2020061800)
+            if (firmwareVersion >= M91FastHallDriver.ScpiFirmwareVersionChange)
             {
                 var minimumSnr = FormatValueForScpi(MinimumSnr, SpecialDouble.Default);
                 var samplingTimeInSeconds = FormatValueForScpi(SamplingTimeInSeconds, SpecialDouble.Default);

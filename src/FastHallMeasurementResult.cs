@@ -350,7 +350,7 @@ namespace PrisaDex
             if (fastHallSampleMeasurementResults == null) throw new NullReferenceException("fastHallMeasurementResults cannot be null");
             // columns = loopValues + sample number + 10 results columns
             int requiredColumns = loopValues.Length + 11;
-            if (fastHallSampleMeasurementResults.Columns.Count < requiredColumns + 3)
+            if (fastHallSampleMeasurementResults.Columns.Count < requiredColumns + MeasurementResults.FirstUserColumnIndex)
             {
                 throw new InvalidOperationException($"The MeasurementResults for FastHall requires at least {requiredColumns} columns");
             }
@@ -413,7 +413,7 @@ namespace PrisaDex
 			if( fastHallSummaryMeasurementResults == null ) throw new NullReferenceException( "fastHallMeasurementResults cannot be null" );
 			// columns = loopValues + 19 results columns
 			int requiredColumns = loopValues.Length + 19;
-			if( fastHallSummaryMeasurementResults.Columns.Count < requiredColumns + 3 )
+			if( fastHallSummaryMeasurementResults.Columns.Count < requiredColumns + MeasurementResults.FirstUserColumnIndex )
 			{
 				throw new InvalidOperationException( $"The MeasurementResults for FastHall requires at least {requiredColumns} columns" );
 			}

@@ -209,7 +209,7 @@ public sealed class FastHallMeasurementSetup
         // Firmware builds numbered 2020061800 and later take one more trailing argument, the
         // sampling time. Older firmware gets the command without it, so the argument list stays
         // the length that firmware parses.
-        if (firmwareVersion >= 2020061800)
+        if (firmwareVersion >= M91FastHallDriver.ScpiFirmwareVersionChange)
         {
             var samplingTimeInSeconds = FormatValueForScpi(SamplingTimeInSeconds, SpecialDouble.Default);
             optionalSamplingTimeParameter = $",{samplingTimeInSeconds}";

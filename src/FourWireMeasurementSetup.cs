@@ -257,7 +257,7 @@ namespace PrisaDex
       // Only firmware at or above this version number accepts the trailing sampling-time argument.
       // Older firmware gets a command with one fewer field, so sending it there would add an
       // argument that firmware cannot accept.
-      if (firmwareVersion >= 2020061800)
+      if (firmwareVersion >= M91FastHallDriver.ScpiFirmwareVersionChange)
       {
         string samplingTimeInSeonds = FormatValueForScpi(SamplingTimeInSeconds, MLInfrastructure.Types.SpecialDouble.Default);
         // The leading comma is added here, not in the join below, because this field may be

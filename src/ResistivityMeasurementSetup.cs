@@ -296,7 +296,7 @@ namespace PrisaDex
             // Newer firmware takes one more trailing parameter. It holds the sampling time, even
             // though the variable is named for debounce. DebounceTimeInSeconds itself is never
             // sent. Older firmware gets nothing appended.
-            if (firmwareVersion >= 2020061800)
+            if (firmwareVersion >= M91FastHallDriver.ScpiFirmwareVersionChange)
             {
                 var samplingTime = FormatValueForScpi(SamplingTimeInSeconds, SpecialDouble.Default);
 

@@ -1618,12 +1618,12 @@ namespace PrisaDex.MeasurementNodes
             // An NPLC of 0 becomes 1, the same value as DefaultNplc.
             if(HallNplc == 0)
             {
-                HallNplc = 1;
+                HallNplc = DefaultNplc;
             }
 
             if (ResistivityNplc == 0)
             {
-                ResistivityNplc = 1;
+                ResistivityNplc = DefaultNplc;
             }
             // The constructor does not run on load, so the script-building state is made here.
             MetadataOffsets = new List<int>();
@@ -1646,42 +1646,42 @@ namespace PrisaDex.MeasurementNodes
             // OptimizationVoltage can change during loading.
             if(ContactCheckStartExcitationVoltage == 0)
             {
-                ContactCheckStartExcitationVoltage = 5;
+                ContactCheckStartExcitationVoltage = DefaultContactCheckStartExcitationVoltage;
             }
 
             if (ContactCheckEndExcitationVoltage == 0)
             {
-                ContactCheckEndExcitationVoltage = -5;
+                ContactCheckEndExcitationVoltage = DefaultContactCheckEndExcitationVoltage;
             }
 
             // A null voltage is not equal to 0 here, so a null stays null. Only a stored 0 is
             // replaced.
             if (ResistivityExcitationVoltage == 0)
             {
-                ResistivityExcitationVoltage = 5;
+                ResistivityExcitationVoltage = DefaultResistivityExcitationVoltage;
             }
 
             if (HallExcitationValueVoltage == 0)
             {
-                HallExcitationValueVoltage = 5;
+                HallExcitationValueVoltage = DefaultHallExcitationValueVoltage;
             }
 
             // A stored factor of 0 is read as "not saved" and becomes DefaultEmpHallFactor (1).
             if (EmpHallFactor == 0)
             {
-                EmpHallFactor = 1;
+                EmpHallFactor = DefaultEmpHallFactor;
             }
 
             // These match DefaultEmpResistivityNumberOfSamples and DefaultEmpHallNumberOfSamples
             // (10).
             if (EmpResistivityNumberOfSamples == 0)
             {
-                EmpResistivityNumberOfSamples = 10;
+                EmpResistivityNumberOfSamples = DefaultEmpResistivityNumberOfSamples;
             }
 
             if (EmpHallNumberOfSamples == 0)
             {
-                EmpHallNumberOfSamples = 10;
+                EmpHallNumberOfSamples = DefaultEmpHallNumberOfSamples;
             }
         }
         #endregion

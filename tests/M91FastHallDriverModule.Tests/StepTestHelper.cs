@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using PrisaDex.Example;
+using PrisaDex.MLInfrastructure;
 using PrisaDex.MCSPlatform.Models;
 using PrisaDex.MCSPlatform.Sequence.Models;
 using PrisaDex.MCSPlatform.Sequence.ScriptGenerator;
@@ -41,7 +42,7 @@ namespace PrisaDex.Tests
             Assert.False(node.HasErrors, string.Join("; ", node.ValidationErrors));
             Script script = ScriptRunner.Run(ExampleHost.BuildSequence(node), host.Devices, host.Output, 0);
             var results = script.MeasurementResults.Single();
-            return (node, script, Enumerable.Range(0, results.RowCount).Select(i => ((object[])results.GetRow(i)).Skip(3).ToArray()).ToArray());
+            return (node, script, Enumerable.Range(0, results.RowCount).Select(i => ((object[])results.GetRow(i)).Skip(MeasurementResults.FirstUserColumnIndex).ToArray()).ToArray());
         }
     }
 }
