@@ -170,11 +170,11 @@ namespace PrisaDex
                 FormatValueForScpi(this.ExcitationType == ExcitationType.Voltage, this.ExcitationValueEnd);
             // The excitation range is formatted as a voltage when exciting with voltage; an unset
             // range becomes Auto.
-            var measurementRange =
+            var excitationRange =
                 FormatValueForScpi(this.ExcitationType == ExcitationType.Voltage, this.ExcitationRange, SpecialDouble.Auto);
-            var excitationCurrentRange =
+            var measurementRange =
                 FormatValueForScpi(this.ExcitationType == ExcitationType.Current, this.MeasurementRange, SpecialDouble.Auto);
-            var excitationCurrentMax =
+            var complianceLimit =
                 FormatValueForScpi(this.ExcitationType == ExcitationType.Current, this.ComplianceLimit);
             var minimumRSquared = FormatValueForScpi(this.MinimumRSquared, SpecialDouble.Default);
             var blankingTime = FormatValueForScpi(this.BlankingTimeInSeconds, SpecialDouble.Default);
@@ -192,7 +192,7 @@ namespace PrisaDex
                 optionalSamplingTimeArgument = "," + samplingTime;
             }
 
-            return $"{command} {this.ExcitationType.GetParameter()},{excitationValueStart},{excitationValueEnd},{measurementRange},{excitationCurrentRange},{excitationCurrentMax},{numberOfPoints},{minimumRSquared},{blankingTime}{optionalSamplingTimeArgument}";
+            return $"{command} {this.ExcitationType.GetParameter()},{excitationValueStart},{excitationValueEnd},{excitationRange},{measurementRange},{complianceLimit},{numberOfPoints},{minimumRSquared},{blankingTime}{optionalSamplingTimeArgument}";
         }
     }
 }

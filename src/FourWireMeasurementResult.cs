@@ -107,25 +107,25 @@ namespace PrisaDex
 		{
 			// Square root of the sample count. Dividing a standard deviation by it gives the
 			// standard error of the mean. Example: 16 samples gives 4.
-			var error = Math.Sqrt(FourWireMeasurementSamples.Count);
+			var numberOfSamplesSquareRoot = Math.Sqrt(FourWireMeasurementSamples.Count);
 
 			(var resistance, var resistanceError) = FourWireMeasurementSamples.Select(s => s.ResistanceInOhms).MeanStandardDeviation();
 			ResistanceAverageInOhms = resistance;
-			// Standard error of the mean. Example: a standard deviation of 0.4 ohm over 16 samples
+			// Standard numberOfSamplesSquareRoot of the mean. Example: a standard deviation of 0.4 ohm over 16 samples
 			// gives 0.1 ohm.
-			ResistanceStandardErrorInOhms = resistanceError / error;
-			// Example: a mean of 100 ohm with a standard error of 0.1 ohm gives an SNR of 1000. If
-			// every sample is identical, the error is 0 and the SNR is infinite for a non-zero
+			ResistanceStandardErrorInOhms = resistanceError / numberOfSamplesSquareRoot;
+			// Example: a mean of 100 ohm with a standard numberOfSamplesSquareRoot of 0.1 ohm gives an SNR of 1000. If
+			// every sample is identical, the numberOfSamplesSquareRoot is 0 and the SNR is infinite for a non-zero
 			// mean.
 			ResistanceSnr = ResistanceAverageInOhms / ResistanceStandardErrorInOhms;
 
 			(double current, var currentError) = FourWireMeasurementSamples.Select(s => s.CurrentInAmps).MeanStandardDeviation();
 			CurrentAverageInAmps = current;
-			CurrentStandardErrorInAmps = currentError / error;
+			CurrentStandardErrorInAmps = currentError / numberOfSamplesSquareRoot;
 
 			(double voltage, var voltageError) = FourWireMeasurementSamples.Select(s => s.VoltageInVolts).MeanStandardDeviation();
 			VoltageAverageInVolts = voltage;
-			VoltageStandardErrorInVolts = voltageError / error;
+			VoltageStandardErrorInVolts = voltageError / numberOfSamplesSquareRoot;
 
 			// only do Y voltage if available for all samples
 			if (FourWireMeasurementSamples.All(s => s.VoltageYInVolts.HasValue))
@@ -134,7 +134,7 @@ namespace PrisaDex
 				// If any sample lacks a Y voltage, this block is skipped and the Y properties keep
 				// their previous values.
 				VoltageYAverageInVolts = voltageY;
-				VoltageYStandardErrorInVolts = voltageYError / error;
+				VoltageYStandardErrorInVolts = voltageYError / numberOfSamplesSquareRoot;
 			}
 
 			// Each flag is set if at least one sample raised it, so a single overloaded or

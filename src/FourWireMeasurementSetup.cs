@@ -259,10 +259,10 @@ namespace PrisaDex
       // argument that firmware cannot accept.
       if (firmwareVersion >= M91FastHallDriver.ScpiFirmwareVersionChange)
       {
-        string samplingTimeInSeonds = FormatValueForScpi(SamplingTimeInSeconds, MLInfrastructure.Types.SpecialDouble.Default);
+        string samplingTimeInSeconds = FormatValueForScpi(SamplingTimeInSeconds, MLInfrastructure.Types.SpecialDouble.Default);
         // The leading comma is added here, not in the join below, because this field may be
         // absent.
-        samplingTimeSetting = $",{samplingTimeInSeonds}";
+        samplingTimeSetting = $",{samplingTimeInSeconds}";
       }
 
       // The order is excitation contacts, sense contacts, excitation type, value, excitation

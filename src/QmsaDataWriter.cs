@@ -234,7 +234,7 @@ namespace PrisaDex
                     {
                         case 1: // Field [G]
                             // convert to gauss
-                            if (!double.TryParse(measurementValue.ToString(), out var lValue))
+                            if (!double.TryParse(measurementValue.ToString(), out var fieldValue))
                             {
                                 valuesToAppend.Append($"<error>\t");
                                 columnIndex++;
@@ -243,7 +243,7 @@ namespace PrisaDex
 
                             // The stored field is in the user's preferred units and is converted
                             // to gauss here; a failed conversion writes "<error>".
-                            var field = Field.Create(lValue, userPreferences.PreferredFieldUnits).ConvertTo(FieldUnits.Gauss);
+                            var field = Field.Create(fieldValue, userPreferences.PreferredFieldUnits).ConvertTo(FieldUnits.Gauss);
                             valuesToAppend.Append(field.Value is null ? "<error>\t" : $"{field.Value:F3}\t");
                             columnIndex++;
                             continue;
@@ -398,11 +398,11 @@ namespace PrisaDex
                 spacer = " ";
             }
 
-            var isPlural = loopList.Count() > 1
+            var pluralSuffix = loopList.Count() > 1
                 ? "s"
                 : string.Empty;
 
-            return $"- Loop value{isPlural} {values}";
+            return $"- Loop value{pluralSuffix} {values}";
         }
     }
 }

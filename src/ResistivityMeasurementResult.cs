@@ -278,16 +278,16 @@ public class ResistivityMeasurementResult : MeasurementResultBase
             throw new ArgumentException("The resistivityMeasurementResults must have two MeasurementResults for" +
                                         "geometry A and geometry B");
         // Used only as a capacity hint for the row lists.
-        int addresses = sampleType == SampleType.VanDerPauw ? 5 : 3;
-        List<object> loopParameters = new List<object>(loopValues.Length + addresses);
-        List<object> loopParametersB = new List<object>(loopValues.Length + addresses);
-        List<object> loopParametersAverage = new List<object>(loopValues.Length + addresses);
-        List<MeasurementResults> rMrs = resistivityMeasurementResults.ToList();
+        int dataColumnCount = sampleType == SampleType.VanDerPauw ? 5 : 3;
+        List<object> loopParameters = new List<object>(loopValues.Length + dataColumnCount);
+        List<object> loopParametersB = new List<object>(loopValues.Length + dataColumnCount);
+        List<object> loopParametersAverage = new List<object>(loopValues.Length + dataColumnCount);
+        List<MeasurementResults> resultTables = resistivityMeasurementResults.ToList();
         // When the first table's resistivity column is titled in CGS units, bulk values are
         // multiplied by 100 to turn ohm-meters into ohm-centimeters. For example, 0.02 Ω·m becomes
         // 2 Ω·cm. SingleOrDefault throws if more than one column name contains "Resistivity".
         // Sheet values are never scaled.
-        int scale = rMrs[0].Columns.SingleOrDefault(c => c.Name.Contains("Resistivity"))?.Name?.Contains(
+        int scale = resultTables[0].Columns.SingleOrDefault(c => c.Name.Contains("Resistivity"))?.Name?.Contains(
             ResistivityUnitsCgs) ?? false ? 100 : 1;
         for (var sampleNumber = 0; sampleNumber < ResistivitySamples.Count; sampleNumber++)
         {
@@ -349,8 +349,8 @@ public class ResistivityMeasurementResult : MeasurementResultBase
                     loopParametersB.Add(resistivitySample.Measurements[3].ResistanceInOhms);
                 }
             }
-            rMrs[0].AddRow(loopParameters.ToArray());
-            rMrs[1].AddRow(loopParametersB.ToArray());
+            resultTables[0].AddRow(loopParameters.ToArray());
+            resultTables[1].AddRow(loopParametersB.ToArray());
         } // End loop for samples
         // Average row order: overall average, its standard error, then the A pair, then the B
         // pair. There is no sample-number value in this row.
@@ -376,7 +376,7 @@ public class ResistivityMeasurementResult : MeasurementResultBase
                 loopParametersAverage.Add(GeometryBSheetResistivityAverageInOhmsPerSquare);
                 loopParametersAverage.Add(GeometryBSheetResistivityStandardErrorInOhmsPerSquare);
             }
-            rMrs[2].AddRow(loopParametersAverage.ToArray());
+            resultTables[2].AddRow(loopParametersAverage.ToArray());
         }
     }
 

@@ -291,16 +291,15 @@ namespace PrisaDex
             var sampleThickness = FormatValueForScpi(SampleThicknessInMeters, SpecialDouble.Default);
             var minimumSnr = FormatValueForScpi(MinimumSnr, SpecialDouble.Default);
 
-            var debounceParameter = string.Empty;
+            var optionalSamplingTimeParameter = string.Empty;
 
-            // Newer firmware takes one more trailing parameter. It holds the sampling time, even
-            // though the variable is named for debounce. DebounceTimeInSeconds itself is never
-            // sent. Older firmware gets nothing appended.
+            // Newer firmware takes one more trailing parameter, the sampling time.
+            // DebounceTimeInSeconds itself is never sent. Older firmware gets nothing appended.
             if (firmwareVersion >= M91FastHallDriver.ScpiFirmwareVersionChange)
             {
                 var samplingTime = FormatValueForScpi(SamplingTimeInSeconds, SpecialDouble.Default);
 
-                debounceParameter = "," + samplingTime;
+                optionalSamplingTimeParameter = "," + samplingTime;
             }
 
             // Hall bar is checked first, so LinkToLastContactCheck has no effect on Hall bar
@@ -308,7 +307,7 @@ namespace PrisaDex
             // count.
             if (IsHallBarSample)
             {
-                return $"{HallBarResistivityCommand} {ExcitationType.GetParameter()},{excitationValue},{excitationRange},{excitationMeasurementRange},{measurementRange},{complianceLimit},{sampleWidth},{sampleArmSeparation},{maxNumberOfSamples},{blankingTimeInSeconds},{sampleThickness},{minimumSnr}" + debounceParameter;
+                return $"{HallBarResistivityCommand} {ExcitationType.GetParameter()},{excitationValue},{excitationRange},{excitationMeasurementRange},{measurementRange},{complianceLimit},{sampleWidth},{sampleArmSeparation},{maxNumberOfSamples},{blankingTimeInSeconds},{sampleThickness},{minimumSnr}" + optionalSamplingTimeParameter;
             }
 
             // The linked form sends only range, thickness, SNR and sample count. Excitation,
@@ -320,7 +319,7 @@ namespace PrisaDex
 
             // Four-contact form. It is the same as the Hall bar list without width and arm
             // separation.
-            return $"{VanDerPauwResistivityCommand} {ExcitationType.GetParameter()},{excitationValue},{excitationRange},{excitationMeasurementRange},{measurementRange},{complianceLimit},{maxNumberOfSamples},{blankingTimeInSeconds},{sampleThickness},{minimumSnr}" + debounceParameter;
+            return $"{VanDerPauwResistivityCommand} {ExcitationType.GetParameter()},{excitationValue},{excitationRange},{excitationMeasurementRange},{measurementRange},{complianceLimit},{maxNumberOfSamples},{blankingTimeInSeconds},{sampleThickness},{minimumSnr}" + optionalSamplingTimeParameter;
         }
     }
 }

@@ -38,7 +38,7 @@ namespace PrisaDex.MeasurementNodes
 
             // Units decisions for Hall coefficient
             string hallCoefficientValue = hallNode.IsBulk ? "HallCoefficientAverageInMetersCubedPerCoulomb" : "SheetHallCoefficientAverageInMetersSquaredPerCoulomb";
-            string hallKaeStandardErrorName = hallNode.IsBulk ? "HallCoefficientStandardErrorInMetersCubedPerCoulomb" : "SheetHallCoefficientStandardErrorInMetersSquaredPerCoulomb";
+            string hallCoefficientStandardErrorValue = hallNode.IsBulk ? "HallCoefficientStandardErrorInMetersCubedPerCoulomb" : "SheetHallCoefficientStandardErrorInMetersSquaredPerCoulomb";
             // CGS output is produced by appending a multiplier to the generated expression, so the
             // script does the conversion at run time. For a bulk sample, m³/C to cm³/C is ×10^6:
             // 1e-3 m³/C becomes 1000 cm³/C. For a sheet sample, m²/C to cm²/C is ×10^4. SI leaves
@@ -194,7 +194,7 @@ namespace PrisaDex.MeasurementNodes
                     scriptBuilder.CurrentIndent));
 
             scriptBuilder.Subroutines.Append(
-                $"{reportVariable.Name} &= $\"     {{ReportHelper.FormatUnits({parameter.Name}.{hallCoefficientValue}{hallCoefficientScaleFactor}, {parameter.Name}.{hallKaeStandardErrorName}{hallCoefficientScaleFactor}, {parameter.Name}.{hallCoefficientUnitName}, \"Hall coefficient\")}}\"".Indent(
+                $"{reportVariable.Name} &= $\"     {{ReportHelper.FormatUnits({parameter.Name}.{hallCoefficientValue}{hallCoefficientScaleFactor}, {parameter.Name}.{hallCoefficientStandardErrorValue}{hallCoefficientScaleFactor}, {parameter.Name}.{hallCoefficientUnitName}, \"Hall coefficient\")}}\"".Indent(
                     scriptBuilder.CurrentIndent));
 
             scriptBuilder.UnIndent();
@@ -202,28 +202,28 @@ namespace PrisaDex.MeasurementNodes
 
             scriptBuilder.Subroutines.AppendLine();
 
-            string hollVoltageAverageInVolts = parameter.Name + ".HallVoltageAverageInVolts";
+            string hallVoltageAverageInVolts = parameter.Name + ".HallVoltageAverageInVolts";
 
-            string hollVoltageStandardErrorInVolts = parameter.Name + ".HallVoltageStandardErrorInVolts";
+            string hallVoltageStandardErrorInVolts = parameter.Name + ".HallVoltageStandardErrorInVolts";
             scriptBuilder.Subroutines.Append(
-                $"{reportVariable.Name} &= $\"     {{ReportHelper.FormatSimpleWithUnits({hollVoltageAverageInVolts}, {hollVoltageStandardErrorInVolts}, \"volts\", \"Hall Voltage\")}}\""
+                $"{reportVariable.Name} &= $\"     {{ReportHelper.FormatSimpleWithUnits({hallVoltageAverageInVolts}, {hallVoltageStandardErrorInVolts}, \"volts\", \"Hall Voltage\")}}\""
                     .Indent(scriptBuilder.CurrentIndent));
             scriptBuilder.Subroutines.AppendLine();
 
             // The separate X and Y Hall voltages are reported only in low-resistance mode.
             if (hallNode.MeasurementMode == HallMeasurementMode.LowResistance)
             {
-                string hollVoltageXAverageInVolts = parameter.Name + ".HallVoltageXAverageInVolts";
-                string hollVoltageXStandardErrorInVolts = parameter.Name + ".HallVoltageXStandardErrorInVolts";
+                string hallVoltageXAverageInVolts = parameter.Name + ".HallVoltageXAverageInVolts";
+                string hallVoltageXStandardErrorInVolts = parameter.Name + ".HallVoltageXStandardErrorInVolts";
                 scriptBuilder.Subroutines.Append(
-                    $"{reportVariable.Name} &= $\"     {{ReportHelper.FormatSimpleWithUnits({hollVoltageXAverageInVolts}, {hollVoltageXStandardErrorInVolts}, \"volts\", \"Average X Voltage\")}}\""
+                    $"{reportVariable.Name} &= $\"     {{ReportHelper.FormatSimpleWithUnits({hallVoltageXAverageInVolts}, {hallVoltageXStandardErrorInVolts}, \"volts\", \"Average X Voltage\")}}\""
                         .Indent(scriptBuilder.CurrentIndent));
                 scriptBuilder.Subroutines.AppendLine();
 
-                string hollVoltageYAverageInVolts = parameter.Name + ".HallVoltageYAverageInVolts";
-                string hollVoltageYStandardErrorInVolts = parameter.Name + ".HallVoltageYStandardErrorInVolts";
+                string hallVoltageYAverageInVolts = parameter.Name + ".HallVoltageYAverageInVolts";
+                string hallVoltageYStandardErrorInVolts = parameter.Name + ".HallVoltageYStandardErrorInVolts";
                 scriptBuilder.Subroutines.Append(
-                    $"{reportVariable.Name} &= $\"     {{ReportHelper.FormatSimpleWithUnits({hollVoltageYAverageInVolts}, {hollVoltageYStandardErrorInVolts}, \"volts\", \"Average Y Voltage\")}}\""
+                    $"{reportVariable.Name} &= $\"     {{ReportHelper.FormatSimpleWithUnits({hallVoltageYAverageInVolts}, {hallVoltageYStandardErrorInVolts}, \"volts\", \"Average Y Voltage\")}}\""
                         .Indent(scriptBuilder.CurrentIndent));
                 scriptBuilder.Subroutines.AppendLine();
             }

@@ -234,8 +234,8 @@ namespace PrisaDex.MeasurementNodes
             var isInconsistentGeoms = resultVar.Name + ".InconsistentGeometries";
             AddResultStatus(scriptBuilder, reportTextVar, isInconsistentGeoms, "Inconsistent geometries");
             scriptBuilder.Subroutines.AppendLine();
-            var isNegResistivty = resultVar.Name + ".NegativeResistivity";
-            AddResultStatus(scriptBuilder, reportTextVar, isNegResistivty, "Negative resistivity");
+            var isNegativeResistivity = resultVar.Name + ".NegativeResistivity";
+            AddResultStatus(scriptBuilder, reportTextVar, isNegativeResistivity, "Negative resistivity");
 
             var timeCodeStartValueName = resultVar.Name + ".StartTime";
             // Two breaks separate the status flags from the timing section.

@@ -473,7 +473,7 @@ namespace PrisaDex.MeasurementNodes.ViewModels
                 };
             }
 
-            void PopulateFieldLoopSampleChoices()
+            void PopulateFieldLoopSpacingChoices()
             {
                 FieldLoopSpacingChoices = new Dictionary<string, FieldLoopSpacing>()
                 {
@@ -535,7 +535,7 @@ namespace PrisaDex.MeasurementNodes.ViewModels
             PopulateSampleModeChoices();
 
             PopulateFieldLoopTypeChoices();
-            PopulateFieldLoopSampleChoices();
+            PopulateFieldLoopSpacingChoices();
             PopulateFieldLoopRampBehaviorChoices();
             PopulateFieldLoopIntervalTypeChoices();
             PopulateFieldLoopDataCollectionBehaviorChoices();
