@@ -333,13 +333,11 @@ namespace PrisaDex
                 // four.
                 if (setup.SampleType == SampleType.HallBar)
                 {
-                    var resultJson = BuildHallBarContactCheckJsonResults(setupCopy, inCompliance, voltageOverload, currentOverload);
-                    return resultJson;
+                    return BuildHallBarContactCheckJsonResults(setupCopy, inCompliance, voltageOverload, currentOverload);
                 }
                 else
                 {
-                    var resultJson = BuildVdpContactCheckJsonResults(setupCopy, null, null, inCompliance, voltageOverload, currentOverload);
-                    return resultJson;
+                    return BuildVdpContactCheckJsonResults(setupCopy, null, null, inCompliance, voltageOverload, currentOverload);
                 }
             }
             catch (OperationCanceledException)
@@ -535,38 +533,37 @@ namespace PrisaDex
                     var r1423 = BuildResistivityContactData("R1423", setup.ExcitationType, simExcitation);
 
                     // pi/ln 2 is about 4.532, so with both resistances near R (0.2623 ohms)
-                    // geometry A comes out near 1.189.
-                    var geometryA = Math.PI / Math.Log(2.0) * ((r2134.ResistanceInOhms + r4312.ResistanceInOhms) / 2.0);
-                    var geometryB = Math.PI / Math.Log(2.0) * ((r1423.ResistanceInOhms + r3241.ResistanceInOhms) / 2.0);
-                    var sheetResistivityA = 0.0;
-                    var sheetResistivityB = 0.0;
-                    var rsValueA = 0.0;
-                    var rsValueB = 0.0;
+                    // sheet resistivity A comes out near 1.189.
+                    var sheetResistivityA = Math.PI / Math.Log(2.0) * ((r2134.ResistanceInOhms + r4312.ResistanceInOhms) / 2.0);
+                    var sheetResistivityB = Math.PI / Math.Log(2.0) * ((r1423.ResistanceInOhms + r3241.ResistanceInOhms) / 2.0);
+                    var resistivityA = 0.0;
+                    var resistivityB = 0.0;
+                    var fValueA = 0.0;
+                    var fValueB = 0.0;
                     var resistivity = 0.0;
                     // When there is no thickness (null, Default, Min or Ignore all map to 0), the
-                    // per-geometry values and rs values stay 0 and only the geometry values vary.
+                    // resistivities and F values stay 0 and only the sheet resistivities vary.
                     if (!MathHelper.AreEqual(0.0, sampleThickness))
                     {
-                        sheetResistivityA = sampleThickness * geometryA;
-                        sheetResistivityB = sampleThickness * geometryB;
+                        resistivityA = sampleThickness * sheetResistivityA;
+                        resistivityB = sampleThickness * sheetResistivityB;
 
                         var base1 = 0.9999;
-                        // Adds 0 to 0.0001, so each rs value lies between 0.9999 and 1.0.
+                        // Adds 0 to 0.0001, so each F value lies between 0.9999 and 1.0.
                         var plusMinus1 = random.NextDouble() / 10000.0;
-                        rsValueA = base1 + plusMinus1;
+                        fValueA = base1 + plusMinus1;
                         var base2 = 0.9999;
                         var plusMinus2 = random.NextDouble() / 10000.0;
-                        rsValueB = base2 + plusMinus2;
+                        fValueB = base2 + plusMinus2;
 
-                        resistivity = (sheetResistivityA + sheetResistivityB) / 2.0;
+                        resistivity = (resistivityA + resistivityB) / 2.0;
                     }
 
-                    // The mean of the two geometry values is what the result receives in its
-                    // geometry-error position.
-                    var geometryError = (geometryA + geometryB) / 2.0;
+                    // The mean of the two sheet resistivities is the sample's sheet resistivity.
+                    var sheetResistivity = (sheetResistivityA + sheetResistivityB) / 2.0;
 
-                    var sample = new ResistivitySample(resistivity, geometryError, sheetResistivityA, geometryA, rsValueA,
-                        sheetResistivityB, geometryB, rsValueB,
+                    var sample = new ResistivitySample(resistivity, sheetResistivity, resistivityA, sheetResistivityA, fValueA,
+                        resistivityB, sheetResistivityB, fValueB,
                         new List<ResistivityContactData>() { r2134, r3241, r4312, r1423 },
                         false, false, false);
                     samples.Add(sample);
@@ -590,11 +587,10 @@ namespace PrisaDex
                 var resistivityFlatAvg = (geometryAveragePhysicalAverage + geometryBAveragePhysicalAverage) / 2.0;
                 var resistivityFlatAvgStdDev = Math.Sqrt(Math.Pow(geometryAPhysicalAverageStdDev / geometryAveragePhysicalAverage, 2.0) + Math.Pow(geometryBPhysicalAverageStdDev / geometryBAveragePhysicalAverage, 2.0));
 
-                var nowInternal = DateTime.Now;
-                var nowUtc = nowInternal.AddMilliseconds(987);
-                // This excitation current is drawn independently of the setup, uniformly between
-                // 10 and 910.
-                var excitationCurrent = 10.0 + random.NextDouble() * 900.0;
+                var startTime = DateTime.Now;
+                var endTime = startTime.AddMilliseconds(987);
+                // This SNR is drawn independently of the setup, uniformly between 10 and 910.
+                var resistivitySnr = 10.0 + random.NextDouble() * 900.0;
 
                 // The stored active setup becomes this result copy, so a later linked FastHall
                 // fetch reads the filled-in ranges and the nulled thickness.
@@ -628,7 +624,7 @@ namespace PrisaDex
 
                 var result = new ResistivityMeasurementResult(
                     resultSetup,
-                    excitationCurrent,
+                    resistivitySnr,
                     resistivityFlatAvg,
                     opAveragedSheetResistivityInOhmPerSquare,
                     resistivityFlatAvgStdDev,
@@ -650,9 +646,9 @@ namespace PrisaDex
                     resistivityFlatAvg < 0,
                     false,
                     samples,
-                    nowInternal,
-                    nowUtc,
-                    (nowUtc - nowInternal).TotalSeconds);
+                    startTime,
+                    endTime,
+                    (endTime - startTime).TotalSeconds);
                 result.CalculateStatisticalResults();
                 var resultJson = JsonSerializer<ResistivityMeasurementResult>.SaveToString(result, SpecialConverters);
                 // The event is never set, so Wait acts as a delay of delayTime that cancellation
@@ -852,10 +848,10 @@ namespace PrisaDex
                             throw new InvalidOperationException("Unexpected enum value");
                     }
                 }
-                var nowInternal = DateTime.Now;
+                var startTime = DateTime.Now;
                 // The reported duration is always this fixed offset of 2.345 s, not the real
                 // elapsed time.
-                var nowUtc = nowInternal.AddMilliseconds(2345);
+                var endTime = startTime.AddMilliseconds(2345);
                 if (resultSetup.ExcitationRange == null || !resultSetup.ExcitationRange.HasValue)
                 {
                     resultSetup.ExcitationRange = SpecialDouble.Create(0.1);
@@ -896,9 +892,9 @@ namespace PrisaDex
                     samples.Any(s => s.VoltageOverload),
                     samples.Any(s => s.CurrentOverload),
                     false,
-                    nowInternal,
-                    nowUtc,
-                    (nowUtc - nowInternal).TotalSeconds,
+                    startTime,
+                    endTime,
+                    (endTime - startTime).TotalSeconds,
                     samples
                 );
 
@@ -1104,12 +1100,12 @@ namespace PrisaDex
                     simSetup.MeasurementAutoRange = false;
                     simSetup.MeasurementRange = SpecialDouble.Create(0.0001);
                 }
-                var nowInternal = DateTime.Now;
-                var nowUtc = nowInternal.AddMilliseconds(1123);
-                var excitationCurrent = 10.0 + random.NextDouble() * 900.0;
+                var startTime = DateTime.Now;
+                var endTime = startTime.AddMilliseconds(1123);
+                var dcHallSnr = 10.0 + random.NextDouble() * 900.0;
                 dcHallMeasurementResult = new DcHallMeasurementResult(simSetup,
                     dcHallResultSamples.Count,
-                    excitationCurrent,
+                    dcHallSnr,
                     hallVoltage,
                     hallVoltageStdDev,
                     currentAverage,
@@ -1131,9 +1127,9 @@ namespace PrisaDex
                     dcHallResultSamples.Any(s => s.InCompliance),
                     dcHallResultSamples.Any(s => s.VoltageOverload),
                     dcHallResultSamples.Any(s => s.CurrentOverload),
-                    nowInternal,
-                    nowUtc,
-                    (nowUtc - nowInternal).TotalSeconds,
+                    startTime,
+                    endTime,
+                    (endTime - startTime).TotalSeconds,
                     dcHallResultSamples);
                 // Excitation ranges are only filled with 0.1 when auto-range is off and no value
                 // was given.
@@ -1297,14 +1293,14 @@ namespace PrisaDex
                     geometryDCurrentAverage,
                     geometryDHallCoefficientAverage,
                     geometryDHallCoefficientStdDev);
-                var nowInternal = DateTime.Now;
-                var nowUtc = nowInternal.AddMilliseconds(3456);
-                var excitationCurrent = 10.0 + random.NextDouble() * 900.0;
+                var startTime = DateTime.Now;
+                var endTime = startTime.AddMilliseconds(3456);
+                var dcHallSnr = 10.0 + random.NextDouble() * 900.0;
                 // This replaces the stored first-stage result, so later
                 // GetDcHallMeasurementResultsJson calls return the combined two-stage result.
                 dcHallMeasurementResult = new DcHallMeasurementResult(setup,
                     dcHallResultSamples.Count,
-                    excitationCurrent,
+                    dcHallSnr,
                     hallVoltage,
                     hallVoltageStdDev,
                     currentAverage,
@@ -1326,9 +1322,9 @@ namespace PrisaDex
                     dcHallResultSamples.Any(s => s.InCompliance),
                     dcHallResultSamples.Any(s => s.VoltageOverload),
                     dcHallResultSamples.Any(s => s.CurrentOverload),
-                    nowInternal,
-                    nowUtc,
-                    (nowUtc - nowInternal).TotalSeconds,
+                    startTime,
+                    endTime,
+                    (endTime - startTime).TotalSeconds,
                     dcHallResultSamples);
                 // The blanking time is normalised only here: null, Default, Min and None become
                 // 0.002 s.
@@ -1663,17 +1659,17 @@ namespace PrisaDex
             // The negative leg is the exact negation, with no jitter, so only the positive leg
             // carries noise.
             var negativeExcitation = -excitationValue;
-            VoltageCurrent forceCurrent, forceVoltage;
-            double resistance2;
+            VoltageCurrent positiveReading, negativeReading;
+            double measuredResistance;
             if (excitationType == ExcitationType.Current)
             {
                 var positiveVoltage = resistance * positiveExcitation;
                 var negativeVoltage = resistance * negativeExcitation;
                 // Both voltages are the same resistance times their current, so this slope equals
                 // the jittered resistance exactly.
-                resistance2 = (positiveVoltage - negativeVoltage) / (positiveExcitation - negativeExcitation);
-                forceCurrent = new VoltageCurrent(positiveVoltage, positiveExcitation, false, false, false);
-                forceVoltage = new VoltageCurrent(negativeVoltage, negativeExcitation, false, false, false);
+                measuredResistance = (positiveVoltage - negativeVoltage) / (positiveExcitation - negativeExcitation);
+                positiveReading = new VoltageCurrent(positiveVoltage, positiveExcitation, false, false, false);
+                negativeReading = new VoltageCurrent(negativeVoltage, negativeExcitation, false, false, false);
             }
             else
             {
@@ -1681,11 +1677,11 @@ namespace PrisaDex
                 var negativeCurrent = (negativeExcitation - B) / R;
                 // B cancels in the differences, so this gives back exactly R (0.2622733 ohms)
                 // whatever the excitation is, as long as the two excitations differ.
-                resistance2 = (positiveExcitation - negativeExcitation) / (positiveCurrent - negativeCurrent);
-                forceCurrent = new VoltageCurrent(positiveExcitation, positiveCurrent, false, false, false);
-                forceVoltage = new VoltageCurrent(negativeExcitation, negativeCurrent, false, false, false);
+                measuredResistance = (positiveExcitation - negativeExcitation) / (positiveCurrent - negativeCurrent);
+                positiveReading = new VoltageCurrent(positiveExcitation, positiveCurrent, false, false, false);
+                negativeReading = new VoltageCurrent(negativeExcitation, negativeCurrent, false, false, false);
             }
-            return new ResistivityContactData(contactConfiguration, forceCurrent, forceVoltage, resistance2);
+            return new ResistivityContactData(contactConfiguration, positiveReading, negativeReading, measuredResistance);
         }
 
         /// <summary>
@@ -1697,21 +1693,21 @@ namespace PrisaDex
             ContactCheckOptimizationMeasurementSetup optimizationSetup, ContactCheckDiagnosticResults diagnostics,
             bool inCompliance, bool voltageOverload, bool currentOverload)
         {
-            var addends = new double[4];
             var slopes = new double[4];
+            var offsets = new double[4];
             var rSquareds = new double[4];
             for (var contactIndex = 0; contactIndex < 4; contactIndex++)
             {
                 // The base term is 0.0022021 plus up to 0.0004.
-                addends[contactIndex] = 0.0022021466429366443 + (random.NextDouble() / 2500.0);
+                slopes[contactIndex] = 0.0022021466429366443 + (random.NextDouble() / 2500.0);
                 if (setup.ExcitationType == ExcitationType.Voltage)
                 {
                     // In voltage mode the term is inverted, giving roughly 400 to 454 (1/0.0026 to
                     // 1/0.0022).
-                    addends[contactIndex] = 1.0 / addends[contactIndex];
+                    slopes[contactIndex] = 1.0 / slopes[contactIndex];
                 }
                 // The tiny offset lies between about 1.1e-9 and 1.01e-8.
-                slopes[contactIndex] = 0.0000000011439451596840910 + random.NextDouble() * 0.0000000090;
+                offsets[contactIndex] = 0.0000000011439451596840910 + random.NextDouble() * 0.0000000090;
                 // R squared lies between 0.99988 and 0.99998 before the cap is applied.
                 rSquareds[contactIndex] = 0.99993 + (random.NextDouble() - 0.5) / 5000.0;
                 if (rSquareds[contactIndex] > MaxSimulatedRSquared)
@@ -1720,9 +1716,9 @@ namespace PrisaDex
                 }
             }
             var results = new List<IvCurvePoint>();
-            var results1_2 = new List<IvCurvePoint>();
-            var results2_3 = new List<IvCurvePoint>();
-            var results3_4 = new List<IvCurvePoint>();
+            var results23 = new List<IvCurvePoint>();
+            var results34 = new List<IvCurvePoint>();
+            var results41 = new List<IvCurvePoint>();
             var numberOfPoints = GetNumberOfPoints(setup.NumberOfPoints);
             // Points are spread evenly including both ends, e.g. a sweep from -0.01 to 0.01 with
             // 11 points gives a step of 0.002. NumberOfPoints must be at least 2.
@@ -1737,39 +1733,39 @@ namespace PrisaDex
                         // the forced reading; the other meter follows the pair's line with the
                         // same size of noise.
                         var ammeterReading = setpoint + setpoint * (0.5 - random.NextDouble()) / 1000.0;
-                        var voltmeterReading = ((addends[0] * ammeterReading) + slopes[0]) * (1 + ((0.5 - random.NextDouble()) / 1000.0));
+                        var voltmeterReading = ((slopes[0] * ammeterReading) + offsets[0]) * (1 + ((0.5 - random.NextDouble()) / 1000.0));
                         var resistance = ammeterReading / voltmeterReading;
                         results.Add(new IvCurvePoint(setpoint, resistance, ammeterReading, voltmeterReading, inCompliance, voltageOverload, currentOverload));
                         ammeterReading = setpoint + setpoint * (0.5 - random.NextDouble()) / 1000.0;
-                        voltmeterReading = ((addends[1] * ammeterReading) + slopes[1]) * (1 + ((0.5 - random.NextDouble()) / 1000.0));
+                        voltmeterReading = ((slopes[1] * ammeterReading) + offsets[1]) * (1 + ((0.5 - random.NextDouble()) / 1000.0));
                         resistance = ammeterReading / voltmeterReading;
-                        results1_2.Add(new IvCurvePoint(setpoint, resistance, ammeterReading, voltmeterReading, inCompliance, voltageOverload, currentOverload));
+                        results23.Add(new IvCurvePoint(setpoint, resistance, ammeterReading, voltmeterReading, inCompliance, voltageOverload, currentOverload));
                         ammeterReading = setpoint + setpoint * (0.5 - random.NextDouble()) / 1000.0;
-                        voltmeterReading = ((addends[2] * ammeterReading) + slopes[2]) * (1 + ((0.5 - random.NextDouble()) / 1000.0));
+                        voltmeterReading = ((slopes[2] * ammeterReading) + offsets[2]) * (1 + ((0.5 - random.NextDouble()) / 1000.0));
                         resistance = ammeterReading / voltmeterReading;
-                        results2_3.Add(new IvCurvePoint(setpoint, resistance, ammeterReading, voltmeterReading, inCompliance, voltageOverload, currentOverload));
+                        results34.Add(new IvCurvePoint(setpoint, resistance, ammeterReading, voltmeterReading, inCompliance, voltageOverload, currentOverload));
                         ammeterReading = setpoint + setpoint * (0.5 - random.NextDouble()) / 1000.0;
-                        voltmeterReading = ((addends[3] * ammeterReading) + slopes[3]) * (1 + ((0.5 - random.NextDouble()) / 1000.0));
+                        voltmeterReading = ((slopes[3] * ammeterReading) + offsets[3]) * (1 + ((0.5 - random.NextDouble()) / 1000.0));
                         resistance = ammeterReading / voltmeterReading;
-                        results3_4.Add(new IvCurvePoint(setpoint, resistance, ammeterReading, voltmeterReading, inCompliance, voltageOverload, currentOverload));
+                        results41.Add(new IvCurvePoint(setpoint, resistance, ammeterReading, voltmeterReading, inCompliance, voltageOverload, currentOverload));
                         break;
                     case ExcitationType.Current:
                         voltmeterReading = setpoint + setpoint * (0.5 - random.NextDouble()) / 1000.0;
-                        ammeterReading = ((addends[0] * voltmeterReading) + slopes[0]) * (1 + ((0.5 - random.NextDouble()) / 1000.0));
+                        ammeterReading = ((slopes[0] * voltmeterReading) + offsets[0]) * (1 + ((0.5 - random.NextDouble()) / 1000.0));
                         resistance = ammeterReading / voltmeterReading;
                         results.Add(new IvCurvePoint(setpoint, resistance, ammeterReading, voltmeterReading, inCompliance, voltageOverload, currentOverload));
                         voltmeterReading = setpoint + setpoint * (0.5 - random.NextDouble()) / 1000.0;
-                        ammeterReading = ((addends[1] * voltmeterReading) + slopes[1]) * (1 + ((0.5 - random.NextDouble()) / 1000.0));
+                        ammeterReading = ((slopes[1] * voltmeterReading) + offsets[1]) * (1 + ((0.5 - random.NextDouble()) / 1000.0));
                         resistance = ammeterReading / voltmeterReading;
-                        results1_2.Add(new IvCurvePoint(setpoint, resistance, ammeterReading, voltmeterReading, inCompliance, voltageOverload, currentOverload));
+                        results23.Add(new IvCurvePoint(setpoint, resistance, ammeterReading, voltmeterReading, inCompliance, voltageOverload, currentOverload));
                         voltmeterReading = setpoint + setpoint * (0.5 - random.NextDouble()) / 1000.0;
-                        ammeterReading = ((addends[2] * voltmeterReading) + slopes[2]) * (1 + ((0.5 - random.NextDouble()) / 1000.0));
+                        ammeterReading = ((slopes[2] * voltmeterReading) + offsets[2]) * (1 + ((0.5 - random.NextDouble()) / 1000.0));
                         resistance = ammeterReading / voltmeterReading;
-                        results2_3.Add(new IvCurvePoint(setpoint, resistance, ammeterReading, voltmeterReading, inCompliance, voltageOverload, currentOverload));
+                        results34.Add(new IvCurvePoint(setpoint, resistance, ammeterReading, voltmeterReading, inCompliance, voltageOverload, currentOverload));
                         voltmeterReading = setpoint + setpoint * (0.5 - random.NextDouble()) / 1000.0;
-                        ammeterReading = ((addends[3] * voltmeterReading) + slopes[3]) * (1 + ((0.5 - random.NextDouble()) / 1000.0));
+                        ammeterReading = ((slopes[3] * voltmeterReading) + offsets[3]) * (1 + ((0.5 - random.NextDouble()) / 1000.0));
                         resistance = ammeterReading / voltmeterReading;
-                        results3_4.Add(new IvCurvePoint(setpoint, resistance, ammeterReading, voltmeterReading, inCompliance, voltageOverload, currentOverload));
+                        results41.Add(new IvCurvePoint(setpoint, resistance, ammeterReading, voltmeterReading, inCompliance, voltageOverload, currentOverload));
                         break;
                     default:
                         throw new ArgumentException($"Unexpected value of {nameof(setup.ExcitationType)}: {setup.ExcitationType}");
@@ -1778,14 +1774,14 @@ namespace PrisaDex
             // A pair passes when its R squared is at least the minimum; the fallback minimum is
             // far below the simulated range, so every pair passes unless a minimum is given.
             var minimumRSquared = setup.MinimumRSquared.HasValue ? setup.MinimumRSquared.Value : 0.06328430118145880;
-            var cp12 = new ContactPairData(new ContactPair(1, 2), slopes[0], addends[0], rSquareds[0], rSquareds[0] >= minimumRSquared, results);
-            var cp23 = new ContactPairData(new ContactPair(2, 3), slopes[1], addends[1], rSquareds[1], rSquareds[1] >= minimumRSquared, results1_2);
-            var cp34 = new ContactPairData(new ContactPair(3, 4), slopes[2], addends[2], rSquareds[2], rSquareds[2] >= minimumRSquared, results2_3);
-            var cp41 = new ContactPairData(new ContactPair(4, 1), slopes[3], addends[3], rSquareds[3], rSquareds[3] >= minimumRSquared, results3_4);
+            var cp12 = new ContactPairData(new ContactPair(1, 2), offsets[0], slopes[0], rSquareds[0], rSquareds[0] >= minimumRSquared, results);
+            var cp23 = new ContactPairData(new ContactPair(2, 3), offsets[1], slopes[1], rSquareds[1], rSquareds[1] >= minimumRSquared, results23);
+            var cp34 = new ContactPairData(new ContactPair(3, 4), offsets[2], slopes[2], rSquareds[2], rSquareds[2] >= minimumRSquared, results34);
+            var cp41 = new ContactPairData(new ContactPair(4, 1), offsets[3], slopes[3], rSquareds[3], rSquareds[3] >= minimumRSquared, results41);
             var contactPairData = new List<ContactPairData>() { cp12, cp23, cp34, cp41 };
-            var nowInternal = DateTime.Now;
+            var startTime = DateTime.Now;
             // The reported duration is always this fixed offset of 1.234 s.
-            var nowUtc = nowInternal.AddMilliseconds(1234);
+            var endTime = startTime.AddMilliseconds(1234);
             var simMeasurementResult = new ContactCheckMeasurementResult(new ContactCheckMeasurementSetup(setup)
             {
                 ExcitationAutoRange = setup.ExcitationRange.Equals(SpecialDouble.Auto),
@@ -1797,9 +1793,9 @@ namespace PrisaDex
                 contactPairData.Any(c => c.InCompliance),
                 contactPairData.Any(c => c.VoltageOverload),
                 contactPairData.Any(c => c.CurrentOverload),
-                nowInternal,
-                nowUtc,
-                (nowUtc - nowInternal).TotalSeconds);
+                startTime,
+                endTime,
+                (endTime - startTime).TotalSeconds);
             simMeasurementResult.Setup.BlankingTimeInSeconds = SpecialDouble.Create(GetBlankingTimeInSeconds(setup.BlankingTimeInSeconds));
             if (!simMeasurementResult.Setup.ExcitationRange.HasValue)
             {
@@ -1821,17 +1817,17 @@ namespace PrisaDex
             bool inCompliance, bool voltageOverload, bool currentOverload)
         {
             var numberOfPoints = GetNumberOfPoints(setup.NumberOfPoints);
-            var addends = new double[6];
             var slopes = new double[6];
+            var offsets = new double[6];
             var rSquareds = new double[6];
             for (var contactIndex = 0; contactIndex < 6; contactIndex++)
             {
-                addends[contactIndex] = 0.0022021466429366443 + (random.NextDouble() / 2500.0);
+                slopes[contactIndex] = 0.0022021466429366443 + (random.NextDouble() / 2500.0);
                 if (setup.ExcitationType == ExcitationType.Voltage)
                 {
-                    addends[contactIndex] = 1.0 / addends[contactIndex];
+                    slopes[contactIndex] = 1.0 / slopes[contactIndex];
                 }
-                slopes[contactIndex] = 0.0000000011439451596840910 + random.NextDouble() * 0.0000000090;
+                offsets[contactIndex] = 0.0000000011439451596840910 + random.NextDouble() * 0.0000000090;
                 rSquareds[contactIndex] = 0.99993 + (random.NextDouble() - 0.5) / 5000.0;
                 if (rSquareds[contactIndex] > MaxSimulatedRSquared)
                 {
@@ -1852,53 +1848,53 @@ namespace PrisaDex
                 {
                     case ExcitationType.Voltage:
                         var ammeterReading = setpoint + setpoint * (0.5 - random.NextDouble()) / 1000.0;
-                        var voltmeterReading = ((addends[0] * ammeterReading) + slopes[0]) * (1 + ((0.5 - random.NextDouble()) / 1000.0));
+                        var voltmeterReading = ((slopes[0] * ammeterReading) + offsets[0]) * (1 + ((0.5 - random.NextDouble()) / 1000.0));
                         var resistance = ammeterReading / voltmeterReading;
                         results.Add(new IvCurvePoint(setpoint, resistance, ammeterReading, voltmeterReading, inCompliance, voltageOverload, currentOverload));
                         ammeterReading = setpoint + setpoint * (0.5 - random.NextDouble()) / 1000.0;
-                        voltmeterReading = ((addends[1] * ammeterReading) + slopes[1]) * (1 + ((0.5 - random.NextDouble()) / 1000.0));
+                        voltmeterReading = ((slopes[1] * ammeterReading) + offsets[1]) * (1 + ((0.5 - random.NextDouble()) / 1000.0));
                         resistance = ammeterReading / voltmeterReading;
                         results1.Add(new IvCurvePoint(setpoint, resistance, ammeterReading, voltmeterReading, inCompliance, voltageOverload, currentOverload));
                         ammeterReading = setpoint + setpoint * (0.5 - random.NextDouble()) / 1000.0;
-                        voltmeterReading = ((addends[2] * ammeterReading) + slopes[2]) * (1 + ((0.5 - random.NextDouble()) / 1000.0));
+                        voltmeterReading = ((slopes[2] * ammeterReading) + offsets[2]) * (1 + ((0.5 - random.NextDouble()) / 1000.0));
                         resistance = ammeterReading / voltmeterReading;
                         results2.Add(new IvCurvePoint(setpoint, resistance, ammeterReading, voltmeterReading, inCompliance, voltageOverload, currentOverload));
                         ammeterReading = setpoint + setpoint * (0.5 - random.NextDouble()) / 1000.0;
-                        voltmeterReading = ((addends[3] * ammeterReading) + slopes[3]) * (1 + ((0.5 - random.NextDouble()) / 1000.0));
+                        voltmeterReading = ((slopes[3] * ammeterReading) + offsets[3]) * (1 + ((0.5 - random.NextDouble()) / 1000.0));
                         resistance = ammeterReading / voltmeterReading;
                         results3.Add(new IvCurvePoint(setpoint, resistance, ammeterReading, voltmeterReading, inCompliance, voltageOverload, currentOverload));
                         ammeterReading = setpoint + setpoint * (0.5 - random.NextDouble()) / 1000.0;
-                        voltmeterReading = ((addends[4] * ammeterReading) + slopes[4]) * (1 + ((0.5 - random.NextDouble()) / 1000.0));
+                        voltmeterReading = ((slopes[4] * ammeterReading) + offsets[4]) * (1 + ((0.5 - random.NextDouble()) / 1000.0));
                         resistance = ammeterReading / voltmeterReading;
                         results4.Add(new IvCurvePoint(setpoint, resistance, ammeterReading, voltmeterReading, inCompliance, voltageOverload, currentOverload));
                         ammeterReading = setpoint + setpoint * (0.5 - random.NextDouble()) / 1000.0;
-                        voltmeterReading = ((addends[5] * ammeterReading) + slopes[5]) * (1 + ((0.5 - random.NextDouble()) / 1000.0));
+                        voltmeterReading = ((slopes[5] * ammeterReading) + offsets[5]) * (1 + ((0.5 - random.NextDouble()) / 1000.0));
                         resistance = ammeterReading / voltmeterReading;
                         results5.Add(new IvCurvePoint(setpoint, resistance, ammeterReading, voltmeterReading, inCompliance, voltageOverload, currentOverload));
                         break;
                     case ExcitationType.Current:
                         voltmeterReading = setpoint + setpoint * (0.5 - random.NextDouble()) / 1000.0;
-                        ammeterReading = ((addends[0] * voltmeterReading) + slopes[0]) * (1 + ((0.5 - random.NextDouble()) / 1000.0));
+                        ammeterReading = ((slopes[0] * voltmeterReading) + offsets[0]) * (1 + ((0.5 - random.NextDouble()) / 1000.0));
                         resistance = ammeterReading / voltmeterReading;
                         results.Add(new IvCurvePoint(setpoint, resistance, ammeterReading, voltmeterReading, inCompliance, voltageOverload, currentOverload));
                         voltmeterReading = setpoint + setpoint * (0.5 - random.NextDouble()) / 1000.0;
-                        ammeterReading = ((addends[1] * voltmeterReading) + slopes[1]) * (1 + ((0.5 - random.NextDouble()) / 1000.0));
+                        ammeterReading = ((slopes[1] * voltmeterReading) + offsets[1]) * (1 + ((0.5 - random.NextDouble()) / 1000.0));
                         resistance = ammeterReading / voltmeterReading;
                         results1.Add(new IvCurvePoint(setpoint, resistance, ammeterReading, voltmeterReading, inCompliance, voltageOverload, currentOverload));
                         voltmeterReading = setpoint + setpoint * (0.5 - random.NextDouble()) / 1000.0;
-                        ammeterReading = ((addends[2] * voltmeterReading) + slopes[2]) * (1 + ((0.5 - random.NextDouble()) / 1000.0));
+                        ammeterReading = ((slopes[2] * voltmeterReading) + offsets[2]) * (1 + ((0.5 - random.NextDouble()) / 1000.0));
                         resistance = ammeterReading / voltmeterReading;
                         results2.Add(new IvCurvePoint(setpoint, resistance, ammeterReading, voltmeterReading, inCompliance, voltageOverload, currentOverload));
                         voltmeterReading = setpoint + setpoint * (0.5 - random.NextDouble()) / 1000.0;
-                        ammeterReading = ((addends[3] * voltmeterReading) + slopes[3]) * (1 + ((0.5 - random.NextDouble()) / 1000.0));
+                        ammeterReading = ((slopes[3] * voltmeterReading) + offsets[3]) * (1 + ((0.5 - random.NextDouble()) / 1000.0));
                         resistance = ammeterReading / voltmeterReading;
                         results3.Add(new IvCurvePoint(setpoint, resistance, ammeterReading, voltmeterReading, inCompliance, voltageOverload, currentOverload));
                         voltmeterReading = setpoint + setpoint * (0.5 - random.NextDouble()) / 1000.0;
-                        ammeterReading = ((addends[4] * voltmeterReading) + slopes[4]) * (1 + ((0.5 - random.NextDouble()) / 1000.0));
+                        ammeterReading = ((slopes[4] * voltmeterReading) + offsets[4]) * (1 + ((0.5 - random.NextDouble()) / 1000.0));
                         resistance = ammeterReading / voltmeterReading;
                         results4.Add(new IvCurvePoint(setpoint, resistance, ammeterReading, voltmeterReading, inCompliance, voltageOverload, currentOverload));
                         voltmeterReading = setpoint + setpoint * (0.5 - random.NextDouble()) / 1000.0;
-                        ammeterReading = ((addends[5] * voltmeterReading) + slopes[5]) * (1 + ((0.5 - random.NextDouble()) / 1000.0));
+                        ammeterReading = ((slopes[5] * voltmeterReading) + offsets[5]) * (1 + ((0.5 - random.NextDouble()) / 1000.0));
                         resistance = ammeterReading / voltmeterReading;
                         results5.Add(new IvCurvePoint(setpoint, resistance, ammeterReading, voltmeterReading, inCompliance, voltageOverload, currentOverload));
                         break;
@@ -1907,15 +1903,15 @@ namespace PrisaDex
                 }
             }
             var minimumRSquared = setup.MinimumRSquared.HasValue ? setup.MinimumRSquared.Value : 0.06328430118145880;
-            var cp56 = new ContactPairData(new ContactPair(5, 6), slopes[0], addends[0], rSquareds[0], rSquareds[0] >= minimumRSquared, results);
-            var cp51 = new ContactPairData(new ContactPair(5, 1), slopes[1], addends[1], rSquareds[1], rSquareds[1] >= minimumRSquared, results1);
-            var cp52 = new ContactPairData(new ContactPair(5, 2), slopes[2], addends[2], rSquareds[2], rSquareds[2] >= minimumRSquared, results2);
-            var cp53 = new ContactPairData(new ContactPair(5, 3), slopes[3], addends[3], rSquareds[3], rSquareds[3] >= minimumRSquared, results3);
-            var cp54 = new ContactPairData(new ContactPair(5, 4), slopes[4], addends[4], rSquareds[4], rSquareds[4] >= minimumRSquared, results4);
-            var cp61 = new ContactPairData(new ContactPair(6, 1), slopes[5], addends[5], rSquareds[5], rSquareds[5] >= minimumRSquared, results5);
+            var cp56 = new ContactPairData(new ContactPair(5, 6), offsets[0], slopes[0], rSquareds[0], rSquareds[0] >= minimumRSquared, results);
+            var cp51 = new ContactPairData(new ContactPair(5, 1), offsets[1], slopes[1], rSquareds[1], rSquareds[1] >= minimumRSquared, results1);
+            var cp52 = new ContactPairData(new ContactPair(5, 2), offsets[2], slopes[2], rSquareds[2], rSquareds[2] >= minimumRSquared, results2);
+            var cp53 = new ContactPairData(new ContactPair(5, 3), offsets[3], slopes[3], rSquareds[3], rSquareds[3] >= minimumRSquared, results3);
+            var cp54 = new ContactPairData(new ContactPair(5, 4), offsets[4], slopes[4], rSquareds[4], rSquareds[4] >= minimumRSquared, results4);
+            var cp61 = new ContactPairData(new ContactPair(6, 1), offsets[5], slopes[5], rSquareds[5], rSquareds[5] >= minimumRSquared, results5);
             var contactPairData = new List<ContactPairData>() { cp56, cp51, cp52, cp53, cp54, cp61 };
-            var nowInternal = DateTime.Now;
-            var nowUtc = nowInternal.AddMilliseconds(1234);
+            var startTime = DateTime.Now;
+            var endTime = startTime.AddMilliseconds(1234);
             var simMeasurementResult = new ContactCheckMeasurementResult(new ContactCheckMeasurementSetup(setup)
             {
                 ExcitationAutoRange = setup.ExcitationRange.Equals(SpecialDouble.Auto),
@@ -1927,9 +1923,9 @@ namespace PrisaDex
                 contactPairData.Any(c => c.InCompliance),
                 contactPairData.Any(c => c.VoltageOverload),
                 contactPairData.Any(c => c.CurrentOverload),
-                nowInternal,
-                nowUtc,
-                (nowUtc - nowInternal).TotalSeconds);
+                startTime,
+                endTime,
+                (endTime - startTime).TotalSeconds);
             if (!simMeasurementResult.Setup.ExcitationRange.HasValue)
             {
                 simMeasurementResult.Setup.ExcitationRange = SpecialDouble.Create(0.1);
@@ -1989,9 +1985,9 @@ namespace PrisaDex
                 new ContactCheckOptimizationSetupGenerationResult(simSetup, new ContactPair(4, 1), false, 1, 0, 1.0, true, results, 1, true)
             };
             var blankingTimeCalculationResults = new BlankingTimeCalculationResult();
-            var contactCheckDiagnosticReslts = new ContactCheckDiagnosticResults(simSetup, 
+            var contactCheckDiagnosticResults = new ContactCheckDiagnosticResults(simSetup, 
                 blankingTimeCalculationResults, setupGenerationResults, true);
-            return BuildVdpContactCheckJsonResults(simSetup, setup, contactCheckDiagnosticReslts, inCompliance, voltageOverload, currentOverload);
+            return BuildVdpContactCheckJsonResults(simSetup, setup, contactCheckDiagnosticResults, inCompliance, voltageOverload, currentOverload);
         }
 
         /// <summary>

@@ -1253,8 +1253,7 @@ namespace PrisaDex
 					cancellationTokenSource = new CancellationTokenSource();
 					StartMeasurementStatus("resistivity");
 
-					string simulatedResults = simulator.MeasureResistivityJson(setup, cancellationTokenSource.Token, SimulatedResistivityMeasurementTime);
-					return simulatedResults;
+					return simulator.MeasureResistivityJson(setup, cancellationTokenSource.Token, SimulatedResistivityMeasurementTime);
 				}
 				finally
 				{
@@ -1385,8 +1384,7 @@ namespace PrisaDex
 					cancellationTokenSource = new CancellationTokenSource();
 					StartMeasurementStatus("contact check");
 
-					string simulatedResults = simulator.MeasureContactCheckJson(setup);
-					return simulatedResults;
+					return simulator.MeasureContactCheckJson(setup);
 				}
 				finally
 				{
@@ -1496,8 +1494,7 @@ namespace PrisaDex
 					cancellationTokenSource = new CancellationTokenSource();
 					StartMeasurementStatus("contact check with optimization");
 
-					string simulatedResults = simulator.MeasureContactCheckOptimizationJson(setup, cancellationTokenSource.Token, SimulatedContactCheckOptimizationMeasurementTime);
-					return simulatedResults;
+					return simulator.MeasureContactCheckOptimizationJson(setup, cancellationTokenSource.Token, SimulatedContactCheckOptimizationMeasurementTime);
 				}
 				finally
 				{
@@ -1637,8 +1634,7 @@ namespace PrisaDex
 
 			if (IsSimulated)
 			{
-				string json = simulator.GetContactCheckMeasurementResultsJson();
-				return json;
+				return simulator.GetContactCheckMeasurementResultsJson();
 			}
 
 			return Query(ContactCheckMeasurementResultQuery);
@@ -1669,8 +1665,7 @@ namespace PrisaDex
 
 			if (IsSimulated)
 			{
-				string diagnosticResults = simulator.GetContactCheckDiagnosticResultsJson();
-				return diagnosticResults;
+				return simulator.GetContactCheckDiagnosticResultsJson();
 			}
 
 			return Query(ContactCheckMeasurementDiagnosticsQuery);
@@ -1712,8 +1707,7 @@ namespace PrisaDex
 					cancellationTokenSource = new CancellationTokenSource();
 					StartMeasurementStatus("FastHall™");
 
-					string simulatedResults = simulator.MeasureFastHallJson(setup, cancellationTokenSource.Token, SimulatedFastHallMeasurementTime);
-					return simulatedResults;
+					return simulator.MeasureFastHallJson(setup, cancellationTokenSource.Token, SimulatedFastHallMeasurementTime);
 				}
 				finally
 				{
@@ -1921,8 +1915,7 @@ namespace PrisaDex
 					cancellationTokenSource = new CancellationTokenSource();
 					StartMeasurementStatus("DC Hall");
 
-					string simulatedResults = simulator.MeasureDcHallContinueJson(cancellationTokenSource.Token, SimulatedDcHallMeasurementTime);
-					return simulatedResults;
+					return simulator.MeasureDcHallContinueJson(cancellationTokenSource.Token, SimulatedDcHallMeasurementTime);
 				}
 				finally
 				{

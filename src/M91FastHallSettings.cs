@@ -61,10 +61,8 @@ namespace PrisaDex
 
             // The native wrappers are added ahead of the settings they wrap, so they precede them
             // in SupportedInterfaces.
-            var nativeSerialSettingsImpl = new NativeSerialSettings(serial);
-            var nativeTcpipSocketSettingsImpl = new NativeTcpipSocketSettings(tcpipSocket);
-            SupportedInterfaces.Add(nativeSerialSettingsImpl);
-            SupportedInterfaces.Add(nativeTcpipSocketSettingsImpl);
+            SupportedInterfaces.Add(new NativeSerialSettings(serial));
+            SupportedInterfaces.Add(new NativeTcpipSocketSettings(tcpipSocket));
             SupportedInterfaces.Add(serial);
             SupportedInterfaces.Add(tcpipSocket);
             AddGpibSettings();

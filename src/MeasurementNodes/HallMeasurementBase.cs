@@ -192,8 +192,7 @@ namespace PrisaDex.MeasurementNodes
             // NaN all mean a thin sample, even when SpecifySampleThickness is true.
             get
             {
-                bool isBulk = SpecifySampleThickness && SampleThickness != null && !double.IsNaN(SampleThickness.Value) && SampleThickness > 0;
-                return isBulk;
+                return SpecifySampleThickness && SampleThickness != null && !double.IsNaN(SampleThickness.Value) && SampleThickness > 0;
             }
         }
         /// <summary>The field controlling instrument in the metadata, or null if there isn't one in the metadata.</summary>
@@ -203,8 +202,7 @@ namespace PrisaDex.MeasurementNodes
             {
                 // The first metadata device whose driver implements IFieldController is taken. Any
                 // further field controllers are ignored.
-                var fieldController = DeviceMetadata.FirstOrDefault(di => typeof(IFieldController).IsAssignableFrom(di.DriverInfo.Type));
-                return fieldController;
+                return DeviceMetadata.FirstOrDefault(di => typeof(IFieldController).IsAssignableFrom(di.DriverInfo.Type));
             }
             // Replaces the metadata's field controller with the given one. Nothing changes when
             // the same device is already bound. Assigning null removes the current controller and
@@ -1585,8 +1583,7 @@ namespace PrisaDex.MeasurementNodes
         {
             if (ContactCheckStartExcitation != null && ContactCheckEndExcitation != null)
             {
-                var opCurrentMaxValue = (Math.Abs(ContactCheckStartExcitation.Value) > Math.Abs(ContactCheckEndExcitation.Value) ? Math.Abs(ContactCheckStartExcitation.Value) : Math.Abs(ContactCheckEndExcitation.Value));
-                OptimizationCurrent = opCurrentMaxValue;
+                OptimizationCurrent = Math.Abs(ContactCheckStartExcitation.Value) > Math.Abs(ContactCheckEndExcitation.Value) ? Math.Abs(ContactCheckStartExcitation.Value) : Math.Abs(ContactCheckEndExcitation.Value);
             }
         }
         /// <summary>
@@ -1597,8 +1594,7 @@ namespace PrisaDex.MeasurementNodes
         {
             if (ContactCheckStartExcitationVoltage != null && ContactCheckEndExcitationVoltage != null)
             {
-                var opVoltageMaxValue = (Math.Abs(ContactCheckStartExcitationVoltage.Value) > Math.Abs(ContactCheckEndExcitationVoltage.Value) ? Math.Abs(ContactCheckStartExcitationVoltage.Value) : Math.Abs(ContactCheckEndExcitationVoltage.Value));
-                OptimizationVoltage = opVoltageMaxValue;
+                OptimizationVoltage = Math.Abs(ContactCheckStartExcitationVoltage.Value) > Math.Abs(ContactCheckEndExcitationVoltage.Value) ? Math.Abs(ContactCheckStartExcitationVoltage.Value) : Math.Abs(ContactCheckEndExcitationVoltage.Value);
             }
         }
         #endregion

@@ -23,7 +23,6 @@ public partial class M91VariableFieldFastHallMeasurementNode : M91HallMeasuremen
         var title = new VariableInfo("title", "String");
         var loopFieldDescription = new VariableInfo("loopFieldDescription", "String");
 
-        // start building code
         scriptBuilder.Subroutines.AppendLine();
 
         // Callers elsewhere in the generated script use this same property to call the function,
@@ -191,7 +190,7 @@ public partial class M91VariableFieldFastHallMeasurementNode : M91HallMeasuremen
 
         // duration
         scriptBuilder.Subroutines.AppendLine();
-        string scriptIntD = $"{contactCheckResult.Name}.{nameof(ContactCheckMeasurementResult.DurationInSeconds)}";
+        string durationInSeconds = $"{contactCheckResult.Name}.{nameof(ContactCheckMeasurementResult.DurationInSeconds)}";
         // Durations of an hour or more add the hours field. For example, 4000 s is shown as
         // 01:06:40.000 and 125.5 s as 02:05.500.
         scriptBuilder.Subroutines.Append($"If {contactCheckResult.Name}.{nameof(ContactCheckMeasurementResult.DurationInSeconds)} >= 3600 Then".Indent(scriptBuilder.CurrentIndent));
@@ -199,12 +198,12 @@ public partial class M91VariableFieldFastHallMeasurementNode : M91HallMeasuremen
         // Backslashes escape the separators because TimeSpan custom formats treat ':' and '.' as
         // literal only when escaped. The "hh" field shows only the hours part, so whole days do
         // not appear.
-        scriptBuilder.Subroutines.Append($"{reportText.Name} &= $\"     {{\"Duration\".PadRight(30)}} {{{nameof(TimeSpan)}.{nameof(TimeSpan.FromSeconds)}({scriptIntD}).{nameof(TimeSpan.ToString)}(\"hh\\:mm\\:ss\\.fff\")}}<br/>\"".Indent(
+        scriptBuilder.Subroutines.Append($"{reportText.Name} &= $\"     {{\"Duration\".PadRight(30)}} {{{nameof(TimeSpan)}.{nameof(TimeSpan.FromSeconds)}({durationInSeconds}).{nameof(TimeSpan.ToString)}(\"hh\\:mm\\:ss\\.fff\")}}<br/>\"".Indent(
             scriptBuilder.CurrentIndent));
         scriptBuilder.UnIndent();
         scriptBuilder.Subroutines.Append("Else".Indent(scriptBuilder.CurrentIndent));
         scriptBuilder.Indent();
-        scriptBuilder.Subroutines.Append($"{reportText.Name} &= $\"     {{\"Duration\".PadRight(30)}} {{{nameof(TimeSpan)}.{nameof(TimeSpan.FromSeconds)}({scriptIntD}).{nameof(TimeSpan.ToString)}(\"mm\\:ss\\.fff\")}}<br/>\"".Indent(
+        scriptBuilder.Subroutines.Append($"{reportText.Name} &= $\"     {{\"Duration\".PadRight(30)}} {{{nameof(TimeSpan)}.{nameof(TimeSpan.FromSeconds)}({durationInSeconds}).{nameof(TimeSpan.ToString)}(\"mm\\:ss\\.fff\")}}<br/>\"".Indent(
             scriptBuilder.CurrentIndent));
         scriptBuilder.UnIndent();
         scriptBuilder.Subroutines.Append("End If".Indent(scriptBuilder.CurrentIndent));

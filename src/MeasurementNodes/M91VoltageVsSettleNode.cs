@@ -323,11 +323,9 @@ namespace PrisaDex.MeasurementNodes
         {
             get
             {
-                string InstrumentName = "M91FastHall";
                 // The script falls back to the fixed instrument variable name when no device is
                 // selected.
-                InstrumentName = DeviceMetadata.FirstOrDefault()?.Name ?? InstrumentName;
-                return InstrumentName;
+                return DeviceMetadata.FirstOrDefault()?.Name ?? "M91FastHall";
             }
         }
 
