@@ -2,7 +2,7 @@ namespace PrisaDex
 {
     public static class ResistivityCalculator
     {
-        private const double Pi = 3.141592653589793;
+        private const double Pi = System.Math.PI;
         private const double Ln2 = 0.6931471805599453;
 
         /// <summary>

@@ -192,7 +192,7 @@ namespace PrisaDex.MeasurementNodes.ViewModels
             this.Node = this.Model;
             // Result tabs are shown in this view's own region scope, which
             // CreateRegionManagerScope requests.
-            this.Node.ResultsTabManager.ResultRegion = this.RegionManager.Regions["NodeWorkspaceRegion"];
+            this.Node.ResultsTabManager.ResultRegion = this.RegionManager.Regions[RegionNames.NodeWorkspaceRegion];
             this.Node.ResultsTabManager.RegionManager = this.RegionManager;
             // A weak handler keeps the long-lived node from holding this view model alive.
             Utilities.AddWeakPropertyChangedHandler(this.Node, this.Node_PropertyChanged);

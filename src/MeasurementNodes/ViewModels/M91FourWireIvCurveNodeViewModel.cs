@@ -91,7 +91,7 @@ namespace PrisaDex.MeasurementNodes.ViewModels
             base.SetModel(node);
 
             this.Node = (M91FourWireIvCurveNode)node;
-            this.Node.ResultsTabManager.ResultRegion = this.RegionManager.Regions["NodeWorkspaceRegion"];
+            this.Node.ResultsTabManager.ResultRegion = this.RegionManager.Regions[RegionNames.NodeWorkspaceRegion];
             this.Node.ResultsTabManager.RegionManager = this.RegionManager;
             // Subscriptions here must be mirrored by the removals in UnMapNodeEvents.
             this.Model.ErrorsChanged += Node_ErrorsChanged;

@@ -82,7 +82,7 @@ namespace PrisaDex.MeasurementNodes.ViewModels
             base.SetModel(node);
 
             this.Node = (M91FourWireMeasurementNode)node;
-            this.Node.ResultsTabManager.ResultRegion = this.RegionManager.Regions["NodeWorkspaceRegion"];
+            this.Node.ResultsTabManager.ResultRegion = this.RegionManager.Regions[RegionNames.NodeWorkspaceRegion];
             this.Node.ResultsTabManager.RegionManager = this.RegionManager;
             // These subscriptions must stay paired with the removals in UnMapNodeEvents.
             this.Model.ErrorsChanged += Node_ErrorsChanged;

@@ -135,7 +135,7 @@ namespace PrisaDex.MeasurementNodes.ViewModels
 			Node = (M91VoltageVsSettleNode) node;
 			// The region manager must be scoped before this line, since the region lookup throws
 			// if the workspace region is not registered.
-			Node.ResultsTabManager.ResultRegion = RegionManager.Regions["NodeWorkspaceRegion"];
+			Node.ResultsTabManager.ResultRegion = RegionManager.Regions[RegionNames.NodeWorkspaceRegion];
 			Node.ResultsTabManager.RegionManager = RegionManager;
 			// A weak handler keeps the node's list from holding this view model alive after the
 			// screen closes.

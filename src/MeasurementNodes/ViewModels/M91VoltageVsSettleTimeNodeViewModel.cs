@@ -58,7 +58,7 @@ namespace PrisaDex.MeasurementNodes.ViewModels
 		{
 			base.SetModel(node);
 			Node = (M91VoltageVsSettleTimeNode) node;
-			Node.ResultsTabManager.ResultRegion = RegionManager.Regions["NodeWorkspaceRegion"];
+			Node.ResultsTabManager.ResultRegion = RegionManager.Regions[RegionNames.NodeWorkspaceRegion];
 			Node.ResultsTabManager.RegionManager = RegionManager;
 			// Weak subscription keeps the node from holding this view model; the handler is empty.
 			Node.AddWeakPropertyChangedHandler(Node_PropertyChanged);
