@@ -111,11 +111,11 @@ namespace PrisaDex
 
 			(var resistance, var resistanceError) = FourWireMeasurementSamples.Select(s => s.ResistanceInOhms).MeanStandardDeviation();
 			ResistanceAverageInOhms = resistance;
-			// Standard numberOfSamplesSquareRoot of the mean. Example: a standard deviation of 0.4 ohm over 16 samples
+			// Standard error of the mean. Example: a standard deviation of 0.4 ohm over 16 samples
 			// gives 0.1 ohm.
 			ResistanceStandardErrorInOhms = resistanceError / numberOfSamplesSquareRoot;
-			// Example: a mean of 100 ohm with a standard numberOfSamplesSquareRoot of 0.1 ohm gives an SNR of 1000. If
-			// every sample is identical, the numberOfSamplesSquareRoot is 0 and the SNR is infinite for a non-zero
+			// Example: a mean of 100 ohm with a standard error of 0.1 ohm gives an SNR of 1000. If
+			// every sample is identical, the error is 0 and the SNR is infinite for a non-zero
 			// mean.
 			ResistanceSnr = ResistanceAverageInOhms / ResistanceStandardErrorInOhms;
 
